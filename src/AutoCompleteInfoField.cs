@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace CalvaTo
+{
+	public class AutoCompleteInfoField : InfoField
+	{
+		public List<string> Suggestions { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace CalvaTo
+{
+	public class CheckField : InfoField
+	{
+		public bool Checked { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace CalvaTo
+{
+	public class InfoSection : UiInfo
+	{
+		public string SectionName { get; set; }
+	}
+}

@@ -1,0 +1,11 @@
+namespace CalvaTo.Printing
+{
+    /// <summary>
+    /// Text size used when laying out printed label lines.
+    /// </summary>
+    enum FontStyle
+    {
+        Normal,
+        Small
+    };
+}

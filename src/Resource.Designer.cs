@@ -1,0 +1,10 @@
+namespace CalvaTo
+{
+    public partial class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+        
+        public Resource()
+        {
+        }
+    }
+}
