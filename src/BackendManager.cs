@@ -25,7 +25,7 @@ namespace CalvaTo
     /// </summary>
     public static class BackendManager
     {
-        private const string siteLinkForProd = "https://parcels.example:15214/mob/";
+        private static readonly string siteLinkForProd = Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://parcels.example:15214/mob/";
 
         /// <summary>
         /// When any of these flags is true, the matching call returns canned data without

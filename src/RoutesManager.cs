@@ -79,7 +79,7 @@ namespace CalvaTo
             Dictionary<string, System.Object> result = new Dictionary<string, System.Object>();
             var response = new FetchRoutesVPResponse();
           
-            var r_url = "https://backend.example:15214/mob/" + Constants.actionGetRoutes;
+            var r_url = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionGetRoutes;
 
             var r = GenericJsonRequest<FetchRoutesVPResponse>.GetUnWrappedRequest();
             var getListOfRoutes = routes.ToGet();

@@ -50,7 +50,7 @@ namespace CalvaTo.Managers
                 return route;
 
             /********* FETCH ROUTES IN VISIT PAIR MODE *********/
-            string fetchRouteAddr = "https://mobile-api.example:15214/mob/" + Constants.actionGetRoutes;
+            string fetchRouteAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://mobile-api.example:15214/mob/") + Constants.actionGetRoutes;
 
             IDatabaseManager dbMngr = DatabaseManager.GetDatabaseManager();
             GenericJsonRequest<FetchRoutesVPResponse> gr = GenericJsonRequest<FetchRoutesVPResponse>.GetUnWrappedRequest();

@@ -18,6 +18,26 @@ namespace CalvaTo.utils
 
         public const string ApiBaseUrl = @"apika/v3";
 		public const bool UseHttps = true;
+
+////////////////////////////////////////////////////
+/// Backend paths, after the /mob/ base address
+        public static readonly string actionGetRoutes = "routes";
+        public static readonly string actionParcelStatusForDriver = "parcels/statusForDriver";
+        public static readonly string actionParcelStatus = "parcels/status";
+        public static readonly string actionAttachNewUnitLoadToRouteChain = "routeChains/attachNewUnitLoad";
+        public static readonly string actionAttachParcel = "unitLoads/attachParcel";
+        public static readonly string actionDetachParcel = "unitLoads/detachParcel";
+        public static readonly string actionGetParcel = "parcels/{0}";
+        public static readonly string actionGetParcel4StatusRead = "parcels/{0}?terminalPlaceId={1}";
+        public static readonly string actionNewUnitLoad = "unitLoads/new";
+        public static readonly string activateUnitLoad = "unitLoads/activate";
+        public static readonly string actionRemoveUnitLoad = "unitLoads/remove";
+        public static readonly string actionGetPlacesFormat = "places?context={0}";
+        public static readonly string actionGetRouteChains = "routeChains";
+        public static readonly string actionGetPackageTypes = "packageTypes";
+        public static readonly string actionGetConstantRoutes = "constantRoutes";
+        public static readonly string actionGetSittings = "sittings?terminalPlaceId={0}";
+        public static readonly string actionPostParcelProperties2 = "parcels/{0}/properties";
 		
 ////////////////////////////////////////////////////
 /// Shared preferences constants 

@@ -1,0 +1,94 @@
+// Stand-in for the Java interop base types of Xamarin.Android (Java.Lang, Android.Runtime).
+using System;
+
+namespace Java.Lang
+{
+    public class Object : IDisposable
+    {
+        public Object()
+        {
+        }
+
+        public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
+        {
+        }
+
+        public IntPtr Handle => IntPtr.Zero;
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+    }
+
+    public interface IRunnable
+    {
+        void Run();
+    }
+
+    public class Runnable : Object, IRunnable
+    {
+        readonly Action action;
+
+        public Runnable(Action action)
+        {
+            this.action = action;
+        }
+
+        public virtual void Run() => action?.Invoke();
+    }
+
+    public class Exception : System.Exception
+    {
+        public Exception()
+        {
+        }
+
+        public Exception(string message) : base(message)
+        {
+        }
+    }
+
+    public class Thread : Object
+    {
+        public static void Sleep(long ms) => System.Threading.Thread.Sleep((int)ms);
+    }
+}
+
+namespace Android.Runtime
+{
+    public enum JniHandleOwnership
+    {
+        DoNotTransfer,
+        TransferLocalRef,
+        TransferGlobalRef
+    }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class PreserveAttribute : Attribute
+    {
+        public bool AllMembers;
+        public bool Conditional;
+    }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class GeneratedEnumAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class RegisterAttribute : Attribute
+    {
+        public RegisterAttribute(string name)
+        {
+        }
+    }
+
+    public interface IJavaObject
+    {
+    }
+}

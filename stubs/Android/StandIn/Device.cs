@@ -1,0 +1,212 @@
+// Stand-in for the Android device and OS: the main looper with its clock, the activity stack, the
+// app's resources and the lines the host prints. Not part of Android; the host program drives it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+namespace Android.StandIn
+{
+    public static class Device
+    {
+        static readonly object gate = new object();
+        static readonly List<(long due, long seq, Action action)> queue = new List<(long, long, Action)>();
+        static long seq;
+        static int busy;
+        static long lastPost = Environment.TickCount64;
+        static readonly List<string> lines = new List<string>();
+
+        public static Thread MainThread { get; private set; }
+        public static LooperContext Context { get; private set; }
+
+        /// <summary>Virtual milliseconds since start; `wait` advances it.</summary>
+        public static long Now { get; private set; }
+        public static string DataDir { get; set; } = Path.Combine(Path.GetTempPath(), "calvato-data");
+        public static Assembly AppAssembly { get; set; }
+        public static List<Android.App.Activity> Activities { get; } = new List<Android.App.Activity>();
+        public static List<object> Dialogs { get; } = new List<object>();
+        public static bool NetworkOn { get; set; } = true;
+
+        public static void Emit(string line)
+        {
+            lock (lines)
+            {
+                lines.Add(line);
+            }
+        }
+
+        public static List<string> TakeLines()
+        {
+            lock (lines)
+            {
+                var r = lines.ToList();
+                lines.Clear();
+                return r;
+            }
+        }
+
+        public static void Post(Action action, long delayMs = 0)
+        {
+            lock (gate)
+            {
+                queue.Add((Now + Math.Max(0, delayMs), seq++, action));
+                lastPost = Environment.TickCount64;
+                Monitor.PulseAll(gate);
+            }
+        }
+
+        public static void RemoveWhere(Func<Action, bool> match)
+        {
+            lock (gate)
+            {
+                queue.RemoveAll(q => match(q.action));
+            }
+        }
+
+        public static bool IsMainThread => Thread.CurrentThread == MainThread;
+
+        public static void OperationStarted() => Interlocked.Increment(ref busy);
+        public static void OperationCompleted()
+        {
+            Interlocked.Decrement(ref busy);
+            lock (gate)
+            {
+                lastPost = Environment.TickCount64;
+                Monitor.PulseAll(gate);
+            }
+        }
+
+        /// <summary>Starts the main looper thread.</summary>
+        public static void StartMainThread()
+        {
+            var ready = new ManualResetEventSlim();
+            MainThread = new Thread(() =>
+            {
+                Context = new LooperContext();
+                SynchronizationContext.SetSynchronizationContext(Context);
+                ready.Set();
+                Loop();
+            }) { IsBackground = true, Name = "main" };
+            MainThread.Start();
+            ready.Wait();
+        }
+
+        static void Loop()
+        {
+            while (true)
+            {
+                Action next = null;
+                lock (gate)
+                {
+                    var due = queue.Where(q => q.due <= Now).OrderBy(q => q.due).ThenBy(q => q.seq).FirstOrDefault();
+                    if (due.action != null)
+                    {
+                        queue.Remove(due);
+                        next = due.action;
+                    }
+                    else
+                    {
+                        Monitor.Wait(gate, 50);
+                    }
+                }
+                if (next != null)
+                {
+                    try
+                    {
+                        next();
+                    }
+                    catch (Exception ex)
+                    {
+                        Emit("CRASH: " + ex);
+                    }
+                    lock (gate)
+                    {
+                        lastPost = Environment.TickCount64;
+                    }
+                }
+            }
+        }
+
+        /// <summary>Runs an action on the main thread and waits until the looper is idle.</summary>
+        public static void RunAndSettle(Action action, int maxMs = 20000)
+        {
+            Post(action);
+            Settle(maxMs);
+        }
+
+        /// <summary>Waits until nothing is due, no async handler runs and nothing was posted for a while.</summary>
+        public static void Settle(int maxMs = 20000, int quietMs = 150)
+        {
+            long end = Environment.TickCount64 + maxMs;
+            lock (gate)
+            {
+                while (Environment.TickCount64 < end)
+                {
+                    bool pending = queue.Any(q => q.due <= Now) || Volatile.Read(ref busy) > 0;
+                    if (!pending && Environment.TickCount64 - lastPost >= quietMs)
+                    {
+                        return;
+                    }
+                    Monitor.Wait(gate, 20);
+                }
+            }
+        }
+
+        /// <summary>Advances the clock step by step, running what falls due.</summary>
+        public static void Advance(long ms)
+        {
+            long target = Now + ms;
+            while (true)
+            {
+                long next;
+                lock (gate)
+                {
+                    next = queue.Where(q => q.due > Now && q.due <= target).Select(q => q.due).DefaultIfEmpty(target).Min();
+                    Now = next;
+                    Monitor.PulseAll(gate);
+                }
+                Settle();
+                if (next >= target)
+                {
+                    break;
+                }
+            }
+        }
+
+        public static Android.App.Activity CurrentActivity => Activities.LastOrDefault(a => !a.IsFinishing);
+    }
+
+    /// <summary>Posts continuations to the main looper and counts running async void handlers.</summary>
+    public class LooperContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => Device.Post(() => d(state));
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (Device.IsMainThread)
+            {
+                d(state);
+                return;
+            }
+            using var done = new ManualResetEventSlim();
+            Device.Post(() =>
+            {
+                try
+                {
+                    d(state);
+                }
+                finally
+                {
+                    done.Set();
+                }
+            });
+            done.Wait();
+        }
+
+        public override void OperationStarted() => Device.OperationStarted();
+        public override void OperationCompleted() => Device.OperationCompleted();
+        public override SynchronizationContext CreateCopy() => this;
+    }
+}
