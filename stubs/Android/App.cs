@@ -11,7 +11,7 @@ using Android.Widget;
 namespace Android.App
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ActivityAttribute : Attribute
+    public sealed partial class ActivityAttribute : Attribute
     {
         public string Label { get; set; }
         public bool MainLauncher { get; set; }
@@ -27,7 +27,7 @@ namespace Android.App
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ServiceAttribute : Attribute
+    public sealed partial class ServiceAttribute : Attribute
     {
         public bool Exported { get; set; }
         public string Name { get; set; }
@@ -40,12 +40,12 @@ namespace Android.App
         Ok = -1
     }
 
-    public class Application : ContextWrapper
+    public partial class Application : ContextWrapper
     {
         public static Context Context { get; } = new Application();
     }
 
-    public class Activity : ContextWrapper
+    public partial class Activity : ContextWrapper
     {
         Activity caller;
         int requestCode = -1;
@@ -263,7 +263,7 @@ namespace Android.App
         public Android.Content.PM.Permission CheckSelfPermission(string permission) => Android.Content.PM.Permission.Granted;
     }
 
-    public class Dialog : Java.Lang.Object, IDialogInterface
+    public partial class Dialog : Java.Lang.Object, IDialogInterface
     {
         public Dialog(Context context)
         {
@@ -314,7 +314,7 @@ namespace Android.App
         public void Hide() => Dismiss();
     }
 
-    public class AlertDialog : Dialog
+    public partial class AlertDialog : Dialog
     {
         internal readonly Dictionary<DialogButtonType, (string text, EventHandler<DialogClickEventArgs> handler)> buttons =
             new Dictionary<DialogButtonType, (string, EventHandler<DialogClickEventArgs>)>();
@@ -355,7 +355,7 @@ namespace Android.App
             + (Items != null ? " {" + string.Join(" | ", Items) + "}" : "")
             + " [" + string.Join("] [", buttons.OrderBy(b => b.Key).Select(b => b.Value.text)) + "]";
 
-        public class Builder : Java.Lang.Object
+        public partial class Builder : Java.Lang.Object
         {
             protected readonly AlertDialog dialog;
 
@@ -444,7 +444,7 @@ namespace Android.App
     }
 
     /// <summary>The other apps an implicit intent reaches: the host says what was asked of them.</summary>
-    public static class ExternalApps
+    public static partial class ExternalApps
     {
         public static (Activity caller, int requestCode, Intent intent)? Pending { get; set; }
 
@@ -484,7 +484,7 @@ namespace Android.Views
         Fullscreen = 1024
     }
 
-    public class Window : Java.Lang.Object
+    public partial class Window : Java.Lang.Object
     {
         public void AddFlags(WindowManagerFlags flags)
         {
@@ -534,7 +534,7 @@ namespace Android.Content.PM
 
 namespace Android.Net
 {
-    public class Uri : Java.Lang.Object
+    public partial class Uri : Java.Lang.Object
     {
         readonly string s;
 
@@ -552,7 +552,7 @@ namespace Android.Net
 
 namespace Java.IO
 {
-    public class File : Java.Lang.Object
+    public partial class File : Java.Lang.Object
     {
         public File(string path)
         {

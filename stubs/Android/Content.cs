@@ -27,7 +27,7 @@ namespace Android.Content
         GrantReadUriPermission = 1
     }
 
-    public abstract class Context : Java.Lang.Object
+    public abstract partial class Context : Java.Lang.Object
     {
         public const string ConnectivityService = "connectivity";
         public const string NotificationService = "notification";
@@ -92,12 +92,12 @@ namespace Android.Content
         public virtual Android.Content.Res.Resources Resources => Android.Content.Res.Resources.System;
     }
 
-    public class ContextWrapper : Context
+    public partial class ContextWrapper : Context
     {
     }
 
     /// <summary>Services the app asks for by name; device stand-ins register theirs here.</summary>
-    public static class SystemServices
+    public static partial class SystemServices
     {
         public static readonly Dictionary<string, Func<object>> Factories = new Dictionary<string, Func<object>>();
         static readonly Dictionary<string, object> made = new Dictionary<string, object>();
@@ -138,7 +138,7 @@ namespace Android.Content
         void Apply();
     }
 
-    class SharedPreferences : ISharedPreferences
+    partial class SharedPreferences : ISharedPreferences
     {
         readonly string file;
         readonly Dictionary<string, object> values;
@@ -177,7 +177,7 @@ namespace Android.Content
         public bool Contains(string key) => Get(key) != null;
         public ISharedPreferencesEditor Edit() => new Editor(this);
 
-        class Editor : ISharedPreferencesEditor
+        partial class Editor : ISharedPreferencesEditor
         {
             readonly SharedPreferences p;
             readonly Dictionary<string, object> changes = new Dictionary<string, object>();
@@ -235,7 +235,7 @@ namespace Android.Content
         }
     }
 
-    public class Intent : Java.Lang.Object
+    public partial class Intent : Java.Lang.Object
     {
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionSend = "android.intent.action.SEND";
@@ -365,7 +365,7 @@ namespace Android.Content
         }
     }
 
-    public class IntentFilter : Java.Lang.Object
+    public partial class IntentFilter : Java.Lang.Object
     {
         public IntentFilter(string action)
         {
@@ -377,7 +377,7 @@ namespace Android.Content
         public void AddAction(string action) => Actions.Add(action);
     }
 
-    public abstract class BroadcastReceiver : Java.Lang.Object
+    public abstract partial class BroadcastReceiver : Java.Lang.Object
     {
         public abstract void OnReceive(Context context, Intent intent);
     }
@@ -393,7 +393,7 @@ namespace Android.Content
         void OnClick(IDialogInterface dialog, int which);
     }
 
-    public class DialogClickEventArgs : EventArgs
+    public partial class DialogClickEventArgs : EventArgs
     {
         public DialogClickEventArgs(int which)
         {

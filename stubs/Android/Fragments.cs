@@ -11,7 +11,7 @@ using Android.Views;
 
 namespace AndroidX.Fragment.App
 {
-    public class FragmentActivity : Activity
+    public partial class FragmentActivity : Activity
     {
         FragmentManager fm;
 
@@ -35,7 +35,7 @@ namespace AndroidX.Fragment.App
         }
     }
 
-    public class Fragment : Java.Lang.Object
+    public partial class Fragment : Java.Lang.Object
     {
         FragmentManager child;
 
@@ -141,7 +141,7 @@ namespace AndroidX.Fragment.App
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
     }
 
-    public class DialogFragment : Fragment
+    public partial class DialogFragment : Fragment
     {
         public Dialog Dialog { get; private set; }
         public bool Cancelable { get; set; } = true;
@@ -198,7 +198,7 @@ namespace AndroidX.Fragment.App
         }
     }
 
-    public class FragmentManager : Java.Lang.Object
+    public partial class FragmentManager : Java.Lang.Object
     {
         readonly FragmentActivity activity;
         readonly Fragment parent;
@@ -399,7 +399,7 @@ namespace AndroidX.Fragment.App
         }
     }
 
-    public class FragmentTransaction : Java.Lang.Object
+    public partial class FragmentTransaction : Java.Lang.Object
     {
         readonly FragmentManager manager;
 
@@ -462,7 +462,7 @@ namespace AndroidX.Fragment.App
 
 namespace AndroidX.AppCompat.App
 {
-    public class ActionBar : Java.Lang.Object
+    public partial class ActionBar : Java.Lang.Object
     {
         public string Title { get; set; }
         public string Subtitle { get; set; }
@@ -492,7 +492,7 @@ namespace AndroidX.AppCompat.App
         }
     }
 
-    public class AppCompatActivity : AndroidX.Fragment.App.FragmentActivity
+    public partial class AppCompatActivity : AndroidX.Fragment.App.FragmentActivity
     {
         ActionBar bar;
 
@@ -518,13 +518,13 @@ namespace AndroidX.AppCompat.App
         }
     }
 
-    public class AlertDialog : Android.App.AlertDialog
+    public partial class AlertDialog : Android.App.AlertDialog
     {
         public AlertDialog(Context context) : base(context)
         {
         }
 
-        public new class Builder : Android.App.AlertDialog.Builder
+        public new partial class Builder : Android.App.AlertDialog.Builder
         {
             public Builder(Context context) : base(context)
             {
@@ -539,7 +539,7 @@ namespace AndroidX.AppCompat.App
 
 namespace AndroidX.AppCompat.Widget
 {
-    public class Toolbar : Android.Views.ViewGroup
+    public partial class Toolbar : Android.Views.ViewGroup
     {
         public Toolbar(Context context) : base(context)
         {
@@ -559,14 +559,14 @@ namespace AndroidX.AppCompat.Widget
 
 namespace Android.Content.Res
 {
-    public class Resources : Java.Lang.Object
+    public partial class Resources : Java.Lang.Object
     {
         public static Resources System { get; } = new Resources();
 
         public string GetString(int id) => Android.StandIn.Res.GetString(id);
         public DisplayMetricsHolder DisplayMetrics { get; } = new DisplayMetricsHolder();
 
-        public class DisplayMetricsHolder
+        public partial class DisplayMetricsHolder
         {
             public float Density => 1;
             public int WidthPixels => 1080;

@@ -45,14 +45,14 @@ namespace Android.Graphics
         BoldItalic = 3
     }
 
-    public class Typeface : Java.Lang.Object
+    public partial class Typeface : Java.Lang.Object
     {
         public static Typeface Default { get; } = new Typeface();
         public static Typeface DefaultBold { get; } = new Typeface();
         public static Typeface Monospace { get; } = new Typeface();
     }
 
-    public class Bitmap : Java.Lang.Object
+    public partial class Bitmap : Java.Lang.Object
     {
         public int Width { get; protected set; }
         public int Height { get; protected set; }

@@ -3,7 +3,7 @@ using System;
 
 namespace Java.Lang
 {
-    public class Object : IDisposable
+    public partial class Object : IDisposable
     {
         public Object()
         {
@@ -30,7 +30,7 @@ namespace Java.Lang
         void Run();
     }
 
-    public class Runnable : Object, IRunnable
+    public partial class Runnable : Object, IRunnable
     {
         readonly Action action;
 
@@ -42,7 +42,7 @@ namespace Java.Lang
         public virtual void Run() => action?.Invoke();
     }
 
-    public class Exception : System.Exception
+    public partial class Exception : System.Exception
     {
         public Exception()
         {
@@ -53,7 +53,7 @@ namespace Java.Lang
         }
     }
 
-    public class Thread : Object
+    public partial class Thread : Object
     {
         public static void Sleep(long ms) => System.Threading.Thread.Sleep((int)ms);
     }
@@ -69,19 +69,19 @@ namespace Android.Runtime
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class PreserveAttribute : Attribute
+    public sealed partial class PreserveAttribute : Attribute
     {
         public bool AllMembers;
         public bool Conditional;
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class GeneratedEnumAttribute : Attribute
+    public sealed partial class GeneratedEnumAttribute : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class RegisterAttribute : Attribute
+    public sealed partial class RegisterAttribute : Attribute
     {
         public RegisterAttribute(string name)
         {

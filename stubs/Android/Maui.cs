@@ -4,7 +4,7 @@ using Android.OS;
 
 namespace Microsoft.Maui.ApplicationModel
 {
-    public static class Platform
+    public static partial class Platform
     {
         public static Activity CurrentActivity => Android.StandIn.Device.CurrentActivity;
 

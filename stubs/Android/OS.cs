@@ -10,7 +10,7 @@ namespace Android.OS
     {
     }
 
-    public class Bundle : Java.Lang.Object
+    public partial class Bundle : Java.Lang.Object
     {
         readonly Dictionary<string, object> map = new Dictionary<string, object>();
 
@@ -47,7 +47,7 @@ namespace Android.OS
         public IList<string> GetStringArrayList(string key) => Get(key) as IList<string>;
     }
 
-    public class Looper : Java.Lang.Object
+    public partial class Looper : Java.Lang.Object
     {
         public static Looper MainLooper { get; } = new Looper();
         public static Looper MyLooper() => Device.IsMainThread ? MainLooper : null;
@@ -56,13 +56,13 @@ namespace Android.OS
         }
     }
 
-    public class Message : Java.Lang.Object
+    public partial class Message : Java.Lang.Object
     {
         public int What { get; set; }
         public object Obj { get; set; }
     }
 
-    public class Handler : Java.Lang.Object
+    public partial class Handler : Java.Lang.Object
     {
         readonly ICallback callback;
         readonly HandlerThread thread;
@@ -129,7 +129,7 @@ namespace Android.OS
             callback?.HandleMessage(msg);
         }
 
-        class Posted
+        partial class Posted
         {
             public Posted(Handler owner, Action action)
             {
@@ -143,13 +143,13 @@ namespace Android.OS
         }
     }
 
-    class HandlerThreadLooper : Looper
+    partial class HandlerThreadLooper : Looper
     {
         public HandlerThread Thread;
     }
 
     /// <summary>A background thread running posted work in order.</summary>
-    public class HandlerThread : Java.Lang.Object
+    public partial class HandlerThread : Java.Lang.Object
     {
         readonly System.Collections.Concurrent.BlockingCollection<Action> work = new System.Collections.Concurrent.BlockingCollection<Action>();
         readonly HandlerThreadLooper looper;
@@ -210,13 +210,13 @@ namespace Android.OS
         Tiramisu = 33
     }
 
-    public static class Build
+    public static partial class Build
     {
         public static string Manufacturer => "StandIn";
         public static string Model => "Host";
         public static string Device => "host";
 
-        public static class VERSION
+        public static partial class VERSION
         {
             public static BuildVersionCodes SdkInt => BuildVersionCodes.Tiramisu;
             public static string Release => "13";

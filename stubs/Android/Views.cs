@@ -20,7 +20,7 @@ namespace Android.Views
     {
     }
 
-    public class View : Java.Lang.Object
+    public partial class View : Java.Lang.Object
     {
         public View(Context context)
         {
@@ -65,7 +65,7 @@ namespace Android.Views
             void OnLayoutChange(View v, int left, int top, int right, int bottom, int oldLeft, int oldTop, int oldRight, int oldBottom);
         }
 
-        public class LongClickEventArgs : EventArgs
+        public partial class LongClickEventArgs : EventArgs
         {
             public LongClickEventArgs(bool handled)
             {
@@ -75,7 +75,7 @@ namespace Android.Views
             public bool Handled { get; set; }
         }
 
-        public class FocusChangeEventArgs : EventArgs
+        public partial class FocusChangeEventArgs : EventArgs
         {
             public FocusChangeEventArgs(bool hasFocus)
             {
@@ -168,7 +168,7 @@ namespace Android.Views
         public virtual string Describe() => "";
     }
 
-    public class ViewGroup : View, IViewParent
+    public partial class ViewGroup : View, IViewParent
     {
         readonly List<View> children = new List<View>();
 
@@ -244,7 +244,7 @@ namespace Android.Views
             return null;
         }
 
-        public class LayoutParams : Java.Lang.Object
+        public partial class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1;
             public const int WrapContent = -2;
@@ -259,7 +259,7 @@ namespace Android.Views
             public int Height { get; set; }
         }
 
-        public class MarginLayoutParams : LayoutParams
+        public partial class MarginLayoutParams : LayoutParams
         {
             public MarginLayoutParams(int width, int height) : base(width, height)
             {
@@ -267,7 +267,7 @@ namespace Android.Views
         }
     }
 
-    public class LayoutInflater : Java.Lang.Object
+    public partial class LayoutInflater : Java.Lang.Object
     {
         readonly Context context;
 
@@ -355,7 +355,7 @@ namespace Android.Views
         void OnInflated(IAttributeSet attrs);
     }
 
-    class AttributeSet : Java.Lang.Object, IAttributeSet
+    partial class AttributeSet : Java.Lang.Object, IAttributeSet
     {
         readonly XElement e;
 
@@ -369,7 +369,7 @@ namespace Android.Views
         public int AttributeCount => e.Attributes().Count();
     }
 
-    public static class ViewTypes
+    public static partial class ViewTypes
     {
         static readonly Dictionary<string, Type> cache = new Dictionary<string, Type>();
 
@@ -451,7 +451,7 @@ namespace Android.Views
         bool HasSubMenu { get; }
     }
 
-    public class Menu : Java.Lang.Object, ISubMenu
+    public partial class Menu : Java.Lang.Object, ISubMenu
     {
         public List<MenuItem> Items { get; } = new List<MenuItem>();
 
@@ -495,7 +495,7 @@ namespace Android.Views
         }
     }
 
-    public class MenuItem : Java.Lang.Object, IMenuItem
+    public partial class MenuItem : Java.Lang.Object, IMenuItem
     {
         public int ItemId { get; set; }
         public string Title { get; set; }
@@ -546,7 +546,7 @@ namespace Android.Views
         }
     }
 
-    public class MenuInflater : Java.Lang.Object
+    public partial class MenuInflater : Java.Lang.Object
     {
         public MenuInflater(Context context)
         {

@@ -7,7 +7,7 @@ using Android.Views;
 
 namespace Android.Widget
 {
-    public class TextView : View
+    public partial class TextView : View
     {
         string text = "";
 
@@ -76,7 +76,7 @@ namespace Android.Widget
             Editable
         }
 
-        public class EditorActionEventArgs : EventArgs
+        public partial class EditorActionEventArgs : EventArgs
         {
             public EditorActionEventArgs(Android.Views.InputMethods.ImeAction actionId, KeyEvent e, bool handled)
             {
@@ -93,7 +93,7 @@ namespace Android.Widget
         public override string Describe() => Text;
     }
 
-    public class EditText : TextView
+    public partial class EditText : TextView
     {
         public EditText(Context context) : base(context)
         {
@@ -114,7 +114,7 @@ namespace Android.Widget
         public override string Describe() => Text.Length > 0 ? Text : (Hint != null ? "(" + Hint + ")" : "");
     }
 
-    public class AutoCompleteTextView : EditText
+    public partial class AutoCompleteTextView : EditText
     {
         public AutoCompleteTextView(Context context) : base(context)
         {
@@ -125,7 +125,7 @@ namespace Android.Widget
         }
     }
 
-    public class Button : TextView
+    public partial class Button : TextView
     {
         public Button(Context context) : base(context)
         {
@@ -136,7 +136,7 @@ namespace Android.Widget
         }
     }
 
-    public class CompoundButton : Button
+    public partial class CompoundButton : Button
     {
         bool isChecked;
 
@@ -167,7 +167,7 @@ namespace Android.Widget
 
         internal override void OnClicked() => Toggle();
 
-        public class CheckedChangeEventArgs : EventArgs
+        public partial class CheckedChangeEventArgs : EventArgs
         {
             public CheckedChangeEventArgs(CompoundButton buttonView, bool isChecked)
             {
@@ -182,7 +182,7 @@ namespace Android.Widget
         public override string Describe() => (Checked ? "[x] " : "[ ] ") + Text;
     }
 
-    public class CheckBox : CompoundButton
+    public partial class CheckBox : CompoundButton
     {
         public CheckBox(Context context) : base(context)
         {
@@ -193,7 +193,7 @@ namespace Android.Widget
         }
     }
 
-    public class RadioButton : CompoundButton
+    public partial class RadioButton : CompoundButton
     {
         public RadioButton(Context context) : base(context)
         {
@@ -213,7 +213,7 @@ namespace Android.Widget
         }
     }
 
-    public class Switch : CompoundButton
+    public partial class Switch : CompoundButton
     {
         public Switch(Context context) : base(context)
         {
@@ -224,7 +224,7 @@ namespace Android.Widget
         }
     }
 
-    public class ImageView : View
+    public partial class ImageView : View
     {
         public ImageView(Context context) : base(context)
         {
@@ -245,7 +245,7 @@ namespace Android.Widget
         public override string Describe() => Bitmap != null ? $"image {Bitmap.Width}x{Bitmap.Height}" : "";
     }
 
-    public class ImageButton : ImageView
+    public partial class ImageButton : ImageView
     {
         public ImageButton(Context context) : base(context)
         {
@@ -256,7 +256,7 @@ namespace Android.Widget
         }
     }
 
-    public class ProgressBar : View
+    public partial class ProgressBar : View
     {
         public ProgressBar(Context context) : base(context)
         {
@@ -271,7 +271,7 @@ namespace Android.Widget
         public bool Indeterminate { get; set; }
     }
 
-    public class LinearLayout : ViewGroup
+    public partial class LinearLayout : ViewGroup
     {
         public LinearLayout(Context context) : base(context)
         {
@@ -283,7 +283,7 @@ namespace Android.Widget
 
         public Orientation Orientation { get; set; }
 
-        public new class LayoutParams : ViewGroup.MarginLayoutParams
+        public new partial class LayoutParams : ViewGroup.MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
             {
@@ -297,7 +297,7 @@ namespace Android.Widget
         Vertical
     }
 
-    public class RadioGroup : LinearLayout
+    public partial class RadioGroup : LinearLayout
     {
         public RadioGroup(Context context) : base(context)
         {
@@ -336,7 +336,7 @@ namespace Android.Widget
             CheckedRadioButtonId = -1;
         }
 
-        public class CheckedChangeEventArgs : EventArgs
+        public partial class CheckedChangeEventArgs : EventArgs
         {
             public CheckedChangeEventArgs(int checkedId)
             {
@@ -347,7 +347,7 @@ namespace Android.Widget
         }
     }
 
-    public class FrameLayout : ViewGroup
+    public partial class FrameLayout : ViewGroup
     {
         public FrameLayout(Context context) : base(context)
         {
@@ -358,7 +358,7 @@ namespace Android.Widget
         }
     }
 
-    public class RelativeLayout : ViewGroup
+    public partial class RelativeLayout : ViewGroup
     {
         public RelativeLayout(Context context) : base(context)
         {
@@ -369,7 +369,7 @@ namespace Android.Widget
         }
     }
 
-    public class ScrollView : FrameLayout
+    public partial class ScrollView : FrameLayout
     {
         public ScrollView(Context context) : base(context)
         {
@@ -394,7 +394,7 @@ namespace Android.Widget
         Long
     }
 
-    public class Toast : Java.Lang.Object
+    public partial class Toast : Java.Lang.Object
     {
         string text;
 
@@ -438,7 +438,7 @@ namespace Android.Views
         Down = 130
     }
 
-    public class KeyEvent : Java.Lang.Object
+    public partial class KeyEvent : Java.Lang.Object
     {
         public KeyEvent(KeyEventActions action, Keycode code)
         {
@@ -450,7 +450,7 @@ namespace Android.Views
         public Keycode KeyCode { get; }
     }
 
-    public class KeyEventArgs : EventArgs
+    public partial class KeyEventArgs : EventArgs
     {
         public KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e)
         {
@@ -488,7 +488,7 @@ namespace Android.Text
         TextVariationPassword = 128
     }
 
-    public class TextChangedEventArgs : EventArgs
+    public partial class TextChangedEventArgs : EventArgs
     {
         public TextChangedEventArgs(string text)
         {
@@ -498,7 +498,7 @@ namespace Android.Text
         public System.Collections.Generic.IEnumerable<char> Text { get; }
     }
 
-    public class AfterTextChangedEventArgs : EventArgs
+    public partial class AfterTextChangedEventArgs : EventArgs
     {
         public AfterTextChangedEventArgs(object editable)
         {

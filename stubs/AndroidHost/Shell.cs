@@ -37,7 +37,15 @@ namespace AndroidHost
             commands["menu"] = a => OnMain(() => Menu(a[1]));
             commands["wait"] = a => Device.Advance((long)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000));
             commands["net"] = a => Device.NetworkOn = a[1] == "on";
+            RegisterLists();
+            RegisterScanners();
+            RegisterDevices();
         }
+
+        // Commands of the list, scanner and other device stand-ins, each in its own file.
+        partial void RegisterLists();
+        partial void RegisterScanners();
+        partial void RegisterDevices();
 
         /// <summary>Starts the device with the app's launcher activity; one device a process.</summary>
         public static Shell Start(string dataDir = null)

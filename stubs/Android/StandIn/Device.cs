@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace Android.StandIn
 {
-    public static class Device
+    public static partial class Device
     {
         static readonly object gate = new object();
         static readonly List<(long due, long seq, Action action)> queue = new List<(long, long, Action)>();
@@ -179,7 +179,7 @@ namespace Android.StandIn
     }
 
     /// <summary>Posts continuations to the main looper and counts running async void handlers.</summary>
-    public class LooperContext : SynchronizationContext
+    public partial class LooperContext : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object state) => Device.Post(() => d(state));
 

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 namespace Android.StandIn
 {
-    public static class Res
+    public static partial class Res
     {
         static Dictionary<int, (string kind, string name)> byId;
         static Dictionary<string, int> byName;

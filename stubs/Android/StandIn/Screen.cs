@@ -9,7 +9,7 @@ using Android.Views;
 
 namespace Android.StandIn
 {
-    public static class Screen
+    public static partial class Screen
     {
         /// <summary>The view trees a user sees now: the current activity's, then each open dialog's.</summary>
         public static List<View> Roots()
