@@ -11,8 +11,11 @@ for f in glob.glob(os.path.join(res, "*", "*")):
     os.makedirs(os.path.join(out, "res", folder), exist_ok=True)
     shutil.copy(f, os.path.join(out, "res", folder, name.lower()))
     case[name.split(".")[0].lower()] = name.split(".")[0]
-subprocess.run(["aapt", "package", "-f", "-m", "-J", out, "-M", manifest, "-S", os.path.join(out, "res"),
-                "-I", "/usr/share/android-framework-res/framework-res.apk"], check=True)
+# aapt2 (same Debian package): aapt 1 insists on attr as type 0x01, but the ids pinned in
+# public.xml put anim there.
+subprocess.run(["aapt2", "compile", "--dir", os.path.join(out, "res"), "-o", os.path.join(out, "res.zip")], check=True)
+subprocess.run(["aapt2", "link", "-o", os.path.join(out, "res.apk"), "--manifest", manifest, "--java", out,
+                "-I", "/usr/share/android-framework-res/framework-res.apk", os.path.join(out, "res.zip")], check=True)
 rjava = glob.glob(os.path.join(out, "**", "R.java"), recursive=True)[0]
 
 names = {"anim": "Animation", "dimen": "Dimension", "attr": "Attribute"}
