@@ -484,6 +484,11 @@ namespace Android.Views
                     Title = Res.Text((string)e.Attribute(Res.AndroidNs + "title")),
                     Visible = (string)e.Attribute(Res.AndroidNs + "visible") != "false"
                 };
+                var actionLayout = (string)e.Attribute(Res.AndroidNs + "actionLayout") ?? (string)e.Attribute(Res.AppNs + "actionLayout");
+                if (actionLayout != null)
+                {
+                    item.SetActionView(LayoutInflater.From(Android.App.Application.Context).Inflate(Res.RefId(actionLayout), null));
+                }
                 var sub = e.Element("menu");
                 if (sub != null)
                 {
