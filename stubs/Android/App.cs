@@ -545,7 +545,7 @@ namespace Android.Net
 
         public static Uri Parse(string s) => new Uri(s);
         public static Uri FromFile(Java.IO.File f) => new Uri("file://" + f.AbsolutePath);
-        public string Path => s.StartsWith("file://") ? s.Substring(7) : s;
+        public string Path => s.Contains("://") ? s.Substring(s.IndexOf('/', s.IndexOf("://") + 3) is int i && i >= 0 ? i : s.Length) : s;
         public override string ToString() => s;
     }
 }

@@ -24,7 +24,9 @@ namespace Android.Content
         ClearTask = 32768,
         SingleTop = 536870912,
         NoHistory = 1073741824,
-        GrantReadUriPermission = 1
+        GrantReadUriPermission = 1,
+        GrantWriteUriPermission = 2,
+        GrantPersistableUriPermission = 64
     }
 
     public abstract partial class Context : Java.Lang.Object
@@ -358,8 +360,7 @@ namespace Android.Content
             if (Type != null) parts.Add("type=" + Type);
             foreach (var k in Extras.KeySet())
             {
-                var v = Extras.Get(k);
-                parts.Add(k + "=" + (v is System.Collections.IEnumerable e && !(v is string) ? string.Join(",", e.Cast<object>()) : v));
+                parts.Add(DescribeExtra(k, Extras.Get(k)));
             }
             return string.Join(" ", parts);
         }

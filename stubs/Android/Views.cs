@@ -397,7 +397,7 @@ namespace Android.Views
                     return t;
                 }
                 var names = tag.Contains('.')
-                    ? new[] { tag.StartsWith("com.") ? tag.Substring(4) : tag }
+                    ? new[] { tag.StartsWith("com.") ? tag.Substring(4) : tag.Replace("android.gesture.", "Android.Gestures.") }
                     : new[] { "Android.Widget." + tag, "Android.Views." + tag, "Android.Webkit." + tag };
                 var types = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a =>
                 {
