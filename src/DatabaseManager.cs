@@ -6,7 +6,7 @@ using CalvaTo.DataModels;
 using CalvaTo.JsonModels;
 using CalvaTo.Managers;
 using CalvaTo.Managers.ConfigMngr;
-using CalvaTo.Managers.MessagingMngr;
+using static CalvaTo.Managers.MessagingMngr;
 using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Collections.Specialized;
 using static CalvaTo.Database;
-using CalvaTo.UI;
 using System.Runtime.CompilerServices;
 
 namespace CalvaTo

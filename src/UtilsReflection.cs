@@ -416,7 +416,7 @@ namespace CalvaTo
             return null;
         }
 
-        public static object GetIDVal<T>(T obj, string idFldName) where T : RealmObject
+        public static object GetIDVal<T>(T obj, string idFldName = "ID") where T : RealmObject
         {
 
             var idProp = obj.GetType().GetProperty(idFldName);

@@ -1,6 +1,6 @@
 using CalvaTo.JsonModels;
 using CalvaTo.Managers.ConfigMngr;
-using CalvaTo.Managers.MessagingMngr;
+using static CalvaTo.Managers.MessagingMngr;
 using CalvaTo.utils;
 using Realms;
 using System.Linq;

@@ -2,8 +2,6 @@ using CalvaTo;
 using System;
 using System.Collections.Generic;
 
-using static CalvaTo.Managers.BarcodeGenerator;
-using static UsersessionManager;
 
 namespace CalvaTo.Managers
 {

@@ -1,5 +1,3 @@
-using BackendManager;
-using CalvaTo.librarysubstitutions.suoratoimitus;
 using System;
 using System.Collections.Concurrent;
 using System.Reflection;
