@@ -22,6 +22,13 @@ namespace CalvaTo.utils
 ////////////////////////////////////////////////////
 /// Backend paths, after the /mob/ base address
         public static readonly string actionGetRoutes = "routes";
+        public static readonly string actionRoutesAck = "routes/ack";
+        public static readonly string actionRouteStatusFormat = "routes/{0}/status";
+        public static readonly string actionRouteVisitFormat = "routes/{0}/visits";
+        public static readonly string actionForgetRoutes = "routes/forget";
+        public static readonly string actionRepublishRoutes = "routes/republish";
+        public static readonly string actionPollFormat = "poll?appType={0}";
+        public static readonly string actionPollAck = "poll/ack";
         public static readonly string actionParcelStatusForDriver = "parcels/statusForDriver";
         public static readonly string actionParcelStatus = "parcels/status";
         public static readonly string actionAttachNewUnitLoadToRouteChain = "routeChains/attachNewUnitLoad";

@@ -72,6 +72,7 @@ namespace Backend
                 }
             });
             Api.Map(app, state);
+            RoutesApi.Map(app, state);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }

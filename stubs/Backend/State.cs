@@ -104,6 +104,10 @@ namespace Backend
         public bool IsDriver { get; set; }
         public bool IsTerminalUser { get; set; }
         public string DeviceToken { get; set; }
+        /// <summary>
+        /// The message header tag of the last poll ack.
+        /// </summary>
+        public string MsgHeadersTag { get; set; }
     }
 
     public class Place
@@ -172,6 +176,14 @@ namespace Backend
         public JsonNode Finished { get; set; }
         public List<JsonObject> Visits { get; set; } = new List<JsonObject>();
         public List<VisitPair> VisitPairs { get; set; } = new List<VisitPair>();
+        /// <summary>
+        /// The route's reply as it was at the last poll ack and at the last get-routes ack; a
+        /// poll reports the route while its reply differs from the one poll-acked.
+        /// </summary>
+        [JsonIgnore]
+        public string PollAcked { get; set; }
+        [JsonIgnore]
+        public string Acked { get; set; }
     }
 
     public class VisitPair
