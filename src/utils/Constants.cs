@@ -29,6 +29,7 @@ namespace CalvaTo.utils
         public static readonly string actionDetachParcel = "unitLoads/detachParcel";
         public static readonly string actionGetParcel = "parcels/{0}";
         public static readonly string actionGetParcel4StatusRead = "parcels/{0}?terminalPlaceId={1}";
+        public static readonly string actionGetUnitLoad = "unitLoads/{0}";
         public static readonly string actionNewUnitLoad = "unitLoads/new";
         public static readonly string activateUnitLoad = "unitLoads/activate";
         public static readonly string actionRemoveUnitLoad = "unitLoads/remove";
