@@ -4,17 +4,13 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Java.Interop;
 using Java.Lang;
 using CalvaTo.JsonModels;
 using CalvaTo.DataModels;
-using CalvaTo.Handlers;
 using CalvaTo.Fragments;
-using CalvaTo.TerminalJson;
 using CalvaTo.Managers;
 using CalvaTo.utils;
 using Android.Graphics;
-using CalvaTo.BarCode;
 using Newtonsoft.Json;
 
 namespace CalvaTo

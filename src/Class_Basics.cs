@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using CalvaTo.JsonModels;
 using CalvaTo.BackendConnection;
-using CalvaTo.TransportAgency;
 using CalvaTo.utils;
 using CalvaTo.NLog;
 using Android.App;

@@ -4,9 +4,8 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
 using Android.Provider;
-using Android.Webkit;
 using Android.Widget;
-using BackendManager;
+using static CalvaTo.BackendManager;
 using CalvaTo;
 using CalvaTo.DataModels;
 using CalvaTo.DataModels.TerminalSpecific;
@@ -14,20 +13,12 @@ using CalvaTo.Fragments;
 using CalvaTo.Managers;
 using CalvaTo.utils;
 using Newtonsoft.Json;
-using Xamarin.Google.MLKit.Vision.Barcode.Bundled;
 using static Xamarin.Google.MLKit.Vision.Barcode.Common.Barcode;
 using Xamarin.Google.MLKit.Vision.Barcode.Common;
 using Xamarin.Google.MLKit.Vision.Barcode;
-using AndroidX.Activity;
-using Google.Android.Material.AppBar;
-using static CalvaTo.melvirio.SeinaJokiRouteMngr;
-using static Android.Icu.Text.CaseMap;
 using Android.Graphics;
 using CalvaTo.Printing;
-using BackendManager.Api.v1.melvirio;
 using static System.Net.Mime.MediaTypeNames;
-using static Android.Content.ClipData;
-using CalvaTo.DataModels.melvirio;
 
 
 namespace CalvaTo

@@ -4,14 +4,12 @@ using Android.Content;
 using Android.Provider;
 using Android.Views;
 using AndroidX.AppCompat.App;
-using Microsoft.Maui.Graphics;
 using Realms;
 using Java.Lang;
 using Android.Content.Res;
 using Android.OS;
 using AndroidX.RecyclerView.Widget;
 using Android.Graphics;
-using CalvaTo.Library.DBUtilities;
 using AndroidX.SwipeRefreshLayout.Widget;
 
 namespace CalvaTo

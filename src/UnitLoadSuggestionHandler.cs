@@ -13,7 +13,6 @@ using Android.Views;
 using Android.Widget;
 using CalvaTo.JsonModels;
 using CalvaTo.Managers;
-using CalvaTo.Models;
 using CalvaTo.utils;
 
 namespace CalvaTo

@@ -1,7 +1,5 @@
 using AndroidX.Fragment.App;
-using CalvaTo.Library.Entities.Enums;
 using CalvaTo.Managers;
-using CalvaTo.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +17,6 @@ using System.Net;
 using Android.App;
 using Android.Content;
 using CalvaTo.JsonModels;
-using Utils = CalvaTo.Utils.Utils;
 using CalvaTo.utils;
 using Newtonsoft.Json;
 

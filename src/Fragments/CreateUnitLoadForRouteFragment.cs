@@ -1,13 +1,9 @@
-using CalvaTo.Library.Entities.Enums;
 using CalvaTo.Managers;
-using CalvaTo.Utils;
 using Newtonsoft.Json;
 using AndroidX.Fragment.App;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using EmdkApp.Utils;
-using Java.Nio.Channels;
 using CalvaTo.JsonModels;
 using System;
 using System.Linq;

@@ -1,9 +1,6 @@
 using Android.Content;
-using CalvaTo.Models;
 using CalvaTo.NLog;
 using CalvaTo.Printing;
-using CalvaTo.ReadBarcode;
-using CalvaTo.Resources.strings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
