@@ -386,14 +386,8 @@ namespace Android.Content
 
     public partial class ComponentName : Java.Lang.Object
     {
-        public ComponentName(string pkg, string cls)
-        {
-            PackageName = pkg;
-            ClassName = cls;
-        }
-
-        public string PackageName { get; }
-        public string ClassName { get; }
+        public string PackageName => name.Substring(0, name.IndexOf('/'));
+        public string ClassName => name.Substring(name.IndexOf('/') + 1);
     }
 }
 
