@@ -10,7 +10,7 @@ using System.Text.Json.Serialization;
 
 namespace Backend
 {
-    public class State
+    public partial class State
     {
         public static readonly JsonSerializerOptions Options = new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
