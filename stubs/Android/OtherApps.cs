@@ -82,18 +82,6 @@ namespace Android.Content
         public virtual PackageManager PackageManager { get; } = new PackageManager();
     }
 
-    public partial class ComponentName : Java.Lang.Object
-    {
-        readonly string name;
-
-        public ComponentName(string pkg, string cls)
-        {
-            name = pkg + "/" + cls;
-        }
-
-        public override string ToString() => name;
-    }
-
     /// <summary>Opens file and content uris; a content uri's path is the file's path here.</summary>
     public partial class ContentResolver : Java.Lang.Object
     {

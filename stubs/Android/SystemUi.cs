@@ -394,6 +394,8 @@ namespace Android.Content
 
         public string PackageName { get; }
         public string ClassName { get; }
+
+        public override string ToString() => PackageName + "/" + ClassName;
     }
 }
 
