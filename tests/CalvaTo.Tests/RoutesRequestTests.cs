@@ -2,55 +2,43 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Backend;
 using CalvaTo.BackendConnection.Sender;
+using CalvaTo.JsonModels;
 using Xunit;
 
 namespace CalvaTo.Tests
 {
+    using Route = global::Backend.Route;
+
     /// <summary>
-    /// The route rules of the backend replacement (poll, acks, forget, status, visits, republish),
-    /// each on a route of its own for a driver of its own, so the data file's routes stay as they are.
+    /// The route requests of the app against the backend replacement's rules (poll, acks, forget,
+    /// status, visits, republish), each on a route of its own for a driver of its own, so the data
+    /// file's routes stay as they are.
     /// </summary>
     [Collection("host")]
     public class RoutesRequestTests
     {
         private const string Driver = "reittitesti";
         private readonly HostFixture host;
-        private readonly HttpClient http = new HttpClient();
 
         public RoutesRequestTests(HostFixture host)
         {
             this.host = host;
+            string token = Guid.NewGuid().ToString("N");
             lock (host.State)
             {
                 if (!host.State.Users.Any(u => u.Ident == Driver))
                 {
                     host.State.Users.Add(new User { Ident = Driver, Password = "pw", IsDriver = true });
                 }
+                host.State.Sessions[token] = Driver;
             }
-            var auth = Ask(HttpMethod.Post, "auth", "{\"userIdent\":\"" + Driver + "\",\"password\":\"pw\"}");
-            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)auth["bearerToken"]);
-        }
-
-        private string Addr(string path)
-        {
-            return Environment.GetEnvironmentVariable("CALVATO_BACKEND") + path;
-        }
-
-        private JsonNode Ask(HttpMethod method, string path, string body = null)
-        {
-            var request = new HttpRequestMessage(method, Addr(path));
-            if (body != null)
-            {
-                request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-            }
-            var text = http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-            return text == "" ? null : JsonNode.Parse(text);
+            var prefs = Android.App.Application.Context.GetSharedPreferences("Brarolix", Android.Content.FileCreationMode.Private).Edit();
+            prefs.PutString("bearerToken", token);
+            prefs.Commit();
         }
 
         private Route NewRoute()
@@ -69,81 +57,103 @@ namespace CalvaTo.Tests
             return route;
         }
 
-        private static string Refs(Route route)
+        private static async Task<ListOfRoutes> Poll()
         {
-            return "{\"routes\":[{\"ident\":\"" + route.Ident + "\"}]}";
+            return (ListOfRoutes)(await new PollRequest("DRIVER_APP").SendPollRequest())["success"];
         }
 
-        private List<string> Polled()
+        private static async Task<FetchRoutesVPResponse> Get(string ident)
         {
-            return Ask(HttpMethod.Get, "poll?appType=DRIVER_APP")["routes"].AsArray().Select(r => (string)r["ident"]).ToList();
+            var addr = Environment.GetEnvironmentVariable("CALVATO_BACKEND") + utils.Constants.actionGetRoutes;
+            var list = new ListOfRoutes { Routes = new List<CalvaTo.Route> { new CalvaTo.Route { RouteIdent = ident } } };
+            var (code, routes) = await GenericJsonRequest<FetchRoutesVPResponse>.GetUnWrappedRequest().MakeJsonPostRequest(addr, list.ToGet());
+            return routes;
         }
 
         [Fact]
-        public void PollReportsARouteUntilPollAckedAndAgainWhenItChangesOrIsCancelled()
+        public async Task PollReportsARouteUntilPollAckedAndAgainWhenCancelled()
         {
             var route = NewRoute();
-            Assert.Contains(route.Ident, Polled());
-            Ask(HttpMethod.Post, "poll/ack", Refs(route));
-            Assert.DoesNotContain(route.Ident, Polled());
+            var polled = await Poll();
+            Assert.Contains(route.Ident, polled.Routes.Select(r => r.RouteIdent));
+            Assert.Contains("MSG-1", polled.MsgHeaders.Select(m => m.Ident));
+            Assert.DoesNotContain("MSG-3", polled.MsgHeaders.Select(m => m.Ident));
+
+            var ack = await new SendPollAckRequest(polled).SendPollAckHttpClient();
+            Assert.Equal(HttpStatusCode.NoContent, ack["success"]);
+            Assert.DoesNotContain(route.Ident, (await Poll()).Routes.Select(r => r.RouteIdent));
 
             lock (host.State)
             {
                 route.Cancel = true;
             }
-            Assert.Contains(route.Ident, Polled());
-            var got = Ask(HttpMethod.Post, "routes", Refs(route))["routes"][0];
-            Assert.True((bool)got["cancel"]);
+            Assert.Contains(route.Ident, (await Poll()).Routes.Select(r => r.RouteIdent));
+            Assert.True((await Get(route.Ident)).JsonRoutes.Single().Cancel);
         }
 
         [Fact]
-        public void ForgetTakesTheRouteOffTheDriversListEvenAfterRepublish()
+        public async Task RoutesAckRecordsTheRouteAsStored()
         {
             var route = NewRoute();
-            Ask(HttpMethod.Post, "routes/forget", Refs(route));
-            Ask(HttpMethod.Post, "routes/republish");
-            Assert.DoesNotContain(route.Ident, Polled());
-            Assert.Empty(Ask(HttpMethod.Post, "routes", Refs(route))["routes"].AsArray());
+            var got = await Get(route.Ident);
+            Assert.True((await new SendGetRoutesAckRequest(got).SendRoutesAckHttpClient()).ContainsKey("success"));
+            Assert.Equal(RoutesApi.Snapshot(host.State, route), route.Acked);
         }
 
         [Fact]
-        public void RouteEndBeforeStartIsOutOfSequenceAndAStartIsStored()
+        public async Task ForgetTakesTheRouteOffTheDriversListEvenAfterRepublish()
         {
             var route = NewRoute();
-            var problem = Ask(HttpMethod.Post, $"routes/{route.Ident}/status", "{\"finished\":{\"dt\":\"2023-11-06T15:00:00\"}}");
-            Assert.EndsWith("/route-access-sequence", (string)problem["type"]);
-            Ask(HttpMethod.Post, $"routes/{route.Ident}/status", "{\"started\":{\"dt\":\"2023-11-06T10:30:00\"}}");
-            Assert.Equal("2023-11-06T10:30:00", (string)Ask(HttpMethod.Post, "routes", Refs(route))["routes"][0]["started"]["dt"]);
-        }
-
-        [Fact]
-        public void APostedVisitIsStoredReportedAndItsRepeatedExceptionAnswered()
-        {
-            var route = NewRoute();
-            Ask(HttpMethod.Post, "poll/ack", Refs(route));
-            var visit = "{\"visitId\":1,\"arrived\":{\"dt\":\"2023-11-06T11:20:00\"},\"deliveryMethodIdent\":\"HAND\",\"exceptions\":[{\"code\":\"E01\"}]}";
-            Assert.Empty(Ask(HttpMethod.Post, $"routes/{route.Ident}/visits", visit)["enoughExceptions"].AsArray());
-            Assert.Contains(route.Ident, Polled());
-            var stored = Ask(HttpMethod.Post, "routes", Refs(route))["routes"][0]["visits"][0];
-            Assert.Equal("HAND", (string)stored["deliveryMethodIdent"]);
-            Assert.Equal("2023-11-06T11:20:00", (string)stored["arrived"]["dt"]);
-
-            visit = "{\"visitId\":1,\"exceptions\":[{\"code\":\"E01\"},{\"code\":\"E01\"}]}";
-            var reply = Ask(HttpMethod.Post, $"routes/{route.Ident}/visits", visit);
-            Assert.Single(reply["enoughExceptions"].AsArray());
-        }
-
-        [Fact]
-        public async Task RepublishRouteRequestHasTheDriversRoutesPolledAgain()
-        {
-            var route = NewRoute();
-            Ask(HttpMethod.Post, "poll/ack", Refs(route));
-            var token = http.DefaultRequestHeaders.Authorization.Parameter;
-            var prefs = Android.App.Application.Context.GetSharedPreferences("Brarolix", Android.Content.FileCreationMode.Private).Edit();
-            prefs.PutString("bearerToken", token);
-            prefs.Commit();
+            var forget = new List<JsonRoute> { new JsonRoute { RouteIdentity = route.Ident } };
+            Assert.True((await new ForgetRouteRequest(forget).ForgetRoute()).ContainsKey("success"));
             Assert.True(await new RepublishRouteRequest().RepublishRoutes());
-            Assert.Contains(route.Ident, Polled());
+            Assert.DoesNotContain(route.Ident, (await Poll()).Routes.Select(r => r.RouteIdent));
+            Assert.Empty((await Get(route.Ident)).JsonRoutes);
+        }
+
+        [Fact]
+        public async Task RepublishHasTheDriversRoutesPolledAgain()
+        {
+            var route = NewRoute();
+            await new SendPollAckRequest(await Poll()).SendPollAckHttpClient();
+            Assert.True(await new RepublishRouteRequest().RepublishRoutes());
+            Assert.Contains(route.Ident, (await Poll()).Routes.Select(r => r.RouteIdent));
+        }
+
+        [Fact]
+        public async Task RouteEndBeforeStartIsOutOfSequenceAndAStartIsStored()
+        {
+            var route = new JsonRoute { RouteIdentity = NewRoute().Ident, Finished = new JsonTimedEvent { DT = "2023-11-06T15:00:00" } };
+            var problem = (JsonProblem)(await new RouteStatusRequest(route).SendRouteStatus())["error"];
+            Assert.EndsWith("/route-access-sequence", problem.Type);
+
+            route.Started = new JsonTimedEvent { DT = "2023-11-06T10:30:00" };
+            Assert.True((await new RouteStatusRequest(route).SendRouteStatus()).ContainsKey("success"));
+            var stored = (await Get(route.RouteIdentity)).JsonRoutes.Single();
+            Assert.Equal("2023-11-06T10:30:00", stored.Started.DT);
+            Assert.Equal("2023-11-06T15:00:00", stored.Finished.DT);
+        }
+
+        [Fact]
+        public async Task AVisitIsStoredOnTheRouteAndARepeatedExceptionAnswered()
+        {
+            var route = new JsonRoute { RouteIdentity = NewRoute().Ident };
+            var visit = new JsonVisit
+            {
+                VisitId = 1,
+                Arrived = new JsonTimedEvent { DT = "2023-11-06T11:20:00" },
+                DeliveryTypeIdent = "HAND",
+                Exceptions = new List<JsonException> { new JsonException { Code = "E01" } }
+            };
+            var reply = (RouteVisitResponse)(await new RouteVisitRequest(visit, route).SendRouteVisitRequest())["success"];
+            Assert.Empty(reply.EnoughExceptions);
+            var stored = (await Get(route.RouteIdentity)).JsonRoutes.Single().Visits.Single();
+            Assert.Equal("2023-11-06T11:20:00", stored.Arrived.DT);
+            Assert.Equal("HAND", stored.DeliveryTypeIdent);
+
+            visit.Exceptions.Add(new JsonException { Code = "E01" });
+            reply = (RouteVisitResponse)(await new RouteVisitRequest(visit, route).SendRouteVisitRequest())["success"];
+            Assert.Contains("Palauta", reply.EnoughExceptions.Single().Instruction);
         }
     }
 }
