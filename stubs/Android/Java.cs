@@ -42,7 +42,7 @@ namespace Java.Lang
         public virtual void Run() => action?.Invoke();
     }
 
-    public partial class Exception : System.Exception
+    public partial class Exception : Throwable
     {
         public Exception()
         {

@@ -189,7 +189,13 @@ namespace Android.OS
             thread.Start();
         }
 
-        internal void Enqueue(Action a) => work.Add(a);
+        internal void Enqueue(Action a)
+        {
+            if (!work.IsAddingCompleted)
+            {
+                work.Add(a);
+            }
+        }
 
         public bool QuitSafely()
         {

@@ -113,6 +113,7 @@ namespace Android.StandIn
                 }
                 if (next != null)
                 {
+                    Interlocked.Increment(ref busy);
                     try
                     {
                         next();
@@ -121,6 +122,7 @@ namespace Android.StandIn
                     {
                         Emit("CRASH: " + ex);
                     }
+                    Interlocked.Decrement(ref busy);
                     lock (gate)
                     {
                         lastPost = Environment.TickCount64;
