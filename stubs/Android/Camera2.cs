@@ -394,12 +394,13 @@ namespace Android.Hardware.Camera2
         {
             if (key == ControlAfState)
             {
-                bool trigger = Request.Get(CaptureRequest.ControlAfTrigger) is Java.Lang.Integer t && t.IntValue() == (int)ControlAFTrigger.Start;
-                return (int)(trigger ? ControlAFState.FocusedLocked : ControlAFState.PassiveFocused);
+                var trigger = Request.Get(CaptureRequest.ControlAfTrigger);
+                bool start = trigger != null && (int)trigger == (int)ControlAFTrigger.Start;
+                return Java.Lang.Integer.ValueOf((int)(start ? ControlAFState.FocusedLocked : ControlAFState.PassiveFocused));
             }
             if (key == ControlAeState)
             {
-                return (int)ControlAEState.Converged;
+                return Java.Lang.Integer.ValueOf((int)ControlAEState.Converged);
             }
             return null;
         }
@@ -774,8 +775,8 @@ namespace Android.StandIn
 
         internal static readonly CameraCharacteristics Characteristics = new CameraCharacteristics(new Dictionary<CameraCharacteristics.Key, Java.Lang.Object>
         {
-            [CameraCharacteristics.LensFacing] = (int)Android.Hardware.Camera2.LensFacing.Back,
-            [CameraCharacteristics.SensorOrientation] = 90,
+            [CameraCharacteristics.LensFacing] = Java.Lang.Integer.ValueOf((int)Android.Hardware.Camera2.LensFacing.Back),
+            [CameraCharacteristics.SensorOrientation] = Java.Lang.Integer.ValueOf(90),
             [CameraCharacteristics.FlashInfoAvailable] = false,
             [CameraCharacteristics.LensInfoAvailableFocalLengths] = new Java.Lang.ArrayObject(new[] { 4.38f }),
             [CameraCharacteristics.ScalerStreamConfigurationMap] = new StreamConfigurationMap(new[]

@@ -82,9 +82,7 @@ namespace Java.Lang
 
     public partial class Object
     {
-        public static implicit operator Object(int value) => Integer.ValueOf(value);
         public static implicit operator Object(bool value) => Boolean.ValueOf(value);
-        public static explicit operator int(Object value) => ((Integer)value).IntValue();
         public static explicit operator bool(Object value) => ((Boolean)value).BooleanValue();
         public static explicit operator float[](Object value) => (float[])((ArrayObject)value).Array;
     }

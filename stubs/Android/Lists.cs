@@ -546,7 +546,7 @@ namespace Java.Lang
     {
         public static implicit operator Object(int value) => Box(value);
         public static implicit operator Object(string value) => Box(value);
-        public static explicit operator int(Object value) => (int)((Boxed)value).Value;
+        public static explicit operator int(Object value) => value is Integer i ? i.IntValue() : (int)((Boxed)value).Value;
 
         /// <summary>A .NET value as a Java object, as Xamarin's conversions make one.</summary>
         internal static Object Box(object value) => value as Object ?? (value == null ? null : new Boxed(value));
