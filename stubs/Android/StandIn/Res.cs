@@ -13,6 +13,7 @@ namespace Android.StandIn
         static Dictionary<int, (string kind, string name)> byId;
         static Dictionary<string, int> byName;
         static Dictionary<string, string> strings;
+        static Dictionary<string, string> colors;
         public static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
         public static readonly XNamespace AppNs = "http://schemas.android.com/apk/res-auto";
 
@@ -41,6 +42,7 @@ namespace Android.StandIn
                 }
             }
             strings = new Dictionary<string, string>();
+            colors = new Dictionary<string, string>();
             var values = Path.Combine(Folder, "values");
             if (Directory.Exists(values))
             {
@@ -49,6 +51,10 @@ namespace Android.StandIn
                     foreach (var s in XDocument.Load(file).Root.Elements("string"))
                     {
                         strings[(string)s.Attribute("name")] = Unescape(s.Value);
+                    }
+                    foreach (var c in XDocument.Load(file).Root.Elements("color"))
+                    {
+                        colors[(string)c.Attribute("name")] = c.Value.Trim();
                     }
                 }
             }
@@ -73,6 +79,13 @@ namespace Android.StandIn
             Load();
             var n = Name(id);
             return n != null && strings.TryGetValue(n, out var s) ? s : "";
+        }
+
+        public static int GetColor(int id)
+        {
+            Load();
+            var n = Name(id);
+            return n != null && colors.TryGetValue(n, out var c) && c.StartsWith("#") ? Android.Graphics.Color.ParseColor(c) : 0;
         }
 
         /// <summary>A literal text, or the string that @string/name points at.</summary>
