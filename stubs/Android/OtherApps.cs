@@ -84,14 +84,7 @@ namespace Android.Content
 
     public partial class ComponentName : Java.Lang.Object
     {
-        readonly string name;
-
-        public ComponentName(string pkg, string cls)
-        {
-            name = pkg + "/" + cls;
-        }
-
-        public override string ToString() => name;
+        public override string ToString() => PackageName + "/" + ClassName;
     }
 
     /// <summary>Opens file and content uris; a content uri's path is the file's path here.</summary>
