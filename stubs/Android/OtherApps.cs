@@ -82,11 +82,6 @@ namespace Android.Content
         public virtual PackageManager PackageManager { get; } = new PackageManager();
     }
 
-    public partial class ComponentName : Java.Lang.Object
-    {
-        public override string ToString() => PackageName + "/" + ClassName;
-    }
-
     /// <summary>Opens file and content uris; a content uri's path is the file's path here.</summary>
     public partial class ContentResolver : Java.Lang.Object
     {
