@@ -22,6 +22,13 @@ namespace CalvaTo.utils
 ////////////////////////////////////////////////////
 /// Backend paths, after the /mob/ base address
         public static readonly string actionGetRoutes = "routes";
+        public static readonly string actionRoutesAck = "routes/ack";
+        public static readonly string actionRouteStatusFormat = "routes/{0}/status";
+        public static readonly string actionRouteVisitFormat = "routes/{0}/visits";
+        public static readonly string actionForgetRoutes = "routes/forget";
+        public static readonly string actionRepublishRoutes = "routes/republish";
+        public static readonly string actionPollFormat = "poll?appType={0}";
+        public static readonly string actionPollAck = "poll/ack";
         public static readonly string actionParcelStatusForDriver = "parcels/statusForDriver";
         public static readonly string actionParcelStatus = "parcels/status";
         public static readonly string actionAttachNewUnitLoadToRouteChain = "routeChains/attachNewUnitLoad";
@@ -29,6 +36,7 @@ namespace CalvaTo.utils
         public static readonly string actionDetachParcel = "unitLoads/detachParcel";
         public static readonly string actionGetParcel = "parcels/{0}";
         public static readonly string actionGetParcel4StatusRead = "parcels/{0}?terminalPlaceId={1}";
+        public static readonly string actionGetUnitLoad = "unitLoads/{0}";
         public static readonly string actionNewUnitLoad = "unitLoads/new";
         public static readonly string activateUnitLoad = "unitLoads/activate";
         public static readonly string actionRemoveUnitLoad = "unitLoads/remove";
