@@ -84,7 +84,14 @@ namespace Android.Content
 
     public partial class ComponentName : Java.Lang.Object
     {
-        public override string ToString() => PackageName + "/" + ClassName;
+        readonly string name;
+
+        public ComponentName(string pkg, string cls)
+        {
+            name = pkg + "/" + cls;
+        }
+
+        public override string ToString() => name;
     }
 
     /// <summary>Opens file and content uris; a content uri's path is the file's path here.</summary>
