@@ -21,6 +21,7 @@ using CalvaTo.Zebra;
 using CalvaTo.MLKit;
 using CalvaTo.NLog;
 using Timer = System.Timers.Timer;
+using Activity = Android.App.Activity;
 
 
 namespace CalvaTo {

@@ -49,7 +49,7 @@ namespace CalvaTo
         public UnitLoadSuggestionHandler UnitLoadSuggestionHandler { get; private set; }
         public ParcelAttachManager AttachManager { get; } = new ParcelAttachManager();
         public string PreviousFragmentName { get; set; } = "";
-        public CreatePlatformFromPackageFragment CreatePlatformFromPackageFragment { get; private set; }
+        internal CreatePlatformFromPackageFragment CreatePlatformFromPackageFragment { get; private set; }
         public PackageReceivingFragment PackageReceivingFragment { get; private set; }
         public HwScannerFragment HwScannerFragment => HwScannerFragment.Current;
         public bool HwScannerAvailable => ScanningManager.HwScannerAvailable && ScanningManager.HwScannerInUseTerminal;
@@ -246,7 +246,8 @@ namespace CalvaTo
             }
             YesNoDialog alert = new YesNoDialog(GetString(Resource.String.warning), GetString(Resource.String.confirm_logout), (senderAlert, args) =>
             {
-                LoginFragment.Logout(this);
+                new LoginFragment().Logout(false);
+                Finish();
             }, (senderAlert, args) =>
             {
             }, this);
@@ -296,7 +297,8 @@ namespace CalvaTo
                 case Resource.Id.logout:
                     YesNoDialog alert = new YesNoDialog(GetString(Resource.String.warning), GetString(Resource.String.confirm_logout), (senderAlert, args) =>
                     {
-                        LoginFragment.Logout(this);
+                        new LoginFragment().Logout(false);
+                        Finish();
                     }, (senderAlert, args) =>
                     {
                     }, this);

@@ -9,7 +9,7 @@ namespace CalvaTo
     /// <summary>
     /// Shared helpers: logging to the day's log file, the active activity, alerts and toasts.
     /// </summary>
-    public static class Utils
+    public static partial class Utils
     {
         private static readonly object logLock = new object();
 

@@ -285,7 +285,7 @@ namespace CalvaTo.Fragments
 
                 communicatingWithBackendService = false;
 
-                if (res.ResultType != TerminalManagerResultType.Success) // this is never expected, exceptions will happen instead
+                if (res.ResultType != TerminalManagerResult.ResultTypeEnum.Success) // this is never expected, exceptions will happen instead
                     return;
 
                 var model = ((ResponseModelGetPackageTypes)res.BackendResponseDataModel);

@@ -11,7 +11,7 @@ using CalvaTo.Adapters;
 using CalvaTo.Managers;
 using CalvaTo.utils;
 using Newtonsoft.Json;
-using ResponseModelPackageStatus;
+using static CalvaTo.ResponseModelPackageStatus;
 using static Android.Views.ViewGroup;
 
 namespace CalvaTo.Fragments;

@@ -73,7 +73,7 @@ namespace CalvaTo.Managers
             try
             {
                 TerminalManagerResult result = await TerminalManager.Instance().GetPlacesAsync(placesContext);
-                if (result.ResultType == TerminalManagerResult.ResultTypes.Success)
+                if (result.ResultType == TerminalManagerResult.ResultTypeEnum.Success)
                 {
                     ResponseModelGetPlaces responseModel = (ResponseModelGetPlaces)result.BackendResponseDataModel;
 

@@ -17,6 +17,7 @@ using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;
 using static CalvaTo.ErrorDialogClass;
+using Activity = Android.App.Activity;
 
 namespace CalvaTo.Managers
 {
@@ -356,7 +357,7 @@ namespace CalvaTo.Managers
                 // A non-success result returns without hiding the progress indicator or reporting
                 // anything. Because the result is dereferenced here first, the null check below
                 // never protects this line.
-                if (result.ResultType != TerminalManagerResult.ResultTypes.Success)
+                if (result.ResultType != TerminalManagerResult.ResultTypeEnum.Success)
                     return;
                 if (result != null)
                     setResult(result);

@@ -12,7 +12,7 @@ namespace CalvaTo.Printing
     /// Base of the unit load label documents: lays out the pages, draws each on a PDF page and
     /// writes the PDF to the print destination.
     /// </summary>
-    public abstract class LabelDocAdapter : PrintDocumentAdapter
+    internal abstract class LabelDocAdapter : PrintDocumentAdapter
     {
         protected Activity Activity { get; }
         private PrintAttributes attributes;

@@ -8,7 +8,7 @@ namespace CalvaTo.Printing
     /// <summary>
     /// Many unit load labels in one document, one a page.
     /// </summary>
-    public class SimpleMultiULDocAdapter : LabelDocAdapter
+    internal class SimpleMultiULDocAdapter : LabelDocAdapter
     {
         private readonly List<UnitLoadPrint> prints;
 

@@ -8,7 +8,7 @@ namespace CalvaTo.Printing
     /// One unit load label: the code as a barcode, the platform type, where the unit load goes
     /// and when the label was printed.
     /// </summary>
-    public class SimpleUnitLoadDocAdapter : LabelDocAdapter
+    internal class SimpleUnitLoadDocAdapter : LabelDocAdapter
     {
         private readonly UnitLoadPrint print;
 

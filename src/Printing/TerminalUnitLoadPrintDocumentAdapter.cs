@@ -9,7 +9,7 @@ namespace CalvaTo.Printing
     /// Unit load label of a route chain: the code as a barcode, the package type and the routes
     /// of the chain, "SEKA" last when asked.
     /// </summary>
-    public class TerminalUnitLoadPrintDocumentAdapter : LabelDocAdapter
+    internal class TerminalUnitLoadPrintDocumentAdapter : LabelDocAdapter
     {
         private readonly PrinterManager.PrintingDataUnitLoad data;
 

@@ -24,7 +24,7 @@ namespace AndroidHost
             commands["screen"] = a => Write(Screen.Print());
             commands["tap"] = a => OnMain(() =>
             {
-                if (!DialogButton(a[1]))
+                if (!DialogButton(a[1]) && !Target(a[1]).DispatchTap())
                 {
                     Target(a[1]).PerformClick();
                 }

@@ -7,7 +7,7 @@ using Android.Widget;
 using CalvaTo.Adapters;
 using CalvaTo.Managers;
 
-namespace CalvaTo.Fragments
+namespace CalvaTo
 {
     /// <summary>
     /// Parcels read in at the terminal: the working terminal and the status to send, then the
