@@ -592,6 +592,7 @@ namespace CalvaTo
             public enum UnitLoadType
             {
                 Branch,
+                Nokka = Branch,
                 Terminal,
                 Route,
                 Undefined

@@ -17,7 +17,9 @@ namespace CalvaTo
         public enum ResultTypeEnum
         {
             Success,
-            Error
+            Error,
+            Ok = Success,
+            NOk = Error
         }
     }
 }

@@ -296,7 +296,7 @@ namespace CalvaTo {
         /// The lock serialises teardown, so two concurrent end requests cannot both pop the MLKit
         /// fragment or both end the hardware session.
         /// </summary>
-        public static void EndScanning(IScannResultUser srUser, bool clearUIDatas = true) {
+        public static void EndScanning(IScannResultUser srUser = null, bool clearUIDatas = true) {
             lock (_endScanLck) {
 
                 if (srUser != null) {
@@ -453,7 +453,8 @@ namespace CalvaTo {
             Success,
             Error,
             Info,
-            Stats
+            Stats,
+            Failure = Error
         }
 
         public static void ShowScannerMessage(string txt, InfoMessageType msgType, bool showToast = false, int extraTime = 0, bool termUsage = false, bool hideTitle = true, bool hideInfo = false) {

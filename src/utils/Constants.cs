@@ -142,5 +142,7 @@ namespace CalvaTo.utils
 		/// A leading zero, at least six digits and two capitals; unanchored.
 		/// </summary>
 		public static readonly string QrPkgId = @"0[0-9]{6,}[A-Z]{2}";
+
+		public enum AppScanningConf { MobileVision, Cam2MLKit, Zebra }
  }
 }
