@@ -1,5 +1,5 @@
 using System;
-using Xamarin.Google.MLKit.Vision.Barcode.Common;
+using MLKitBarcode = Xamarin.Google.MLKit.Vision.Barcode.Common.Barcode;
 
 namespace CalvaTo
 {
@@ -19,31 +19,31 @@ namespace CalvaTo
         {
             switch (MLKitBarcodeFormat)
             {
-                case Barcode.FormatCode128:
+                case MLKitBarcode.FormatCode128:
                     return "CODE128";
-                case Barcode.FormatCode39:
+                case MLKitBarcode.FormatCode39:
                     return "CODE39";
-                case Barcode.FormatCode93:
+                case MLKitBarcode.FormatCode93:
                     return "CODE93";
-                case Barcode.FormatCodabar:
+                case MLKitBarcode.FormatCodabar:
                     return "CODABAR";
-                case Barcode.FormatEan13:
+                case MLKitBarcode.FormatEan13:
                     return "EAN13";
-                case Barcode.FormatEan8:
+                case MLKitBarcode.FormatEan8:
                     return "EAN8";
-                case Barcode.FormatItf:
+                case MLKitBarcode.FormatItf:
                     return "I2OF5";
-                case Barcode.FormatUpcA:
+                case MLKitBarcode.FormatUpcA:
                     return "UPCA";
-                case Barcode.FormatUpcE:
+                case MLKitBarcode.FormatUpcE:
                     return "UPCE0";
-                case Barcode.FormatPdf417:
+                case MLKitBarcode.FormatPdf417:
                     return "PDF417";
-                case Barcode.FormatQrCode:
+                case MLKitBarcode.FormatQrCode:
                     return "QRCODE";
-                case Barcode.FormatDataMatrix:
+                case MLKitBarcode.FormatDataMatrix:
                     return "DATAMATRIX";
-                case Barcode.FormatAztec:
+                case MLKitBarcode.FormatAztec:
                     return "AZTEC";
                 default:
                     return "UNKNOWN";
