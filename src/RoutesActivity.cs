@@ -1241,6 +1241,8 @@ namespace CalvaTo {
             switch (id)
             {
                 case Resource.Id.messages: Managers.MessagingMngr.Instance.ShowUI(); break;
+                case Resource.Id.freeScanDelivered: ScanPackageBarcodes(ScannedPackageStatus.DeliveredPackage); break;
+                case Resource.Id.freeScanReturnPickup: ScanPackageBarcodes(ScannedPackageStatus.DriverReturnPickup); break;
                 case Resource.Id.sign: {
                         // The sign action only works when the units scan fragment is displayed;
                         // otherwise it is reported as unhandled.
