@@ -343,7 +343,14 @@ namespace Backend
                 packageType = s.PackageType(p.PackageType),
                 expectedParcels = p.DeliveryPlaceId == null ? null : s.Parcels.Where(o => o.DeliveryPlaceId == p.DeliveryPlaceId)
                     .Select(o => new { parcelIdent = o.Ident, unitLoadIdent = o.UnitLoadIdent }),
-                suitableUnitLoads = s.UnitLoads.Where(u => u.IsActive && Suits(u, p)).Select(u => new { unitLoadIdent = u.Ident, packageType = u.PackageType }),
+                suitableUnitLoads = s.UnitLoads.Where(u => u.IsActive && Suits(u, p)).Select(u => new
+                {
+                    unitLoadIdent = u.Ident,
+                    packageType = s.PackageType(u.PackageType),
+                    deliveryPlace = Named(s.Place(u.DeliveryPlaceId)),
+                    constantRoute = ConstantRouteReply(s, s.ConstantRoute(u.ConstantRouteId)),
+                    deliveryTerminal = Named(s.Place(u.TerminalPlaceId))
+                }),
                 constantRoute = ConstantRouteReply(s, s.ConstantRoute(p.ConstantRouteId)),
                 deliveryTerminal = Named(s.Place(p.DestinationTerminalId)),
                 requestedDeliveryDT = p.RequestedDeliveryDT,
