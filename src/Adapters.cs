@@ -10,11 +10,9 @@ using Android.Widget;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
-using Google.Android.Material.Dialog;
 using CalvaTo.Fragments;
 using CalvaTo.utils;
 using static Android.Views.View;
-using static CalvaTo.SubExceptionForm;
 
 namespace CalvaTo;
 

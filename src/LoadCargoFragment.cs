@@ -12,7 +12,6 @@ using Symbol.XamarinEMDK.Barcode;
 using static Android.Content.Context; 
 using static CalvaTo.NLog.Level;
 using static CalvaTo.Utils;
-using CalvaTo.Wrappers;
 using CalvaTo.Managers;
 using static CalvaTo.SelectedRouteFragment;
 using Exception = System.Exception;
@@ -21,7 +20,6 @@ using CalvaTo.MLKit;
 using CalvaTo.utils;
 using Java.Lang;
 using static CalvaTo.RoutesFragment;
-using static Android.Util.TypedValue;
 using Task = System.Threading.Tasks.Task;
 using Newtonsoft.Json.Linq;
 

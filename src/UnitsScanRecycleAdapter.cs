@@ -1,6 +1,5 @@
 using Android.Views;
 using AndroidX.RecyclerView.Widget;
-using Google.Android.Material.Checkbox;
 using CalvaTo.Managers;
 using CalvaTo.utils;
 

@@ -6,7 +6,6 @@ using CalvaTo.utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnitsScanFragment = UnitsScanFragment;
 
 namespace CalvaTo
 {

@@ -1,7 +1,6 @@
 using Android.Content;
 using Android.OS;
 using Android.Text;
-using Android.Text.Method;
 using Android.Views;
 using Android.Widget;
 using System;

@@ -17,11 +17,7 @@ using AndroidX.Core.Content;
 using CalvaTo.Adapters;
 using CalvaTo.Managers;
 using CalvaTo.NLog;
-using CalvaTo.Requests;
 using CalvaTo.utils;
-using static CalvaTo.MobileVisionScanningActivity;
-using Java.Interop;
-using static Android.OS.Environment;
 
 namespace CalvaTo.Fragments;
 

@@ -14,13 +14,9 @@ using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using Java.IO;
 using Java.Lang;
-using static Android.Provider.Contacts.Intents;
 using Android.Content.Res;
-using TilausApp.Droid.Fragments;
 using CalvaTo;
 using Android.Provider;
-using static Android.Icu.Text.ListFormatter;
-using TilausApp.Droid;
 using CalvaTo.DataModels;
 
 namespace CalvaTo.Fragments

@@ -2,7 +2,6 @@ using System;
 using Android.Content;
 using Android.Graphics;
 using Android.OS;
-using Android.Text.Style;
 using Android.Util;
 using Android.Views;
 using Android.Widget;

@@ -5,7 +5,6 @@ using Android.Content.Res;
 using Android.Graphics;
 using Android.OS;
 using Android.Text;
-using Android.Text.Style;
 using Android.Util;
 using Android.Views;
 using Android.Views.InputMethods;
@@ -15,12 +14,9 @@ using AndroidX.RecyclerView.Widget;
 using AndroidX.ViewPager.Widget;
 using CalvaTo.Adapters;
 using CalvaTo.DataModels;
-using CalvaTo.Modules;
 using CalvaTo.NLog;
-using CalvaTo.UIClasses;
 using Newtonsoft.Json;
 using Realms;
-using Symbol.XamarinEMDK.EMDKWrappers;
 using Dialog = Android.App.Dialog;
 using System;
 using System.Collections.Generic;
@@ -29,7 +25,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using static CalvaTo.Modules.BackendManager;
 
 namespace CalvaTo.Fragments
 {

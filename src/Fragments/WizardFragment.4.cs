@@ -8,14 +8,11 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.ViewPager.Widget;
-using CalvaTo.Activities;
 using CalvaTo.Adapters;
 using CalvaTo.DataModels;
 using CalvaTo.Managers;
 using CalvaTo.NLog;
 using CalvaTo.utils;
-using CalvaTo.Visitor.Interfaces;
-using static BackendManager;
 
 namespace CalvaTo.Fragments
 {
@@ -406,7 +403,7 @@ namespace CalvaTo.Fragments
 
 		public class FreeScannVisitMngr : VisitMngr
 		{
-			public FreeScannVisitMngr(string name, Android.Content.Context context, JsonVisit pVisit, JsonRoute pSelectedRoute, Dictionary<JsonVisit, List<JsonPlannedPackage>> pVisitsAndPackages, IRouteUIPresentation pPresentation) : base(name, context, pVisit, pSelectedRoute, pVisitsAndPackages, pPresentation)
+			public FreeScannVisitMngr(string name, Android.Content.Context context, JsonVisit pVisit, JsonRoute pSelectedRoute = null, Dictionary<JsonVisit, List<JsonPlannedPackage>> pVisitsAndPackages = null, IRouteUIPresentation pPresentation = null) : base(name, context, pVisit, pSelectedRoute, pVisitsAndPackages, pPresentation)
 			{
 			}
 

@@ -395,7 +395,7 @@ namespace CalvaTo.Fragments
             public LoadSummaryPhase(VisitMngr visitMngr, string name, Context context, JsonVisit pVisit, 
                                         JsonRoute pSelectedRoute, Dictionary<JsonVisit, List<JsonPlannedPackage>> pVisitsAndPackages,
                                         IRouteUIPresentation pPresentation,
-                                        bool succesfulPick, bool addNxtPrev = false)
+                                        bool succesfulPick = true, bool addNxtPrev = false)
                    : base(name, context, addNxtPrev)
             {
                 selectedRoute = pSelectedRoute;

@@ -4,10 +4,8 @@ using AndroidX.ViewPager.Widget;
 using Android.Views;
 using Android.Content;
 using CalvaTo.Managers;
-using CalvaTo.Android;
 using Android.Widget;
 using AndroidX.Fragment.App;
-using static CalvaTo.Fragments.ListViewSelectFragment<CalvaTo.Android.JsonPlace>;
 using System.Collections.Generic;
 using Android.Graphics.Drawables;
 using AndroidX.Core.Content;
@@ -15,27 +13,16 @@ using AndroidX.RecyclerView.Widget;
 using Android.Graphics;
 using Android.Provider;
 using System.Linq;
-using Android.Widget.Inline;
-using Android.Renderscripts;
 using Android.Runtime;
 using Android.Views.InputMethods;
 using AndroidX.AppCompat.Widget;
-using Google.Android.Material.Card;
 using Java.Lang;
 using CalvaTo.MLKit;
 using CalvaTo.utils;
-using Debug = CalvaTo.Managers.Debug;
 using Activity = Android.App.Activity;
 using FragmentManager = AndroidX.Fragment.App.FragmentManager;
-using static CalvaTo.Fragments.UnitsScanFragment;
 using Newtonsoft.Json;
-using NLog.Layouts;
-using static Android.Icu.Text.CaseMap;
-using AndroidX.Core.View.Accessibility;
-using Java.Net;
 using System.Reflection.Emit;
-using static CalvaTo.utils.LoadChecklistActions;
-using NLog;
 
 namespace CalvaTo.Fragments
 {
@@ -415,7 +402,7 @@ namespace CalvaTo.Fragments
             /// <param name="pVisit"></param>
             /// <param name="layoutId"></param>
             /// <param name="addNxtPrev"></param>
-            public UnloadScanningPhase(WizardFragment.VisitMngr visitMngr, string name, Context context, List<JsonPlannedPackage> pDropVisitPackages, JsonVisit pVisit, int layoutId, bool addNxtPrev = false)
+            public UnloadScanningPhase(WizardFragment.VisitMngr visitMngr, string name, Context context, List<JsonPlannedPackage> pDropVisitPackages, JsonVisit pVisit, int layoutId = Resource.Layout.unload_scanning_phase, bool addNxtPrev = false)
                 : base(visitMngr, name, context, addNxtPrev) {
                 // The unload package list is stored on the shared visit manager rather than in the
                 // phase, so other phases see the same list.

@@ -2,11 +2,9 @@ using Android.Content;
 using Android.Views;
 using AndroidX.ViewPager.Widget;
 using Java.Lang;
-using CalvaTo.Fragments.Adapters;
 using System;
 using System.Collections.Generic;
 using static AndroidX.ViewPager.Widget.ViewPager;
-using NLog;
 using CalvaTo.NLog;
 using Android.Widget;
 using Android.Net.Wifi;
@@ -20,15 +18,12 @@ using Android.App;
 using Android.Graphics;
 using Java.IO;
 using AndroidX.Core.Content;
-using CalvaTo.lpevents;
 using CalvaTo.Managers;
-using static Android.Provider.UserDictionary;
 using Android.Util;
 using Android.Provider;
 using Double = System.Double;
 using File = Java.IO.File;
 using Uri = Android.Net.Uri;
-using static AndroidX.Core.OS.BundleCompat;
 
 namespace CalvaTo.Fragments
 {
@@ -101,7 +96,7 @@ namespace CalvaTo.Fragments
 
             public bool FreeScanUsage { get; set; }
 
-            public VisitExceptionsPhase(ExceptionContext exceptionContext, string task, VisitMngr visitMngr, string name, Context context, bool addNxtPrev, bool freeScanUsage = false) :
+            public VisitExceptionsPhase(ExceptionContext exceptionContext, string task, VisitMngr visitMngr, string name, Context context, bool addNxtPrev = false, bool freeScanUsage = false) :
                 base(name, context, addNxtPrev)
             {
                 mExceptionContext = exceptionContext;
@@ -534,9 +529,6 @@ namespace CalvaTo.Fragments
                 Mode = "pick";
             }
 
-            private string unloadDeliveryType;
-            private string unloadDeliveryPlaceType;
-
             /// <summary>
             /// The drop-visit form works in Unload mode and has no route or presentation, so
             /// GetMagazineUnits cannot be used with it.
@@ -552,16 +544,9 @@ namespace CalvaTo.Fragments
                 MScanningMode = UnitsScanFragment.ScanMode.Unload;
             }
 
-            public UnitsScanFragment.ScanMode MScanningMode { get; }
-
             public string Name { get; }
-            public Android.Content.Context Context { get; }
-            public List<JsonPlannedPackage> PUnloadVisitPackages { get; set; }
-            public JsonVisit PVisit { get; set; }
             public string Mode { get; }
             public JsonRoute PSelectedRoute { get; }
-            public Dictionary<JsonVisit, List<JsonPlannedPackage>> PLoadVisitsAndPackages { get; set; }
-            public IRouteUIPresentation PPresentation { get; }
 
             /// <summary>
             /// Red means loaded but not unloaded, dark green both, orange unloaded without load,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Widget;
 using AndroidX.Fragment.App;
-using static CalvaTo.Fragments.UnitsScanFragment;
+using static CalvaTo.UnitsScanFragment;
 using static CalvaTo.Fragments.WizardFragment;
 
 namespace CalvaTo.Fragments
@@ -15,7 +15,7 @@ namespace CalvaTo.Fragments
         /// choices, signatures and success flag in step with the database and with the
         /// RouteScanNeed copy of the visit.
         /// </summary>
-        public class VisitMngr
+        public partial class VisitMngr
         {
             public UnitsScanFragment.ScanMode MScanningMode { get; }
 

@@ -1,7 +1,6 @@
 namespace CalvaTo.Fragments;
 
 using Android.Content;
-using Android.Icu.Util;
 using Android.OS;
 using Android.Views;
 using Android.Views.InputMethods;
@@ -9,14 +8,9 @@ using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.ViewPager.Widget;
 using CalvaTo.Adapters;
-using CalvaTo.Data;
 using CalvaTo.DataModels;
-using CalvaTo.Models;
 using CalvaTo.NLog;
-using CalvaTo.ScanningModule.Barcode;
 using CalvaTo.utils;
-using CalvaTo.Utility;
-using Microsoft.Maui.Graphics;
 using Android = Android;
 
 /// Additions to the WizardFragment class
@@ -268,7 +262,7 @@ public partial class WizardFragment : FragmentLogger, ViewPager.IOnPageChangeLis
       // The signature can be null, so every signature field passed below is null-propagated.
       JsonCustomerAcknowledgement? signature = this.FreeVisitMngr.GetSignature();
 
-      (bool postedSuccesfully, _, _, _) = await this.PostCodesActions(
+      (bool postedSuccesfully, _, _, _, _, _) = await this.PostCodesActions(
         this.ScannedPackageStatus, //parameter scannedPackageStatus
         signature?.SignerName, //parameter signerName
         signature?.Signature?.ContentType?.ContentType, //parameter signatureContentType
@@ -282,9 +276,9 @@ public partial class WizardFragment : FragmentLogger, ViewPager.IOnPageChangeLis
         }, //serverSuccessCallback,
         true, //parameter platformInitiatedMessage
         true, //parameter normalOperationMode
-        unloadDeliveryType: this.FreeVisitMngr.UnloadDeliveryTypeObj?.ident, //unloadDeliveryType
-        unloadDeliveryPlaceType: this.FreeVisitMngr.UnloadDeliveryPlaceTypeObj?.ident, //unloadDeliveryPlace
-        unloadDeliveryPlaceTypeInfo: this.FreeVisitMngr.UnloadDeliveryPlaceTypeInfo //unloadDeliveryPlaceInfo
+        deliveryMethodIdent: this.FreeVisitMngr.UnloadDeliveryTypeObj?.ident, //unloadDeliveryType
+        deliveryPlacementIdent: this.FreeVisitMngr.UnloadDeliveryPlaceTypeObj?.ident, //unloadDeliveryPlace
+        deliveryDescription: this.FreeVisitMngr.UnloadDeliveryPlaceTypeInfo //unloadDeliveryPlaceInfo
         );
 
       // The wizard closes only after a successful post. On failure the page stays open so the user

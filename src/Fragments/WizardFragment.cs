@@ -8,12 +8,8 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Fragment.App;
 using AndroidX.ViewPager.Widget;
-using CalvaTo.Fragments.Wizard;
-using CalvaTo.Library.Util;
 using CalvaTo.Managers;
-using static Android.Icu.Text.Transliterator;
 using static CalvaTo.Fragments.WizardFragment;
-using static CalvaTo.ValueMatrix;
 
 namespace CalvaTo.Fragments
 {

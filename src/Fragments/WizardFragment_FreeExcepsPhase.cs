@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Graphics;
-using Android.Icu.Text;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.Widget;
@@ -11,7 +10,6 @@ using CalvaTo.DataModels;
 using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;
-using static Android.Icu.Text.CaseMap;
 using static AndroidX.ViewPager.Widget.ViewPager;
 using static CalvaTo.RoutesActivity;
 

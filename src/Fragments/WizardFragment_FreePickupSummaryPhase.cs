@@ -154,7 +154,7 @@ namespace CalvaTo.Fragments
                 var s4 = FreeVisitMngr.GetSignature();
                 // The two empty callbacks ignore per-package results; the wizard closes only when
                 // the post reports ok.
-                if ((await PostCodesActions(ScannedPackageStatus, s4?.SignerName, s4?.Signature?.ContentType?.ContentType, s4?.Signature?.Base64, bshortcutting: false, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, sendPackages: true, forceSendExceptions: true)).ok)
+                if ((await PostCodesActions(ScannedPackageStatus, s4?.SignerName, s4?.Signature?.ContentType?.ContentType, s4?.Signature?.Base64, closeScanningView: false, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, setCoords: true, bypassUnitLoad: true)).success)
                 {
                     WizardFragment.Current.Closing = true;
                     RoutesActivity.CurrentRoutesAct.OnBackPressed();

@@ -1,20 +1,16 @@
 using Android.Content;
 using Android.Hardware.Camera2;
-using Android.Speech;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.Widget;
 using AndroidX.RecyclerView.Widget;
-using Java.Util.Zip;
 using System.Threading.Tasks;
 using CalvaTo.Adapters;
 using CalvaTo.DataModels;
 using CalvaTo.utils;
-using static Android.Renderscripts.Sampler;
 using Android.Text;
 using Package = CalvaTo.DataModels.Package;
 using System.Linq;
-using JsonFRReport = CalvaTo.DataModels.JsonFRReport;
 
 namespace CalvaTo.Fragments
 {
@@ -48,7 +44,7 @@ namespace CalvaTo.Fragments
             {
             }
 
-            public FreeScanningPhase(VisitMngr visitMngr, string name, Context context, List<JsonPlannedPackage> pDropVisitPackages, JsonVisit pVisit, int layoutId, bool addNxtPrev = false)
+            public FreeScanningPhase(VisitMngr visitMngr, string name, Context context, List<JsonPlannedPackage> pDropVisitPackages, JsonVisit pVisit, int layoutId = Resource.Layout.unload_scanning_phase, bool addNxtPrev = false)
       : base(visitMngr, name, context, pDropVisitPackages, pVisit, layoutId, addNxtPrev)
             {
             }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AndroidX.Fragment.App;
 using Android.App;
-using static CalvaTo.Model.Messenger;
-using CalvaTo.Managers.Integrations;
 
 namespace CalvaTo.Managers
 {

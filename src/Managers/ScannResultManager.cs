@@ -3,7 +3,7 @@ using Android.Media;
 using Android.Views;
 using CalvaTo.DataModels;
 using CalvaTo.Fragments;
-using CalvaTo.Fragments.WizardFragment;
+using static CalvaTo.Fragments.WizardFragment;
 using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;
@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static CalvaTo.Fragments.UnitsScanFragment;
+using static CalvaTo.UnitsScanFragment;
 
 namespace CalvaTo.Managers
     {
