@@ -8,7 +8,6 @@ namespace CalvaTo
 	 using System;
  using System.Collections.Generic;
  using System.Linq;
- using UnitsScanFragment = UnitsScanFragment;
 
  /// <summary>
  /// Shows one row per (cargo name, unplanned) group. One extra trailing row for delivery units
