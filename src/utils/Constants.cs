@@ -29,6 +29,7 @@ namespace CalvaTo.utils
         public static readonly string actionRepublishRoutes = "routes/republish";
         public static readonly string actionPollFormat = "poll?appType={0}";
         public static readonly string actionPollAck = "poll/ack";
+        public static readonly string actionGetMessageFormat = "messages/{0}";
         public static readonly string actionParcelStatusForDriver = "parcels/statusForDriver";
         public static readonly string actionParcelStatus = "parcels/status";
         public static readonly string actionAttachNewUnitLoadToRouteChain = "routeChains/attachNewUnitLoad";

@@ -161,9 +161,12 @@ namespace AndroidX.Fragment.App
         {
         }
 
+        /// <summary>The dialog is made before the view, as on Android.</summary>
+        internal void Prepare() => Dialog = OnCreateDialog(null);
+
         internal void Open()
         {
-            Dialog = OnCreateDialog(null);
+            Dialog ??= OnCreateDialog(null);
             if (View != null)
             {
                 Dialog.ContentView = View;
@@ -334,6 +337,10 @@ namespace AndroidX.Fragment.App
             added.Add(f);
             f.OnAttach(activity);
             f.OnCreate(null);
+            if (f is DialogFragment pd && container == 0 && pd.ShowsDialog)
+            {
+                pd.Prepare();
+            }
             var group = ContainerView(container);
             f.View = f.OnCreateView(LayoutInflater.From(activity), group, null);
             if (f.View != null)

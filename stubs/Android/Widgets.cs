@@ -34,7 +34,7 @@ namespace Android.Widget
             }
         }
 
-        public string TextFormatted => Text;
+        public object TextFormatted { get => Text; set => Text = value?.ToString(); }
         public string Hint { get; set; }
         public Android.Text.InputTypes InputType { get; set; }
 

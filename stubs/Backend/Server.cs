@@ -73,6 +73,7 @@ namespace Backend
             });
             Api.Map(app, state);
             RoutesApi.Map(app, state);
+            MessagesApi.Map(app, state);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }
