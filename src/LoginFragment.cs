@@ -12,7 +12,7 @@ namespace CalvaTo
     /// User and password; the saved user is offered again. A driver goes to the routes, a
     /// terminal user to the terminal side.
     /// </summary>
-    public class LoginFragment : FragmentLogger
+    public partial class LoginFragment : FragmentLogger
     {
         public static bool LoggedInToDriverSide { get; set; }
         public static bool LoggedInToTerminalSide { get; set; }
@@ -40,6 +40,11 @@ namespace CalvaTo
             return view;
         }
 
+        /// <summary>
+        /// Where a user goes after logging in.
+        /// </summary>
+        partial void OnLoggedIn(Dictionary<string, object> result);
+
         private async System.Threading.Tasks.Task DoLogin()
         {
             string user = username.Text.Trim();
@@ -58,6 +63,7 @@ namespace CalvaTo
                 {
                     Log(Level.TRACE, "DoLogin() - Login success");
                     loginManager.SaveUser(user, pass);
+                    OnLoggedIn(result);
                 }
                 else if (result != null && result.ContainsKey("error"))
                 {

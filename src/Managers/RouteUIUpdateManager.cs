@@ -1,0 +1,21 @@
+namespace CalvaTo.Managers
+{
+    /// <summary>
+    /// Tells the open route screen that its route was stored anew.
+    /// </summary>
+    public class RouteUIUpdateManager
+    {
+        private static RouteUIUpdateManager instance;
+
+        public static RouteUIUpdateManager Instance => instance ??= new RouteUIUpdateManager();
+
+        public void RouteUpdated(bool updated, JsonRoute route)
+        {
+            var srf = SelectedRouteFragment.Current;
+            if (updated && route != null && srf != null && srf.IsAdded && srf.SelectedRoute?.RouteIdentity == route.RouteIdentity)
+            {
+                srf.UpdateRoutePresentation();
+            }
+        }
+    }
+}

@@ -1,0 +1,120 @@
+using System.Collections.Generic;
+using System.Linq;
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+using AndroidX.RecyclerView.Widget;
+using CalvaTo.NLog;
+using CalvaTo.utils;
+
+namespace CalvaTo
+{
+    /// <summary>
+    /// The route list of the driver side. A tapped route opens its details; the screens opened from
+    /// here go over the list and come back with back.
+    /// </summary>
+    public class RoutesFragment : FragmentLogger
+    {
+        public static RoutesFragment Current { get; private set; }
+
+        private RecyclerView recyclerView;
+        private TextView noRoutesLabel;
+        private ProgressBar progressBar;
+        private List<JsonRoute> routes;
+
+        internal RoutesRecyclerAdapter RecyclerAdapter { get; private set; }
+
+        public RoutesFragment()
+        {
+            Current = this;
+        }
+
+        public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
+        {
+            var view = inflater.Inflate(Resource.Layout.fragment_routes, container, false);
+            recyclerView = view.FindViewById<RecyclerView>(Resource.Id.routes_recyclerview);
+            recyclerView.SetLayoutManager(new LinearLayoutManager(Activity));
+            noRoutesLabel = view.FindViewById<TextView>(Resource.Id.routes_no_routes);
+            progressBar = view.FindViewById<ProgressBar>(Resource.Id.routes_progress);
+            if (routes != null)
+            {
+                SetAdapter();
+            }
+            return view;
+        }
+
+        /// <summary>
+        /// Shows the routes; before the view exists they are kept for it.
+        /// </summary>
+        public void PopulateListViewAdapter(List<JsonRoute> routes)
+        {
+            this.routes = routes;
+            if (recyclerView != null)
+            {
+                SetAdapter();
+            }
+        }
+
+        private void SetAdapter()
+        {
+            RecyclerAdapter = new RoutesRecyclerAdapter(routes, this);
+            RecyclerAdapter.ItemClick += RecyclerAdapter.ItemPressed;
+            RecyclerAdapter.ItemClick += RecyclerAdapter_ItemClick;
+            recyclerView.SetAdapter(RecyclerAdapter);
+            noRoutesLabel.Visibility = routes.Count == 0 ? ViewStates.Visible : ViewStates.Gone;
+            progressBar.Visibility = ViewStates.Gone;
+        }
+
+        /// <summary>
+        /// The fetch is over: the progress goes.
+        /// </summary>
+        public void IsRefreshing()
+        {
+            Activity?.RunOnUiThread(() =>
+            {
+                if (progressBar != null)
+                {
+                    progressBar.Visibility = ViewStates.Gone;
+                }
+            });
+        }
+
+        public void ShowNoRoutesLabel(bool show)
+        {
+            Activity?.RunOnUiThread(() =>
+            {
+                if (noRoutesLabel != null)
+                {
+                    noRoutesLabel.Visibility = show ? ViewStates.Visible : ViewStates.Gone;
+                }
+            });
+        }
+
+        private void RecyclerAdapter_ItemClick(object sender, AdapterClickEventArgs e)
+        {
+            var route = RecyclerAdapter.Routes[e.Position];
+            Log(Level.TRACE, $"RoutesFragment - route {route.RouteIdentity} {route.RouteName} selected");
+            var frag = new SelectedRouteFragment(new SelectedRouteFragment.ConstructParams());
+            frag.SetSelectedRoute(route);
+            ShowFragment(frag, "selectedRouteFragment");
+        }
+
+        /// <summary>
+        /// The fragment goes over the list and the screen shown now, which are hidden; back brings
+        /// them again.
+        /// </summary>
+        public void ShowFragment(AndroidX.Fragment.App.Fragment frag, string tag)
+        {
+            var ft = FragmentManager.BeginTransaction();
+            ft.SetCustomAnimations(Resource.Animation.enter_from_right, Resource.Animation.exit_to_left,
+                    Resource.Animation.enter_from_left, Resource.Animation.exit_to_right);
+            foreach (var shown in FragmentManager.Fragments.Where(f => f.IsVisible && (f == this || f.Id == Resource.Id.content_frame)))
+            {
+                ft.Hide(shown);
+            }
+            ft.Add(Resource.Id.content_frame, frag, tag);
+            ft.AddToBackStack(null);
+            ft.Commit();
+        }
+    }
+}
