@@ -476,7 +476,7 @@ public class ProductGroupRecyclerAdapter : RecyclerView.Adapter, IPkgAdapter
         // looked up by that identity. Unit-load rows pass null.
         var singlePackage = rItem.Value == null || rItem.Value.Count == 0 ? mPackages.FirstOrDefault(p => p.PackageIdentity == rItem.Key) : null;
 
-        holder.SetContent(rItem, mAct, singlePackage: singlePackage);
+        holder.SetContent(rItem, mAct, jpkg: singlePackage);
     }
 
     public override int ItemCount =>

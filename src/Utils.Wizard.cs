@@ -102,6 +102,11 @@ namespace CalvaTo
             activity.RunOnUiThread(() => Toast.MakeText(activity, $"Tuntematon kolli {barcode}", ToastLength.Short).Show());
         }
 
+        public static void Log(NLog.Level level, string format, params object[] args)
+        {
+            Log(level, args == null || args.Length == 0 ? format : string.Format(format, args));
+        }
+
         public static void HideSoftKeyboard(View view, Activity activity)
         {
             var imm = activity?.GetSystemService(Context.InputMethodService) as InputMethodManager;

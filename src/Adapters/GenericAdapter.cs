@@ -22,6 +22,11 @@ namespace CalvaTo.Adapters
 
         public IList<TItem> Items { get; set; }
 
+        public void SetItems(IList<TItem> items)
+        {
+            Items = items;
+        }
+
         public override int ItemCount => Items?.Count ?? 0;
 
         public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)

@@ -217,7 +217,7 @@ namespace CalvaTo.Fragments
             var exContext = this is ProductGroupInfoFragment || this is UnloadCargoFragment ? ExContext.LOADING : ExContext.NONE;
 
             var exlst = SelectedRouteFragment.Current.UpdateExceptiontoVisit(item.Code, task, mExceptionInfo.Text, mSelectedPackage, 
-                mIdent, imageUri, acknowledge, isPickup, exceptionContext: exContext);
+                mIdent, imageUri, acknowledge, isPickup, exContext: exContext);
             // Each exception the route accepted is also pushed to the scan-need tracker for the
             // selected visit.
             if (exlst != null)

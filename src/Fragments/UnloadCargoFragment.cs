@@ -931,11 +931,11 @@ namespace CalvaTo.Fragments
 				{
 					ScanningManager.StartScan("Lue kollilappu", (pair) =>
 					{
-						mScanResHndlr.HandleScanResult(pair.result, pair.scanningSource, false, () =>
+						mScanResHndlr.HandleScanResult(pair.Item1, pair.Item2, false, () =>
 						{
 							// An unknown package pauses the camera; the second callback resumes
 							// it.
-							Utils.ShowUnknownPkgToast(RoutesActivity.Current, pair.result);
+							Utils.ShowUnknownPkgToast(RoutesActivity.Current, pair.Item1);
 							PauseScanningIfRunning();
 						}, () =>
 						{

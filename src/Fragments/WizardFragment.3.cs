@@ -18,6 +18,7 @@ using CalvaTo.NLog;
 using Newtonsoft.Json;
 using Realms;
 using Dialog = Android.App.Dialog;
+using static CalvaTo.BackendManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;

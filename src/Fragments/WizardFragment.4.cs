@@ -90,14 +90,14 @@ namespace CalvaTo.Fragments
 							this.FreeDelivScanPhase.UpdateUIComponents();
 						});
 						List<string> barcodes = [Pkg.PackageIdentity];
-						barcodeReporting.ReportUnknownPkgs(barcodes: [Pkg.PackageIdentity], scene: 2, afterSendingHndl: () =>
+						barcodeReporting.ReportUnknownPkgs(barcodes: [Pkg.PackageIdentity], requestCode: 2, afterAction: () =>
 						{
 							RoutesActivity.CurrentRoutesAct.doingReportHandling = false;
-							AndroidX.Fragment.App.Fragment prevFragment = RoutesActivity.CurrentRoutesAct.SupportFragmentManager.FindFragmentByTag(TAG: "questionFragment");
+							AndroidX.Fragment.App.Fragment prevFragment = RoutesActivity.CurrentRoutesAct.SupportFragmentManager.FindFragmentByTag(tag: "questionFragment");
 
 							if (prevFragment != null)
 								((QuestionFragment)prevFragment).Dismiss();
-						}, returnBackHndl: (barCodes) => RoutesActivity.CurrentRoutesAct.BackButtonHandling(string.Join(", ", barcodes.ToArray())), true);
+						}, backBtnFunc: (barCodes) => RoutesActivity.CurrentRoutesAct.BackButtonHandling(string.Join(", ", barcodes.ToArray())), true);
 					}
 					else
 					{
@@ -148,7 +148,7 @@ namespace CalvaTo.Fragments
 						try
 						{
 							(BarcodeInfo barcodeInfo, string planOrderIdStr, ResponseModelPackageStatus.JsonPackagePlanOrderInfo pkgInfo) = BarcodeInfoMngr.OrderInfo2BarcodeInfo(this.Pkg.FetchedInfo);
-							BarcodeInfoMngr.Instance.ShowData(Pkg.PackageIdentity, barcodeInfo, RoutesActivity.CurrentRoutesAct, () => { }, () => { }, scanning: false, Pkg.FetchedInfo, barcodeOutboundInformer:true);
+							BarcodeInfoMngr.Instance.ShowData(Pkg.PackageIdentity, barcodeInfo, RoutesActivity.CurrentRoutesAct, () => { }, () => { }, editable: false, Pkg.FetchedInfo, hideCntrlButtons:true);
 						}
 						catch(Exception ex)
 						{
@@ -239,15 +239,15 @@ namespace CalvaTo.Fragments
 							Managers.BarcodeInfoMngr.Instance.FetchUnitLoadInfo(item, (res)=>
 							{
 								ulFetchCount++;
-								if (res.Succeeded)
+								if (res.ok)
 								{
-									ul.ULFetchedInfo = res.Data;
+									ul.ULFetchedInfo = res.akl;
 									ul.InfoFetched = true;
 
 								}
 								else
 								{
-									DictionaryExp fex = DictionaryExp.FishForDictionaryExp(res.Exception);
+									DictionaryExp fex = DictionaryExp.FishForDictionaryExp(res.e);
 									// Only this problem type marks the unit load invalid; any
 									// other failure leaves InfoFetched false, so the code is
 									// fetched again on the next fetch.
@@ -256,7 +256,7 @@ namespace CalvaTo.Fragments
 										ul.InfoFetched = true;
 										ul.Invalid = true;
 									}
-									Utils.Log(res.Exception);
+									Utils.Log(res.e);
 								}
 								// The callbacks may complete in any order, so the adapter is
 								// refreshed once, when the count reaches the number of codes

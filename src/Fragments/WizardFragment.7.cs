@@ -46,6 +46,7 @@ using static CalvaTo.Managers.EnumManager;
 using static CalvaTo.UnitsScanFragment;
 using CalvaTo.Managers;
 using static Newtonsoft.Json.JsonConvert;
+using static CalvaTo.Utils;
 
 namespace CalvaTo.Fragments
 {
@@ -393,9 +394,9 @@ namespace CalvaTo.Fragments
 
                 // The summary is filled again after a 300 ms delay on a worker thread. The text
                 // itself is set on the UI thread at the end of SetUpSummaryData.
-                Task.Run(async () =>
+                System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await Task.Delay(300);
+                    await System.Threading.Tasks.Task.Delay(300);
                     SetUpSummaryData();
                 });
             }
@@ -693,8 +694,8 @@ namespace CalvaTo.Fragments
                                                             }
 
                                                             selectedRouteFrag.UpdateLoadUnloadVisit(this.VisitMngr.PVisit, null,
-                                                                actionAfterLoad: () => { fragMg.PopBackStack(); },
-                                                                actionAfterUnload: () =>
+                                                                yesAction: () => { fragMg.PopBackStack(); },
+                                                                noAction: () =>
                                                                 {
                                                                     if (RoutesManager.GetRoutesManager().SendPlaceVisitedRequest(this.VisitMngr.PVisit, selectedRouteFrag.SelectedRoute, selectedRouteFrag.GetAct()))
                                                                     {

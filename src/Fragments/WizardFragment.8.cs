@@ -34,9 +34,9 @@ namespace CalvaTo.Fragments
         {
             protected void EnableDoneBtnWithDelay()
             {
-                _ = Task.Run(async () =>
+                _ = System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await Task.Delay(1500);
+                    await System.Threading.Tasks.Task.Delay(1500);
 
                     ((Activity)WizardFragment.Current.Activity).RunOnUiThread(new Action(() =>
                     {

@@ -641,7 +641,7 @@ namespace CalvaTo.Fragments
                     fm.PopBackStack();
 
                     // The visit is removed from the route only when the request reports success.
-                    if (Managers.RoutesManager.GetRoutesManager().SendPlaceVisitedRequest(PVisit, SelectedRouteFragment.Current.SelectedRoute, RoutesActivity.CurrentRoutesAct))
+                    if (RoutesManager.GetRoutesManager().SendPlaceVisitedRequest(PVisit, SelectedRouteFragment.Current.SelectedRoute, RoutesActivity.CurrentRoutesAct))
                     {
                         ((SelectedRouteFragment)selectedRouteFrag).SaveAndRemoveSelectedVisit(PVisit);
                     }

@@ -127,6 +127,17 @@ namespace CalvaTo.Fragments
             }
         }
 
+        internal partial class UnloadSummaryPhase
+        {
+            /// <summary>
+            /// The customer signs for the unloaded parcels; the signature is kept on the visit.
+            /// </summary>
+            private void RunSignatureActivity()
+            {
+                WizardFragment.Current.StartSignatureActivity(VisitMngr);
+            }
+        }
+
         public partial class VisitMngr
         {
             /// <summary>

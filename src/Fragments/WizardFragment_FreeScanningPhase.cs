@@ -117,9 +117,9 @@ namespace CalvaTo.Fragments
             private void ReEnableNoBtn()
             {
 #pragma warning disable CS4014
-                Task.Run(async () =>
+                System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await Task.Delay(1000);
+                    await System.Threading.Tasks.Task.Delay(1000);
                     // Reset each time "No" clicked
                     ButtonNoClicked = false;
                 }).ConfigureAwait(false);
@@ -243,7 +243,7 @@ namespace CalvaTo.Fragments
                 // A null sender means a call from code rather than a tap, which starts scanning at
                 // once.
                 bool startDirect = (sender == null);
-                ScanningManager.StartScan(txt, handleScannedPair, shortScan, startDirect: startDirect);
+                ScanningManager.StartScan(txt, handleScannedPair, shortScan, justResume: startDirect);
             }
 
             /// <summary>

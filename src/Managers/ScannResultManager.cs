@@ -351,11 +351,11 @@ namespace CalvaTo.Managers
                 {
                 // When online, the lookup runs on a background task; this method returns before
                 // the result is known, and OnUnplannedHandled is invoked from that task.
-                if (RoutesActivity.Current.CurrentNetWorkState == RoutesManager.NetworkState.OnLine)
+                if (RoutesActivity.CurrentRoutesAct.CurrentNetWorkState == RoutesActivity.NetWorkState.NetworkOn)
                     {
-                    Task.Run(async () =>
+                    System.Threading.Tasks.Task.Run(async () =>
                     {
-                        RoutesManager rman = RoutesManager.GetRoutesManager();
+                        IRoutesManager rman = RoutesManager.GetRoutesManager();
 
                         Package[] packageAsPackage = { new Package(){
                             DateTimeScanned = Utils.GetDateNow(),

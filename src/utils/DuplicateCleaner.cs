@@ -31,5 +31,12 @@ namespace CalvaTo.utils
             }
             return visitsAndPackages;
         }
+
+        public static List<JsonPlannedPackage> CleanDuplicates(List<JsonPlannedPackage> packages)
+        {
+            var seen = new HashSet<string>();
+            packages?.RemoveAll(p => p.PackageIdentity != null && !seen.Add(p.PackageIdentity));
+            return packages;
+        }
     }
 }

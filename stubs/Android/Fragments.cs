@@ -60,7 +60,7 @@ namespace AndroidX.Fragment.App
         public bool IsDetached => !IsAdded;
         public bool IsRemoving { get; internal set; }
         public bool RetainInstance { get; set; }
-        public bool HasOptionsMenu { get; private set; }
+        public bool HasOptionsMenu { get; set; }
         public Fragment ParentFragment { get; internal set; }
         public FragmentManager FragmentManager { get; internal set; }
         public FragmentManager ParentFragmentManager => FragmentManager;
@@ -91,6 +91,10 @@ namespace AndroidX.Fragment.App
         }
 
         public virtual void OnActivityCreated(Bundle savedInstanceState)
+        {
+        }
+
+        public virtual void OnViewStateRestored(Bundle savedInstanceState)
         {
         }
 
@@ -349,6 +353,7 @@ namespace AndroidX.Fragment.App
                 f.OnViewCreated(f.View, null);
             }
             f.OnActivityCreated(null);
+            f.OnViewStateRestored(null);
             f.OnStart();
             f.IsResumed = true;
             f.OnResume();

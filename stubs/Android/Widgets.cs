@@ -25,6 +25,10 @@ namespace Android.Widget
             set
             {
                 var before = text;
+                if (before != (value ?? ""))
+                {
+                    BeforeTextChanged?.Invoke(this, new Android.Text.TextChangedEventArgs(before));
+                }
                 text = value ?? "";
                 if (before != text)
                 {
@@ -427,6 +431,8 @@ namespace Android.Views
     public enum GravityFlags
     {
         NoGravity = 0,
+        Left = 3,
+        Right = 5,
         Center = 17,
         Top = 48,
         Bottom = 80
