@@ -31,14 +31,12 @@ using AndroidX.LocalBroadcastManager.Content;
 using CalvaTo.MLKit;
 using CalvaTo.Fragments;
 using CalvaTo.Managers;
-using CalvaTo.Extensions;
 using CalvaTo.DataModels;
 using CalvaTo.NLog;
 
 
 using Newtonsoft.Json;
 
-using static CalvaTo.DataModels.DataModelBase;
 using UtilBC = CalvaTo.utils.BarCodeValidator;
 
 using CalvaTo.utils;

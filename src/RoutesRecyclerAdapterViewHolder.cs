@@ -3,6 +3,7 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 using CalvaTo.Managers;
+using CalvaTo.utils;
 using System;
 
 

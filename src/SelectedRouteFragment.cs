@@ -16,9 +16,6 @@ using System.Timers;
 using CalvaTo.Fragments;
 using CalvaTo.Managers;
 using CalvaTo.utils;
-using CalvaTo.barcode;
-using CalvaTo.dialog;
-using CalvaTo.dialog.customlayout;
 
 namespace CalvaTo
 {

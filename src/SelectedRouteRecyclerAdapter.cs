@@ -18,8 +18,6 @@ using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using CalvaTo.Fragments;
 using CalvaTo.Managers;
-using CalvaTo.REST;
-using CalvaTo.ui;
 using CalvaTo.utils;
 
 using LWidget = Android.Widget;
@@ -30,14 +28,12 @@ using Fragment = AndroidX.Fragment.App.Fragment;
 using Realms;
 using Application = Android.App.Application;
 
-using NLog;
 using Google.Android.Material.Chip;
 using SearchView = AndroidX.AppCompat.Widget.SearchView;
 using System.Threading;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 using Activity = Android.App.Activity;
 using View = Android.Views.View;
-using CalvaTo.ui.fragments;
 
 namespace CalvaTo 
 {

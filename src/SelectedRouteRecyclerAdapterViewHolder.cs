@@ -3,7 +3,6 @@ using Android.Content;
 using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
-using Google.Android.Material.Dialog;
 using Java.Lang;
 using CalvaTo.utils;
 using Object = Java.Lang.Object;

@@ -11,7 +11,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Android.Content;
 using CalvaTo.NLog;
-using Java.Security;
+using CalvaTo.JsonModels;
 
 namespace CalvaTo.Managers
 {
@@ -89,7 +89,7 @@ namespace CalvaTo.Managers
                             && apiRoute.VisitPairs != null
                             && apiRoute.VisitPairs.Count > 0)
                         {
-                            dbMngr.WriteVisitsAndPackagesToRoute(apiRoute, eraseOldVisitsAndPackages: true, writeEventually: false);
+                            dbMngr.WriteVisitsAndPackagesToRoute(apiRoute, updateIfExists: true, skipPkgUpdates: false);
                         }
 
                         // The route is re-read from the database so the returned route and the UI

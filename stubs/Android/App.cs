@@ -103,6 +103,7 @@ namespace Android.App
                     return;
                 }
                 act.OnStart();
+                act.OnPostCreate(null);
                 act.Resume();
             });
         }
@@ -518,6 +519,7 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges
     {
+        Locale = 4,
         Orientation = 128,
         ScreenSize = 1024,
         KeyboardHidden = 32

@@ -73,3 +73,24 @@ namespace Android.Views
         }
     }
 }
+
+namespace Android.Views
+{
+    /// <summary>A touch on the screen; the host's taps go to views directly.</summary>
+    public partial class MotionEvent : Java.Lang.Object
+    {
+    }
+}
+
+namespace Android.App
+{
+    public partial class Activity
+    {
+        /// <summary>After OnStart, when the activity is made.</summary>
+        protected virtual void OnPostCreate(Android.OS.Bundle savedInstanceState)
+        {
+        }
+
+        public virtual bool DispatchTouchEvent(Android.Views.MotionEvent ev) => true;
+    }
+}
