@@ -22,8 +22,6 @@ using Google.Android.Material.Snackbar;
 using CalvaTo.Fragments;
 using CalvaTo.JsonModels;
 using CalvaTo.NLog;
-using static Android.Provider.Settings;
-using static CalvaTo.JsonModels.SzEventTypes;
 using File = Java.IO.File;
 using Uri = Android.Net.Uri;
 

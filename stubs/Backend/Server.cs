@@ -72,6 +72,7 @@ namespace Backend
                 }
             });
             Api.Map(app, state);
+            AppUpdate.Map(app, state);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }
