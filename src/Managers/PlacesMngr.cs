@@ -1,9 +1,6 @@
 using Android.Content;
-using CalvaTo.Models;
 using CalvaTo.NLog;
 using CalvaTo.Printing;
-using CalvaTo.ReadBarcode;
-using CalvaTo.Resources.strings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +73,7 @@ namespace CalvaTo.Managers
             try
             {
                 TerminalManagerResult result = await TerminalManager.Instance().GetPlacesAsync(placesContext);
-                if (result.ResultType == TerminalManagerResult.ResultTypes.Success)
+                if (result.ResultType == TerminalManagerResult.ResultTypeEnum.Success)
                 {
                     ResponseModelGetPlaces responseModel = (ResponseModelGetPlaces)result.BackendResponseDataModel;
 
