@@ -3,6 +3,7 @@ using Android.Widget;
 using AndroidX.Fragment.App;
 using CalvaTo.Fragments;
 using CalvaTo.JsonModels;
+using CalvaTo.Managers;
 using CalvaTo.NLog;
 using CalvaTo.utils;
 using System;

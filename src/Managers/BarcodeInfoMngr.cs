@@ -41,7 +41,7 @@ namespace CalvaTo.Managers
         }
 
 
-        public async Task<BarcodeInfo>? FetchAndShowInfo(string bc, AppCompatActivity act, Action resumeScanningAction, Action endAction, bool editable = true, bool hideCntrlButtons = false)
+        public async Task<BarcodeInfo>? FetchAndShowInfo(string bc, AppCompatActivity act, Action resumeScanningAction = null, Action endAction = null, bool editable = true, bool hideCntrlButtons = false)
         {
             // Do not handle truck unit loads
             if (bc.StartsWith("LPKY"))
@@ -342,6 +342,11 @@ namespace CalvaTo.Managers
             var pkg = respAndErr.Packages.FirstOrDefault(p => !p.PackageIdentity.StartsWith("LPKY"));
             var data = RespToInfo(respAndErr);
             return (ident: data.resIdent, pkg, data.BarcodeInfo);
+        }
+
+        internal void FetchUnitLoadInfo(string bc, Action<(bool Succeeded, ResponseModelGetUnitLoad Data, Exception? Exception)> act)
+        {
+            FetchUnitLoadInfo(bc, act, true);
         }
 
         /// <summary>
