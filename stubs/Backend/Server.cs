@@ -75,6 +75,7 @@ namespace Backend
             RoutesApi.Map(app, state);
             ExceptionsApi.Map(app, state);
             AppUpdate.Map(app, state);
+            MessagesApi.Map(app, state);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }
