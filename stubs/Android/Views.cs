@@ -115,12 +115,14 @@ namespace Android.Views
 
         public bool RequestFocus()
         {
+            IsFocused = true;
             FocusChange?.Invoke(this, new FocusChangeEventArgs(true));
             return true;
         }
 
         public void ClearFocus()
         {
+            IsFocused = false;
         }
 
         public T FindViewById<T>(int id) where T : View => Find(id) as T;

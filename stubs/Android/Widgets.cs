@@ -427,6 +427,7 @@ namespace Android.Views
     public enum GravityFlags
     {
         NoGravity = 0,
+        Left = 3,
         Center = 17,
         Top = 48,
         Bottom = 80
@@ -485,6 +486,8 @@ namespace Android.Text
     {
         ClassText = 1,
         ClassNumber = 2,
+        ClassPhone = 3,
+        NumberFlagDecimal = 8192,
         TextVariationPassword = 128
     }
 
