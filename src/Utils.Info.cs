@@ -18,6 +18,20 @@ namespace CalvaTo
         }
 
         /// <summary>
+        /// A value saved in the app's preferences, or null.
+        /// </summary>
+        public static string GetFromPrefs(string key)
+        {
+            return Android.App.Application.Context.GetSharedPreferences("Brarolix", FileCreationMode.Private)
+                .GetString(key, null);
+        }
+
+        public static string DateTime2String2(DateTime? dt)
+        {
+            return dt.HasValue ? DateTime2String2(dt.Value) : "";
+        }
+
+        /// <summary>
         /// The files of a folder; false and none when the folder is missing.
         /// </summary>
         public static (bool, FileInfo[]) GetFilesFromFolder(string folder)
