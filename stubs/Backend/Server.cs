@@ -73,8 +73,9 @@ namespace Backend
             });
             Api.Map(app, state);
             RoutesApi.Map(app, state);
-            MessagesApi.Map(app, state);
             ExceptionsApi.Map(app, state);
+            AppUpdate.Map(app, state);
+            MessagesApi.Map(app, state);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }
