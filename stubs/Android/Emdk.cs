@@ -46,6 +46,10 @@ namespace Symbol.XamarinEMDK
         /// <summary>Opens EMDK; the listener gets the manager from the main looper, as on a Zebra device.</summary>
         public static EMDKResults GetEMDKManager(Context context, IEMDKListener listener)
         {
+            if (!Device.IsZebra)
+            {
+                throw new Java.Lang.NoClassDefFoundError();
+            }
             var manager = new EMDKManager();
             Device.Post(() => listener.OnOpened(manager));
             return new EMDKResults { StatusCode = EMDKResults.STATUS_CODE.Success };

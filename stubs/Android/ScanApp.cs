@@ -1,7 +1,18 @@
 // Stand-in for the few Android members the scanning screens use besides the device stand-ins:
-// the activity's own fragment manager, and redrawing a view when it asks for it.
+// the activity's own fragment manager, redrawing a view when it asks for it, and whether the
+// device is a Zebra one with the EMDK scanner (CALVATO_DEVICE=phone makes it a plain phone).
 using Android.Content.Res;
 using Android.Graphics;
+
+namespace Android.StandIn
+{
+    public static partial class Device
+    {
+        /// <summary>A Zebra device has the EMDK library and its scanner; a plain phone has neither, so
+        /// the app scans with the camera. Read when the app opens EMDK, at the first login.</summary>
+        public static bool IsZebra { get; set; } = System.Environment.GetEnvironmentVariable("CALVATO_DEVICE") != "phone";
+    }
+}
 
 namespace AndroidX.Fragment.App
 {
