@@ -399,7 +399,7 @@ namespace CalvaTo {
             if (_sessionBarcodes.Count > 0 )
             {
                 // now is captured but unused by the dialog.
-                DateTime? now = ScanningManager.LastActivity;
+                var now = ScanningManager.LastActivity;
                 var opts = new Dictionary<string, Action>() {  { "Kyllä", () => { handleRes(true); } },  
                     { "Ei", () => { handleRes(false); } }, };
                 var qf = new QuestionFragment("", "Haluatko varmasti lopettaa vapaa luennan? Luettuja koodeja ei välitetä eteenpäin.", opts, null, false);
@@ -898,10 +898,10 @@ namespace CalvaTo {
                 menus = Intent.GetBooleanExtra("menus", false);
 
                 Log(Level.TRACE, $"RoutesActivity OnCreate() - GetRoutesManager");
-                routesMG = Managers.RoutesManager.GetRoutesManager();
+                routesMG = RoutesManager.GetRoutesManager();
 
                 Log(Level.TRACE, $"RoutesActivity OnCreate() - GetDatabaseManager");
-                dbMG = Managers.DatabaseManager.GetDatabaseManager();
+                dbMG = DatabaseManager.GetDatabaseManager();
 
                 mConnectivityManager = (ConnectivityManager)GetSystemService(ConnectivityService);
 
@@ -1411,7 +1411,7 @@ namespace CalvaTo {
         {
             var rom = CalvaTo.Managers.RequestOrderManager.GetRequestOrderManager();
             rom.Add2PendingRouteEnds(selectedRoute);
-            var db = CalvaTo.Managers.DatabaseManager.GetDatabaseManager();
+            var db = CalvaTo.DatabaseManager.GetDatabaseManager();
             var fvs = db.GetAllFailedVisits().ToList();
             // ToList never returns null, so only the count check matters.
             if(fvs != null && fvs.Count() > 0)
@@ -2884,7 +2884,7 @@ namespace CalvaTo {
                 {
                     Utils.HandleLocation(nvr.Finished, "Wgs84");
                     dbMG.SetRouteFinished(nvr);
-                    dbMG.SaveRouteSendNeeds(nvr, res_nSendRS: nvr.NeedToSendRouteStarted, res_nSendRE :true, res_nFg: nvr.NeedToRouteForget);
+                    dbMG.SaveRouteSendNeeds(nvr, needToSendStart: nvr.NeedToSendRouteStarted, needToSendEnd :true, needToSendForget: nvr.NeedToRouteForget);
                 });         
             }
         }
@@ -3506,7 +3506,7 @@ namespace CalvaTo {
                     // driver scans again.
                     if (mRouteAct.CheckCameraPermission())
                     {
-                        var photoFile = CalvaTo.utils.Utils.CreateImageFile("lp_kolli_", mRouteAct);
+                        var photoFile = CalvaTo.Utils.CreateImageFile("lp_kolli_", mRouteAct);
                         // The photo goes to a file shared through the app's FileProvider, whose
                         // authority must match the manifest entry.
                         MActCurrentCapturedImage = global::AndroidX.Core.Content.FileProvider.GetUriForFile(mRouteAct, mRouteAct.ApplicationContext.PackageName + ".fileprovider", photoFile);

@@ -100,6 +100,14 @@ namespace CalvaTo
         }
 
         /// <summary>
+        /// Overflow scanning goes on after its list: each code read joins the overflow.
+        /// </summary>
+        public void ContinueOverFlowScan()
+        {
+            ScanningManager.StartScan("Lue ylivuodon kollit", async (pair) => await Managers.OverflowMngr.Instance.AddScannedAsync(pair.Item1));
+        }
+
+        /// <summary>
         /// The fragment goes over the list and the screen shown now, which are hidden; back brings
         /// them again.
         /// </summary>

@@ -1037,7 +1037,7 @@ namespace CalvaTo
         {
             WizardFragment wizardFragment = new WizardFragment(Activity, WizardFragment.WizardMode.Route, "pick",
                                                                 WizardFragment.GetWizardLoadPhases(Activity, visit, SelectedRoute, dropVisitsAndPackages, Presentation, ulMode, actEv),
-                                                                title: $"Nouto: {visit.PlaceName}");
+                                                                titleStr: $"Nouto: {visit.PlaceName}");
             wizardFragment.WizardVisit = visit;
             ((RoutesFragment)FragmentManager.FindFragmentByTag("routesFragment")).ShowFragment(wizardFragment, "WizardFragment");
         }
@@ -1049,7 +1049,7 @@ namespace CalvaTo
         {
             WizardFragment wizardFragment = new WizardFragment(Activity, WizardFragment.WizardMode.Route, "drop",
                                                                WizardFragment.GetWizardDeliveryPhases(Activity, visit, SelectedRoute, dropVisitPackages, Presentation, ulMode, actEv),
-                                                                title: $"Toimitus: {visit.PlaceName}");
+                                                                titleStr: $"Toimitus: {visit.PlaceName}");
             wizardFragment.WizardVisit = visit;
             ((RoutesFragment)FragmentManager.FindFragmentByTag("routesFragment")).ShowFragment(wizardFragment, "WizardFragment");
         }

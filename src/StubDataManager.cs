@@ -15,6 +15,7 @@ using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;
 using static CalvaTo.Utils;
+using Log = Android.Util.Log;
 
 namespace CalvaTo
 {

@@ -115,6 +115,17 @@ namespace CalvaTo
             ShowAlert(string.IsNullOrEmpty(title) ? ex.Message : title + ": " + ex.Message);
         }
 
+        /// <summary>
+        /// Takes the codes out of the scanned codes.
+        /// </summary>
+        public static void RemoveFromDict<T>(System.Collections.Concurrent.ConcurrentDictionary<string, T> dict, System.Collections.Generic.List<string> codes)
+        {
+            foreach (var code in codes ?? new System.Collections.Generic.List<string>())
+            {
+                dict.TryRemove(code, out _);
+            }
+        }
+
         public static ISpanned CallCorrectFromHtmlMethod(string html)
         {
             return Html.FromHtml(html, FromHtmlOptions.ModeLegacy);

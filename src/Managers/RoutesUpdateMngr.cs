@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using Android.Content;
 using CalvaTo.NLog;
 using CalvaTo.JsonModels;
+using CalvaTo.utils;
 
 namespace CalvaTo.Managers
 {

@@ -31,5 +31,14 @@ namespace CalvaTo.utils
             }
             return visitsAndPackages;
         }
+
+        /// <summary>
+        /// A parcel code twice in the list is kept once (the first).
+        /// </summary>
+        public static List<JsonPlannedPackage> CleanDuplicates(List<JsonPlannedPackage> packages)
+        {
+            var seen = new HashSet<string>();
+            return packages?.Where(p => p.PackageIdentity == null || seen.Add(p.PackageIdentity)).ToList();
+        }
     }
 }

@@ -94,3 +94,132 @@ namespace Android.App
         public virtual bool DispatchTouchEvent(Android.Views.MotionEvent ev) => true;
     }
 }
+
+namespace Android
+{
+    public partial class Resource
+    {
+        public partial class String
+        {
+            public const int Cancel = 17039360;
+            public const int Ok = 17039370;
+        }
+    }
+}
+
+namespace Android.StandIn
+{
+    public static partial class Res
+    {
+        /// <summary>The platform's own texts, in Finnish as on the device.</summary>
+        static string FrameworkString(int id) =>
+            id == Android.Resource.String.Ok ? "OK" : id == Android.Resource.String.Cancel ? "Peruuta" : "";
+    }
+}
+
+namespace Java.Lang
+{
+    public partial class Object
+    {
+        public Class Class => Class.FromType(GetType());
+    }
+
+    public sealed partial class Class
+    {
+        public override string ToString() => "class " + Type.FullName;
+    }
+}
+
+namespace Android.OS
+{
+    public partial class Bundle
+    {
+        public void Remove(string key) => map.Remove(key);
+    }
+}
+
+namespace Android.Content
+{
+    public partial class Intent
+    {
+        public void RemoveExtra(string name) => Extras.Remove(name);
+    }
+}
+
+namespace Android.App
+{
+    public partial class Activity
+    {
+        public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
+
+        /// <summary>Every permission is granted here, so no reason is ever asked for.</summary>
+        public bool ShouldShowRequestPermissionRationale(string permission) => false;
+    }
+}
+
+namespace AndroidX.AppCompat.App
+{
+    public partial class ActionBar
+    {
+        public void SetDisplayShowHomeEnabled(bool show)
+        {
+        }
+
+        public void SetTitle(int resId) => Title = Android.StandIn.Res.GetString(resId);
+    }
+}
+
+namespace AndroidX.Fragment.App
+{
+    public partial class Fragment
+    {
+        public string GetText(int resId) => GetString(resId);
+    }
+}
+
+namespace Android.Views
+{
+    public partial class View
+    {
+        public bool HasOnClickListeners => Click != null || clickListener != null;
+    }
+
+    public partial class ViewGroup
+    {
+        public void AddView(View child, int index, LayoutParams lp)
+        {
+            child.LayoutParameters = lp;
+            AddView(child, index);
+        }
+    }
+}
+
+namespace Android.Widget
+{
+    public partial class TextView
+    {
+        public int MaxLines { get; set; }
+
+        public void SetMaxLines(int maxLines) => MaxLines = maxLines;
+    }
+
+    public partial class ImageView
+    {
+        public bool CropToPadding { get; set; }
+        public Android.Graphics.Drawables.Drawable Drawable { get; private set; }
+
+        public void SetImageDrawable(Android.Graphics.Drawables.Drawable drawable) => Drawable = drawable;
+
+        public void SetColorFilter(Android.Graphics.Color color)
+        {
+        }
+    }
+
+    public partial class LinearLayout
+    {
+        public new partial class LayoutParams
+        {
+            public Android.Views.GravityFlags Gravity { get; set; }
+        }
+    }
+}

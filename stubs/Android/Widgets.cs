@@ -428,6 +428,7 @@ namespace Android.Views
     {
         NoGravity = 0,
         Left = 3,
+        CenterVertical = 16,
         Center = 17,
         Top = 48,
         Bottom = 80

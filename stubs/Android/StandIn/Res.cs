@@ -78,7 +78,7 @@ namespace Android.StandIn
         {
             Load();
             var n = Name(id);
-            return n != null && strings.TryGetValue(n, out var s) ? s : "";
+            return n != null && strings.TryGetValue(n, out var s) ? s : FrameworkString(id);
         }
 
         public static int GetColor(int id)
