@@ -11,7 +11,8 @@ using System.Linq;
 using System.Collections.Generic;
 using Android.Content;
 using CalvaTo.NLog;
-using Java.Security;
+using CalvaTo.JsonModels;
+using CalvaTo.utils;
 
 namespace CalvaTo.Managers
 {
@@ -89,7 +90,7 @@ namespace CalvaTo.Managers
                             && apiRoute.VisitPairs != null
                             && apiRoute.VisitPairs.Count > 0)
                         {
-                            dbMngr.WriteVisitsAndPackagesToRoute(apiRoute, eraseOldVisitsAndPackages: true, writeEventually: false);
+                            dbMngr.WriteVisitsAndPackagesToRoute(apiRoute, updateIfExists: true, skipPkgUpdates: false);
                         }
 
                         // The route is re-read from the database so the returned route and the UI

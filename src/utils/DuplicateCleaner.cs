@@ -32,11 +32,13 @@ namespace CalvaTo.utils
             return visitsAndPackages;
         }
 
+        /// <summary>
+        /// A parcel code twice in the list is kept once (the first).
+        /// </summary>
         public static List<JsonPlannedPackage> CleanDuplicates(List<JsonPlannedPackage> packages)
         {
             var seen = new HashSet<string>();
-            packages?.RemoveAll(p => p.PackageIdentity != null && !seen.Add(p.PackageIdentity));
-            return packages;
+            return packages?.Where(p => p.PackageIdentity == null || seen.Add(p.PackageIdentity)).ToList();
         }
     }
 }

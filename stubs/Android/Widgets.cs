@@ -433,6 +433,7 @@ namespace Android.Views
         NoGravity = 0,
         Left = 3,
         Right = 5,
+        CenterVertical = 16,
         Center = 17,
         Top = 48,
         Bottom = 80
@@ -491,6 +492,8 @@ namespace Android.Text
     {
         ClassText = 1,
         ClassNumber = 2,
+        ClassPhone = 3,
+        NumberFlagDecimal = 8192,
         TextVariationPassword = 128
     }
 
