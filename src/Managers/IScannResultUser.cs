@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Android.App;
-using BackendManager;
 using CalvaTo.Fragments;
 
 namespace CalvaTo.Managers
