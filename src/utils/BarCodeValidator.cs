@@ -32,14 +32,9 @@ namespace CalvaTo.utils
             act?.RunOnUiThread(() => Toast.MakeText(act, "Viivakoodissa on kiellettyjä merkkejä: " + chars, ToastLength.Long).Show());
         }
 
-        /// <summary>
-        /// A two-dimensional code is no parcel label, except a QR code holding a parcel link.
-        /// </summary>
         public static bool IsInvalidType(string barcode, string type)
         {
-            if (type == null || !twoDimensionalTypes.Contains(type.ToUpperInvariant()))
-                return false;
-            return !(type.Equals("QRCODE", StringComparison.OrdinalIgnoreCase) && Regex.IsMatch(barcode, Constants.QrCodePattern));
+            return type != null && twoDimensionalTypes.Contains(type.ToUpperInvariant());
         }
 
         /// <summary>
