@@ -111,7 +111,7 @@ namespace CalvaTo
             if (Jpkg.PackageIdentity != null)
             {
                 //hae info GTIN:stä
-                BarcodeInfoMngr.Instance.FetchAndShowInfo(Jpkg.PackageIdentity, (AppCompatActivity)Utils.GetActiveActivity(), () => { }, () => { });                
+                BarcodeInfoMngr.Instance.FetchAndShowInfo(Jpkg.PackageIdentity, (AppCompatActivity)Utils.GetActiveActivity());                
             }
         }
         #endregion
