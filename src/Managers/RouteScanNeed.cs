@@ -188,7 +188,8 @@ namespace CalvaTo.Managers
         }
 
         /// <summary>
-        /// Marks the parcel and the route's parcels of the same identity on the visit.
+        /// Marks the parcel, and the route's parcels of the same identity, scanned in the mode. The
+        /// visit is the one the scanning screen lists the parcel under (its drop when loading).
         /// </summary>
         public void MarkScanned(JsonPlannedPackage pkg, JsonVisit visit, ScanMode mode)
         {
@@ -197,8 +198,7 @@ namespace CalvaTo.Managers
                 return;
             }
             SetScanned(pkg, mode, true);
-            var same = visit?.VisitId != null ? VisitPackages(visit.VisitId, mode) : AllPackages();
-            foreach (var p in same.Where(p => p.PackageIdentity == pkg.PackageIdentity))
+            foreach (var p in AllPackages().Where(p => p.PackageIdentity == pkg.PackageIdentity))
             {
                 SetScanned(p, mode, true);
             }

@@ -223,7 +223,9 @@ namespace AndroidX.Fragment.App
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
-        public Fragment FindFragmentByTag(string tag) => added.LastOrDefault(f => f.Tag == tag);
+        // A fragment a back stack transaction took away stays active, and is found, until popped back.
+        public Fragment FindFragmentByTag(string tag) => added.LastOrDefault(f => f.Tag == tag)
+            ?? backStack.SelectMany(t => t.Ops).Where(o => o.Kind == "remove").Select(o => o.Fragment).LastOrDefault(f => f.Tag == tag);
 
         public Fragment FindFragmentById(int id) => added.LastOrDefault(f => f.Id == id);
 
@@ -337,7 +339,6 @@ namespace AndroidX.Fragment.App
             f.Id = container;
             f.IsAdded = true;
             f.IsRemoving = false;
-            f.IsHidden = false;
             added.Add(f);
             f.OnAttach(activity);
             f.OnCreate(null);
@@ -349,6 +350,8 @@ namespace AndroidX.Fragment.App
             f.View = f.OnCreateView(LayoutInflater.From(activity), group, null);
             if (f.View != null)
             {
+                // A hidden fragment brought back by a pop stays hidden, as on Android.
+                f.View.Visibility = f.IsHidden ? ViewStates.Gone : f.View.Visibility;
                 group?.AddView(f.View);
                 f.OnViewCreated(f.View, null);
             }

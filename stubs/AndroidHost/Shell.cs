@@ -40,12 +40,14 @@ namespace AndroidHost
             RegisterLists();
             RegisterScanners();
             RegisterDevices();
+            RegisterPager();
         }
 
         // Commands of the list, scanner and other device stand-ins, each in its own file.
         partial void RegisterLists();
         partial void RegisterScanners();
         partial void RegisterDevices();
+        partial void RegisterPager();
 
         /// <summary>Starts the device with the app's launcher activity; one device a process.</summary>
         public static Shell Start(string dataDir = null)
