@@ -1,5 +1,6 @@
 // Stand-in for the parts of Android the driver side's own screens use: Html text, the key
-// listener of a dialog and the margins of a view.
+// listener of a dialog, the margins of a view, the HTTP requests the host waits for.
+using System;
 using System.Text.RegularExpressions;
 using Android.Views;
 
@@ -220,6 +221,56 @@ namespace Android.Widget
         public new partial class LayoutParams
         {
             public Android.Views.GravityFlags Gravity { get; set; }
+        }
+    }
+}
+
+namespace Android.StandIn
+{
+    /// <summary>
+    /// The app's HTTP requests count as work in flight, so the host waits for their answers as it
+    /// waits for the main looper; requests started off the main thread are waited for too.
+    /// </summary>
+    public partial class HttpTracker : IObserver<System.Diagnostics.DiagnosticListener>, IObserver<System.Collections.Generic.KeyValuePair<string, object>>
+    {
+        static readonly HttpTracker instance = new HttpTracker();
+        static bool installed;
+
+        public static void Install()
+        {
+            if (!installed)
+            {
+                installed = true;
+                System.Diagnostics.DiagnosticListener.AllListeners.Subscribe(instance);
+            }
+        }
+
+        public void OnNext(System.Diagnostics.DiagnosticListener listener)
+        {
+            if (listener.Name == "HttpHandlerDiagnosticListener")
+            {
+                listener.Subscribe(this);
+            }
+        }
+
+        public void OnNext(System.Collections.Generic.KeyValuePair<string, object> e)
+        {
+            if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+            {
+                Device.OperationStarted();
+            }
+            else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+            {
+                Device.OperationCompleted();
+            }
+        }
+
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(Exception error)
+        {
         }
     }
 }

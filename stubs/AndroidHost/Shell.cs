@@ -60,6 +60,7 @@ namespace AndroidHost
             Directory.CreateDirectory(Path.Combine(Device.DataDir, "Documents"));
             Device.AppAssembly = typeof(CalvaTo.MainActivity).Assembly;
             Device.StartMainThread();
+            HttpTracker.Install();
             started = new Shell();
             started.Launch();
             return started;
