@@ -96,28 +96,6 @@ namespace Android.App
     }
 }
 
-namespace Android
-{
-    public partial class Resource
-    {
-        public partial class String
-        {
-            public const int Cancel = 17039360;
-            public const int Ok = 17039370;
-        }
-    }
-}
-
-namespace Android.StandIn
-{
-    public static partial class Res
-    {
-        /// <summary>The platform's own texts, in Finnish as on the device.</summary>
-        static string FrameworkString(int id) =>
-            id == Android.Resource.String.Ok ? "OK" : id == Android.Resource.String.Cancel ? "Peruuta" : "";
-    }
-}
-
 namespace Java.Lang
 {
     public partial class Object
@@ -151,22 +129,8 @@ namespace Android.App
 {
     public partial class Activity
     {
-        public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
-
         /// <summary>Every permission is granted here, so no reason is ever asked for.</summary>
         public bool ShouldShowRequestPermissionRationale(string permission) => false;
-    }
-}
-
-namespace AndroidX.AppCompat.App
-{
-    public partial class ActionBar
-    {
-        public void SetDisplayShowHomeEnabled(bool show)
-        {
-        }
-
-        public void SetTitle(int resId) => Title = Android.StandIn.Res.GetString(resId);
     }
 }
 
@@ -183,15 +147,6 @@ namespace Android.Views
     public partial class View
     {
         public bool HasOnClickListeners => Click != null || clickListener != null;
-    }
-
-    public partial class ViewGroup
-    {
-        public void AddView(View child, int index, LayoutParams lp)
-        {
-            child.LayoutParameters = lp;
-            AddView(child, index);
-        }
     }
 }
 
@@ -213,14 +168,6 @@ namespace Android.Widget
 
         public void SetColorFilter(Android.Graphics.Color color)
         {
-        }
-    }
-
-    public partial class LinearLayout
-    {
-        public new partial class LayoutParams
-        {
-            public Android.Views.GravityFlags Gravity { get; set; }
         }
     }
 }

@@ -25,6 +25,10 @@ namespace Android.Widget
             set
             {
                 var before = text;
+                if (before != (value ?? ""))
+                {
+                    BeforeTextChanged?.Invoke(this, new Android.Text.TextChangedEventArgs(before));
+                }
                 text = value ?? "";
                 if (before != text)
                 {
@@ -428,6 +432,7 @@ namespace Android.Views
     {
         NoGravity = 0,
         Left = 3,
+        Right = 5,
         CenterVertical = 16,
         Center = 17,
         Top = 48,
