@@ -1812,6 +1812,7 @@ namespace CalvaTo
                     {
                         v.Departed = new JsonTimedEvent();
                         v.Departed.DT = rv.Departed;
+                        v.Departed.Wgs84 = new JsonWgs84();
                         v.Departed.Wgs84.Latitude = rv.Latitude;
                         v.Departed.Wgs84.Longitude = rv.Longitude;
                         v.Visited = true;

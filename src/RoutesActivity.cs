@@ -1344,6 +1344,11 @@ namespace CalvaTo {
                 else if (pollResult.ContainsKey("error"))
                 {
                     var err = (JsonProblem)pollResult["error"];
+                    // A timed-out session logs in again with the saved user; the next poll goes through.
+                    if (err.Status == 401 && await ReLoginManager.ReloginHandler())
+                    {
+                        return;
+                    }
                     Log(Level.ERROR, $"RoutesActivity - Poll failed: {err.Status.ToString()} {err.Title}");
                     ErrorDialogClass.ShowErrorDialog(this, $"{err.Status.ToString()}\n{err.Title}");
                     routesFragment.IsRefreshing();

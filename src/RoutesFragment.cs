@@ -43,6 +43,29 @@ namespace CalvaTo
             return view;
         }
 
+        public override void OnResume()
+        {
+            base.OnResume();
+            ShowTitle();
+        }
+
+        /// <summary>
+        /// Back from the screens over the list, the title is the list's again.
+        /// </summary>
+        public override void OnHiddenChanged(bool hidden)
+        {
+            base.OnHiddenChanged(hidden);
+            if (!hidden)
+            {
+                ShowTitle();
+            }
+        }
+
+        private void ShowTitle()
+        {
+            ((AndroidX.AppCompat.App.AppCompatActivity)Activity).SupportActionBar.Title = GetString(Resource.String.routes_text);
+        }
+
         /// <summary>
         /// Shows the routes; before the view exists they are kept for it.
         /// </summary>

@@ -152,7 +152,7 @@ namespace Backend
                     pickVisitId = vp.PickVisitId,
                     dropVisitId = vp.DropVisitId,
                     planPkgs = vp.Parcels.Select(i => PlanPkg(s, i)),
-                    additionalInfos = vp.AdditionalInfos,
+                    additionalInfos = vp.AdditionalInfos ?? new System.Text.Json.Nodes.JsonArray(),
                     allowMagazineUnitInput = vp.AllowMagazineUnitInput
                 })
             };

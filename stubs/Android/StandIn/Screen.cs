@@ -51,6 +51,13 @@ namespace Android.StandIn
             {
                 Tree(sb, act.ContentView, 1);
             }
+            var items = act?.OptionsMenu?.All().Where(i => i.Visible).ToList();
+            if (items?.Count > 0)
+            {
+                // The options menu, with the text an item's action view shows (a badge).
+                sb.AppendLine("  menu: " + string.Join(" | ", items.Select(i => i.Title
+                    + (i.ActionView == null ? "" : string.Concat(Visible(i.ActionView).OfType<Android.Widget.TextView>().Where(t => t.Text != "").Select(t => " (" + t.Text + ")"))))));
+            }
             foreach (var d in Device.Dialogs.OfType<Dialog>())
             {
                 sb.AppendLine("== dialog" + (d is AlertDialog ? "" : " " + d.GetType().Name) + ": " + DialogText(d));
