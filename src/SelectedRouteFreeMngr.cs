@@ -1,33 +1,52 @@
 using Android.Views;
 using Android.Widget;
 using CalvaTo.Fragments;
+using static CalvaTo.RoutesActivity;
 
 namespace CalvaTo
 {
     /// <summary>
-    /// The free delivery and the free pick-up on the route screen: parcels of the route's area
-    /// that no visit names are scanned in a wizard, on this route.
+    /// The free work of the route screen, outside the route's planned stops: free delivery (the
+    /// "Vapaa luenta" wizard), free pick-up and a free exception, each on the selected route.
     /// </summary>
     public class SelectedRouteFreeMngr
     {
-        private static SelectedRouteFreeMngr instance;
-
-        public static SelectedRouteFreeMngr Instance => instance ??= new SelectedRouteFreeMngr();
+        public static SelectedRouteFreeMngr Instance { get; } = new SelectedRouteFreeMngr();
 
         public void SetHandlers(View view)
         {
-            view.FindViewById<Button>(Resource.Id.buttonSelectedRouteFreeDelivery).Click += (s, e) =>
+            view.FindViewById<Button>(Resource.Id.buttonFreeDelivery).Click += (s, e) => OpenFreeDelivery();
+            view.FindViewById<Button>(Resource.Id.buttonFreePickup).Click += (s, e) => OpenFreePickup();
+            view.FindViewById<Button>(Resource.Id.buttonFreeException).Click += (s, e) => OpenFreeException();
+        }
+
+        private static void Show(AndroidX.Fragment.App.Fragment fragment, string tag)
+        {
+            RoutesFragment.Current.ShowFragment(fragment, tag);
+        }
+
+        public void OpenFreeDelivery()
+        {
+            var act = CurrentRoutesAct;
+            var phases = WizardFragment.GetWizardForFreeDeliveryPhases(act, true, ScannedPackageStatus.DeliveredPackage);
+            Show(new WizardFragment(act, WizardFragment.WizardMode.Route, "drop", phases, "Vapaa toimitus", "Vapaa luenta"), "WizardFragment");
+        }
+
+        public void OpenFreePickup()
+        {
+            var act = CurrentRoutesAct;
+            var phases = WizardFragment.GetWizardForFreePickupPhases(act, ScannedPackageStatus.DriverReturnPickup, true);
+            Show(new WizardFragment(act, WizardFragment.WizardMode.Route, "pick", phases, "Vapaa nouto", "Vapaa luenta"), "WizardFragment");
+        }
+
+        public void OpenFreeException()
+        {
+            var fragment = new FreeExceptionFragment
             {
-                var act = RoutesActivity.CurrentRoutesAct;
-                var phases = WizardFragment.GetWizardForFreeDeliveryPhases(act, onRoute: true);
-                RoutesFragment.Current.ShowFragment(new WizardFragment(act, WizardFragment.WizardMode.Route, "drop", phases, "Vapaa toimitus", "Vapaa luenta"), "WizardFragment");
+                OnRoute = true,
+                SelectedRouteIdent = SelectedRouteFragment.Current?.SelectedRoute?.RouteIdentity
             };
-            view.FindViewById<Button>(Resource.Id.buttonSelectedRouteFreePickup).Click += (s, e) =>
-            {
-                var act = RoutesActivity.CurrentRoutesAct;
-                var phases = WizardFragment.GetWizardForFreePickupPhases(act, RoutesActivity.ScannedPackageStatus.GroundLoading, onRoute: true);
-                RoutesFragment.Current.ShowFragment(new WizardFragment(act, WizardFragment.WizardMode.Route, "pick", phases, "Vapaa nouto", "Vapaa luenta"), "WizardFragment");
-            };
+            Show(fragment, "freeExceptionFragment");
         }
     }
 }
