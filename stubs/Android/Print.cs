@@ -186,10 +186,14 @@ namespace Android.Print
             }
             System.IO.File.WriteAllBytes(file, new byte[0]);
             var signal = new CancellationSignal();
+            // The print dialog covers the app while the job runs.
+            var covered = Device.CurrentActivity;
+            covered?.Cover();
             Action<string> failed = error =>
             {
                 Device.Emit("print failed: " + printJobName + ": " + error);
                 documentAdapter.OnFinish();
+                covered?.Uncover();
             };
             var written = new PrintDocumentAdapter.WriteResultCallback
             {
@@ -197,6 +201,7 @@ namespace Android.Print
                 {
                     Device.Emit("printed: " + file);
                     documentAdapter.OnFinish();
+                    covered?.Uncover();
                 },
                 Failed = failed
             };

@@ -343,7 +343,7 @@ namespace Backend
                 packageType = s.PackageType(p.PackageType),
                 expectedParcels = p.DeliveryPlaceId == null ? null : s.Parcels.Where(o => o.DeliveryPlaceId == p.DeliveryPlaceId)
                     .Select(o => new { parcelIdent = o.Ident, unitLoadIdent = o.UnitLoadIdent }),
-                suitableUnitLoads = s.UnitLoads.Where(u => u.IsActive && Suits(u, p)).Select(u => new
+                suitableUnitLoads = !s.UnitLoads.Any(u => u.IsActive && Suits(u, p)) ? null : s.UnitLoads.Where(u => u.IsActive && Suits(u, p)).Select(u => new
                 {
                     unitLoadIdent = u.Ident,
                     packageType = s.PackageType(u.PackageType),

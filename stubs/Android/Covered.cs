@@ -1,0 +1,65 @@
+// Stand-in for another screen over the app's activity, such as the system print dialog: the
+// activity and its fragments pause while it is open and resume when it closes, as on a device.
+using System.Linq;
+
+namespace Android.App
+{
+    public partial class Activity
+    {
+        internal void Cover()
+        {
+            if (IsResumed)
+            {
+                IsResumed = false;
+                OnPause();
+            }
+        }
+
+        internal void Uncover()
+        {
+            if (!IsResumed && !IsFinishing)
+            {
+                Resume();
+            }
+        }
+    }
+}
+
+namespace AndroidX.Fragment.App
+{
+    public partial class FragmentActivity
+    {
+        protected override void OnResume()
+        {
+            base.OnResume();
+            SupportFragmentManager.DispatchResume();
+        }
+
+        protected override void OnPause()
+        {
+            SupportFragmentManager.DispatchPause();
+            base.OnPause();
+        }
+    }
+
+    public partial class FragmentManager
+    {
+        internal void DispatchResume()
+        {
+            foreach (var f in added.Where(f => !f.IsResumed).ToList())
+            {
+                f.IsResumed = true;
+                f.OnResume();
+            }
+        }
+
+        internal void DispatchPause()
+        {
+            foreach (var f in added.Where(f => f.IsResumed).ToList())
+            {
+                f.IsResumed = false;
+                f.OnPause();
+            }
+        }
+    }
+}
