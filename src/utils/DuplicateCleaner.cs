@@ -32,13 +32,11 @@ namespace CalvaTo.utils
             return visitsAndPackages;
         }
 
-        /// <summary>
-        /// A parcel code twice in the list is kept once (the first).
-        /// </summary>
         public static List<JsonPlannedPackage> CleanDuplicates(List<JsonPlannedPackage> packages)
         {
             var seen = new HashSet<string>();
-            return packages?.Where(p => p.PackageIdentity == null || seen.Add(p.PackageIdentity)).ToList();
+            packages?.RemoveAll(p => p.PackageIdentity != null && !seen.Add(p.PackageIdentity));
+            return packages;
         }
     }
 }

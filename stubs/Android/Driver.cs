@@ -1,5 +1,6 @@
 // Stand-in for the parts of Android the driver side's own screens use: Html text, the key
-// listener of a dialog and the margins of a view.
+// listener of a dialog, the margins of a view, the HTTP requests the host waits for.
+using System;
 using System.Text.RegularExpressions;
 using Android.Views;
 
@@ -95,28 +96,6 @@ namespace Android.App
     }
 }
 
-namespace Android
-{
-    public partial class Resource
-    {
-        public partial class String
-        {
-            public const int Cancel = 17039360;
-            public const int Ok = 17039370;
-        }
-    }
-}
-
-namespace Android.StandIn
-{
-    public static partial class Res
-    {
-        /// <summary>The platform's own texts, in Finnish as on the device.</summary>
-        static string FrameworkString(int id) =>
-            id == Android.Resource.String.Ok ? "OK" : id == Android.Resource.String.Cancel ? "Peruuta" : "";
-    }
-}
-
 namespace Java.Lang
 {
     public partial class Object
@@ -150,22 +129,8 @@ namespace Android.App
 {
     public partial class Activity
     {
-        public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
-
         /// <summary>Every permission is granted here, so no reason is ever asked for.</summary>
         public bool ShouldShowRequestPermissionRationale(string permission) => false;
-    }
-}
-
-namespace AndroidX.AppCompat.App
-{
-    public partial class ActionBar
-    {
-        public void SetDisplayShowHomeEnabled(bool show)
-        {
-        }
-
-        public void SetTitle(int resId) => Title = Android.StandIn.Res.GetString(resId);
     }
 }
 
@@ -182,15 +147,6 @@ namespace Android.Views
     public partial class View
     {
         public bool HasOnClickListeners => Click != null || clickListener != null;
-    }
-
-    public partial class ViewGroup
-    {
-        public void AddView(View child, int index, LayoutParams lp)
-        {
-            child.LayoutParameters = lp;
-            AddView(child, index);
-        }
     }
 }
 
@@ -214,12 +170,54 @@ namespace Android.Widget
         {
         }
     }
+}
 
-    public partial class LinearLayout
+namespace Android.StandIn
+{
+    /// <summary>
+    /// The app's HTTP requests count as work in flight, so the host waits for their answers as it
+    /// waits for the main looper; requests started off the main thread are waited for too.
+    /// </summary>
+    public partial class HttpTracker : IObserver<System.Diagnostics.DiagnosticListener>, IObserver<System.Collections.Generic.KeyValuePair<string, object>>
     {
-        public new partial class LayoutParams
+        static readonly HttpTracker instance = new HttpTracker();
+        static bool installed;
+
+        public static void Install()
         {
-            public Android.Views.GravityFlags Gravity { get; set; }
+            if (!installed)
+            {
+                installed = true;
+                System.Diagnostics.DiagnosticListener.AllListeners.Subscribe(instance);
+            }
+        }
+
+        public void OnNext(System.Diagnostics.DiagnosticListener listener)
+        {
+            if (listener.Name == "HttpHandlerDiagnosticListener")
+            {
+                listener.Subscribe(this);
+            }
+        }
+
+        public void OnNext(System.Collections.Generic.KeyValuePair<string, object> e)
+        {
+            if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+            {
+                Device.OperationStarted();
+            }
+            else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+            {
+                Device.OperationCompleted();
+            }
+        }
+
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(Exception error)
+        {
         }
     }
 }
