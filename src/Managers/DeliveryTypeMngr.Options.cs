@@ -19,9 +19,9 @@ namespace CalvaTo.Managers
         }
 
         /// <summary>
-        /// One option a delivery method: choosing it sets the visit's method, takes the phase list
-        /// with or without the placement phase, asks for a signature when the method needs one,
-        /// and opens the page nextInd of the list.
+        /// One option a delivery method: choosing it sets the visit's method and takes the phase
+        /// list with or without the placement phase. A method that needs a signature not yet given
+        /// opens the signature screen and stays on the page; another opens the page nextInd.
         /// </summary>
         public List<(string Name, Action action, bool changeDrawable, int drawableId, (int Right, int Top, int Left, int Bottom))> GetDeliveryTypesAsOptions(
             VisitMngr visitMngr, (int, int, int, int) qr, int nextInd, DecisionPhase phase, Func<List<Phase>> withPlacement, Func<List<Phase>> withoutPlacement)
@@ -32,7 +32,9 @@ namespace CalvaTo.Managers
                 var phases = dt.needPlacement ? withPlacement() : withoutPlacement();
                 if (dt.needSignature && !visitMngr.SignatureGiven())
                 {
+                    WizardFragment.Current.Adapter.SetPhases(phases);
                     WizardFragment.Current.StartSignatureActivity(visitMngr);
+                    return;
                 }
                 visitMngr.SetPhases(phases, nextInd);
             }), true, Resource.Drawable.edittext_bg, qr)).ToList();

@@ -57,7 +57,8 @@ namespace AndroidX.Fragment.App
         public bool IsHidden { get; internal set; }
         public bool IsVisible => IsAdded && !IsHidden && View != null;
         public bool IsResumed { get; internal set; }
-        public bool IsDetached => !IsAdded;
+        // Only a detach (which no transaction here does) detaches; a replaced or removed fragment is not.
+        public bool IsDetached { get; internal set; }
         public bool IsRemoving { get; internal set; }
         public bool RetainInstance { get; set; }
         public bool HasOptionsMenu { get; set; }
