@@ -50,6 +50,22 @@ namespace Android.App
         public Android.Content.IDialogInterfaceOnKeyListener OnKeyListener { get; private set; }
 
         public void SetOnKeyListener(Android.Content.IDialogInterfaceOnKeyListener listener) => OnKeyListener = listener;
+
+        /// <summary>
+        /// The back key, down and up: the key listener first; unless it takes the key, a
+        /// cancelable dialog is cancelled.
+        /// </summary>
+        public void PressBack()
+        {
+            foreach (var action in new[] { KeyEventActions.Down, KeyEventActions.Up })
+            {
+                bool taken = OnKeyListener?.OnKey(this, Keycode.Back, new KeyEvent(action, Keycode.Back)) == true;
+                if (!taken && action == KeyEventActions.Up && Cancelable)
+                {
+                    Cancel();
+                }
+            }
+        }
     }
 }
 

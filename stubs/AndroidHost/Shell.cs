@@ -33,7 +33,17 @@ namespace AndroidHost
             commands["type"] = a => OnMain(() => ((TextView)Target(a[1])).Text = a.Length > 2 ? a[2] : "");
             commands["key"] = a => OnMain(() => ((TextView)Target(a[1])).PressEnter());
             commands["check"] = a => OnMain(() => Target(a[1]).PerformClick());
-            commands["back"] = a => OnMain(() => Device.CurrentActivity?.OnBackPressed());
+            commands["back"] = a => OnMain(() =>
+            {
+                // An open dialog takes the back key first, as on the device.
+                var dialog = Device.Dialogs.OfType<Dialog>().LastOrDefault();
+                if (dialog != null)
+                {
+                    dialog.PressBack();
+                    return;
+                }
+                Device.CurrentActivity?.OnBackPressed();
+            });
             commands["menu"] = a => OnMain(() => Menu(a[1]));
             commands["wait"] = a => Device.Advance((long)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000));
             commands["net"] = a => Device.NetworkOn = a[1] == "on";
