@@ -6,7 +6,7 @@ namespace CalvaTo
 {
     /// <summary>
     /// Hears RouteService's results while the routes screen is on: a visit not sent is told to the
-    /// driver, and an open route screen shows the route as stored.
+    /// driver.
     /// </summary>
     public class RouteReceiver : BroadcastReceiver
     {
@@ -23,11 +23,6 @@ namespace CalvaTo
             else
             {
                 Toast.MakeText(Act, $"Käyntiä {placeName} ei saatu lähetettyä. Se lähetetään uudelleen myöhemmin.", ToastLength.Long).Show();
-            }
-            var srf = SelectedRouteFragment.Current;
-            if (srf != null && srf.IsAdded && srf.SelectedRoute?.RouteIdentity == routeIdent)
-            {
-                srf.UpdateRoutePresentation();
             }
         }
     }

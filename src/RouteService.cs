@@ -51,34 +51,41 @@ namespace CalvaTo
 
         /// <summary>
         /// A visit of a route whose earlier visits wait among the failed ones counts as already
-        /// failed, so it waits too while the route's start is pending.
+        /// failed, so it waits too while the route's start is pending; such a visit is stored as
+        /// failed without a reply. The reply comes to VisitSent once the request is answered.
         /// </summary>
         private async void SendVisit(ServiceNofication n, int startId)
         {
-            bool sent = false;
             try
             {
                 bool alreadyFailed = n.FailedVisitsJson?.Any(f => f.RouteId == n.Route.RouteIdentity) == true;
-                Dictionary<string, object> result = null;
-                await RoutesManager.GetRoutesManager().SendRouteVisited(n.Visit, n.Route, r => result = r, alreadyFailed);
-                var problem = result == null ? null : JsonProblem.FromResultDictionary(result);
-                sent = result != null && (result.ContainsKey("success") || problem?.Type == "tag:zaldazo.fi,2017:BrarolixMobile/problem/route-access-sequence");
-                if (result != null && !sent)
-                {
-                    DatabaseManager.GetDatabaseManager().WriteFailedVisitToDatabase(new RealmFailedVisit()
-                    {
-                        ID = Guid.NewGuid().ToString(),
-                        Visit = JsonConvert.SerializeObject(n.Visit),
-                        Route = JsonConvert.SerializeObject(n.Route),
-                        RouteId = n.Route.RouteIdentity,
-                        VisitId = n.Visit.VisitId.Value
-                    });
-                    logger.Log(Level.DEBUG, "RouteService - SendVisit(): FailedVisit saved to database");
-                }
+                await RoutesManager.GetRoutesManager().SendRouteVisited(n.Visit, n.Route, result => VisitSent(n, result, startId), alreadyFailed);
             }
             catch (Exception ex)
             {
                 Utils.Log(ex, "RouteService - SendVisit()");
+            }
+        }
+
+        /// <summary>
+        /// A visit the backend did not take is stored as a failed visit; a route-access-sequence
+        /// problem counts as sent, as the next poll brings the route's state.
+        /// </summary>
+        private void VisitSent(ServiceNofication n, Dictionary<string, object> result, int startId)
+        {
+            var problem = JsonProblem.FromResultDictionary(result);
+            bool sent = result.ContainsKey("success") || problem?.Type == "tag:zaldazo.fi,2017:BrarolixMobile/problem/route-access-sequence";
+            if (!sent)
+            {
+                DatabaseManager.GetDatabaseManager().WriteFailedVisitToDatabase(new RealmFailedVisit()
+                {
+                    ID = Guid.NewGuid().ToString(),
+                    Visit = JsonConvert.SerializeObject(n.Visit),
+                    Route = JsonConvert.SerializeObject(n.Route),
+                    RouteId = n.Route.RouteIdentity,
+                    VisitId = n.Visit.VisitId.Value
+                });
+                logger.Log(Level.DEBUG, "RouteService - SendVisit(): FailedVisit saved to database");
             }
             var done = new Intent(BroadcastAction);
             done.PutExtra("routeIdent", n.Route.RouteIdentity);

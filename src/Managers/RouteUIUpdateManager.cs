@@ -1,7 +1,8 @@
 namespace CalvaTo.Managers
 {
     /// <summary>
-    /// Tells the open route screen that its route was stored anew.
+    /// Tells the open route screen that its route was stored anew: the screen takes the stored
+    /// route, its departed visits done.
     /// </summary>
     public class RouteUIUpdateManager
     {
@@ -14,7 +15,11 @@ namespace CalvaTo.Managers
             var srf = SelectedRouteFragment.Current;
             if (updated && route != null && srf != null && srf.IsAdded && srf.SelectedRoute?.RouteIdentity == route.RouteIdentity)
             {
-                srf.UpdateRoutePresentation();
+                Utils.GetActiveActivity().RunOnUiThread(() =>
+                {
+                    srf.SetSelectedRoute(route);
+                    srf.UpdateAdapter();
+                });
             }
         }
     }
