@@ -200,9 +200,9 @@ namespace CalvaTo.MLKit
 
             private class Result : Java.Lang.Object, IOnSuccessListener, IOnFailureListener
             {
-                private readonly System.Action<Java.Lang.Object> handler;
+                private readonly System.Action<object> handler;
 
-                public Result(System.Action<Java.Lang.Object> handler)
+                public Result(System.Action<object> handler)
                 {
                     this.handler = handler;
                 }
