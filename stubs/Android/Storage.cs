@@ -18,6 +18,7 @@ namespace Android.Util
     {
         static readonly object gate = new object();
 
+        public static int Debug(string tag, string msg) => Write("D", tag, msg);
         public static int Info(string tag, string msg) => Write("I", tag, msg);
         public static int Error(string tag, string msg) => Write("E", tag, msg);
 
