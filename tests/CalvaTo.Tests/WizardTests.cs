@@ -1,11 +1,290 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Backend;
 using CalvaTo.Managers;
 using Xunit;
 using static CalvaTo.UnitsScanFragment;
 
 namespace CalvaTo.Tests
 {
+    using Route = global::Backend.Route;
+
+    /// <summary>
+    /// A driver of the test's own with one route: a terminal where parcels A1, A2 (for the
+    /// customer) and T1 (for the last terminal) are loaded, the customer where A1 (signature) and
+    /// A2 are delivered, a pick-up of P1 and P2, and the last terminal where T1, P1 and P2 are
+    /// unloaded.
+    /// </summary>
+    public class DriverRoute
+    {
+        private readonly HostFixture host;
+        public readonly string Driver = "wiz" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        public readonly Route Route;
+        public readonly Dictionary<string, string> Codes = new Dictionary<string, string>();
+        /// <summary>
+        /// The visit ids (visit 1 to 4) are the route's own, as a backend's are.
+        /// </summary>
+        public readonly int Id0 = new Random().Next(100000, 900000) * 10;
+
+        public int Id(int visit) => Id0 + visit;
+
+        public DriverRoute(HostFixture host)
+        {
+            this.host = host;
+            string code() => "6414" + Guid.NewGuid().ToString("N").Substring(0, 7).Select(c => (char)('0' + c % 10)).Aggregate("", (a, c) => a + c);
+            foreach (var name in new[] { "A1", "A2", "T1", "P1", "P2" })
+            {
+                Codes[name] = code();
+            }
+            JsonObject Visit(int id, string place, bool terminal) => new JsonObject
+            {
+                ["visitId"] = id, ["placeId"] = terminal ? 7338 : 51658, ["placeName"] = place, ["isTerminal"] = terminal,
+                ["planArriveDT"] = "2023-11-06T10:30:00", ["planDepartDT"] = "2023-11-06T10:45:00", ["address"] = "TESTITIE 1",
+                ["postalCode"] = "30300", ["town"] = "FORSSA", ["info"] = ""
+            };
+            Route = new Route
+            {
+                Ident = "W" + Guid.NewGuid().ToString("N").Substring(0, 9),
+                Name = "Velho " + Driver,
+                PlanStartDT = "2023-11-06T10:30:00",
+                Driver = Driver,
+                Visits = new List<JsonObject> { Visit(Id(1), "LÄHTÖTERMINAALI", true), Visit(Id(2), "ASIAKAS YKSI", false), Visit(Id(3), "NOUTOPAIKKA", false), Visit(Id(4), "PÄÄTETERMINAALI", true) },
+                VisitPairs = new List<VisitPair>
+                {
+                    new VisitPair { PickVisitId = Id(1), DropVisitId = Id(2), Parcels = new List<string> { Codes["A1"], Codes["A2"] } },
+                    new VisitPair { PickVisitId = Id(1), DropVisitId = Id(4), Parcels = new List<string> { Codes["T1"] } },
+                    new VisitPair { PickVisitId = Id(3), DropVisitId = Id(4), Parcels = new List<string> { Codes["P1"], Codes["P2"] } }
+                }
+            };
+            lock (host.State)
+            {
+                host.State.Users.Add(new User { Ident = Driver, Password = "pw", IsDriver = true });
+                foreach (var c in Codes)
+                {
+                    host.State.Parcels.Add(new Parcel { Ident = c.Value, CargoName = "NEX", PackageType = "10", RequiresSignature = c.Key == "A1" });
+                }
+                host.State.Routes.Add(Route);
+            }
+        }
+
+        public string Do(string command)
+        {
+            var output = host.Shell.Do(command);
+            System.IO.File.AppendAllText("/tmp/wiztest-" + Driver + ".txt", "> " + command + "\n" + output);
+            return output;
+        }
+
+        public string Screen() => Do("screen");
+
+        public int RowIndex(string list, string text)
+        {
+            int row = -1;
+            bool inList = false;
+            foreach (var line in Screen().Split('\n'))
+            {
+                var t = line.Trim();
+                if (t.StartsWith(list + " RecyclerView"))
+                {
+                    inList = true;
+                }
+                else if (inList && t.StartsWith("#") && t.EndsWith(":"))
+                {
+                    row = int.Parse(t.Substring(1, t.Length - 2));
+                }
+                else if (inList && row >= 0 && t.Contains(text))
+                {
+                    return row;
+                }
+            }
+            throw new InvalidOperationException($"no row \"{text}\" in {list}");
+        }
+
+        /// <summary>
+        /// Logs in, opens the route and starts it.
+        /// </summary>
+        public void Start()
+        {
+            Do("net on");
+            Do("type login_username " + Driver);
+            Do("type login_password pw");
+            Do("tap login_button");
+            Do("wait 2");
+            Do($"tap routes_recyclerview#{RowIndex("routes_recyclerview", "Velho " + Driver)}");
+            Do("tap buttonSelectedRouteStart");
+            Do("tap \"Aloita\"");
+            Do("wait 2");
+        }
+
+        /// <summary>
+        /// Taps the visit's action button (the second one of a visit that loads and unloads).
+        /// </summary>
+        public string OpenVisit(string place, string button = "ListItemActionButton")
+        {
+            return Do($"tap selected_route_recyclerview#{RowIndex("selected_route_recyclerview", place)}/{button}") + Do("wait 1");
+        }
+
+        public string Scan(params string[] names)
+        {
+            return string.Concat(names.Select(n => Do("scan " + Codes[n])));
+        }
+
+        /// <summary>
+        /// The visit as the backend stored it, once a send has reached it.
+        /// </summary>
+        public JsonObject SentVisit(int visitId, string field = "departed")
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                lock (host.State)
+                {
+                    var v = Route.Visits.First(x => (int)x["visitId"] == Id(visitId));
+                    if (v[field] != null)
+                    {
+                        return (JsonObject)v.DeepClone();
+                    }
+                }
+                Do("wait 1");
+                Thread.Sleep(100);
+            }
+            lock (host.State)
+            {
+                System.IO.File.AppendAllText("/tmp/wiztest-" + Driver + ".txt", "STORED " + Route.Visits.First(x => (int)x["visitId"] == Id(visitId)).ToJsonString());
+            }
+            return null;
+        }
+
+        public static List<string> Idents(JsonNode packages) =>
+            (packages?.AsArray() ?? new JsonArray()).Select(p => (string)p["ident"] ?? (string)p["packageIdentity"]).ToList();
+
+        /// <summary>
+        /// Loads the first terminal's parcels and marks the load done.
+        /// </summary>
+        public void LoadAtTerminal()
+        {
+            OpenVisit("LÄHTÖTERMINAALI");
+            Do("tap buttonReScanning");
+            Scan("A1", "A2", "T1");
+            Do("tap btnBrarolixKorvaa");
+            Do("tap buttonLoadDone");
+            Do("tap \"Merkitse lastaus valmiiksi\"");
+            Do("wait 3");
+        }
+    }
+
+    /// <summary>
+    /// Jobs 6 to 9 and 11: loading at a pick-up with the wizard, at a terminal, delivering with a
+    /// delivery method and a signature, unloading at a terminal, from the login screen.
+    /// </summary>
+    [Collection("host")]
+    public class WizardJobTests
+    {
+        private readonly HostFixture host;
+        private readonly DriverRoute r;
+
+        public WizardJobTests(HostFixture host)
+        {
+            this.host = host;
+            host.Shell.Restart();
+            r = new DriverRoute(host);
+        }
+
+        [Fact]
+        public void PickUpIsLoadedThroughTheWizard()
+        {
+            r.Start();
+            Assert.Contains("title TextView \"Nouto: NOUTOPAIKKA (1/4)\"", r.OpenVisit("NOUTOPAIKKA") + r.Screen());
+            r.Do("tap \"Nouto onnistuu\"");
+            r.Do("tap buttonScanning");
+            r.Scan("P1", "P2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("swipe viewpager left");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Skannauksia: 2/2", r.Screen());
+            r.Do("tap buttonSummaryReady");
+            Assert.Contains("Merkitäänkö lastaus valmiiksi kohteessa", r.Screen());
+            r.Do("tap \"Merkitse lastaus valmiiksi\"");
+            var visit = r.SentVisit(3);
+            Assert.NotNull(visit);
+            Assert.Equal(new[] { r.Codes["P1"], r.Codes["P2"] }.OrderBy(c => c), DriverRoute.Idents(visit["planPkgs"]).OrderBy(c => c));
+            Assert.NotNull(visit["arrived"]);
+        }
+
+        [Fact]
+        public void TerminalStopIsLoadedInTheLoadScreen()
+        {
+            r.Start();
+            r.OpenVisit("LÄHTÖTERMINAALI");
+            Assert.Contains("tvScannSum TextView \"0/3\"", r.Screen());
+            r.Do("tap buttonReScanning");
+            r.Scan("A1", "A2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap buttonLoadDone");
+            Assert.Contains("on kesken, skannaamatta: " + r.Codes["T1"], r.Screen());
+            r.Do("tap \"Palaa skannaukseen\"");
+            r.Do("tap buttonReScanning");
+            r.Scan("T1");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap buttonLoadDone");
+            r.Do("tap \"Merkitse lastaus valmiiksi\"");
+            var visit = r.SentVisit(1);
+            Assert.NotNull(visit);
+            Assert.Equal(3, DriverRoute.Idents(visit["planPkgs"]).Count);
+        }
+
+        [Fact]
+        public void DeliveryIsMadeWithMethodAndSignature()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus onnistuu\"");
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1", "A2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("swipe viewpager left");
+            r.Do("swipe viewpager left");
+            Assert.Contains("activity: SignatureActivity", r.Do("tap \"Luovutettu vastaanottajalle\""));
+            r.Do("type sgt_ClarificationRow Maija Vastaanottaja");
+            Assert.Contains("dialog:", r.Do("tap btnOk"));
+            r.Do("tap \"OK\"");
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            Assert.Contains("finished: SignatureActivity", r.Do("tap btnOk") + r.Do("wait 2"));
+            r.Do("tap \"Seuraava\"");
+            Assert.Contains("Toimitustapa:\\nLuovutettu vastaanottajalle", r.Screen().Replace("\n", "\\n"));
+            Assert.Contains("Aloitetaanko purku kohteessa ASIAKAS YKSI", r.Do("tap btnReady"));
+            r.Do("tap \"Kyllä\"");
+            var visit = r.SentVisit(2);
+            Assert.NotNull(visit);
+            Assert.Equal("HAND", (string)visit["deliveryMethodIdent"]);
+            var ack = visit["customerAcknowledgements"].AsArray().Single();
+            Assert.Equal("Maija Vastaanottaja", (string)ack["signerName"]);
+            Assert.StartsWith("iVBOR", (string)ack["signature"]["base64"]);
+        }
+
+        [Fact]
+        public void UnscannedDeliveryIsRefused()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus onnistuu\"");
+            r.Do("swipe viewpager left");
+            r.Do("swipe viewpager left");
+            r.Do("tap \"Jätetty sovittuun paikkaan\"");
+            r.Do("tap \"Pihalle\"");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Scannauksia/poikkeamia puuttuu: 2", r.Screen());
+            r.Do("tap btnReady");
+            Assert.Contains("2 kollia skannaamatta", r.Screen());
+            r.Do("tap \"Skannaa\"");
+            Assert.Contains("Toimitus: ASIAKAS YKSI (2/", r.Screen());
+            Assert.Null(r.SentVisit(2));
+        }
+    }
+
     /// <summary>
     /// The scan need rules the wizard and the load and unload screens rest on (RouteScanNeed).
     /// </summary>
