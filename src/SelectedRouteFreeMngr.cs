@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Android.Views;
 using Android.Widget;
 using CalvaTo.Fragments;
@@ -41,6 +42,7 @@ namespace CalvaTo
 
         public void OpenFreeException()
         {
+            FreeExceptionFragment.SignList = new List<(string, string, string, string)>();
             var fragment = new FreeExceptionFragment
             {
                 OnRoute = true,

@@ -166,7 +166,7 @@ public class FreeExceptionFragment : ExceptionFragmentBase, IScannResultUser, IE
         View view = inflater.Inflate(Resource.Layout.fragment_free_exception, container, false);
         InitScanning();
 
-        Spinner exceptSpinner = view.FindViewById<Spinner>(Resource.Id.exceptionsSpinner);
+        Spinner exceptSpinner = view.FindViewById<Spinner>(Resource.Id.spinnerExceptions);
         // This is a second handler on the same spinner. It drives the visibility of the terminal
         // picker and the delivery place button.
         exceptSpinner.ItemSelected += ExceptionsSpinner_ItemSelected2;

@@ -265,6 +265,35 @@ namespace CalvaTo.Tests
         }
 
         [Fact]
+        public void TerminalStopIsUnloaded()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("NOUTOPAIKKA");
+            r.Do("tap \"Nouto onnistuu\"");
+            r.Do("tap buttonScanning");
+            r.Scan("P1", "P2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("swipe viewpager left");
+            r.Do("swipe viewpager left");
+            r.Do("tap buttonSummaryReady");
+            r.Do("tap \"Merkitse lastaus valmiiksi\"");
+            r.Do("wait 3");
+            r.OpenVisit("PÄÄTETERMINAALI");
+            Assert.Contains("unload_scanned_text_view TextView \"0/3\"", r.Screen());
+            r.Do("tap buttonScan");
+            r.Scan("T1", "P1", "P2");
+            r.Do("tap btnBrarolixKorvaa");
+            Assert.Contains("Aloitetaanko purku kohteessa PÄÄTETERMINAALI", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"Kyllä\"");
+            var visit = r.SentVisit(4);
+            Assert.NotNull(visit);
+            var pkgs = visit["planPkgs"].AsArray();
+            Assert.Equal(new[] { r.Codes["T1"], r.Codes["P1"], r.Codes["P2"] }.OrderBy(c => c), DriverRoute.Idents(pkgs).OrderBy(c => c));
+            Assert.All(pkgs, p => Assert.Equal("drop", (string)p["task"]));
+        }
+
+        [Fact]
         public void UnscannedDeliveryIsRefused()
         {
             r.Start();

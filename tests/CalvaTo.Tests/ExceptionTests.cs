@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+
+namespace CalvaTo.Tests
+{
+    /// <summary>
+    /// Jobs 10, the free wizards of 12, and 25: visit and parcel exceptions, free delivery and
+    /// pick-up with exceptions, free exceptions, from the login screen.
+    /// </summary>
+    [Collection("host")]
+    public class ExceptionJobTests
+    {
+        private readonly HostFixture host;
+        private readonly DriverRoute r;
+
+        public ExceptionJobTests(HostFixture host)
+        {
+            this.host = host;
+            host.Shell.Restart();
+            r = new DriverRoute(host);
+        }
+
+        private JsonObject SentException(string code)
+        {
+            for (int i = 0; i < 30; i++)
+            {
+                lock (host.State)
+                {
+                    var e = host.State.SentExceptions.LastOrDefault(x => (string)x["user"] == r.Driver && (string)x["code"] == code);
+                    if (e != null)
+                    {
+                        return (JsonObject)e.DeepClone();
+                    }
+                }
+                r.Do("wait 1");
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        [Fact]
+        public void FreeExceptionIsSentWithCodesAndTerminal()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("type editTextBarcode " + r.Codes["A1"] + ", " + r.Codes["A2"]);
+            r.Do("select spinnerExceptions 3");
+            Assert.Contains("spinnerTerminals Spinner \"Valitse terminaali\"", r.Screen());
+            Assert.Contains("dialog: Valitse terminaali.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            Thread.Sleep(1600);
+            r.Do("select spinnerTerminals 1");
+            var output = r.Do("tap buttonDoneLoading") + r.Do("wait 2");
+            Assert.Contains("toast: Tiedot lähetettiin", output);
+            Assert.Contains("dialog: Siirrä lähetys oikean terminaalin lähtevään kuormaan.", output);
+            var sent = SentException("E05");
+            Assert.Equal(7338, (int)sent["terminalPlaceId"]);
+            Assert.Equal(new[] { r.Codes["A1"], r.Codes["A2"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(r.Route.Ident, (string)sent["routeIdent"]);
+        }
+
+        [Fact]
+        public void FreeExceptionIsSignedForItsCodes()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("type editTextBarcode " + r.Codes["A1"]);
+            r.Do("select spinnerExceptions 2");
+            Assert.Contains("dialog: Tarvitaan allekirjoitus.", r.Do("tap buttonDoneLoading"));
+            Assert.Contains("activity: SignatureActivity", r.Do("tap \"OK\""));
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            r.Do("type sgt_ClarificationRow Veli Vastaanottaja");
+            r.Do("tap btnOk");
+            r.Do("wait 2");
+            Thread.Sleep(1600);
+            Assert.Contains("toast: Tiedot lähetettiin", r.Do("tap buttonDoneLoading") + r.Do("wait 2"));
+            var sent = SentException("E04");
+            var sig = sent["signatures"].AsArray().Single();
+            Assert.Equal(r.Codes["A1"], (string)sig["packageIdent"]);
+            Assert.Equal("Veli Vastaanottaja", (string)sig["signerName"]);
+            Assert.StartsWith("iVBOR", (string)sig["signature"]["base64"]);
+        }
+
+        [Fact]
+        public void IncompleteFreeExceptionIsRefused()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            Assert.Contains("dialog: Syötä kollikoodi.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            Thread.Sleep(1600);
+            r.Do("type editTextBarcode " + r.Codes["A1"]);
+            Assert.Contains("dialog: Valitse poikkeama.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            Thread.Sleep(1600);
+            r.Do("type editTextBarcode 123");
+            r.Do("select spinnerExceptions 1");
+            Assert.Contains("dialog: Kollikoodi \"123\" on virheellinen.", r.Do("tap buttonDoneLoading"));
+            lock (host.State)
+            {
+                Assert.DoesNotContain(host.State.SentExceptions, x => (string)x["user"] == r.Driver);
+            }
+        }
+    }
+}
