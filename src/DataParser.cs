@@ -70,7 +70,7 @@ namespace CalvaTo
                 DBGuidId = re.ID,
                 Code = re.Code,
                 Info = re.Info,
-                NextAttemptDate = re.NextDelivDate,
+                NextAttemptDate = re.NextAttemptDate ?? re.NextDelivDate,
                 CargoName = re.CargoName,
                 Task = re.Task,
                 PackageIdent = re.PackageIdent,

@@ -1094,6 +1094,7 @@ namespace CalvaTo
                             exNew = true;
                         }
                         Utils.PropertyCopyNOC(je, ref re, new List<string>() { "DBGuidId" });
+                        if (je.Images?.FirstOrDefault()?.ImageUri != null) re.ExImageUrl = je.Images[0].ImageUri;
 
                         // When the stored exception has an image URL, that URL replaces the JSON
                         // images.

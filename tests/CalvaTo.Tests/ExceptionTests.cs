@@ -108,5 +108,90 @@ namespace CalvaTo.Tests
                 Assert.DoesNotContain(host.State.SentExceptions, x => (string)x["user"] == r.Driver);
             }
         }
+
+        [Fact]
+        public void FailedDeliveryIsSentWithReasonAndNextDate()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus ei onnistu\"");
+            r.Do("wait 1");
+            // A reason that needs a photo, which a visit's failure can't take, is refused.
+            r.Do("select spExceptions 1");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Poikkeama vaatii kuvanoton", r.Screen());
+            Assert.Contains("dialog: Poikkeama vaatii kuvanoton", r.Do("tap btnReady"));
+            r.Do("tap \"OK\"");
+            r.Do("swipe viewpager right");
+            r.Do("select spExceptions 2");
+            r.Do("tap etNextDeliveryPicker");
+            var next = DateTime.Now.AddDays(2);
+            r.Do("pick " + next.ToString("yyyy-MM-dd"));
+            Assert.Contains("etNextDeliveryPicker EditText \"" + next.ToString("dd.MM.yyyy") + "\"", r.Screen());
+            r.Do("type etExceptAdditionalInfo Ei ketään kotona");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Seuraava toimitusyritys: " + next.ToString("dd.MM.yyyy"), r.Screen());
+            Thread.Sleep(1600);
+            Assert.Contains("Aloitetaanko purku kohteessa ASIAKAS YKSI", r.Do("tap btnReady"));
+            r.Do("tap \"Kyllä\"");
+            var visit = r.SentVisit(2);
+            Assert.NotNull(visit);
+            var ex = visit["exceptions"].AsArray().Single(e => (string)e["packageIdent"] == null);
+            Assert.Equal("2030", (string)ex["code"]);
+            Assert.Equal(next.ToString("yyyy-MM-dd"), (string)ex["nextAttemptDate"]);
+            Assert.Equal("Ei ketään kotona", (string)ex["info"]);
+        }
+
+        [Fact]
+        public void ParcelExceptionWithPhotoIsSentWithTheStop()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus onnistuu\"");
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("swipe viewpager left");
+            r.Do($"tap recyclerViewPackages#{r.RowIndex("recyclerViewPackages", r.Codes["A2"])}/ItemTxt");
+            Assert.Contains("packageInfoTitle TextView \"" + r.Codes["A2"] + "\"", r.Screen());
+            r.Do("select spinnerExceptions 1");
+            r.Do("type textViewDetails Kulma murtunut");
+            Assert.Contains("dialog: Ota valokuva kollista.", r.Do("tap buttonDoneLoading"));
+            Assert.Contains("intent: android.media.action.IMAGE_CAPTURE", r.Do("tap \"OK\""));
+            Assert.Contains("toast: Kuva lisätty", r.Do("photo " + Photo()));
+            Thread.Sleep(1600);
+            Assert.Contains("toast: Poikkeama tallennettu", r.Do("tap buttonDoneLoading") + r.Do("wait 1"));
+            r.Do("tap buttonExcepReady");
+            r.Do("tap \"Jätetty sovittuun paikkaan\"");
+            r.Do("tap \"Ulko-ovelle\"");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Poikkeamia: 1", r.Screen());
+            r.Do("tap btnReady");
+            r.Do("tap \"Kyllä\"");
+            var visit = r.SentVisit(2);
+            Assert.NotNull(visit);
+            Assert.Equal("LEFT", (string)visit["deliveryMethodIdent"]);
+            Assert.Equal("DOOR", (string)visit["deliveryPlacementIdent"]);
+            var ex = visit["exceptions"].AsArray().Single();
+            Assert.Equal(r.Codes["A2"], (string)ex["packageIdent"]);
+            Assert.Equal("E02", (string)ex["code"]);
+            var uri = (string)ex["images"][0]["imageUri"];
+            lock (host.State)
+            {
+                Assert.Equal("image/jpeg", (string)host.State.Files[uri]["contentType"]);
+            }
+        }
+
+        private static string Photo()
+        {
+            var file = System.IO.Path.Combine(Android.StandIn.Device.DataDir, "kollikuva.png");
+            using (var f = System.IO.File.Create(file))
+            {
+                Android.Graphics.Bitmap.CreateBitmap(40, 30, Android.Graphics.Bitmap.Config.Argb8888).Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, f);
+            }
+            return file;
+        }
     }
 }
