@@ -184,6 +184,88 @@ namespace CalvaTo.Tests
             }
         }
 
+        private List<global::Backend.StatusEvent> Statuses(string name)
+        {
+            lock (host.State)
+            {
+                return host.State.Statuses.Where(st => st.Ident == r.Codes[name] && st.User == r.Driver).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Adds an exception of the first type offered (a damaged parcel) with a text and a photo
+        /// for the scanned code picked from the list.
+        /// </summary>
+        private void AddDamageException(int row)
+        {
+            r.Do("tap btn2");
+            r.Do("wait 1");
+            r.Do("tap buttonSelectBarcodes");
+            r.Do($"tap recyclerView#{row}/itemTxt");
+            r.Do("tap ready");
+            r.Do("select spinnerExceptions 1");
+            r.Do("type editTextAdditionalInfo Pahvi revennyt");
+            Assert.Contains("dialog: Ota valokuva kollista.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            r.Do("photo " + Photo());
+            Thread.Sleep(1600);
+            r.Do("tap buttonDoneLoading");
+            r.Do("wait 1");
+            Assert.Contains("textViewStartDate TextView \"Lähetys vaurioitunut\"", r.Screen());
+        }
+
+        [Fact]
+        public void FreeDeliveryIsSentWithAnException()
+        {
+            r.Start();
+            r.Do("tap buttonFreeDelivery");
+            r.Do("wait 1");
+            Assert.Contains("title TextView \"Vapaa toimitus (1/5)\"", r.Screen());
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1", "A2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
+            r.Do("wait 2");
+            r.Do("swipe viewpager left");
+            AddDamageException(1);
+            r.Do("tap \"Seuraava\"");
+            r.Do("tap \"Jätetty sovittuun paikkaan\"");
+            r.Do("tap \"Pihalle\"");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Poikkeamia: 1", r.Screen());
+            Assert.Contains("dialog: Tiedot lähetettiin.", r.Do("tap buttonReady") + r.Do("wait 2"));
+            var sent = SentException("E02");
+            Assert.Equal(new[] { r.Codes["A2"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Single(sent["images"].AsArray());
+            foreach (var name in new[] { "A1", "A2" })
+            {
+                var status = Statuses(name).Single();
+                Assert.Equal(392, status.Status);
+                Assert.Equal("LEFT", status.DeliveryMethodIdent);
+                Assert.Equal("YARD", status.DeliveryPlacementIdent);
+            }
+        }
+
+        [Fact]
+        public void FreePickUpIsSentWithAnException()
+        {
+            r.Start();
+            Assert.Contains("Lue kollilappu", r.Do("tap buttonFreePickup") + r.Do("wait 1") + r.Screen());
+            r.Scan("P1", "P2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
+            r.Do("wait 2");
+            r.Do("swipe viewpager left");
+            AddDamageException(0);
+            r.Do("tap \"Seuraava\"");
+            Assert.Contains("Poikkeamia: 1", r.Screen());
+            Assert.Contains("dialog: Tiedot lähetettiin.", r.Do("tap buttonReady") + r.Do("wait 2"));
+            var sent = SentException("E02");
+            Assert.Equal(new[] { r.Codes["P1"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(596, Statuses("P1").Single().Status);
+            Assert.Equal(596, Statuses("P2").Single().Status);
+        }
+
         private static string Photo()
         {
             var file = System.IO.Path.Combine(Android.StandIn.Device.DataDir, "kollikuva.png");
