@@ -219,6 +219,11 @@ namespace Android.App
                 OnStop();
                 OnDestroy();
                 IsDestroyed = true;
+                // The activity's dialogs go with its window.
+                foreach (var d in Device.Dialogs.OfType<Dialog>().Where(d => d.Context == this).ToList())
+                {
+                    d.Dismiss();
+                }
                 Device.Activities.Remove(this);
                 Device.Emit("finished: " + GetType().Name);
                 if (caller != null && requestCode >= 0)

@@ -35,14 +35,15 @@ namespace AndroidHost
             commands["check"] = a => OnMain(() => Target(a[1]).PerformClick());
             commands["back"] = a => OnMain(() =>
             {
-                // An open dialog takes the back key first, as on the device.
-                var dialog = Device.Dialogs.OfType<Dialog>().LastOrDefault();
+                // An open dialog of the activity on top takes the back key first, as on the device.
+                var act = Device.CurrentActivity;
+                var dialog = Device.Dialogs.OfType<Dialog>().LastOrDefault(d => d.Context == act || !(d.Context is Activity));
                 if (dialog != null)
                 {
                     dialog.PressBack();
                     return;
                 }
-                Device.CurrentActivity?.OnBackPressed();
+                act?.OnBackPressed();
             });
             commands["menu"] = a => OnMain(() => Menu(a[1]));
             commands["wait"] = a => Device.Advance((long)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000));
