@@ -1344,9 +1344,10 @@ namespace CalvaTo {
                 else if (pollResult.ContainsKey("error"))
                 {
                     var err = (JsonProblem)pollResult["error"];
-                    // A timed-out session logs in again with the saved user; the next poll goes through.
-                    if (err.Status == 401 && await ReLoginManager.ReloginHandler())
+                    // A timed-out session logs in again with the saved user, or asks the user to.
+                    if (err.Status == 401)
                     {
+                        await ReLoginManager.ReloginHandler();
                         return;
                     }
                     Log(Level.ERROR, $"RoutesActivity - Poll failed: {err.Status.ToString()} {err.Title}");

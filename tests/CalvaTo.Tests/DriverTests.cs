@@ -358,6 +358,28 @@ namespace CalvaTo.Tests
             }
             Assert.Contains("\"Istuntoreitti\"", Screen());
         }
+
+        [Fact]
+        public void ReloginWithANewPasswordReturnsToTheRoutes()
+        {
+            AddRoute("Salasanareitti");
+            Login();
+            lock (host.State)
+            {
+                host.State.Users.First(u => u.Ident == driver).Password = "uusi";
+                foreach (var token in host.State.Sessions.Where(s => s.Value == driver).Select(s => s.Key).ToList())
+                {
+                    host.State.Sessions.Remove(token);
+                }
+            }
+            Assert.Contains("dialog: Istunto vanheni / Istunto on vanhentunut. Kirjaudu uudelleen.", host.Shell.Do("wait 121"));
+            Assert.Contains("activity: MainActivity", host.Shell.Do("tap \"Kirjaudu\""));
+            host.Shell.Do("type login_password uusi");
+            var output = host.Shell.Do("tap login_button");
+            Assert.Contains("finished: MainActivity", output);
+            Assert.DoesNotContain("activity: RoutesActivity", output);
+            Assert.Contains("\"Salasanareitti\"", Screen());
+        }
     }
 
     /// <summary>
