@@ -37,6 +37,7 @@ namespace CalvaTo.Fragments
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            Dialog?.SetTitle("Ilmoita tuntematon kolli");
             var view = inflater.Inflate(Resource.Layout.report_fragment, container, false);
             view.FindViewById<TextView>(Resource.Id.txtReportBarcode).Text = "Tuntematon kolli: " + barcode;
             view.FindViewById<ImageView>(Resource.Id.imgReport).SetImageBitmap(image);

@@ -88,7 +88,13 @@ namespace Android.Views
         IOnClickListener clickListener;
         IOnLongClickListener longClickListener;
 
-        public void SetOnClickListener(IOnClickListener l) => clickListener = l;
+        /// <summary>The view has one click listener, which the Click event also sets: setting one
+        /// drops the handlers added to Click before.</summary>
+        public void SetOnClickListener(IOnClickListener l)
+        {
+            clickListener = l;
+            Click = null;
+        }
         public void SetOnLongClickListener(IOnLongClickListener l) => longClickListener = l;
 
         public virtual bool PerformClick()

@@ -262,6 +262,7 @@ namespace Backend
                     HasSignature = ack?.Signature != null,
                     ImageCount = pkg.Images?.Count ?? 0
                 });
+                Console.WriteLine($"  status {r.Status} stored for {ident}" + (r.RequestSenderIsFreeScan == true ? ", free scan" : "") + (ack != null ? ", signed by " + ack.SignerName : "") + ((pkg.Images?.Count ?? 0) > 0 ? ", with a photo" : ""));
             }
         }
 
