@@ -9,7 +9,7 @@ using CalvaTo.JsonModels;
 using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;
-using static BackendManager;
+using static CalvaTo.BackendManager;
 
 namespace CalvaTo.Managers
 {

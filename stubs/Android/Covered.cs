@@ -1,5 +1,6 @@
 // Stand-in for another screen over the app's activity, such as the system print dialog: the
 // activity and its fragments pause while it is open and resume when it closes, as on a device.
+// A destroyed activity destroys its fragments too.
 using System.Linq;
 
 namespace Android.App
@@ -50,6 +51,15 @@ namespace AndroidX.Fragment.App
             {
                 f.IsResumed = true;
                 f.OnResume();
+            }
+        }
+
+        /// <summary>The activity goes: so do its fragments.</summary>
+        internal void DispatchDestroy()
+        {
+            foreach (var f in Enumerable.Reverse(added.ToList()))
+            {
+                Remove(f);
             }
         }
 

@@ -31,6 +31,7 @@ namespace AndroidX.Fragment.App
 
         protected override void OnDestroy()
         {
+            SupportFragmentManager.DispatchDestroy();
             base.OnDestroy();
         }
     }

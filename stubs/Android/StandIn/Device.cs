@@ -146,8 +146,12 @@ namespace Android.StandIn
             {
                 while (Environment.TickCount64 < end)
                 {
-                    bool pending = queue.Any(q => q.due <= Now) || Volatile.Read(ref busy) > 0;
-                    if (!pending && Environment.TickCount64 - lastPost >= quietMs)
+                    bool due = queue.Any(q => q.due <= Now);
+                    bool pending = due || Volatile.Read(ref busy) > 0;
+                    long quiet = Environment.TickCount64 - lastPost;
+                    // A handler that awaits the user's answer to an open dialog stays busy; after a
+                    // quiet second the app is taken to wait on the user.
+                    if ((!pending && quiet >= quietMs) || (!due && Dialogs.Count > 0 && quiet >= 1000))
                     {
                         return;
                     }
