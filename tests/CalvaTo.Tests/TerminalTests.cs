@@ -316,5 +316,24 @@ namespace CalvaTo.Tests
             var r = Suggest(7338, "LPKY00000001");
             Assert.Equal((false, false, true, false, false), r);
         }
+        [Fact]
+        public void ALabelBarcodeReadsBackAsTheUnitLoadCode()
+        {
+            var bitmap = BarcodeGenerator.GenerateBarcode("LPKY00000003", 400, 100);
+            var rgb = new byte[bitmap.Width * bitmap.Height * 3];
+            for (int y = 0; y < bitmap.Height; y++)
+            {
+                for (int x = 0; x < bitmap.Width; x++)
+                {
+                    byte v = (byte)(bitmap.GetPixel(x, y) & 0xff);
+                    int i = (y * bitmap.Width + x) * 3;
+                    rgb[i] = rgb[i + 1] = rgb[i + 2] = v;
+                }
+            }
+            var source = new ZXing.RGBLuminanceSource(rgb, bitmap.Width, bitmap.Height, ZXing.RGBLuminanceSource.BitmapFormat.RGB24);
+            var result = new ZXing.MultiFormatReader().decode(new ZXing.BinaryBitmap(new ZXing.Common.HybridBinarizer(source)));
+            Assert.Equal("LPKY00000003", result.Text);
+            Assert.Equal(ZXing.BarcodeFormat.CODE_128, result.BarcodeFormat);
+        }
     }
 }
