@@ -10,11 +10,9 @@ using Android.Widget;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
-using Google.Android.Material.Dialog;
 using CalvaTo.Fragments;
 using CalvaTo.utils;
 using static Android.Views.View;
-using static CalvaTo.SubExceptionForm;
 
 namespace CalvaTo;
 
@@ -478,7 +476,7 @@ public class ProductGroupRecyclerAdapter : RecyclerView.Adapter, IPkgAdapter
         // looked up by that identity. Unit-load rows pass null.
         var singlePackage = rItem.Value == null || rItem.Value.Count == 0 ? mPackages.FirstOrDefault(p => p.PackageIdentity == rItem.Key) : null;
 
-        holder.SetContent(rItem, mAct, singlePackage: singlePackage);
+        holder.SetContent(rItem, mAct, jpkg: singlePackage);
     }
 
     public override int ItemCount =>

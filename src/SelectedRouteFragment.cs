@@ -16,9 +16,6 @@ using System.Timers;
 using CalvaTo.Fragments;
 using CalvaTo.Managers;
 using CalvaTo.utils;
-using CalvaTo.barcode;
-using CalvaTo.dialog;
-using CalvaTo.dialog.customlayout;
 
 namespace CalvaTo
 {
@@ -1040,7 +1037,7 @@ namespace CalvaTo
         {
             WizardFragment wizardFragment = new WizardFragment(Activity, WizardFragment.WizardMode.Route, "pick",
                                                                 WizardFragment.GetWizardLoadPhases(Activity, visit, SelectedRoute, dropVisitsAndPackages, Presentation, ulMode, actEv),
-                                                                title: $"Nouto: {visit.PlaceName}");
+                                                                titleStr: $"Nouto: {visit.PlaceName}");
             wizardFragment.WizardVisit = visit;
             ((RoutesFragment)FragmentManager.FindFragmentByTag("routesFragment")).ShowFragment(wizardFragment, "WizardFragment");
         }
@@ -1052,7 +1049,7 @@ namespace CalvaTo
         {
             WizardFragment wizardFragment = new WizardFragment(Activity, WizardFragment.WizardMode.Route, "drop",
                                                                WizardFragment.GetWizardDeliveryPhases(Activity, visit, SelectedRoute, dropVisitPackages, Presentation, ulMode, actEv),
-                                                                title: $"Toimitus: {visit.PlaceName}");
+                                                                titleStr: $"Toimitus: {visit.PlaceName}");
             wizardFragment.WizardVisit = visit;
             ((RoutesFragment)FragmentManager.FindFragmentByTag("routesFragment")).ShowFragment(wizardFragment, "WizardFragment");
         }

@@ -1,6 +1,5 @@
 using Android.Views;
 using AndroidX.RecyclerView.Widget;
-using Google.Android.Material.Checkbox;
 using CalvaTo.Managers;
 using CalvaTo.utils;
 
@@ -9,7 +8,6 @@ namespace CalvaTo
 	 using System;
  using System.Collections.Generic;
  using System.Linq;
- using UnitsScanFragment = UnitsScanFragment;
 
  /// <summary>
  /// Shows one row per (cargo name, unplanned) group. One extra trailing row for delivery units

@@ -6,34 +6,37 @@ using AndroidX.RecyclerView.Widget;
 namespace CalvaTo.Adapters
 {
     /// <summary>
-    /// A list adapter made of two functions: one makes a row's view holder, the other binds an item
-    /// to it. Items is the caller's list, so its changes show after NotifyDataSetChanged.
+    /// A list adapter over Items whose rows the caller makes and binds.
     /// </summary>
-    public class GenericAdapter<TItem, TViewHolder> : RecyclerView.Adapter
-        where TViewHolder : RecyclerView.ViewHolder
+    public class GenericAdapter<TItem, TVH> : RecyclerView.Adapter where TVH : RecyclerView.ViewHolder
     {
-        private readonly Action<TViewHolder, TItem> bind;
-        private readonly Func<ViewGroup, int, TViewHolder> create;
+        private readonly Action<TVH, TItem> onBindViewHolder;
+        private readonly Func<ViewGroup, int, TVH> onCreateViewHolder;
+
+        public GenericAdapter(IList<TItem> items, Action<TVH, TItem> onBindViewHolder, Func<ViewGroup, int, TVH> onCreateViewHolder)
+        {
+            Items = items ?? new List<TItem>();
+            this.onBindViewHolder = onBindViewHolder;
+            this.onCreateViewHolder = onCreateViewHolder;
+        }
 
         public IList<TItem> Items { get; set; }
 
-        public GenericAdapter(IList<TItem> items, Action<TViewHolder, TItem> bind, Func<ViewGroup, int, TViewHolder> create)
+        public void SetItems(IList<TItem> items)
         {
             Items = items;
-            this.bind = bind;
-            this.create = create;
         }
 
-        public override int ItemCount => Items == null ? 0 : Items.Count;
+        public override int ItemCount => Items?.Count ?? 0;
 
         public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
-            return create(parent, viewType);
+            return onCreateViewHolder(parent, viewType);
         }
 
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
-            bind((TViewHolder)holder, Items[position]);
+            onBindViewHolder((TVH)holder, Items[position]);
         }
     }
 }

@@ -8,14 +8,11 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.ViewPager.Widget;
-using CalvaTo.Activities;
 using CalvaTo.Adapters;
 using CalvaTo.DataModels;
 using CalvaTo.Managers;
 using CalvaTo.NLog;
 using CalvaTo.utils;
-using CalvaTo.Visitor.Interfaces;
-using static BackendManager;
 
 namespace CalvaTo.Fragments
 {
@@ -93,14 +90,14 @@ namespace CalvaTo.Fragments
 							this.FreeDelivScanPhase.UpdateUIComponents();
 						});
 						List<string> barcodes = [Pkg.PackageIdentity];
-						barcodeReporting.ReportUnknownPkgs(barcodes: [Pkg.PackageIdentity], scene: 2, afterSendingHndl: () =>
+						barcodeReporting.ReportUnknownPkgs(barcodes: [Pkg.PackageIdentity], requestCode: 2, afterAction: () =>
 						{
 							RoutesActivity.CurrentRoutesAct.doingReportHandling = false;
-							AndroidX.Fragment.App.Fragment prevFragment = RoutesActivity.CurrentRoutesAct.SupportFragmentManager.FindFragmentByTag(TAG: "questionFragment");
+							AndroidX.Fragment.App.Fragment prevFragment = RoutesActivity.CurrentRoutesAct.SupportFragmentManager.FindFragmentByTag(tag: "questionFragment");
 
 							if (prevFragment != null)
 								((QuestionFragment)prevFragment).Dismiss();
-						}, returnBackHndl: (barCodes) => RoutesActivity.CurrentRoutesAct.BackButtonHandling(string.Join(", ", barcodes.ToArray())), true);
+						}, backBtnFunc: (barCodes) => RoutesActivity.CurrentRoutesAct.BackButtonHandling(string.Join(", ", barcodes.ToArray())), true);
 					}
 					else
 					{
@@ -151,7 +148,7 @@ namespace CalvaTo.Fragments
 						try
 						{
 							(BarcodeInfo barcodeInfo, string planOrderIdStr, ResponseModelPackageStatus.JsonPackagePlanOrderInfo pkgInfo) = BarcodeInfoMngr.OrderInfo2BarcodeInfo(this.Pkg.FetchedInfo);
-							BarcodeInfoMngr.Instance.ShowData(Pkg.PackageIdentity, barcodeInfo, RoutesActivity.CurrentRoutesAct, () => { }, () => { }, scanning: false, Pkg.FetchedInfo, barcodeOutboundInformer:true);
+							BarcodeInfoMngr.Instance.ShowData(Pkg.PackageIdentity, barcodeInfo, RoutesActivity.CurrentRoutesAct, () => { }, () => { }, editable: false, Pkg.FetchedInfo, hideCntrlButtons:true);
 						}
 						catch(Exception ex)
 						{
@@ -242,15 +239,15 @@ namespace CalvaTo.Fragments
 							Managers.BarcodeInfoMngr.Instance.FetchUnitLoadInfo(item, (res)=>
 							{
 								ulFetchCount++;
-								if (res.Succeeded)
+								if (res.ok)
 								{
-									ul.ULFetchedInfo = res.Data;
+									ul.ULFetchedInfo = res.akl;
 									ul.InfoFetched = true;
 
 								}
 								else
 								{
-									DictionaryExp fex = DictionaryExp.FishForDictionaryExp(res.Exception);
+									DictionaryExp fex = DictionaryExp.FishForDictionaryExp(res.e);
 									// Only this problem type marks the unit load invalid; any
 									// other failure leaves InfoFetched false, so the code is
 									// fetched again on the next fetch.
@@ -259,7 +256,7 @@ namespace CalvaTo.Fragments
 										ul.InfoFetched = true;
 										ul.Invalid = true;
 									}
-									Utils.Log(res.Exception);
+									Utils.Log(res.e);
 								}
 								// The callbacks may complete in any order, so the adapter is
 								// refreshed once, when the count reaches the number of codes
@@ -406,7 +403,7 @@ namespace CalvaTo.Fragments
 
 		public class FreeScannVisitMngr : VisitMngr
 		{
-			public FreeScannVisitMngr(string name, Android.Content.Context context, JsonVisit pVisit, JsonRoute pSelectedRoute, Dictionary<JsonVisit, List<JsonPlannedPackage>> pVisitsAndPackages, IRouteUIPresentation pPresentation) : base(name, context, pVisit, pSelectedRoute, pVisitsAndPackages, pPresentation)
+			public FreeScannVisitMngr(string name, Android.Content.Context context, JsonVisit pVisit, JsonRoute pSelectedRoute = null, Dictionary<JsonVisit, List<JsonPlannedPackage>> pVisitsAndPackages = null, IRouteUIPresentation pPresentation = null) : base(name, context, pVisit, pSelectedRoute, pVisitsAndPackages, pPresentation)
 			{
 			}
 

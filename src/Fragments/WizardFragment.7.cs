@@ -1,23 +1,15 @@
 using Android.Content.PM;
-using Android.Gms.Vision;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.Icu.Text;
 using Android.OS;
 using Android.Runtime;
 using AndroidX.ConstraintLayout.Widget;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.ViewPager.Widget;
-using Java.Interop;
 using Java.Lang;
 using CalvaTo.DataModels;
-using CalvaTo.Library.Events;
-using CalvaTo.Library.Interfaces;
 using CalvaTo.NLog;
 using CalvaTo.Managers;
-using CalvaTo.Managers.Database;
-using CalvaTo.RecycleAdapters;
-using CalvaTo.Ui;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Contracts;
@@ -29,65 +21,32 @@ using System.Threading.Tasks;
 using static Android.Views.ViewGroup;
 using R = CalvaTo.Resource;
 using Task = System.Threading.Tasks.Task;
-using static Java.Time.DayOfWeek;
 using Android.Content;
-using static RequestModelPackageStatus;
-using static Xamarin.Essentials.Permissions;
-using static Android.Text.Format.DateFormat;
 using AndroidX.Fragment.App;
 using CalvaTo.Fragments;
-using static Xamarin.Essentials.UnitTypes;
-using Xamarin.Essentials.Interfaces;
 using AlertDialog = Android.App.AlertDialog;
-using CalvaTo.Managers.Database.Tables;
 using Android.Widget;
 using static Android.OS.Build;
 using Android.Views;
-using Android.Bluetooth;
-using Android.Transitions;
-using Camera = Android.Hardware.Camera;
 using static Android.Graphics.Bitmap;
 using static System.Net.Mime.MediaTypeNames;
-using static Android.Content.ClipData;
 using DialogFragment = AndroidX.Fragment.App.DialogFragment;
 using FragmentTransaction = AndroidX.Fragment.App.FragmentTransaction;
-using static Android.InputMethodServices.Keyboard;
-using Xamarin.GooglePlayServices;
-using static Xamarin.Essentials.Platform;
-using static Xamarin.Essentials.VersionTracking;
 using static Android.App.AlertDialog;
-using static Java.Util.Jar.Attributes;
-using Org.Apache.Http.Entity.Mime;
-using static Com.Google.Android.Material.Slider.LabelFormatter;
-using Com.Google.Mlkit.Vision.Barcode;
-using static Com.Docs.Jsreport.PdfAssets;
 using static CalvaTo.Managers.EnumManager.ExceptionContext;
-using static Android.Webkit.WebSettings;
 using static System.Net.WebRequestMethods;
 using System.Net.NetworkInformation;
 using System.Net.Http.Headers;
-using static Android.Telephony.SubscriptionPlan;
 using System.Drawing.Printing;
 using System.Net.Mail;
 using static System.Net.Mail.MailMessage;
 using static Android.Graphics.Bitmap.CompressFormat;
-using static CalvaTo.Fragments.SignatureActivity;
-using Xamarin.Google.MLKit.Vision.Barcode.Internal;
 using static CalvaTo.Fragments.UnloadCargoFragment;
 using static CalvaTo.Managers.EnumManager;
-using static RequestModelPackageStatus;
-using static Xamarin.Google.MLKit.Vision.Barcode.Common.Internal.BarcodeModule;
-using static Xamarin.Google.MLKit.Vision.Barcode.Internal.ZzbkMetadataElement;
-using static UnitsScanFragment;
-using Workers = CalvaTo.Managers.Workers;
-using static Android.InputMethodServices.Keyboard;
+using static CalvaTo.UnitsScanFragment;
 using CalvaTo.Managers;
-using static CalvaTo.Fragments.SelectedRouteFragment;
-using Xamarin.Essentials;
 using static Newtonsoft.Json.JsonConvert;
-using static CalvaTo.Ui.Utils;
-using static CalvaTo.Fragments.WizardFragment.LoadDestSummaryPhase;
-using CalvaTo.Ui.AlertDialogUtils;
+using static CalvaTo.Utils;
 
 namespace CalvaTo.Fragments
 {
@@ -435,9 +394,9 @@ namespace CalvaTo.Fragments
 
                 // The summary is filled again after a 300 ms delay on a worker thread. The text
                 // itself is set on the UI thread at the end of SetUpSummaryData.
-                Task.Run(async () =>
+                System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await Task.Delay(300);
+                    await System.Threading.Tasks.Task.Delay(300);
                     SetUpSummaryData();
                 });
             }
@@ -735,8 +694,8 @@ namespace CalvaTo.Fragments
                                                             }
 
                                                             selectedRouteFrag.UpdateLoadUnloadVisit(this.VisitMngr.PVisit, null,
-                                                                actionAfterLoad: () => { fragMg.PopBackStack(); },
-                                                                actionAfterUnload: () =>
+                                                                yesAction: () => { fragMg.PopBackStack(); },
+                                                                noAction: () =>
                                                                 {
                                                                     if (RoutesManager.GetRoutesManager().SendPlaceVisitedRequest(this.VisitMngr.PVisit, selectedRouteFrag.SelectedRoute, selectedRouteFrag.GetAct()))
                                                                     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Widget;
 using AndroidX.Fragment.App;
-using static CalvaTo.Fragments.UnitsScanFragment;
+using static CalvaTo.UnitsScanFragment;
 using static CalvaTo.Fragments.WizardFragment;
 
 namespace CalvaTo.Fragments
@@ -15,7 +15,7 @@ namespace CalvaTo.Fragments
         /// choices, signatures and success flag in step with the database and with the
         /// RouteScanNeed copy of the visit.
         /// </summary>
-        public class VisitMngr
+        public partial class VisitMngr
         {
             public UnitsScanFragment.ScanMode MScanningMode { get; }
 
@@ -641,7 +641,7 @@ namespace CalvaTo.Fragments
                     fm.PopBackStack();
 
                     // The visit is removed from the route only when the request reports success.
-                    if (Managers.RoutesManager.GetRoutesManager().SendPlaceVisitedRequest(PVisit, SelectedRouteFragment.Current.SelectedRoute, RoutesActivity.CurrentRoutesAct))
+                    if (RoutesManager.GetRoutesManager().SendPlaceVisitedRequest(PVisit, SelectedRouteFragment.Current.SelectedRoute, RoutesActivity.CurrentRoutesAct))
                     {
                         ((SelectedRouteFragment)selectedRouteFrag).SaveAndRemoveSelectedVisit(PVisit);
                     }

@@ -3,7 +3,7 @@ using Android.Media;
 using Android.Views;
 using CalvaTo.DataModels;
 using CalvaTo.Fragments;
-using CalvaTo.Fragments.WizardFragment;
+using static CalvaTo.Fragments.WizardFragment;
 using CalvaTo.NLog;
 using CalvaTo.utils;
 using Newtonsoft.Json;
@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static CalvaTo.Fragments.UnitsScanFragment;
+using static CalvaTo.UnitsScanFragment;
 
 namespace CalvaTo.Managers
     {
@@ -351,11 +351,11 @@ namespace CalvaTo.Managers
                 {
                 // When online, the lookup runs on a background task; this method returns before
                 // the result is known, and OnUnplannedHandled is invoked from that task.
-                if (RoutesActivity.Current.CurrentNetWorkState == RoutesManager.NetworkState.OnLine)
+                if (RoutesActivity.CurrentRoutesAct.CurrentNetWorkState == RoutesActivity.NetWorkState.NetworkOn)
                     {
-                    Task.Run(async () =>
+                    System.Threading.Tasks.Task.Run(async () =>
                     {
-                        RoutesManager rman = RoutesManager.GetRoutesManager();
+                        IRoutesManager rman = RoutesManager.GetRoutesManager();
 
                         Package[] packageAsPackage = { new Package(){
                             DateTimeScanned = Utils.GetDateNow(),

@@ -103,6 +103,7 @@ namespace Android.App
                     return;
                 }
                 act.OnStart();
+                act.OnPostCreate(null);
                 act.Resume();
             });
         }
@@ -218,6 +219,11 @@ namespace Android.App
                 OnStop();
                 OnDestroy();
                 IsDestroyed = true;
+                // The activity's dialogs go with its window.
+                foreach (var d in Device.Dialogs.OfType<Dialog>().Where(d => d.Context == this).ToList())
+                {
+                    d.Dismiss();
+                }
                 Device.Activities.Remove(this);
                 Device.Emit("finished: " + GetType().Name);
                 if (caller != null && requestCode >= 0)
@@ -518,6 +524,7 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges
     {
+        Locale = 4,
         Orientation = 128,
         ScreenSize = 1024,
         KeyboardHidden = 32

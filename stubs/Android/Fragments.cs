@@ -58,10 +58,11 @@ namespace AndroidX.Fragment.App
         public bool IsHidden { get; internal set; }
         public bool IsVisible => IsAdded && !IsHidden && View != null;
         public bool IsResumed { get; internal set; }
-        public bool IsDetached => !IsAdded;
+        // Only a detach (which no transaction here does) detaches; a replaced or removed fragment is not.
+        public bool IsDetached { get; internal set; }
         public bool IsRemoving { get; internal set; }
         public bool RetainInstance { get; set; }
-        public bool HasOptionsMenu { get; private set; }
+        public bool HasOptionsMenu { get; set; }
         public Fragment ParentFragment { get; internal set; }
         public FragmentManager FragmentManager { get; internal set; }
         public FragmentManager ParentFragmentManager => FragmentManager;
@@ -92,6 +93,10 @@ namespace AndroidX.Fragment.App
         }
 
         public virtual void OnActivityCreated(Bundle savedInstanceState)
+        {
+        }
+
+        public virtual void OnViewStateRestored(Bundle savedInstanceState)
         {
         }
 
@@ -162,9 +167,12 @@ namespace AndroidX.Fragment.App
         {
         }
 
+        /// <summary>The dialog is made before the view, as on Android.</summary>
+        internal void Prepare() => Dialog = OnCreateDialog(null);
+
         internal void Open()
         {
-            Dialog = OnCreateDialog(null);
+            Dialog ??= OnCreateDialog(null);
             if (View != null)
             {
                 Dialog.ContentView = View;
@@ -217,7 +225,9 @@ namespace AndroidX.Fragment.App
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
-        public Fragment FindFragmentByTag(string tag) => added.LastOrDefault(f => f.Tag == tag);
+        // A fragment a back stack transaction took away stays active, and is found, until popped back.
+        public Fragment FindFragmentByTag(string tag) => added.LastOrDefault(f => f.Tag == tag)
+            ?? backStack.SelectMany(t => t.Ops).Where(o => o.Kind == "remove").Select(o => o.Fragment).LastOrDefault(f => f.Tag == tag);
 
         public Fragment FindFragmentById(int id) => added.LastOrDefault(f => f.Id == id);
 
@@ -331,18 +341,24 @@ namespace AndroidX.Fragment.App
             f.Id = container;
             f.IsAdded = true;
             f.IsRemoving = false;
-            f.IsHidden = false;
             added.Add(f);
             f.OnAttach(activity);
             f.OnCreate(null);
+            if (f is DialogFragment pd && container == 0 && pd.ShowsDialog)
+            {
+                pd.Prepare();
+            }
             var group = ContainerView(container);
             f.View = f.OnCreateView(LayoutInflater.From(activity), group, null);
             if (f.View != null)
             {
+                // A hidden fragment brought back by a pop stays hidden, as on Android.
+                f.View.Visibility = f.IsHidden ? ViewStates.Gone : f.View.Visibility;
                 group?.AddView(f.View);
                 f.OnViewCreated(f.View, null);
             }
             f.OnActivityCreated(null);
+            f.OnViewStateRestored(null);
             f.OnStart();
             f.IsResumed = true;
             f.OnResume();

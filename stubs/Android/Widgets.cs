@@ -25,6 +25,10 @@ namespace Android.Widget
             set
             {
                 var before = text;
+                if (before != (value ?? ""))
+                {
+                    BeforeTextChanged?.Invoke(this, new Android.Text.TextChangedEventArgs(before));
+                }
                 text = value ?? "";
                 if (before != text)
                 {
@@ -34,7 +38,7 @@ namespace Android.Widget
             }
         }
 
-        public string TextFormatted => Text;
+        public object TextFormatted { get => Text; set => Text = value?.ToString(); }
         public string Hint { get; set; }
         public Android.Text.InputTypes InputType { get; set; }
 
@@ -427,6 +431,9 @@ namespace Android.Views
     public enum GravityFlags
     {
         NoGravity = 0,
+        Left = 3,
+        Right = 5,
+        CenterVertical = 16,
         Center = 17,
         Top = 48,
         Bottom = 80
@@ -485,6 +492,8 @@ namespace Android.Text
     {
         ClassText = 1,
         ClassNumber = 2,
+        ClassPhone = 3,
+        NumberFlagDecimal = 8192,
         TextVariationPassword = 128
     }
 

@@ -33,19 +33,32 @@ namespace AndroidHost
             commands["type"] = a => OnMain(() => ((TextView)Target(a[1])).Text = a.Length > 2 ? a[2] : "");
             commands["key"] = a => OnMain(() => ((TextView)Target(a[1])).PressEnter());
             commands["check"] = a => OnMain(() => Target(a[1]).PerformClick());
-            commands["back"] = a => OnMain(() => Device.CurrentActivity?.OnBackPressed());
+            commands["back"] = a => OnMain(() =>
+            {
+                // An open dialog of the activity on top takes the back key first, as on the device.
+                var act = Device.CurrentActivity;
+                var dialog = Device.Dialogs.OfType<Dialog>().LastOrDefault(d => d.Context == act || !(d.Context is Activity));
+                if (dialog != null)
+                {
+                    dialog.PressBack();
+                    return;
+                }
+                act?.OnBackPressed();
+            });
             commands["menu"] = a => OnMain(() => Menu(a[1]));
             commands["wait"] = a => Device.Advance((long)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000));
             commands["net"] = a => Device.NetworkOn = a[1] == "on";
             RegisterLists();
             RegisterScanners();
             RegisterDevices();
+            RegisterPager();
         }
 
         // Commands of the list, scanner and other device stand-ins, each in its own file.
         partial void RegisterLists();
         partial void RegisterScanners();
         partial void RegisterDevices();
+        partial void RegisterPager();
 
         /// <summary>Starts the device with the app's launcher activity; one device a process.</summary>
         public static Shell Start(string dataDir = null)
@@ -60,6 +73,7 @@ namespace AndroidHost
             Directory.CreateDirectory(Path.Combine(Device.DataDir, "Documents"));
             Device.AppAssembly = typeof(CalvaTo.MainActivity).Assembly;
             Device.StartMainThread();
+            HttpTracker.Install();
             started = new Shell();
             started.Launch();
             return started;
