@@ -28,6 +28,11 @@ namespace CalvaTo
                 StartActivity(intent);
                 Activity.Finish();
             }
+            else if (isTerminalUser)
+            {
+                StartActivity(new Intent(Activity, typeof(TerminalActivity)));
+                Activity.Finish();
+            }
         }
 
         /// <summary>
