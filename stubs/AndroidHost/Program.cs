@@ -10,6 +10,9 @@ namespace AndroidHost
         public static int Main(string[] args)
         {
             var input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+            // The app waits in real time (half a second before a confirm dialog, 1.5 s before a
+            // scanner screen closes), so a run gives it that long after each command.
+            Android.StandIn.Device.QuietMs = 1600;
             var shell = Shell.Start(Environment.GetEnvironmentVariable("CALVATO_DATA"));
             Console.WriteLine(shell.TakeOutput());
             string line;

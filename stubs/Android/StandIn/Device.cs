@@ -139,8 +139,9 @@ namespace Android.StandIn
         }
 
         /// <summary>Waits until nothing is due, no async handler runs and nothing was posted for a while.</summary>
-        public static void Settle(int maxMs = 20000, int quietMs = 150)
+        public static void Settle(int maxMs = 20000, int quietMs = -1)
         {
+            quietMs = quietMs < 0 ? QuietMs : quietMs;
             long end = Environment.TickCount64 + maxMs;
             lock (gate)
             {
@@ -159,6 +160,9 @@ namespace Android.StandIn
                 }
             }
         }
+
+        /// <summary>How long nothing must happen before the looper counts as idle.</summary>
+        public static int QuietMs { get; set; } = 150;
 
         /// <summary>Advances the clock step by step, running what falls due.</summary>
         public static void Advance(long ms)
