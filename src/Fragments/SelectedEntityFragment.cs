@@ -33,6 +33,7 @@ public class SelectedEntityFragment : FragmentLogger
 
     public override void OnDestroy()
     {
+        EntitySelected = false;
         RoutesActivity.CurrentRoutesAct.RemoveFragmentBackBtnHandler((this, HandleBackButtonPressed));
         base.OnDestroy();
     }

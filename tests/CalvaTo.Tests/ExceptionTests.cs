@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
+using static CalvaTo.Managers.EnumManager;
+using static CalvaTo.Managers.IExceptionDataUser;
 
 namespace CalvaTo.Tests
 {
@@ -274,6 +276,49 @@ namespace CalvaTo.Tests
                 Android.Graphics.Bitmap.CreateBitmap(40, 30, Android.Graphics.Bitmap.Config.Argb8888).Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, f);
             }
             return file;
+        }
+    }
+    /// <summary>
+    /// Which exception types a screen offers: a type fits when it is meant for every part of the
+    /// screen's context (a failed drop visit, a parcel at a pick-up...).
+    /// </summary>
+    public class ExceptionContextTests
+    {
+        private static readonly List<SubException> Types = new List<SubException>
+        {
+            new SubException { Code = "E01", ForRouteVisit = true, ForDrop = true },
+            new SubException { Code = "E02", ForPick = true, ForDrop = true, ForParcel = true },
+            new SubException { Code = "E03", ForRouteVisit = true, ForPick = true },
+            new SubException { Code = "E04", ForParcel = true, ForDrop = true },
+        };
+
+        private static IEnumerable<string> Fitting(ExceptionContext context) =>
+            Types.Where(t => Utils.ExceptionFits(t, context)).Select(t => t.Code);
+
+        [Fact]
+        public void AFailedDropVisitOffersVisitTypesForDrops()
+        {
+            Assert.Equal(new[] { "E01" }, Fitting(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_DROP));
+        }
+
+        [Fact]
+        public void AFailedPickVisitOffersVisitTypesForPicks()
+        {
+            Assert.Equal(new[] { "E03" }, Fitting(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_PICK));
+        }
+
+        [Fact]
+        public void AParcelOffersParcelTypesOfItsTask()
+        {
+            Assert.Equal(new[] { "E02" }, Fitting(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_PICK));
+            Assert.Equal(new[] { "E02", "E04" }, Fitting(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_DROP));
+        }
+
+        [Fact]
+        public void NoContextOffersEveryTypeUnderBothSpellings()
+        {
+            Assert.Equal(ExceptionContext.NONE, ExceptionContext.None);
+            Assert.Equal(Types.Select(t => t.Code), Fitting(ExceptionContext.None));
         }
     }
 }
