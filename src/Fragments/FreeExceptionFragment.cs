@@ -1002,8 +1002,8 @@ public class FreeExceptionFragment : ExceptionFragmentBase, IScannResultUser, IE
                 }
             }
             editTextBarcode.Text = string.Join(", ", strings);
-            // Barcodes is not cleared first, so the strings are appended to whatever entries it
-            // already holds.
+            // Barcodes becomes the remaining codes, so a removed code can't keep the signature.
+            Barcodes.Clear();
             Barcodes.AddRange(strings);
             // The signature must belong to a remaining code. If its code was removed, the first
             // remaining code is used, or null if none remain.

@@ -90,6 +90,34 @@ namespace CalvaTo.Tests
         }
 
         [Fact]
+        public void ACodeTakenOffTheSignatureListIsNotSigned()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("type editTextBarcode " + r.Codes["A1"] + ", " + r.Codes["A2"]);
+            r.Do("select spinnerExceptions 2");
+            r.Do("tap buttonDoneLoading");
+            r.Do("tap \"OK\"");
+            Assert.Contains("Kuitatut: 2, Poikkeamat: 1", r.Screen());
+            r.Do("menu menuStats");
+            r.Do("tap recyclerView#1/textViewX");
+            r.Do("tap \"Kyllä\"");
+            r.Do("tap buttonDone");
+            Assert.Contains("Kuitatut: 1, Poikkeamat: 1", r.Screen());
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            r.Do("type sgt_ClarificationRow Veli Vastaanottaja");
+            r.Do("tap btnOk");
+            r.Do("wait 2");
+            Thread.Sleep(1600);
+            r.Do("tap buttonDoneLoading");
+            r.Do("wait 2");
+            var sent = SentException("E04");
+            Assert.Equal(new[] { r.Codes["A1"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(new[] { r.Codes["A1"] }, sent["signatures"].AsArray().Select(s => (string)s["packageIdent"]));
+        }
+
+        [Fact]
         public void IncompleteFreeExceptionIsRefused()
         {
             r.Start();

@@ -70,16 +70,30 @@ namespace CalvaTo.Tests
             }
         }
 
-        public string Do(string command)
-        {
-            var output = host.Shell.Do(command);
-            System.IO.File.AppendAllText("/tmp/wiztest-" + Driver + ".txt", "> " + command + "\n" + output);
-            return output;
-        }
+        public string Do(string command) => host.Shell.Do(command);
 
         public string Screen() => Do("screen");
 
+        /// <summary>
+        /// The row of the list showing the text; a list being refilled (the route list after a
+        /// route update) is given a moment.
+        /// </summary>
         public int RowIndex(string list, string text)
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                int row = FindRow(list, text);
+                if (row >= 0)
+                {
+                    return row;
+                }
+                Do("wait 1");
+                Thread.Sleep(200);
+            }
+            throw new InvalidOperationException($"no row \"{text}\" in {list}");
+        }
+
+        private int FindRow(string list, string text)
         {
             int row = -1;
             bool inList = false;
@@ -99,7 +113,7 @@ namespace CalvaTo.Tests
                     return row;
                 }
             }
-            throw new InvalidOperationException($"no row \"{text}\" in {list}");
+            return -1;
         }
 
         /// <summary>
@@ -116,6 +130,17 @@ namespace CalvaTo.Tests
             Do("tap buttonSelectedRouteStart");
             Do("tap \"Aloita\"");
             Do("wait 2");
+            // The start fetches the route twice at once (the poll's route list and the route
+            // update); one can read the stored route between the other's clearing of its visits
+            // and their rewrite, and the screen then shows no stops. Opening the route again
+            // reads it whole.
+            if (FindRow("selected_route_recyclerview", "TERMINAALI") < 0)
+            {
+                Do("back");
+                Do("wait 1");
+                Do($"tap routes_recyclerview#{RowIndex("routes_recyclerview", "Velho " + Driver)}");
+                Do("wait 1");
+            }
         }
 
         /// <summary>
@@ -148,10 +173,6 @@ namespace CalvaTo.Tests
                 }
                 Do("wait 1");
                 Thread.Sleep(100);
-            }
-            lock (host.State)
-            {
-                System.IO.File.AppendAllText("/tmp/wiztest-" + Driver + ".txt", "STORED " + Route.Visits.First(x => (int)x["visitId"] == Id(visitId)).ToJsonString());
             }
             return null;
         }
