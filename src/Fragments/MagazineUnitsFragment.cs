@@ -40,7 +40,7 @@ namespace CalvaTo
                 row.AddView(new TextView(Activity) { Text = type.Name });
                 var count = new EditText(Activity)
                 {
-                    Hint = "0",
+                    Hint = type.Name,
                     InputType = InputTypes.ClassNumber,
                     Text = units.FirstOrDefault(u => u.TypeCode == type.TypeCode && u.PickVisitId == LoadVisit?.VisitId)?.Count.ToString() ?? ""
                 };

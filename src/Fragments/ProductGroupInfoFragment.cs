@@ -42,7 +42,12 @@ namespace CalvaTo.Fragments
             mExceptionContext = ExceptionContext.FOR_PARCEL | (mScanningMode == UnitsScanFragment.ScanMode.Load ? ExceptionContext.FOR_PICK : ExceptionContext.FOR_DROP);
             InitExceptionComponents(view, code => pkgs.Any(p => p.Exceptions?.Any(e => e.Code == code) ?? false));
             HandleExceptionsVisibility();
-            SetSelected(mSelectedPackage, GetTaskBasedOnFragment());
+            mButtonDone.Visibility = UnitsScanFragment.ShowExceps ? ViewStates.Visible : ViewStates.Gone;
+            // SetSelected reads the first parcel's group exception, so it runs only when there is one.
+            if (pkgs.FirstOrDefault()?.Exceptions?.Any(x => x.CargoName == null) == true)
+            {
+                SetSelected(mSelectedPackage, GetTaskBasedOnFragment());
+            }
             return view;
         }
 

@@ -31,7 +31,9 @@ namespace CalvaTo.Tests
 
         public int Id(int visit) => Id0 + visit;
 
-        public DriverRoute(HostFixture host)
+        /// <param name="ppa">A2 travels as PPA cargo, so its stop offers overflow.</param>
+        /// <param name="platforms">The pick-up's parcels take a count of platforms (magazine units).</param>
+        public DriverRoute(HostFixture host, bool ppa = false, bool platforms = false)
         {
             this.host = host;
             string code() => "6414" + Guid.NewGuid().ToString("N").Substring(0, 7).Select(c => (char)('0' + c % 10)).Aggregate("", (a, c) => a + c);
@@ -56,7 +58,7 @@ namespace CalvaTo.Tests
                 {
                     new VisitPair { PickVisitId = Id(1), DropVisitId = Id(2), Parcels = new List<string> { Codes["A1"], Codes["A2"] } },
                     new VisitPair { PickVisitId = Id(1), DropVisitId = Id(4), Parcels = new List<string> { Codes["T1"] } },
-                    new VisitPair { PickVisitId = Id(3), DropVisitId = Id(4), Parcels = new List<string> { Codes["P1"], Codes["P2"] } }
+                    new VisitPair { PickVisitId = Id(3), DropVisitId = Id(4), Parcels = new List<string> { Codes["P1"], Codes["P2"] }, AllowMagazineUnitInput = platforms }
                 }
             };
             lock (host.State)
@@ -64,7 +66,7 @@ namespace CalvaTo.Tests
                 host.State.Users.Add(new User { Ident = Driver, Password = "pw", IsDriver = true });
                 foreach (var c in Codes)
                 {
-                    host.State.Parcels.Add(new Parcel { Ident = c.Value, CargoName = "NEX", PackageType = "10", RequiresSignature = c.Key == "A1" });
+                    host.State.Parcels.Add(new Parcel { Ident = c.Value, CargoName = ppa && c.Key == "A2" ? "PPA" : "NEX", PackageType = "10", RequiresSignature = c.Key == "A1" });
                 }
                 host.State.Routes.Add(Route);
             }
@@ -239,6 +241,13 @@ namespace CalvaTo.Tests
             r.Start();
             r.OpenVisit("LÄHTÖTERMINAALI");
             Assert.Contains("tvScannSum TextView \"0/3\"", r.Screen());
+            // A stop's product groups, and a group's parcels.
+            r.Do($"tap recyclerViewStops#{r.RowIndex("recyclerViewStops", "ASIAKAS YKSI")}");
+            Assert.Contains("packageText TextView \"NEX 0/2\"", r.Screen());
+            r.Do("tap recyclerView#0");
+            Assert.Contains("packageInfoDetails TextView \"Kolleja: 2, skannattu: 0\"", r.Screen());
+            r.Do("back");
+            r.Do("back");
             r.Do("tap buttonReScanning");
             r.Scan("A1", "A2");
             r.Do("tap btnBrarolixKorvaa");
@@ -286,12 +295,40 @@ namespace CalvaTo.Tests
         }
 
         [Fact]
+        public void APpaStopIsMarkedAsOverflow()
+        {
+            var r = new DriverRoute(host, ppa: true);
+            r.Start();
+            r.LoadAtTerminal();
+            Assert.DoesNotContain("Ylivuoto", r.OpenVisit("NOUTOPAIKKA") + r.Screen());
+            r.Do("back");
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Ylivuoto\"");
+            Assert.Contains("Merkitäänkö kollit ylivuodoksi?", r.Screen());
+            r.Do("tap \"Ylivuoto\"");
+            Assert.NotNull(r.SentVisit(2));
+            Assert.Throws<InvalidOperationException>(() => r.RowIndex("selected_route_recyclerview", "ASIAKAS YKSI"));
+        }
+
+        [Fact]
         public void TerminalStopIsUnloaded()
         {
+            var r = new DriverRoute(host, platforms: true);
             r.Start();
             r.LoadAtTerminal();
             r.OpenVisit("NOUTOPAIKKA");
             r.Do("tap \"Nouto onnistuu\"");
+            // Two platforms (magazine units) picked up for the terminal.
+            r.Do("tap recyclerViewStops#0");
+            r.Do("tap buttonMagazineUnits");
+            r.Do("wait 1");
+            r.Do("type \"(LAVA)\" 2");
+            Assert.Contains("toast: Alustat tallennettu", r.Do("tap magazineUnitsSave"));
+            r.Do("tap buttonMagazineUnits");
+            r.Do("wait 1");
+            Assert.Contains("EditText \"2\"", r.Screen());
+            r.Do("back");
+            r.Do("back");
             r.Do("tap buttonScanning");
             r.Scan("P1", "P2");
             r.Do("tap btnBrarolixKorvaa");
