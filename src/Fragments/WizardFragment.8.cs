@@ -350,7 +350,11 @@ namespace CalvaTo.Fragments
                     TextViewExceptionIntro.Text = SelectedException.Intro;
                     TextViewExceptionIntro.Visibility = ViewStates.Visible;
 
-                    bool requiresPhoto = SelectedException.RequiresPhoto;
+                    // A reason that needs a photo opens the camera; the photo comes to AddCapturedImg.
+                    if (SelectedException.RequiresPhoto && CurrentJsonException.Images == null)
+                    {
+                        new ExceptionManager(this).CaptureImage(CurrentJsonException.Code, RoutesActivity.ExceptionBaseImageCaptureRequestCode);
+                    }
                 }
                 else if (SelectedException.Code == "0000")
                 {
@@ -412,11 +416,18 @@ namespace CalvaTo.Fragments
 
             #region IExceptionDataUser implementations
             /// <summary>
-            /// This phase keeps no images, barcodes or signature; the interface members are no-ops
-            /// and the properties return null.
+            /// This phase keeps no barcodes or signature; the interface members are no-ops and the
+            /// properties return null. A photo is uploaded and put on the visit exception.
             /// </summary>
-            void IExceptionDataUser.AddCapturedImg(string code, File file)
-            { }
+            async void IExceptionDataUser.AddCapturedImg(string code, File file)
+            {
+                var result = await new NewFileRequest(file, "image/jpeg").SendNewFile();
+                if (CurrentJsonException != null && result.TryGetValue("success", out var img) && img is JsonImage jsonImage)
+                {
+                    CurrentJsonException.Images = new List<JsonImage> { jsonImage };
+                    VisitMngr.UpdateVisitException(CurrentJsonException);
+                }
+            }
 
             void IExceptionDataUser.SignatureAdded()
             { }

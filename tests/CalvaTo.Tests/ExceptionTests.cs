@@ -147,14 +147,9 @@ namespace CalvaTo.Tests
             r.OpenVisit("ASIAKAS YKSI");
             r.Do("tap \"Toimitus ei onnistu\"");
             r.Do("wait 1");
-            // A reason that needs a photo, which a visit's failure can't take, is refused.
-            r.Do("select spExceptions 1");
-            r.Do("swipe viewpager left");
-            Assert.Contains("Poikkeama vaatii kuvanoton", r.Screen());
-            Assert.Contains("dialog: Poikkeama vaatii kuvanoton", r.Do("tap btnReady"));
-            r.Do("tap \"OK\"");
-            r.Do("swipe viewpager right");
-            r.Do("select spExceptions 2");
+            // The reason needs a photo: the camera opens for it.
+            Assert.Contains("android.media.action.IMAGE_CAPTURE", r.Do("select spExceptions 2"));
+            Assert.Contains("toast: Kuva lisätty", r.Do("photo " + Photo()) + r.Do("wait 1"));
             r.Do("tap etNextDeliveryPicker");
             var next = DateTime.Now.AddDays(2);
             r.Do("pick " + next.ToString("yyyy-MM-dd"));
@@ -171,6 +166,11 @@ namespace CalvaTo.Tests
             Assert.Equal("2030", (string)ex["code"]);
             Assert.Equal(next.ToString("yyyy-MM-dd"), (string)ex["nextAttemptDate"]);
             Assert.Equal("Ei ketään kotona", (string)ex["info"]);
+            var uri = (string)ex["images"].AsArray().Single()["imageUri"];
+            lock (host.State)
+            {
+                Assert.True(host.State.Files.ContainsKey(uri));
+            }
         }
 
         [Fact]
