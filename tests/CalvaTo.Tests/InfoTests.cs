@@ -84,8 +84,8 @@ namespace CalvaTo.Tests
             var route = new Route
             {
                 Ident = "I" + Guid.NewGuid().ToString("N").Substring(0, 9), Name = "Info-reitti", PlanStartDT = "2023-11-06T10:00:00", Driver = driver,
-                Visits = new List<JsonObject> { Visit(1, "NOUTOPAIKKA", false), Visit(2, "INFOTERMINAALI", true) },
-                VisitPairs = new List<VisitPair> { new VisitPair { PickVisitId = 1, DropVisitId = 2, Parcels = new List<string> { code } } }
+                Visits = new List<JsonObject> { Visit(91001, "INFONOUTO", false), Visit(91002, "INFOTERMINAALI", true) },
+                VisitPairs = new List<VisitPair> { new VisitPair { PickVisitId = 91001, DropVisitId = 91002, Parcels = new List<string> { code } } }
             };
             route.Visits[0]["departed"] = new JsonObject { ["dt"] = "2023-11-06T10:40:00" };
             lock (host.State)
