@@ -121,6 +121,17 @@ namespace CalvaTo.Tests
 
             host.Shell.Do("tap \"Lopeta\"");
             host.Shell.Do("tap unloadList#0/info_iv");
+            // The parcel section's heading has the dialog title's text, which a quoted target
+            // finds first, so the heading is tapped here directly.
+            Device.RunAndSettle(() => Screen.Roots().SelectMany(Screen.Visible).OfType<Android.Widget.TextView>()
+                .Last(t => t.Text == "Kollin tiedot" && t.Id == 0).PerformClick());
+            var section = host.Shell.Do("screen");
+            section = section.Substring(section.LastIndexOf("== dialog"));
+            foreach (var value in new[] { "\"Paino\"", "\"3.5\"", "\"45\"", "\"35\"", "\"20\"", "\"LAVA\"" })
+            {
+                Assert.Contains(value, section);
+            }
+            host.Shell.Do("tap \"Paluu\"");
             host.Shell.Do("tap imgbtnEdit");
             var edit = host.Shell.Do("screen");
             foreach (var value in new[] { "3.5", "45", "35", "20", "LAVA" })
