@@ -98,7 +98,7 @@ namespace Backend
             var user = state.Users.Find(u => u.Ident == r.UserIdent && u.Password == r.Password);
             if (user == null)
             {
-                return Problem(401, "invalid-credentials", "Kirjautuminen epäonnistui", "Väärä käyttäjätunnus tai salasana");
+                return Problem(401, "invalid-credentials", "Väärä käyttäjätunnus tai salasana", "Käyttäjätunnus tai salasana ei kelpaa");
             }
             var token = Guid.NewGuid().ToString("N");
             state.Sessions[token] = user.Ident;
