@@ -166,7 +166,7 @@ public class FreeExceptionFragment : ExceptionFragmentBase, IScannResultUser, IE
         View view = inflater.Inflate(Resource.Layout.fragment_free_exception, container, false);
         InitScanning();
 
-        Spinner exceptSpinner = view.FindViewById<Spinner>(Resource.Id.exceptionsSpinner);
+        Spinner exceptSpinner = view.FindViewById<Spinner>(Resource.Id.spinnerExceptions);
         // This is a second handler on the same spinner. It drives the visibility of the terminal
         // picker and the delivery place button.
         exceptSpinner.ItemSelected += ExceptionsSpinner_ItemSelected2;
@@ -1002,8 +1002,8 @@ public class FreeExceptionFragment : ExceptionFragmentBase, IScannResultUser, IE
                 }
             }
             editTextBarcode.Text = string.Join(", ", strings);
-            // Barcodes is not cleared first, so the strings are appended to whatever entries it
-            // already holds.
+            // Barcodes becomes the remaining codes, so a removed code can't keep the signature.
+            Barcodes.Clear();
             Barcodes.AddRange(strings);
             // The signature must belong to a remaining code. If its code was removed, the first
             // remaining code is used, or null if none remain.

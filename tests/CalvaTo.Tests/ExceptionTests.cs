@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using static CalvaTo.Managers.EnumManager;
+using static CalvaTo.Managers.IExceptionDataUser;
+
+namespace CalvaTo.Tests
+{
+    /// <summary>
+    /// Jobs 10, the free wizards of 12, and 25: visit and parcel exceptions, free delivery and
+    /// pick-up with exceptions, free exceptions, from the login screen.
+    /// </summary>
+    [Collection("host")]
+    public class ExceptionJobTests
+    {
+        private readonly HostFixture host;
+        private readonly DriverRoute r;
+
+        public ExceptionJobTests(HostFixture host)
+        {
+            this.host = host;
+            host.Shell.Restart();
+            r = new DriverRoute(host);
+        }
+
+        private JsonObject SentException(string code)
+        {
+            for (int i = 0; i < 30; i++)
+            {
+                lock (host.State)
+                {
+                    var e = host.State.SentExceptions.LastOrDefault(x => (string)x["user"] == r.Driver && (string)x["code"] == code);
+                    if (e != null)
+                    {
+                        return (JsonObject)e.DeepClone();
+                    }
+                }
+                r.Do("wait 1");
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        [Fact]
+        public void FreeExceptionIsSentWithCodesAndTerminal()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("type editTextBarcode " + r.Codes["A1"] + ", " + r.Codes["A2"]);
+            r.Do("select spinnerExceptions 3");
+            Assert.Contains("spinnerTerminals Spinner \"Valitse terminaali\"", r.Screen());
+            Assert.Contains("dialog: Valitse terminaali.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            Thread.Sleep(1600);
+            r.Do("select spinnerTerminals 1");
+            var output = r.Do("tap buttonDoneLoading") + r.Do("wait 2");
+            Assert.Contains("toast: Tiedot lähetettiin", output);
+            Assert.Contains("dialog: Siirrä lähetys oikean terminaalin lähtevään kuormaan.", output);
+            var sent = SentException("E05");
+            Assert.Equal(7338, (int)sent["terminalPlaceId"]);
+            Assert.Equal(new[] { r.Codes["A1"], r.Codes["A2"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(r.Route.Ident, (string)sent["routeIdent"]);
+        }
+
+        [Fact]
+        public void FreeExceptionIsSignedForItsCodes()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("type editTextBarcode " + r.Codes["A1"]);
+            r.Do("select spinnerExceptions 2");
+            Assert.Contains("dialog: Tarvitaan allekirjoitus.", r.Do("tap buttonDoneLoading"));
+            Assert.Contains("activity: SignatureActivity", r.Do("tap \"OK\""));
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            r.Do("type sgt_ClarificationRow Veli Vastaanottaja");
+            r.Do("tap btnOk");
+            r.Do("wait 2");
+            Thread.Sleep(1600);
+            Assert.Contains("toast: Tiedot lähetettiin", r.Do("tap buttonDoneLoading") + r.Do("wait 2"));
+            var sent = SentException("E04");
+            var sig = sent["signatures"].AsArray().Single();
+            Assert.Equal(r.Codes["A1"], (string)sig["packageIdent"]);
+            Assert.Equal("Veli Vastaanottaja", (string)sig["signerName"]);
+            Assert.StartsWith("iVBOR", (string)sig["signature"]["base64"]);
+        }
+
+        [Fact]
+        public void ACodeTakenOffTheSignatureListIsNotSigned()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("type editTextBarcode " + r.Codes["A1"] + ", " + r.Codes["A2"]);
+            r.Do("select spinnerExceptions 2");
+            r.Do("tap buttonDoneLoading");
+            r.Do("tap \"OK\"");
+            Assert.Contains("Kuitatut: 2, Poikkeamat: 1", r.Screen());
+            r.Do("menu menuStats");
+            r.Do("tap recyclerView#1/textViewX");
+            r.Do("tap \"Kyllä\"");
+            r.Do("tap buttonDone");
+            Assert.Contains("Kuitatut: 1, Poikkeamat: 1", r.Screen());
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            r.Do("type sgt_ClarificationRow Veli Vastaanottaja");
+            r.Do("tap btnOk");
+            r.Do("wait 2");
+            Thread.Sleep(1600);
+            r.Do("tap buttonDoneLoading");
+            r.Do("wait 2");
+            var sent = SentException("E04");
+            Assert.Equal(new[] { r.Codes["A1"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(new[] { r.Codes["A1"] }, sent["signatures"].AsArray().Select(s => (string)s["packageIdent"]));
+        }
+
+        [Fact]
+        public void IncompleteFreeExceptionIsRefused()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            Assert.Contains("dialog: Syötä kollikoodi.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            Thread.Sleep(1600);
+            r.Do("type editTextBarcode " + r.Codes["A1"]);
+            Assert.Contains("dialog: Valitse poikkeama.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            Thread.Sleep(1600);
+            r.Do("type editTextBarcode 123");
+            r.Do("select spinnerExceptions 1");
+            Assert.Contains("dialog: Kollikoodi \"123\" on virheellinen.", r.Do("tap buttonDoneLoading"));
+            lock (host.State)
+            {
+                Assert.DoesNotContain(host.State.SentExceptions, x => (string)x["user"] == r.Driver);
+            }
+        }
+
+        [Fact]
+        public void FailedDeliveryIsSentWithReasonAndNextDate()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus ei onnistu\"");
+            r.Do("wait 1");
+            // A reason that needs a photo, which a visit's failure can't take, is refused.
+            r.Do("select spExceptions 1");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Poikkeama vaatii kuvanoton", r.Screen());
+            Assert.Contains("dialog: Poikkeama vaatii kuvanoton", r.Do("tap btnReady"));
+            r.Do("tap \"OK\"");
+            r.Do("swipe viewpager right");
+            r.Do("select spExceptions 2");
+            r.Do("tap etNextDeliveryPicker");
+            var next = DateTime.Now.AddDays(2);
+            r.Do("pick " + next.ToString("yyyy-MM-dd"));
+            Assert.Contains("etNextDeliveryPicker EditText \"" + next.ToString("dd.MM.yyyy") + "\"", r.Screen());
+            r.Do("type etExceptAdditionalInfo Ei ketään kotona");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Seuraava toimitusyritys: " + next.ToString("dd.MM.yyyy"), r.Screen());
+            Thread.Sleep(1600);
+            Assert.Contains("Aloitetaanko purku kohteessa ASIAKAS YKSI", r.Do("tap btnReady"));
+            r.Do("tap \"Kyllä\"");
+            var visit = r.SentVisit(2);
+            Assert.NotNull(visit);
+            var ex = visit["exceptions"].AsArray().Single(e => (string)e["packageIdent"] == null);
+            Assert.Equal("2030", (string)ex["code"]);
+            Assert.Equal(next.ToString("yyyy-MM-dd"), (string)ex["nextAttemptDate"]);
+            Assert.Equal("Ei ketään kotona", (string)ex["info"]);
+        }
+
+        [Fact]
+        public void ParcelExceptionWithPhotoIsSentWithTheStop()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus onnistuu\"");
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("swipe viewpager left");
+            r.Do($"tap recyclerViewPackages#{r.RowIndex("recyclerViewPackages", r.Codes["A2"])}/ItemTxt");
+            Assert.Contains("packageInfoTitle TextView \"" + r.Codes["A2"] + "\"", r.Screen());
+            r.Do("select spinnerExceptions 1");
+            r.Do("type textViewDetails Kulma murtunut");
+            Assert.Contains("dialog: Ota valokuva kollista.", r.Do("tap buttonDoneLoading"));
+            Assert.Contains("intent: android.media.action.IMAGE_CAPTURE", r.Do("tap \"OK\""));
+            Assert.Contains("toast: Kuva lisätty", r.Do("photo " + Photo()));
+            Thread.Sleep(1600);
+            Assert.Contains("toast: Poikkeama tallennettu", r.Do("tap buttonDoneLoading") + r.Do("wait 1"));
+            r.Do("tap buttonExcepReady");
+            r.Do("tap \"Jätetty sovittuun paikkaan\"");
+            r.Do("tap \"Ulko-ovelle\"");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Poikkeamia: 1", r.Screen());
+            r.Do("tap btnReady");
+            r.Do("tap \"Kyllä\"");
+            var visit = r.SentVisit(2);
+            Assert.NotNull(visit);
+            Assert.Equal("LEFT", (string)visit["deliveryMethodIdent"]);
+            Assert.Equal("DOOR", (string)visit["deliveryPlacementIdent"]);
+            var ex = visit["exceptions"].AsArray().Single();
+            Assert.Equal(r.Codes["A2"], (string)ex["packageIdent"]);
+            Assert.Equal("E02", (string)ex["code"]);
+            var uri = (string)ex["images"][0]["imageUri"];
+            lock (host.State)
+            {
+                Assert.Equal("image/jpeg", (string)host.State.Files[uri]["contentType"]);
+            }
+        }
+
+        private List<global::Backend.StatusEvent> Statuses(string name)
+        {
+            lock (host.State)
+            {
+                return host.State.Statuses.Where(st => st.Ident == r.Codes[name] && st.User == r.Driver).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Adds an exception of the first type offered (a damaged parcel) with a text and a photo
+        /// for the scanned code picked from the list.
+        /// </summary>
+        private void AddDamageException(int row)
+        {
+            r.Do("tap btn2");
+            r.Do("wait 1");
+            r.Do("tap buttonSelectBarcodes");
+            r.Do($"tap recyclerView#{row}/itemTxt");
+            r.Do("tap ready");
+            r.Do("select spinnerExceptions 1");
+            r.Do("type editTextAdditionalInfo Pahvi revennyt");
+            Assert.Contains("dialog: Ota valokuva kollista.", r.Do("tap buttonDoneLoading"));
+            r.Do("tap \"OK\"");
+            r.Do("photo " + Photo());
+            Thread.Sleep(1600);
+            r.Do("tap buttonDoneLoading");
+            r.Do("wait 1");
+            Assert.Contains("textViewStartDate TextView \"Lähetys vaurioitunut\"", r.Screen());
+        }
+
+        [Fact]
+        public void FreeDeliveryIsSentWithAnException()
+        {
+            r.Start();
+            r.Do("tap buttonFreeDelivery");
+            r.Do("wait 1");
+            Assert.Contains("title TextView \"Vapaa toimitus (1/5)\"", r.Screen());
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1", "A2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
+            r.Do("wait 2");
+            r.Do("swipe viewpager left");
+            AddDamageException(1);
+            r.Do("tap \"Seuraava\"");
+            r.Do("tap \"Jätetty sovittuun paikkaan\"");
+            r.Do("tap \"Pihalle\"");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Poikkeamia: 1", r.Screen());
+            Assert.Contains("dialog: Tiedot lähetettiin.", r.Do("tap buttonReady") + r.Do("wait 2"));
+            var sent = SentException("E02");
+            Assert.Equal(new[] { r.Codes["A2"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Single(sent["images"].AsArray());
+            foreach (var name in new[] { "A1", "A2" })
+            {
+                var status = Statuses(name).Single();
+                Assert.Equal(392, status.Status);
+                Assert.Equal("LEFT", status.DeliveryMethodIdent);
+                Assert.Equal("YARD", status.DeliveryPlacementIdent);
+            }
+        }
+
+        [Fact]
+        public void FreePickUpIsSentWithAnException()
+        {
+            r.Start();
+            Assert.Contains("Lue kollilappu", r.Do("tap buttonFreePickup") + r.Do("wait 1") + r.Screen());
+            r.Scan("P1", "P2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
+            r.Do("wait 2");
+            r.Do("swipe viewpager left");
+            AddDamageException(0);
+            r.Do("tap \"Seuraava\"");
+            Assert.Contains("Poikkeamia: 1", r.Screen());
+            Assert.Contains("dialog: Tiedot lähetettiin.", r.Do("tap buttonReady") + r.Do("wait 2"));
+            var sent = SentException("E02");
+            Assert.Equal(new[] { r.Codes["P1"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(596, Statuses("P1").Single().Status);
+            Assert.Equal(596, Statuses("P2").Single().Status);
+        }
+
+        private static string Photo()
+        {
+            var file = System.IO.Path.Combine(Android.StandIn.Device.DataDir, "kollikuva.png");
+            using (var f = System.IO.File.Create(file))
+            {
+                Android.Graphics.Bitmap.CreateBitmap(40, 30, Android.Graphics.Bitmap.Config.Argb8888).Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, f);
+            }
+            return file;
+        }
+    }
+    /// <summary>
+    /// Which exception types a screen offers: a type fits when it is meant for every part of the
+    /// screen's context (a failed drop visit, a parcel at a pick-up...).
+    /// </summary>
+    public class ExceptionContextTests
+    {
+        private static readonly List<SubException> Types = new List<SubException>
+        {
+            new SubException { Code = "E01", ForRouteVisit = true, ForDrop = true },
+            new SubException { Code = "E02", ForPick = true, ForDrop = true, ForParcel = true },
+            new SubException { Code = "E03", ForRouteVisit = true, ForPick = true },
+            new SubException { Code = "E04", ForParcel = true, ForDrop = true },
+        };
+
+        private static IEnumerable<string> Fitting(ExceptionContext context) =>
+            Types.Where(t => Utils.ExceptionFits(t, context)).Select(t => t.Code);
+
+        [Fact]
+        public void AFailedDropVisitOffersVisitTypesForDrops()
+        {
+            Assert.Equal(new[] { "E01" }, Fitting(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_DROP));
+        }
+
+        [Fact]
+        public void AFailedPickVisitOffersVisitTypesForPicks()
+        {
+            Assert.Equal(new[] { "E03" }, Fitting(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_PICK));
+        }
+
+        [Fact]
+        public void AParcelOffersParcelTypesOfItsTask()
+        {
+            Assert.Equal(new[] { "E02" }, Fitting(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_PICK));
+            Assert.Equal(new[] { "E02", "E04" }, Fitting(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_DROP));
+        }
+
+        [Fact]
+        public void NoContextOffersEveryTypeUnderBothSpellings()
+        {
+            Assert.Equal(ExceptionContext.NONE, ExceptionContext.None);
+            Assert.Equal(Types.Select(t => t.Code), Fitting(ExceptionContext.None));
+        }
+    }
+}
