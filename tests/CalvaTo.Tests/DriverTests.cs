@@ -19,17 +19,12 @@ namespace CalvaTo.Tests
     public class DriverTests
     {
         private readonly HostFixture host;
-        private readonly string driver = "kuski" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        private readonly string driver;
 
         public DriverTests(HostFixture host)
         {
             this.host = host;
-            lock (host.State)
-            {
-                host.State.Users.Add(new User { Ident = driver, Password = "pw", IsDriver = true });
-            }
-            host.Shell.Do("net on");
-            host.Shell.Restart();
+            driver = host.NewDriver("kuski");
         }
 
         /// <summary>
@@ -69,41 +64,11 @@ namespace CalvaTo.Tests
             return route;
         }
 
-        private string Login()
-        {
-            host.Shell.Do("type login_username " + driver);
-            host.Shell.Do("type login_password pw");
-            return host.Shell.Do("tap login_button");
-        }
+        private string Login() => host.Login(driver);
 
         private string Screen() => host.Shell.Do("screen");
 
-        /// <summary>
-        /// The row of the list that shows the text; routes stored by earlier tests may be listed
-        /// too.
-        /// </summary>
-        private int RowIndex(string list, string text)
-        {
-            int row = -1;
-            bool inList = false;
-            foreach (var line in Screen().Split('\n'))
-            {
-                var t = line.Trim();
-                if (t.StartsWith(list + " RecyclerView"))
-                {
-                    inList = true;
-                }
-                else if (inList && t.StartsWith("#") && t.EndsWith(":"))
-                {
-                    row = int.Parse(t.Substring(1, t.Length - 2));
-                }
-                else if (inList && row >= 0 && t.Contains(text))
-                {
-                    return row;
-                }
-            }
-            throw new InvalidOperationException($"no row \"{text}\" in {list}");
-        }
+        private int RowIndex(string list, string text) => host.RowIndex(list, text);
 
         private string TapRow(string list, string text) => host.Shell.Do($"tap {list}#{RowIndex(list, text)}");
 

@@ -29,6 +29,53 @@ namespace CalvaTo.Tests
 
         public Backend.State State => global::Backend.Server.GetState(Backend);
 
+        /// <summary>A driver of the test's own, so the data file's routes stay as they are; the
+        /// host starts again from the login screen with the network on.</summary>
+        public string NewDriver(string prefix)
+        {
+            var driver = prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+            lock (State)
+            {
+                State.Users.Add(new global::Backend.User { Ident = driver, Password = "pw", IsDriver = true });
+            }
+            Shell.Do("net on");
+            Shell.Restart();
+            return driver;
+        }
+
+        public string Login(string user)
+        {
+            Shell.Do("type login_username " + user);
+            Shell.Do("type login_password pw");
+            return Shell.Do("tap login_button");
+        }
+
+        /// <summary>
+        /// The row of the list that shows the text; routes stored by earlier tests may be listed too.
+        /// </summary>
+        public int RowIndex(string list, string text)
+        {
+            int row = -1;
+            bool inList = false;
+            foreach (var line in Shell.Do("screen").Split('\n'))
+            {
+                var t = line.Trim();
+                if (t.StartsWith(list + " RecyclerView"))
+                {
+                    inList = true;
+                }
+                else if (inList && t.StartsWith("#") && t.EndsWith(":"))
+                {
+                    row = int.Parse(t.Substring(1, t.Length - 2));
+                }
+                else if (inList && row >= 0 && t.Contains(text))
+                {
+                    return row;
+                }
+            }
+            throw new InvalidOperationException($"no row \"{text}\" in {list}");
+        }
+
         public void Dispose()
         {
             Backend.StopAsync().Wait();
