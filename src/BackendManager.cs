@@ -21,7 +21,7 @@ namespace CalvaTo
     /// </summary>
     public static class BackendManager
     {
-        private static readonly string siteLinkForProd = Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://parcels.example:15214/mob/";
+        internal static readonly string siteLinkForProd = Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://parcels.example:15214/mob/";
 
         /// <summary>
         /// When any of these flags is true, the matching call returns canned data without
@@ -287,7 +287,7 @@ namespace CalvaTo
             Utils.Log(NLog.Level.INFO, logStr);
             return new DriverBackendResult
             {
-                ResultType = resp.HttpError == System.Net.HttpStatusCode.OK ? DriverBackendResult.ResultTypeEnum.Ok : DriverBackendResult.ResultTypeEnum.NOk,
+                ResultType = resp.HttpError == System.Net.HttpStatusCode.OK ? DriverBackendResult.ResultTypeEnum.Success : DriverBackendResult.ResultTypeEnum.Error,
                 BackendResponseDataModel = resp
             };
         }
@@ -592,7 +592,6 @@ namespace CalvaTo
             public enum UnitLoadType
             {
                 Branch,
-                Nokka = Branch,
                 Terminal,
                 Route,
                 Undefined

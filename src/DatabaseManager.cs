@@ -1987,7 +1987,7 @@ namespace CalvaTo
                 // KUORMAUS collects load-scanned packages from pairs picked here. PURKU collects
                 // unload-scanned ones from pairs dropped here, plus unplanned unload-scanned
                 // packages on the visit. LASTAUSPURKU collects both.
-                if (jVisit.ActionEvent == ActionEvent.KUORMAUS)
+                if (jVisit.ActionEvent == ActionEvent.LASTAUS)
                 {
                     var visitPairs = realmRoute.VisitPairs.Where(rvp => rvp.pickVisitId == visitId).ToList();
                     rpkgs = GetVisitPairPackages(visitPairs, p => p.Scanned == true);

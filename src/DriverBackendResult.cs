@@ -17,9 +17,7 @@ namespace CalvaTo
         public enum ResultTypeEnum
         {
             Success,
-            Error,
-            Ok = Success,
-            NOk = Error
+            Error
         }
     }
 }

@@ -3075,7 +3075,7 @@ namespace CalvaTo {
                 {
                     var ult = await unitLdInfo.UnitLoadJson.GetUnitLoadType();
 
-                    if (ult == BackendManager.ResponseModelGetUnitLoad.UnitLoadType.Nokka)
+                    if (ult == BackendManager.ResponseModelGetUnitLoad.UnitLoadType.Branch)
                     {
                         string txt2 = $"Skannattu koodi liittyy kuljetusyksikköön {unitLdInfo.UnitLoadCode}, joka sisältää {unitLdInfo.PackageCount} kollia. Merkitäänkö kaikki perille viedyksi?";
 

@@ -454,8 +454,7 @@ namespace CalvaTo {
             Success,
             Error,
             Info,
-            Stats,
-            Failure = Error
+            Stats
         }
 
         public static void ShowScannerMessage(string txt, InfoMessageType msgType, bool showToast = false, int extraTime = 0, bool termUsage = false, bool hideTitle = true, bool hideInfo = false) {

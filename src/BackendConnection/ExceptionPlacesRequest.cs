@@ -10,7 +10,7 @@ namespace CalvaTo
     /// </summary>
     public class ExceptionPlacesRequest
     {
-        private static readonly string placesAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + "exceptions/places";
+        private static readonly string placesAddr = BackendManager.siteLinkForProd + "exceptions/places";
 
         public Task<Dictionary<string, object>> RequestExceptionPlaces()
         {

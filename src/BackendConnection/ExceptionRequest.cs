@@ -14,7 +14,7 @@ namespace CalvaTo
     /// </summary>
     public class ExceptionRequest
     {
-        private static readonly string exceptionAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + "exceptions";
+        private static readonly string exceptionAddr = BackendManager.siteLinkForProd + "exceptions";
 
         public List<string> Barcodes { get; }
         public SubException SubException { get; }

@@ -11,7 +11,7 @@ namespace CalvaTo
     /// </summary>
     public class NewFileRequest
     {
-        private static readonly string fileAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + "files";
+        private static readonly string fileAddr = BackendManager.siteLinkForProd + "files";
 
         private readonly Func<string> base64;
         private readonly string contentType;

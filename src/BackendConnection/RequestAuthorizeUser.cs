@@ -11,7 +11,7 @@ namespace CalvaTo
     /// </summary>
     public class RequestAuthorizeUser
     {
-        private static readonly string authAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://parcels.example:15214/mob/") + "auth";
+        private static readonly string authAddr = BackendManager.siteLinkForProd + "auth";
 
         private readonly string user;
         private readonly string pass;

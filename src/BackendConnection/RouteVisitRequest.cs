@@ -12,7 +12,7 @@ namespace CalvaTo
     /// </summary>
     public class RouteVisitRequest
     {
-        private static readonly string visitAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionRouteVisitFormat;
+        private static readonly string visitAddr = BackendManager.siteLinkForProd + Constants.actionRouteVisitFormat;
 
         private readonly JsonVisit visit;
         private readonly JsonRoute route;

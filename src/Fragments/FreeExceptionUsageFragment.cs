@@ -78,12 +78,12 @@ namespace CalvaTo.Fragments
         public SelectItemFragment<Package> SelItemFrg { get; private set; }
 
         /// <summary>
-        /// ExceptionContext.None means no override was given, so the context from the construct
+        /// ExceptionContext.NONE means no override was given, so the context from the construct
         /// params is used.
         /// </summary>
         protected override void GetExceptions(ExceptionContext overrideContext)
         {
-            if (overrideContext == ExceptionContext.None)
+            if (overrideContext == ExceptionContext.NONE)
                 mExceptions = Utils.GetExceptions(ExcepsContext);
             else
                 mExceptions = Utils.GetExceptions(overrideContext);

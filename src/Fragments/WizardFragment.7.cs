@@ -44,6 +44,7 @@ using static Android.Graphics.Bitmap.CompressFormat;
 using static CalvaTo.Fragments.UnloadCargoFragment;
 using static CalvaTo.Managers.EnumManager;
 using static CalvaTo.UnitsScanFragment;
+using static CalvaTo.RequestModelPackageStatus;
 using CalvaTo.Managers;
 using static Newtonsoft.Json.JsonConvert;
 using static CalvaTo.Utils;

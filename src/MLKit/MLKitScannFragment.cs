@@ -1344,7 +1344,7 @@ namespace CalvaTo.MLKit
 
             // Failures are hidden after the shorter time, and all other types after the longer
             // one.
-            if (msgType == ScanningManager.InfoMessageType.Failure)
+            if (msgType == ScanningManager.InfoMessageType.Error)
             {
                 notificationTimer.Interval = tTime1;
             }
@@ -1360,7 +1360,7 @@ namespace CalvaTo.MLKit
                     HideTitle();
                     notificationTextView.Visibility = ViewStates.Visible;
                     notificationTextView.Text = msg;
-                    if (msgType == ScanningManager.InfoMessageType.Failure)
+                    if (msgType == ScanningManager.InfoMessageType.Error)
                     {
                         notificationTextView.SetBackgroundResource(Resource.Color.bg_red);
                     }

@@ -12,7 +12,6 @@ namespace CalvaTo.Managers
         public enum ExceptionContext
         {
             NONE = 0,
-            None = NONE,
             FOR_ROUTE_VISIT = 1,
             FOR_PICK = 2,
             FOR_DROP = 4,

@@ -2,6 +2,7 @@ using CalvaTo;
 using System;
 using System.Collections.Generic;
 
+using static CalvaTo.Managers.BarcodeGenerator;
 
 namespace CalvaTo.Managers
 {

@@ -1,6 +1,5 @@
 using AndroidX.AppCompat.App;
 using AndroidX.AppCompat.Widget;
-using Google.Android.Material.TextField;
 
 namespace CalvaTo.utils
 {

@@ -308,45 +308,27 @@ namespace CalvaTo.Tests
     }
     /// <summary>
     /// Which exception types a screen offers: a type fits when it is meant for every part of the
-    /// screen's context (a failed drop visit, a parcel at a pick-up...).
+    /// screen's context (a failed drop visit, a parcel at a pick-up...), read from the backend's
+    /// configuration after the "0000" entry that means no exception.
     /// </summary>
+    [Collection("host")]
     public class ExceptionContextTests
     {
-        private static readonly List<SubException> Types = new List<SubException>
+        public ExceptionContextTests(HostFixture host)
         {
-            new SubException { Code = "E01", ForRouteVisit = true, ForDrop = true },
-            new SubException { Code = "E02", ForPick = true, ForDrop = true, ForParcel = true },
-            new SubException { Code = "E03", ForRouteVisit = true, ForPick = true },
-            new SubException { Code = "E04", ForParcel = true, ForDrop = true },
-        };
-
-        private static IEnumerable<string> Fitting(ExceptionContext context) =>
-            Types.Where(t => Utils.ExceptionFits(t, context)).Select(t => t.Code);
-
-        [Fact]
-        public void AFailedDropVisitOffersVisitTypesForDrops()
-        {
-            Assert.Equal(new[] { "E01" }, Fitting(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_DROP));
+            host.Login(host.NewDriver("ctx"));
         }
 
-        [Fact]
-        public void AFailedPickVisitOffersVisitTypesForPicks()
-        {
-            Assert.Equal(new[] { "E03" }, Fitting(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_PICK));
-        }
+        private static IEnumerable<string> Offered(ExceptionContext context) =>
+            Utils.GetExceptions(context).Select(t => t.Code);
 
         [Fact]
-        public void AParcelOffersParcelTypesOfItsTask()
+        public void EachContextOffersTheTypesMeantForAllItsParts()
         {
-            Assert.Equal(new[] { "E02" }, Fitting(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_PICK));
-            Assert.Equal(new[] { "E02", "E04" }, Fitting(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_DROP));
-        }
-
-        [Fact]
-        public void NoContextOffersEveryTypeUnderBothSpellings()
-        {
-            Assert.Equal(ExceptionContext.NONE, ExceptionContext.None);
-            Assert.Equal(Types.Select(t => t.Code), Fitting(ExceptionContext.None));
+            Assert.Equal(new[] { "0000", "E01", "2030" }, Offered(ExceptionContext.FOR_ROUTE_VISIT | ExceptionContext.FOR_DROP));
+            Assert.Equal(new[] { "0000", "E02" }, Offered(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_PICK));
+            Assert.Equal(new[] { "0000", "E02", "E04", "E06", "2009" }, Offered(ExceptionContext.FOR_PARCEL | ExceptionContext.FOR_DROP));
+            Assert.Equal(9, Offered(ExceptionContext.NONE).Count());
         }
     }
 }

@@ -227,12 +227,6 @@ namespace CalvaTo.Tests
         }
 
         [Fact]
-        public void TheFreeExceptionFormOpensFromTheMainMenu()
-        {
-            Assert.Contains("Vapaa poikkeama", Do("tap trm_btn_free_exception") + Do("screen"));
-        }
-
-        [Fact]
         public void AnOverflowIsFormedForTheParcelsReadGroupedByDeliveryPlace()
         {
             StartReceiving(0);

@@ -12,7 +12,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class ForgetRouteRequest
     {
-        private static readonly string forgetAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionForgetRoutes;
+        private static readonly string forgetAddr = BackendManager.siteLinkForProd + Constants.actionForgetRoutes;
 
         private readonly List<JsonRoute> routes;
 

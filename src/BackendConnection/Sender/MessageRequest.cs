@@ -10,7 +10,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class MessageRequest
     {
-        private static readonly string msgAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionGetMessageFormat;
+        private static readonly string msgAddr = BackendManager.siteLinkForProd + Constants.actionGetMessageFormat;
 
         public async Task<JsonMessage> GetMessage(string ident)
         {

@@ -12,7 +12,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class PollRequest
     {
-        private static readonly string pollAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionPollFormat;
+        private static readonly string pollAddr = BackendManager.siteLinkForProd + Constants.actionPollFormat;
 
         private readonly string appType;
 

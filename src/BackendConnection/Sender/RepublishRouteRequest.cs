@@ -10,7 +10,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class RepublishRouteRequest
     {
-        private static readonly string republishAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionRepublishRoutes;
+        private static readonly string republishAddr = BackendManager.siteLinkForProd + Constants.actionRepublishRoutes;
 
         public async Task<bool> RepublishRoutes()
         {

@@ -12,7 +12,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class RouteStatusRequest
     {
-        private static readonly string statusAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionRouteStatusFormat;
+        private static readonly string statusAddr = BackendManager.siteLinkForProd + Constants.actionRouteStatusFormat;
 
         private readonly JsonRoute route;
 

@@ -14,7 +14,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class SendGetRoutesAckRequest
     {
-        private static readonly string ackAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionRoutesAck;
+        private static readonly string ackAddr = BackendManager.siteLinkForProd + Constants.actionRoutesAck;
 
         private readonly FetchRoutesVPResponse routes;
 

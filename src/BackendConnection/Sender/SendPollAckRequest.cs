@@ -13,7 +13,7 @@ namespace CalvaTo.BackendConnection.Sender
     /// </summary>
     public class SendPollAckRequest
     {
-        private static readonly string ackAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + Constants.actionPollAck;
+        private static readonly string ackAddr = BackendManager.siteLinkForProd + Constants.actionPollAck;
 
         private readonly ListOfRoutes routes;
 

@@ -11,7 +11,7 @@ namespace CalvaTo.Managers.ConfigMngr
     /// </summary>
     public class ConfigRequest
     {
-        private static readonly string configAddr = (Environment.GetEnvironmentVariable("CALVATO_BACKEND") ?? "https://backend.example:15214/mob/") + "config";
+        private static readonly string configAddr = BackendManager.siteLinkForProd + "config";
 
         public Task<Dictionary<string, object>> RequestConfig()
         {
