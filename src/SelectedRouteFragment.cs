@@ -1063,7 +1063,9 @@ namespace CalvaTo
             // Works on the latest stored copy of the visit rather than the one from the list.
             visit = db.GetLatestVisitData(visit);
 
-            visit.ActionEvent = actEv;
+            // A stop that loads and unloads keeps its event; actEv tells which half is opened.
+            if (visit.ActionEvent != ActionEvent.LASTAUSPURKU)
+                visit.ActionEvent = actEv;
 
             if (actEv == ActionEvent.LASTAUS)
             {
@@ -1072,7 +1074,7 @@ namespace CalvaTo
                 // Non-terminal stops use the step wizard; terminal stops get the full load screen.
                 if (visit.IsTerminal != true)
                 {
-                    OpenWizardForLoad(visit, loadUnloadMode, actEv);
+                    OpenWizardForLoad(visit, loadUnloadMode, visit.ActionEvent);
                     return;
                 }
 
@@ -1103,8 +1105,6 @@ namespace CalvaTo
                     AskToConfirmUnload(GetAct(), visit, SelectedRoute, position,
                         () =>
                         {
-                            // OpenVisit set ActionEvent to the unload value above, so this
-                            // combined branch is not reached from here.
                             if (visit.ActionEvent == ActionEvent.LASTAUSPURKU)
                             {
                                 if (visit.IsLoadDone == true) // If load has been done previously modify visit and send visited request
@@ -1135,7 +1135,7 @@ namespace CalvaTo
 
                 if (visit.IsTerminal != true)
                 {
-                    OpenWizardForUnLoad(visit, dropVisitPackages, loadUnloadMode, actEv);
+                    OpenWizardForUnLoad(visit, dropVisitPackages, loadUnloadMode, visit.ActionEvent);
                     return;
                 }
 

@@ -493,17 +493,16 @@ namespace CalvaTo.Fragments
         {
             if (EditingSinglePkgExceptions())
             {
-                // The checks run in order, so an exception valid for both pick and drop ends up as
-                // "drop"; the null assignment is always overwritten.
+                // An exception valid for both pick and drop gets no task.
                 if (subException.ForPick && subException.ForDrop)
                 {
                     mSelectedPackage.Task = null;
                 }
-                if (subException.ForPick)
+                else if (subException.ForPick)
                 {
                     mSelectedPackage.Task = "pick";
                 }
-                if (subException.ForDrop)
+                else if (subException.ForDrop)
                 {
                     mSelectedPackage.Task = "drop";
                 }

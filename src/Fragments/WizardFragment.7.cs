@@ -338,8 +338,7 @@ namespace CalvaTo.Fragments
 
             /// <summary>
             /// The visit is reloaded from the database each time this tab is shown. This lets the
-            /// summary reflect changes made on the earlier tabs. ActionEvent is reset to PURKU on
-            /// every selection.
+            /// summary reflect changes made on the earlier tabs.
             /// </summary>
             public override void OnSelected()
             {
@@ -347,8 +346,6 @@ namespace CalvaTo.Fragments
                 base.OnSelected();
 
                 this.VisitMngr.PVisit = DatabaseManager.GetDatabaseManager().GetLatestVisitData(this.VisitMngr.PVisit);
-
-                this.VisitMngr.PVisit.ActionEvent = ActionEvent.PURKU;
 
                 SetUpSummaryData();
             }
@@ -532,7 +529,6 @@ namespace CalvaTo.Fragments
                 if (!CheckValidReceiverWantsAnotherDeliveryDate()) return;
 
                 
-                // This assignment is overwritten with PURKU further down, after the load check.
                 this.VisitMngr.PVisit.ActionEvent = this.VisitMngr.ActionEvent;
 
                 if (SelectedRouteFragment.BrowsingMode)
@@ -564,7 +560,6 @@ namespace CalvaTo.Fragments
                 if (EnsureAcknowledgementAsync()) return;
 
                 var exception = this.VisitMngr.GetVisitException();
-                this.VisitMngr.PVisit.ActionEvent = ActionEvent.PURKU;
 
                 // When the visit has an exception, the planned-scan requirement is skipped. The
                 // exception path clears the scan flags instead.
@@ -625,16 +620,17 @@ namespace CalvaTo.Fragments
                                 {
                                     routA.Log(CalvaTo.NLog.Level.TRACE, "SelectedRouteFragment - Resume scanning");
                                     
-                                    // Pager index 1 is the scanning tab and index 2 is the
-                                    // exceptions tab. Choosing "Skannaa" leaves Ready disabled
-                                    // until the delayed enable runs.
+                                    // Pager index 1 is the scanning tab; the exceptions tab is
+                                    // found by name, as a failed delivery's list has it at 1.
+                                    // Choosing "Skannaa" leaves Ready disabled until the delayed
+                                    // enable runs.
                                     WizardFragment.Current.Viewpager.SetCurrentItem(1, true);
                                 } },
                             { "Syötä poikkeama(t)", () =>
                                 { 
                                     routA.Log(CalvaTo.NLog.Level.TRACE, "SelectedRouteFragment - Add exceptions chosen");
                                     
-                                    WizardFragment.Current.Viewpager.SetCurrentItem(2, true);
+                                    WizardFragment.Current.Viewpager.SetCurrentItem(WizardFragment.Current.Adapter.Phases.FindIndex(p => p.Name == "Poikkeamat"), true);
                                     this.BtnReady.Enabled = true;
                                 } } },
                         actionAfterCancellation: () => { this.BtnReady.Enabled = true; return false; });

@@ -391,7 +391,7 @@ namespace CalvaTo.Fragments
 
             internal int GetScannedCount()
             {
-                return 0;
+                return this.PUnloadVisitPackages.Count(pp => pp.CargoName != null && pp.PackageIdentity != null && !pp.Unplanned && pp.UnloadScanned);
             }
 
             public string UnloadDeliveryType

@@ -4,8 +4,10 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Backend;
+using CalvaTo.Fragments;
 using CalvaTo.Managers;
 using Xunit;
+using static CalvaTo.Managers.IExceptionDataUser;
 using static CalvaTo.UnitsScanFragment;
 
 namespace CalvaTo.Tests
@@ -16,7 +18,7 @@ namespace CalvaTo.Tests
     /// A driver of the test's own with one route: a terminal where parcels A1, A2 (for the
     /// customer) and T1 (for the last terminal) are loaded, the customer where A1 (signature) and
     /// A2 are delivered, a pick-up of P1 and P2, and the last terminal where T1, P1 and P2 are
-    /// unloaded.
+    /// unloaded. In a combined route the customer also loads C1 for the last terminal.
     /// </summary>
     public class DriverRoute
     {
@@ -33,11 +35,11 @@ namespace CalvaTo.Tests
 
         /// <param name="ppa">A2 travels as PPA cargo, so its stop offers overflow.</param>
         /// <param name="platforms">The pick-up's parcels take a count of platforms (magazine units).</param>
-        public DriverRoute(HostFixture host, bool ppa = false, bool platforms = false)
+        public DriverRoute(HostFixture host, bool ppa = false, bool platforms = false, bool combined = false)
         {
             this.host = host;
             string code() => "6414" + Guid.NewGuid().ToString("N").Substring(0, 7).Select(c => (char)('0' + c % 10)).Aggregate("", (a, c) => a + c);
-            foreach (var name in new[] { "A1", "A2", "T1", "P1", "P2" })
+            foreach (var name in new[] { "A1", "A2", "T1", "P1", "P2", "C1" })
             {
                 Codes[name] = code();
             }
@@ -61,6 +63,10 @@ namespace CalvaTo.Tests
                     new VisitPair { PickVisitId = Id(3), DropVisitId = Id(4), Parcels = new List<string> { Codes["P1"], Codes["P2"] }, AllowMagazineUnitInput = platforms }
                 }
             };
+            if (combined)
+            {
+                Route.VisitPairs.Add(new VisitPair { PickVisitId = Id(2), DropVisitId = Id(4), Parcels = new List<string> { Codes["C1"] } });
+            }
             lock (host.State)
             {
                 host.State.Users.Add(new User { Ident = Driver, Password = "pw", IsDriver = true });
@@ -183,6 +189,22 @@ namespace CalvaTo.Tests
             (packages?.AsArray() ?? new JsonArray()).Select(p => (string)p["ident"] ?? (string)p["packageIdentity"]).ToList();
 
         /// <summary>
+        /// Loads the parcels at a pick-up through the wizard and marks the load done.
+        /// </summary>
+        public void PickUp(string place, params string[] names)
+        {
+            OpenVisit(place);
+            Do("tap \"Nouto onnistuu\"");
+            Do("tap buttonScanning");
+            Scan(names);
+            Do("tap btnBrarolixKorvaa");
+            Do("swipe viewpager left");
+            Do("swipe viewpager left");
+            Do("tap buttonSummaryReady");
+            Do("tap \"Merkitse lastaus valmiiksi\"");
+        }
+
+        /// <summary>
         /// Loads the first terminal's parcels and marks the load done.
         /// </summary>
         public void LoadAtTerminal()
@@ -199,7 +221,8 @@ namespace CalvaTo.Tests
 
     /// <summary>
     /// Jobs 6 to 9 and 11: loading at a pick-up with the wizard, at a terminal, delivering with a
-    /// delivery method and a signature, unloading at a terminal, from the login screen.
+    /// delivery method and a signature (at a stop that loads too, in either order), unloading at a
+    /// terminal, from the login screen.
     /// </summary>
     [Collection("host")]
     public class WizardJobTests
@@ -217,6 +240,7 @@ namespace CalvaTo.Tests
         [Fact]
         public void PickUpIsLoadedThroughTheWizard()
         {
+            var r = new DriverRoute(host, combined: true);
             r.Start();
             Assert.Contains("title TextView \"Nouto: NOUTOPAIKKA (1/4)\"", r.OpenVisit("NOUTOPAIKKA") + r.Screen());
             r.Do("tap \"Nouto onnistuu\"");
@@ -233,6 +257,25 @@ namespace CalvaTo.Tests
             Assert.NotNull(visit);
             Assert.Equal(new[] { r.Codes["P1"], r.Codes["P2"] }.OrderBy(c => c), DriverRoute.Idents(visit["planPkgs"]).OrderBy(c => c));
             Assert.NotNull(visit["arrived"]);
+            // A stop that also delivers keeps its delivery after the load and is sent once with both.
+            r.LoadAtTerminal();
+            r.PickUp("ASIAKAS YKSI", "C1");
+            Assert.Contains("Lastaus on tehty. Puretaanko kohteessa?", r.Screen());
+            r.Do("tap \"Kyllä\"");
+            r.OpenVisit("ASIAKAS YKSI", "ListItemActionButton2");
+            r.Do("tap \"Toimitus onnistuu\"");
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1", "A2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("swipe viewpager left");
+            r.Do("swipe viewpager left");
+            r.Do("tap \"Jätetty sovittuun paikkaan\"");
+            r.Do("tap \"Pihalle\"");
+            r.Do("swipe viewpager left");
+            r.Do("tap btnReady");
+            r.Do("tap \"Kyllä\"");
+            visit = r.SentVisit(2);
+            Assert.Equal(new[] { r.Codes["A1"], r.Codes["A2"], r.Codes["C1"] }.OrderBy(c => c), DriverRoute.Idents(visit["planPkgs"]).OrderBy(c => c));
         }
 
         [Fact]
@@ -267,9 +310,10 @@ namespace CalvaTo.Tests
         [Fact]
         public void DeliveryIsMadeWithMethodAndSignature()
         {
+            var r = new DriverRoute(host, combined: true);
             r.Start();
             r.LoadAtTerminal();
-            r.OpenVisit("ASIAKAS YKSI");
+            r.OpenVisit("ASIAKAS YKSI", "ListItemActionButton2");
             r.Do("tap \"Toimitus onnistuu\"");
             r.Do("tap toScanParticularFragment");
             r.Scan("A1", "A2");
@@ -285,9 +329,12 @@ namespace CalvaTo.Tests
             r.Do("tap \"Seuraava\"");
             Assert.Contains("Toimitustapa:\\nLuovutettu vastaanottajalle", r.Screen().Replace("\n", "\\n"));
             Assert.Contains("Aloitetaanko purku kohteessa ASIAKAS YKSI", r.Do("tap btnReady"));
+            // The stop loads too: it stays for its load and is sent once with both.
+            Assert.Contains("Lastataanko kohteessa ennen purkua?", r.Do("tap \"Kyllä\""));
             r.Do("tap \"Kyllä\"");
+            r.PickUp("ASIAKAS YKSI", "C1");
             var visit = r.SentVisit(2);
-            Assert.NotNull(visit);
+            Assert.Equal(new[] { r.Codes["A1"], r.Codes["A2"], r.Codes["C1"] }.OrderBy(c => c), DriverRoute.Idents(visit["planPkgs"]).OrderBy(c => c));
             Assert.Equal("HAND", (string)visit["deliveryMethodIdent"]);
             var ack = visit["customerAcknowledgements"].AsArray().Single();
             Assert.Equal("Maija Vastaanottaja", (string)ack["signerName"]);
@@ -493,6 +540,62 @@ namespace CalvaTo.Tests
             var map = rsn.GetRouteScanMap();
             Assert.Equal(5, map[pick].LoadNeeded);
             Assert.Contains("Lastaus: 0/5", map[pick].ToString(pick));
+        }
+    }
+
+    /// <summary>
+    /// Rules of the wizard's phases: the signature screen's scanned count, where a failed
+    /// delivery's "Syötä poikkeama(t)" leads, and the task of a parcel exception.
+    /// </summary>
+    [Collection("host")]
+    public class WizardRuleTests
+    {
+        private readonly HostFixture host;
+
+        public WizardRuleTests(HostFixture host)
+        {
+            this.host = host;
+            host.Shell.Restart();
+        }
+
+        [Fact]
+        public void TheScannedCountIsOfThePlannedParcelsScanned()
+        {
+            var pkgs = new List<JsonPlannedPackage>
+            {
+                new JsonPlannedPackage { PackageIdentity = "A1", CargoName = "NEX", UnloadScanned = true },
+                new JsonPlannedPackage { PackageIdentity = "A2", CargoName = "NEX", UnloadScanned = true },
+                new JsonPlannedPackage { PackageIdentity = "A3", CargoName = "NEX" },
+                new JsonPlannedPackage { PackageIdentity = "X9", CargoName = "NEX", UnloadScanned = true, Unplanned = true }
+            };
+            Assert.Equal(2, new WizardFragment.VisitMngr("Toimitus", null, pkgs, new JsonVisit(), "drop").GetScannedCount());
+        }
+
+        [Fact]
+        public void AFailedDeliveryWithoutAReasonIsSentToTheReasons()
+        {
+            var r = new DriverRoute(host);
+            r.Start();
+            r.LoadAtTerminal();
+            r.OpenVisit("ASIAKAS YKSI");
+            r.Do("tap \"Toimitus ei onnistu\"");
+            r.Do("wait 1");
+            r.Do("swipe viewpager left");
+            Assert.Contains("Skannaa kollit tai syötä poikkeamat.", r.Do("tap btnReady") + r.Screen());
+            r.Do("tap \"Syötä poikkeama(t)\"");
+            Assert.Contains("Toimitus: ASIAKAS YKSI (2/3)", r.Screen());
+        }
+
+        [Fact]
+        public void AParcelExceptionForPickAndDropHasNoTask()
+        {
+            var pkg = new JsonPlannedPackage { PackageIdentity = "A1", Task = "pick" };
+            var frag = new PackageInfoFragment(null, new JsonVisit());
+            frag.SetSelectedPackage(pkg, ScanMode.Load);
+            typeof(ExceptionFragmentBase).GetMethod("PackageExceptionSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(frag, new object[] { null, null, new SubException { Code = "E02", ForPick = true, ForDrop = true } });
+            Assert.Null(pkg.Task);
+            Assert.Null(pkg.Exceptions.Single().Task);
         }
     }
 }
