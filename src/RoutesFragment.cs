@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -46,7 +45,11 @@ namespace CalvaTo
         public override void OnResume()
         {
             base.OnResume();
-            ShowTitle();
+            // Brought back hidden under another screen (after the scanner), the title stays that screen's.
+            if (!IsHidden)
+            {
+                ShowTitle();
+            }
         }
 
         /// <summary>
@@ -131,19 +134,19 @@ namespace CalvaTo
         }
 
         /// <summary>
-        /// The fragment goes over the list and the screen shown now, which are hidden; back brings
-        /// them again.
+        /// The fragment takes the place of the screen shown now, over the list, which is hidden;
+        /// back brings them again, the screen with its view made anew and resumed.
         /// </summary>
         public void ShowFragment(AndroidX.Fragment.App.Fragment frag, string tag)
         {
             var ft = FragmentManager.BeginTransaction();
             ft.SetCustomAnimations(Resource.Animation.enter_from_right, Resource.Animation.exit_to_left,
                     Resource.Animation.enter_from_left, Resource.Animation.exit_to_right);
-            foreach (var shown in FragmentManager.Fragments.Where(f => f.IsVisible && (f == this || f.Id == Resource.Id.content_frame)))
+            if (IsVisible)
             {
-                ft.Hide(shown);
+                ft.Hide(this);
             }
-            ft.Add(Resource.Id.content_frame, frag, tag);
+            ft.Replace(Resource.Id.content_frame, frag, tag);
             ft.AddToBackStack(null);
             ft.Commit();
         }

@@ -65,10 +65,26 @@ namespace CalvaTo.Fragments
             return view;
         }
 
+        /// <summary>
+        /// Back closes the screen (RoutesActivity.OnBackPressed leaves it to the screen).
+        /// </summary>
+        public override void OnStart()
+        {
+            base.OnStart();
+            RoutesActivity.CurrentRoutesAct.RegisterFragmentBackBtnHandler((this, CloseOnBack));
+        }
+
         public override void OnStop()
         {
             Stopped = true;
+            RoutesActivity.CurrentRoutesAct.RemoveFragmentBackBtnHandler((this, CloseOnBack));
             base.OnStop();
+        }
+
+        private Task<bool> CloseOnBack()
+        {
+            FragmentManager.PopBackStack();
+            return Task.FromResult(true);
         }
 
         protected override async Task ButtonDone_ClickAsync(object sender, EventArgs e)

@@ -122,9 +122,15 @@ namespace Android.App
         public void InvalidateOptionsMenu()
         {
             optionsMenu = new Menu();
-            OnCreateOptionsMenu(optionsMenu);
+            OnCreatePanelMenu(0, optionsMenu);
             OnPrepareOptionsMenu(optionsMenu);
         }
+
+        /// <summary>The activity's menu; a fragment activity adds its fragments' items.</summary>
+        public virtual bool OnCreatePanelMenu(int featureId, IMenu menu) => OnCreateOptionsMenu(menu);
+
+        /// <summary>A pick goes to the activity; a fragment activity then offers it to its fragments.</summary>
+        public virtual bool OnMenuItemSelected(int featureId, IMenuItem item) => OnOptionsItemSelected(item);
 
         protected virtual void OnCreate(Bundle savedInstanceState)
         {

@@ -1,6 +1,6 @@
 // Stand-in for another screen over the app's activity, such as the system print dialog: the
 // activity and its fragments pause while it is open and resume when it closes, as on a device.
-// A destroyed activity destroys its fragments too.
+// A destroyed activity destroys its fragments too, those kept for its back stack as well.
 using System.Linq;
 
 namespace Android.App
@@ -60,6 +60,12 @@ namespace AndroidX.Fragment.App
             foreach (var f in Enumerable.Reverse(added.ToList()))
             {
                 Remove(f);
+            }
+            foreach (var f in backStack.SelectMany(t => t.Ops).Select(o => o.Fragment).Where(f => f.Kept).Distinct().ToList())
+            {
+                f.Kept = false;
+                f.OnDestroy();
+                f.OnDetach();
             }
         }
 

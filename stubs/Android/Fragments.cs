@@ -34,6 +34,21 @@ namespace AndroidX.Fragment.App
             SupportFragmentManager.DispatchDestroy();
             base.OnDestroy();
         }
+
+        /// <summary>A shown fragment with an options menu adds its items after the activity's, as on Android.</summary>
+        public override bool OnCreatePanelMenu(int featureId, IMenu menu)
+        {
+            bool show = base.OnCreatePanelMenu(featureId, menu);
+            foreach (var f in SupportFragmentManager.Fragments.Where(f => f.HasOptionsMenu && !f.IsHidden))
+            {
+                f.OnCreateOptionsMenu(menu, MenuInflater);
+                show = true;
+            }
+            return show;
+        }
+
+        public override bool OnMenuItemSelected(int featureId, IMenuItem item) => base.OnMenuItemSelected(featureId, item)
+            || SupportFragmentManager.Fragments.Any(f => f.HasOptionsMenu && !f.IsHidden && f.OnOptionsItemSelected(item));
     }
 
     public partial class Fragment : Java.Lang.Object
@@ -63,6 +78,8 @@ namespace AndroidX.Fragment.App
         public bool IsRemoving { get; internal set; }
         public bool RetainInstance { get; set; }
         public bool HasOptionsMenu { get; set; }
+        // Taken away by a back stack transaction: not destroyed, only given its view again when popped.
+        internal bool Kept { get; set; }
         public Fragment ParentFragment { get; internal set; }
         public FragmentManager FragmentManager { get; internal set; }
         public FragmentManager ParentFragmentManager => FragmentManager;
@@ -292,7 +309,7 @@ namespace AndroidX.Fragment.App
                         op.Kind = "add";
                         foreach (var old in added.Where(f => f.Id == op.Container && op.Container != 0).ToList())
                         {
-                            Remove(old);
+                            Remove(old, t.ToBackStack);
                             t.Ops.Insert(t.Ops.IndexOf(op), new FragmentTransaction.Op { Kind = "remove", Fragment = old, Container = old.Id });
                         }
                         Add(op.Fragment, op.Container, op.Tag);
@@ -302,7 +319,7 @@ namespace AndroidX.Fragment.App
                         break;
                     case "remove":
                         op.Container = op.Fragment.Id;
-                        Remove(op.Fragment);
+                        Remove(op.Fragment, t.ToBackStack);
                         break;
                     case "show":
                         SetHidden(op.Fragment, false);
@@ -342,8 +359,12 @@ namespace AndroidX.Fragment.App
             f.IsAdded = true;
             f.IsRemoving = false;
             added.Add(f);
-            f.OnAttach(activity);
-            f.OnCreate(null);
+            if (!f.Kept)
+            {
+                f.OnAttach(activity);
+                f.OnCreate(null);
+            }
+            f.Kept = false;
             if (f is DialogFragment pd && container == 0 && pd.ShowsDialog)
             {
                 pd.Prepare();
@@ -372,7 +393,8 @@ namespace AndroidX.Fragment.App
             }
         }
 
-        void Remove(Fragment f)
+        /// <summary>A fragment kept for the back stack loses its view only, as on Android.</summary>
+        void Remove(Fragment f, bool keep = false)
         {
             if (!added.Remove(f))
             {
@@ -396,9 +418,17 @@ namespace AndroidX.Fragment.App
                 f.OnDestroyView();
                 f.View = null;
             }
-            f.OnDestroy();
-            f.OnDetach();
+            f.Kept = keep;
+            if (!keep)
+            {
+                f.OnDestroy();
+                f.OnDetach();
+            }
             f.IsAdded = false;
+            if (f.HasOptionsMenu && !activity.IsFinishing)
+            {
+                activity.InvalidateOptionsMenu();
+            }
         }
 
         void SetHidden(Fragment f, bool hidden)
@@ -413,6 +443,10 @@ namespace AndroidX.Fragment.App
                 f.View.Visibility = hidden ? ViewStates.Gone : ViewStates.Visible;
             }
             f.OnHiddenChanged(hidden);
+            if (f.HasOptionsMenu)
+            {
+                activity.InvalidateOptionsMenu();
+            }
         }
     }
 

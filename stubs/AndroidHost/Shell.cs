@@ -213,7 +213,7 @@ namespace AndroidHost
             {
                 throw new ArgumentException("no such menu item: " + item);
             }
-            act.OnOptionsItemSelected(found);
+            act.OnMenuItemSelected(0, found);
         }
 
         static string[] Split(string line)

@@ -241,27 +241,39 @@ namespace CalvaTo.Tests
             r.Start();
             r.OpenVisit("LÄHTÖTERMINAALI");
             Assert.Contains("tvScannSum TextView \"0/3\"", r.Screen());
-            // A stop's product groups, and a group's parcels.
-            r.Do($"tap recyclerViewStops#{r.RowIndex("recyclerViewStops", "ASIAKAS YKSI")}");
-            Assert.Contains("packageText TextView \"NEX 0/2\"", r.Screen());
-            r.Do("tap recyclerView#0");
-            Assert.Contains("packageInfoDetails TextView \"Kolleja: 2, skannattu: 0\"", r.Screen());
-            r.Do("back");
-            r.Do("back");
             r.Do("tap buttonReScanning");
             r.Scan("A1", "A2");
             r.Do("tap btnBrarolixKorvaa");
+            // A stop's product groups, and a group's parcels; back at the load screen, its total
+            // counts the parcels scanned.
+            r.Do($"tap recyclerViewStops#{r.RowIndex("recyclerViewStops", "ASIAKAS YKSI")}");
+            Assert.Contains("packageText TextView \"NEX 2/2\"", r.Screen());
+            r.Do("tap recyclerView#0");
+            Assert.Contains("packageInfoDetails TextView \"Kolleja: 2, skannattu: 2\"", r.Screen());
+            r.Do("back");
+            r.Do("back");
+            Assert.Contains("tvScannSum TextView \"2/3\"", r.Screen());
             r.Do("tap buttonLoadDone");
             Assert.Contains("on kesken, skannaamatta: " + r.Codes["T1"], r.Screen());
-            r.Do("tap \"Palaa skannaukseen\"");
-            r.Do("tap buttonReScanning");
-            r.Scan("T1");
-            r.Do("tap btnBrarolixKorvaa");
-            r.Do("tap buttonLoadDone");
+            // The parcel still missing gets an exception on the load-end list; back leaves its
+            // info screen.
+            r.Do("tap \"Syötä poikkeamat\"");
+            r.Do("tap recyclerViewInfoMain#0");
+            r.Do("back");
+            r.Do("tap recyclerViewInfoMain#0");
+            r.Do("select spinnerExceptions 1");
+            r.Do("type textViewDetails Kulma murtunut");
+            r.Do("tap buttonDoneLoading");
+            r.Do("tap \"OK\"");
+            r.Do("photo " + ExceptionJobTests.Photo());
+            Thread.Sleep(1600);
+            r.Do("tap buttonDoneLoading");
+            Assert.Contains("Suorita purku kohteessa: LÄHTÖTERMINAALI", r.Screen());
             r.Do("tap \"Merkitse lastaus valmiiksi\"");
             var visit = r.SentVisit(1);
             Assert.NotNull(visit);
-            Assert.Equal(3, DriverRoute.Idents(visit["planPkgs"]).Count);
+            Assert.Equal(new[] { r.Codes["A1"], r.Codes["A2"] }.OrderBy(c => c), DriverRoute.Idents(visit["planPkgs"]).OrderBy(c => c));
+            Assert.Equal(r.Codes["T1"], (string)visit["exceptions"].AsArray().Single()["packageIdent"]);
         }
 
         [Fact]
@@ -314,6 +326,10 @@ namespace CalvaTo.Tests
         public void TerminalStopIsUnloaded()
         {
             var r = new DriverRoute(host, platforms: true);
+            lock (host.State)
+            {
+                r.Route.Visits[1]["departed"] = new JsonObject { ["dt"] = "2023-11-06T11:00:00" };
+            }
             r.Start();
             r.LoadAtTerminal();
             r.OpenVisit("NOUTOPAIKKA");
@@ -338,14 +354,24 @@ namespace CalvaTo.Tests
             r.Do("tap \"Merkitse lastaus valmiiksi\"");
             r.Do("wait 3");
             r.OpenVisit("PÄÄTETERMINAALI");
-            Assert.Contains("unload_scanned_text_view TextView \"0/3\"", r.Screen());
+            var screen = r.Screen();
+            Assert.Contains("unload_scanned_text_view TextView \"0/3\"", screen);
+            // The unload screen's own menu: the signature.
+            Assert.Contains("menu: Kuittaus", screen);
+            Assert.Contains("activity: SignatureActivity", r.Do("menu Kuittaus"));
+            r.Do("type sgt_ClarificationRow Teppo Terminaali");
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            Assert.Contains("finished: SignatureActivity", r.Do("tap btnOk") + r.Do("wait 2"));
             r.Do("tap buttonScan");
             r.Scan("T1", "P1", "P2");
             r.Do("tap btnBrarolixKorvaa");
             Assert.Contains("Aloitetaanko purku kohteessa PÄÄTETERMINAALI", r.Do("tap buttonDoneLoading"));
             r.Do("tap \"Kyllä\"");
+            // The route's last visit is sent: the route can be ended.
+            Assert.Contains("buttonSelectedRouteEnd Button \"Lopeta reitti\"", r.Screen());
             var visit = r.SentVisit(4);
             Assert.NotNull(visit);
+            Assert.Equal("Teppo Terminaali", (string)visit["customerAcknowledgements"].AsArray().Single()["signerName"]);
             var pkgs = visit["planPkgs"].AsArray();
             Assert.Equal(new[] { r.Codes["T1"], r.Codes["P1"], r.Codes["P2"] }.OrderBy(c => c), DriverRoute.Idents(pkgs).OrderBy(c => c));
             Assert.All(pkgs, p => Assert.Equal("drop", (string)p["task"]));
