@@ -37,11 +37,13 @@ namespace CalvaTo.DataModels
         }
 
         /// <summary>
-        /// A reported parcel: read now, with the label photo and the driver's text.
+        /// A reported parcel: read now, with the label photo and the driver's text; its info (no
+        /// order) is known, so it counts as fetched.
         /// </summary>
         public static Package GetPackage(string packageIdentity, string description, string base64Image, string contentType)
         {
             var pkg = GetPackage(packageIdentity, Utils.GetDateNow());
+            pkg.InfoFetched = true;
             pkg.images = new List<RequestModelPackageStatus.Image>
             {
                 new RequestModelPackageStatus.Image

@@ -212,6 +212,7 @@ namespace CalvaTo.Fragments
 								var fetched = respMsg?.Packages.FirstOrDefault(p1 => p1.PackageIdentity == p.PackageIdentity);
 								if (fetched != null)
 									p.FetchedInfo = fetched;
+								p.WasEdited = p.OrderExists;
 							});
 
 							// FetchedInfo is read without a null check, so this relies on every

@@ -454,8 +454,8 @@ public partial class WizardFragment : FragmentLogger, ViewPager.IOnPageChangeLis
     protected void GetPackages(out IEnumerable<Package> orderedPkgs, out IEnumerable<Package> unkwnPkgs, out IEnumerable<Package> unreportedPkgs)
     {
 
-      // Fetched scans are split into ordered and unknown by WasEdited alone. For example, 3
-      // fetched scans with 2 edited give 2 ordered and 1 unknown.
+      // Fetched scans are split into ordered and unknown by WasEdited, which is set when the
+      // fetched info tells of an order.
       orderedPkgs = this.FreeVisitMngr.PFreeScanningPackages.Where(p => p.InfoFetched && p.WasEdited);
 
       unkwnPkgs = this.FreeVisitMngr.PFreeScanningPackages.Where(p => p.InfoFetched && p.WasEdited == false);

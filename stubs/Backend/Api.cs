@@ -260,9 +260,10 @@ namespace Backend
                     DeliveryDescription = r.DeliveryDescription,
                     SignerName = ack?.SignerName,
                     HasSignature = ack?.Signature != null,
-                    ImageCount = pkg.Images?.Count ?? 0
+                    ImageCount = pkg.Images?.Count ?? 0,
+                    ImageText = (string)pkg.Images?.FirstOrDefault()?["description"]
                 });
-                Console.WriteLine($"  status {r.Status} stored for {ident}" + (r.RequestSenderIsFreeScan == true ? ", free scan" : "") + (ack != null ? ", signed by " + ack.SignerName : "") + ((pkg.Images?.Count ?? 0) > 0 ? ", with a photo" : ""));
+                Console.WriteLine($"  status {r.Status} stored for {ident}" + (r.RequestSenderIsFreeScan == true ? ", free scan" : "") + (ack != null ? ", signed by " + ack.SignerName : "") + ((pkg.Images?.Count ?? 0) > 0 ? $", with a photo {pkg.Images[0]["imageUri"]} \"{pkg.Images[0]["description"]}\"" : ""));
             }
         }
 

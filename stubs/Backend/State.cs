@@ -273,5 +273,6 @@ namespace Backend
         public string SignerName { get; set; }
         public bool HasSignature { get; set; }
         public int ImageCount { get; set; }
+        public string ImageText { get; set; }
     }
 }

@@ -247,33 +247,42 @@ namespace CalvaTo.Tests
         [Fact]
         public void FreeDeliveryIsSentWithAnException()
         {
+            r.Codes["U1"] = "6419" + r.Id0;
             r.Start();
             r.Do("tap buttonFreeDelivery");
             r.Do("wait 1");
             Assert.Contains("title TextView \"Vapaa toimitus (1/5)\"", r.Screen());
             r.Do("tap toScanParticularFragment");
-            r.Scan("A1", "A2");
+            r.Scan("A1", "A2", "U1");
             r.Do("tap btnBrarolixKorvaa");
             r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
             r.Do("wait 2");
+            r.Do("tap mRecyclerView#2/reportUnknownPkgBtn");
+            r.Do("tap \"Kuvan ottoon\"");
+            r.Do("photo " + Photo());
+            r.Do("type etReportInfo Ei tilausta");
+            r.Do("tap btnReport");
+            r.Do("wait 2");
+            Assert.Contains("(ilm: 1)", r.Screen());
             r.Do("swipe viewpager left");
             AddDamageException(1);
             r.Do("tap \"Seuraava\"");
             r.Do("tap \"Jätetty sovittuun paikkaan\"");
             r.Do("tap \"Pihalle\"");
             r.Do("swipe viewpager left");
-            Assert.Contains("Poikkeamia: 1", r.Screen());
+            Assert.Contains("Kollit (tilaus löytyy): 2\\n\\nKollit (ilman tilausta): 1\\n\\nPoikkeamia: 1", r.Screen());
             Assert.Contains("dialog: Tiedot lähetettiin.", r.Do("tap buttonReady") + r.Do("wait 2"));
             var sent = SentException("E02");
             Assert.Equal(new[] { r.Codes["A2"] }, sent["barcodes"].AsArray().Select(b => (string)b));
             Assert.Single(sent["images"].AsArray());
-            foreach (var name in new[] { "A1", "A2" })
+            foreach (var name in new[] { "A1", "A2", "U1" })
             {
                 var status = Statuses(name).Single();
                 Assert.Equal(392, status.Status);
                 Assert.Equal("LEFT", status.DeliveryMethodIdent);
                 Assert.Equal("YARD", status.DeliveryPlacementIdent);
             }
+            Assert.Equal((1, "Ei tilausta"), (Statuses("U1")[0].ImageCount, Statuses("U1")[0].ImageText));
         }
 
         [Fact]
