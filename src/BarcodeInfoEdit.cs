@@ -125,16 +125,16 @@ namespace CalvaTo
 			(string warning, RequestParcelProperties props) = barcodeInfoMngr.CheckValuesAndBuildRequest();
 			if (!string.IsNullOrWhiteSpace(warning))
 			{
-				Toast.MakeText(TerminalActivity.Current, warning, ToastLength.Long).Show();
+				Toast.MakeText(Utils.GetValidActivity(), warning, ToastLength.Long).Show();
 			}
 			(HttpStatusCode code, HttpResponseMessage resp) = await barcodeInfoMngr.Save(props);
 			if (resp.IsSuccessStatusCode)
 			{
-				Toast.MakeText(TerminalActivity.Current, "Tiedot tallennettu palvelimelle", ToastLength.Short).Show();
+				Toast.MakeText(Utils.GetValidActivity(), "Tiedot tallennettu palvelimelle", ToastLength.Short).Show();
 			}
 			else
 			{
-				Toast.MakeText(TerminalActivity.Current, "Tallennus epäonnistui: " + resp.ReasonPhrase, ToastLength.Long).Show();
+				Toast.MakeText(Utils.GetValidActivity(), "Tallennus epäonnistui: " + resp.ReasonPhrase, ToastLength.Long).Show();
 				Utils.Log(Level.ERROR, $"Save failed: {code} {resp.ReasonPhrase}");
 			}
 		}

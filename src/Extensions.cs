@@ -41,5 +41,16 @@ namespace CalvaTo
         {
             Utils.Log(ex);
         }
+
+        /// <summary>
+        /// The list as a dialog over the activity the caller is in; the chosen item goes to the
+        /// handler.
+        /// </summary>
+        public static void GetListSelectionFromDialogFragment<T>(this AndroidX.AppCompat.App.AppCompatActivity activity, Fragments.ListViewSelectDialogFragment<T> fragment, List<T> items, Action<T> handler)
+        {
+            fragment.Items = items;
+            fragment.ItemReturnWithItem = handler;
+            fragment.Show(activity.SupportFragmentManager, "ListViewSelectDialogFragment");
+        }
     }
 }

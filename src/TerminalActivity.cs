@@ -440,13 +440,6 @@ namespace CalvaTo
                 .AddToBackStack(backStackName)
                 .Commit();
         }
-
-        public void GetListSelectionFromDialogFragment<T>(ListViewSelectDialogFragment<T> fragment, List<T> items, Action<T> handler)
-        {
-            fragment.Items = items;
-            fragment.ItemReturnWithItem = handler;
-            fragment.Show(SupportFragmentManager, "ListViewSelectDialogFragment");
-        }
         #endregion
 
         #region scanning

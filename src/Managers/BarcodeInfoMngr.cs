@@ -245,7 +245,7 @@ namespace CalvaTo.Managers
                 var pkgTypesInRunOnUi = TrmUnitLoadMngr.GetPkgTypes();
                 if(pkgTypesInRunOnUi == null) return;
                 var lvsdf = new ListViewSelectDialogFragment<JsonPackageType>(Utils.GetValidActivity().GetString(Resource.String.package_type));
-                TerminalActivity.Current.GetListSelectionFromDialogFragment<JsonPackageType>(lvsdf, pkgTypesInRunOnUi, (pt) =>
+                acAct.GetListSelectionFromDialogFragment<JsonPackageType>(lvsdf, pkgTypesInRunOnUi, (pt) =>
                 {
                     et.Text = pt.Name;
                     editData.BarcodePackageType.Selected = pt;

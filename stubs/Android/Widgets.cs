@@ -402,8 +402,9 @@ namespace Android.Widget
     {
         string text;
 
-        public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast { text = text };
-        public static Toast MakeText(Context context, int resId, ToastLength duration) => new Toast { text = Res.GetString(resId) };
+        // Android's toast reads the context's resources, so a null context throws.
+        public static Toast MakeText(Context context, string text, ToastLength duration) => context == null ? throw new Java.Lang.NullPointerException() : new Toast { text = text };
+        public static Toast MakeText(Context context, int resId, ToastLength duration) => context == null ? throw new Java.Lang.NullPointerException() : new Toast { text = Res.GetString(resId) };
 
         public void Show() => Device.Emit("toast: " + text);
 

@@ -77,7 +77,8 @@ namespace CalvaTo.Tests
             host.Shell.Do("type \"50\" 45");
             host.Shell.Do("type \"40\" 35");
             host.Shell.Do("type \"25\" 20");
-            host.Shell.Do("type \"PAKETTI\" LAVA");
+            host.Shell.Do("tap \"PAKETTI\"");
+            host.Shell.Do("tap \"LAVA\"");
             Assert.Contains("dialog: Tallennetaanko muutokset", host.Shell.Do("tap \"Valmis\""));
             Assert.Contains("toast: Tiedot tallennettu palvelimelle", host.Shell.Do("tap \"Kyllä\""));
             lock (host.State)
