@@ -58,6 +58,8 @@ namespace AndroidX.Fragment.App
         public bool IsHidden { get; internal set; }
         public bool IsVisible => IsAdded && !IsHidden && View != null;
         public bool IsResumed { get; internal set; }
+        // What the views showed when a back stack transaction took the fragment away.
+        internal Dictionary<int, object> SavedViewState;
         // Only a detach (which no transaction here does) detaches; a replaced or removed fragment is not.
         public bool IsDetached { get; internal set; }
         public bool IsRemoving { get; internal set; }
@@ -292,6 +294,7 @@ namespace AndroidX.Fragment.App
                         op.Kind = "add";
                         foreach (var old in added.Where(f => f.Id == op.Container && op.Container != 0).ToList())
                         {
+                            old.SavedViewState = t.ToBackStack ? ViewState(old.View, new Dictionary<int, object>(), true) : null;
                             Remove(old);
                             t.Ops.Insert(t.Ops.IndexOf(op), new FragmentTransaction.Op { Kind = "remove", Fragment = old, Container = old.Id });
                         }
@@ -302,6 +305,7 @@ namespace AndroidX.Fragment.App
                         break;
                     case "remove":
                         op.Container = op.Fragment.Id;
+                        op.Fragment.SavedViewState = t.ToBackStack ? ViewState(op.Fragment.View, new Dictionary<int, object>(), true) : null;
                         Remove(op.Fragment);
                         break;
                     case "show":
@@ -356,6 +360,11 @@ namespace AndroidX.Fragment.App
                 f.View.Visibility = f.IsHidden ? ViewStates.Gone : f.View.Visibility;
                 group?.AddView(f.View);
                 f.OnViewCreated(f.View, null);
+                if (f.SavedViewState != null)
+                {
+                    ViewState(f.View, f.SavedViewState, false);
+                    f.SavedViewState = null;
+                }
             }
             f.OnActivityCreated(null);
             f.OnViewStateRestored(null);
@@ -399,6 +408,35 @@ namespace AndroidX.Fragment.App
             f.OnDestroy();
             f.OnDetach();
             f.IsAdded = false;
+        }
+
+        /// <summary>
+        /// As on Android, the texts, checks and spinner choices of the views with an id are kept
+        /// when the view goes and given back to the new view when a pop brings the fragment back;
+        /// list rows are the adapter's.
+        /// </summary>
+        static Dictionary<int, object> ViewState(View v, Dictionary<int, object> state, bool save)
+        {
+            if (v != null && v.Id != 0 && (save || state.ContainsKey(v.Id)))
+            {
+                switch (v)
+                {
+                    case Android.Widget.EditText t when save: state[v.Id] = t.Text; break;
+                    case Android.Widget.EditText t: t.Text = (string)state[v.Id]; break;
+                    case Android.Widget.CompoundButton c when save: state[v.Id] = c.Checked; break;
+                    case Android.Widget.CompoundButton c: c.Checked = (bool)state[v.Id]; break;
+                    case Android.Widget.Spinner sp when save: state[v.Id] = sp.SelectedItemPosition; break;
+                    case Android.Widget.Spinner sp: sp.SetSelection((int)state[v.Id]); break;
+                }
+            }
+            if (v is ViewGroup g && !(v is IRows))
+            {
+                for (int i = 0; i < g.ChildCount; i++)
+                {
+                    ViewState(g.GetChildAt(i), state, save);
+                }
+            }
+            return state;
         }
 
         void SetHidden(Fragment f, bool hidden)
