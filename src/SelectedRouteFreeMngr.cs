@@ -43,6 +43,8 @@ namespace CalvaTo
         public void OpenFreeException()
         {
             FreeExceptionFragment.SignList = new List<(string, string, string, string)>();
+            // The form asks the activity in use; the terminal side sets its own.
+            FreeExceptionFragment.ActivityInUse = () => CurrentRoutesAct;
             var fragment = new FreeExceptionFragment
             {
                 OnRoute = true,

@@ -225,6 +225,18 @@ namespace CalvaTo
             base.OnDestroy();
         }
 
+        /// <summary>
+        /// The photo of a free exception comes back here.
+        /// </summary>
+        protected override void OnActivityResult(int requestCode, Result resultCode, Android.Content.Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+            if (requestCode == RoutesActivity.ExceptionBaseImageCaptureRequestCode)
+            {
+                ExceptionManager.current.HandleImageCaptureResult(requestCode, resultCode, data);
+            }
+        }
+
         public override void OnBackPressed()
         {
             if (drawerLayout.IsDrawerOpen(AndroidX.Core.View.GravityCompat.Start))
@@ -264,17 +276,46 @@ namespace CalvaTo
         }
 
         /// <summary>
-        /// One poll: the messages of the poll reply go to the messages list and the toolbar.
+        /// One poll as the terminal app: the messages of the poll reply go to the messages list and
+        /// the toolbar.
         /// </summary>
         public async Task PollMessagesAsync(bool fromPolling = false)
         {
-            var pollResult = await RoutesManager.GetRoutesManager().SendPollRequestAsync();
+            var pollResult = await new BackendConnection.Sender.PollRequest("TERMINAL_APP").SendPollRequest();
             if (pollResult != null && pollResult.ContainsKey("success"))
             {
                 var routesList = (ListOfRoutes)pollResult["success"];
                 await Managers.MessagingMngr.Instance.MsgUpdateMngr.ProcessMessagesFromPollResp(routesList.MsgHeaders, routesList.MsgHeadersTag, false);
                 RunOnUiThread(() => Managers.MessagingMngr.Instance.RefreshMessagesToToolbar());
             }
+        }
+
+        public TextView MsgCountBadge { get; private set; }
+
+        /// <summary>
+        /// Of the toolbar's items the terminal has the messages with their unread count.
+        /// </summary>
+        public override bool OnCreateOptionsMenu(IMenu menu)
+        {
+            MenuInflater.Inflate(Resource.Menu.actionbarmenu, menu);
+            menu.FindItem(Resource.Id.sign).SetVisible(false);
+            menu.FindItem(Resource.Id.freeScanDelivered).SetVisible(false);
+            menu.FindItem(Resource.Id.freeScanReturnPickup).SetVisible(false);
+            var badgeView = menu.FindItem(Resource.Id.messages).ActionView;
+            badgeView.Click += (s, e) => Managers.MessagingMngr.Instance.ShowUI();
+            MsgCountBadge = badgeView.FindViewById<TextView>(Resource.Id.badge_counter);
+            Managers.MessagingMngr.Instance.RefreshMessagesToToolbar();
+            return base.OnCreateOptionsMenu(menu);
+        }
+
+        public override bool OnOptionsItemSelected(IMenuItem item)
+        {
+            if (item.ItemId == Resource.Id.messages)
+            {
+                Managers.MessagingMngr.Instance.ShowUI();
+                return true;
+            }
+            return base.OnOptionsItemSelected(item);
         }
 
         private void NavigationView_NavigationItemSelected(object sender, NavigationView.NavigationItemSelectedEventArgs e)
@@ -407,7 +448,11 @@ namespace CalvaTo
         private void ShowFreeException()
         {
             SupportActionBar.Title = "Vapaa poikkeama";
-            ShowFragmentOnTarget(Resource.Id.MainContentFragment, new FreeExceptionFragment(), "freeExceptionFragment");
+            FreeExceptionFragment.ActivityInUse = () => this;
+            FreeExceptionFragment.SignList = new List<(string, string, string, string)>();
+            // The scanner replaces the form in the same container, so the form shows the scanned
+            // codes when it comes back.
+            ShowFragmentOnTarget(Resource.Id.fragmentalue, new FreeExceptionFragment(), "freeExceptionFragment");
         }
 
         /// <summary>
@@ -470,6 +515,12 @@ namespace CalvaTo
             {
                 SupportActionBar.Hide();
                 ScanningManager.StartScan(title, HandleScanResult, true, null, ct);
+                // StartScan does not resume a scanner already shown, which a failure's try-again
+                // buttons paused.
+                if (HwScannerFragment != null && HwScannerFragment.IsVisible)
+                {
+                    HwScannerFragment.ContinueScanning();
+                }
             });
         }
 
@@ -492,7 +543,6 @@ namespace CalvaTo
             if (CurrentSequence == ScanSequence.SingleShot)
             {
                 var action = SingleShotAction;
-                SingleShotAction = null;
                 CurrentSequence = ScanSequence.None;
                 ScanMode = EScanMode.None;
                 SupportActionBar.Show();
@@ -548,7 +598,13 @@ namespace CalvaTo
                     {
                         if (create)
                         {
-                            UnitLoadSuggestionHandler.CreateUnitLoad(barcode, () => ReleaseScanning());
+                            // The dialog dismisses itself; its back stack entry goes here, so the
+                            // scanner shows again.
+                            UnitLoadSuggestionHandler.CreateUnitLoad(barcode, () =>
+                            {
+                                ShowPreviousFragment();
+                                ReleaseScanning();
+                            });
                         }
                         else
                         {
@@ -845,7 +901,7 @@ namespace CalvaTo
             BarcodeInfoMngr.Instance.FetchUnitLoadInfo(unitLoadCode, result =>
             {
                 RunOnUiThread(() => BarcodeInfoMngr.Instance.HandleAklFetchResult(unitLoadCode, result));
-            });
+            }, false);
         }
 
         public void ShowActivateAklFragment(string unitLoadCode, BackendManager.ResponseModelGetUnitLoad unitLoad)

@@ -344,11 +344,6 @@ namespace CalvaTo.Managers
             return (ident: data.resIdent, pkg, data.BarcodeInfo);
         }
 
-        internal void FetchUnitLoadInfo(string bc, Action<(bool Succeeded, ResponseModelGetUnitLoad Data, Exception? Exception)> act)
-        {
-            FetchUnitLoadInfo(bc, act, true);
-        }
-
         /// <summary>
         /// The callback runs on a thread-pool continuation, not the UI thread. A failed task
         /// reports ok=false with its exception. A completed non-OK HTTP status reports ok=false

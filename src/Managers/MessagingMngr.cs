@@ -42,14 +42,19 @@ namespace CalvaTo.Managers
         }
 
         /// <summary>
-        /// The messages the driver side shows: for every app or the driver app.
+        /// The messages the side in use shows: for every app or its own app.
         /// </summary>
-        private List<Message> DriverMessages()
+        private List<Message> AppMessages()
         {
             lock (this)
             {
-                return Messages.Where(m => m.MetaData?.AppType != AppType.Terminal).ToList();
+                return Messages.Where(IsForThisApp).ToList();
             }
+        }
+
+        private static bool IsForThisApp(Message m)
+        {
+            return m.MetaData?.AppType != (LoginFragment.LoggedInToTerminalSide ? AppType.Driver : AppType.Terminal);
         }
 
         private static bool IsRouteMessage(Message m, string routeIdent)
@@ -64,17 +69,17 @@ namespace CalvaTo.Managers
 
         public bool HasRouteMessages(string routeIdent)
         {
-            return DriverMessages().Any(m => IsRouteMessage(m, routeIdent));
+            return AppMessages().Any(m => IsRouteMessage(m, routeIdent));
         }
 
         public bool HasNewRouteMessages(string routeIdent)
         {
-            return DriverMessages().Any(m => IsRouteMessage(m, routeIdent) && IsNew(m));
+            return AppMessages().Any(m => IsRouteMessage(m, routeIdent) && IsNew(m));
         }
 
         public int NewMsgCount(string routeIdent)
         {
-            return DriverMessages().Count(m => IsRouteMessage(m, routeIdent) && IsNew(m));
+            return AppMessages().Count(m => IsRouteMessage(m, routeIdent) && IsNew(m));
         }
 
         /// <summary>
@@ -82,23 +87,25 @@ namespace CalvaTo.Managers
         /// </summary>
         public void SetSelectedRouteFragMessages(string routeIdent)
         {
-            SelectedRouteFragment.MsgCount = DriverMessages().Count(m => IsRouteMessage(m, routeIdent));
+            SelectedRouteFragment.MsgCount = AppMessages().Count(m => IsRouteMessage(m, routeIdent));
         }
 
         /// <summary>
-        /// The unread count on the routes screen's toolbar badge; empty when all are read.
+        /// The unread count on the toolbar badge of the side in use; empty when all are read.
         /// </summary>
         public void RefreshMessagesToToolbar()
         {
-            if (!(RoutesActivity.Current is RoutesActivity act) || act.MsgCountBadge == null)
+            Android.App.Activity act = LoginFragment.LoggedInToTerminalSide ? TerminalActivity.Current : RoutesActivity.Current;
+            var badge = act is TerminalActivity trm ? trm.MsgCountBadge : (act as RoutesActivity)?.MsgCountBadge;
+            if (badge == null)
             {
                 return;
             }
-            int unread = DriverMessages().Count(IsNew);
+            int unread = AppMessages().Count(IsNew);
             act.RunOnUiThread(() =>
             {
-                act.MsgCountBadge.Text = unread > 0 ? unread.ToString() : "";
-                act.MsgCountBadge.Visibility = unread > 0 ? ViewStates.Visible : ViewStates.Gone;
+                badge.Text = unread > 0 ? unread.ToString() : "";
+                badge.Visibility = unread > 0 ? ViewStates.Visible : ViewStates.Gone;
             });
         }
 
@@ -108,8 +115,8 @@ namespace CalvaTo.Managers
         /// </summary>
         public void ShowUI(string routeIdent = null)
         {
-            var act = RoutesActivity.CurrentRoutesAct;
-            var shown = DriverMessages()
+            Android.App.Activity act = LoginFragment.LoggedInToTerminalSide ? TerminalActivity.Current : RoutesActivity.CurrentRoutesAct;
+            var shown = AppMessages()
                 .Where(m => routeIdent == null || IsRouteMessage(m, routeIdent))
                 .OrderByDescending(m => m.JsonMessage.ModifiedDt)
                 .ToList();
@@ -233,7 +240,7 @@ namespace CalvaTo.Managers
                     mMngr.Messages = loaded;
                 }
                 Utils.Log(Level.INFO, $"Messages: {fetched.Count} new or changed, {removed.Count} removed");
-                mMngr.AlertMsgMngr.Alert(loaded.Where(m => fetched.Any(f => f.JsonMessage.messageIdent == m.JsonMessage.messageIdent) && m.MetaData.AppType != AppType.Terminal).ToList());
+                mMngr.AlertMsgMngr.Alert(loaded.Where(m => fetched.Any(f => f.JsonMessage.messageIdent == m.JsonMessage.messageIdent) && IsForThisApp(m)).ToList());
                 mMngr.Changed(removed.Concat(fetched));
             }
         }

@@ -296,7 +296,7 @@ namespace CalvaTo.Tests
             Assert.Equal(596, Statuses("P2").Single().Status);
         }
 
-        private static string Photo()
+        internal static string Photo()
         {
             var file = System.IO.Path.Combine(Android.StandIn.Device.DataDir, "kollikuva.png");
             using (var f = System.IO.File.Create(file))

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using CalvaTo.Managers;
@@ -87,6 +88,11 @@ namespace CalvaTo.Tests
         [Fact]
         public void ReadParcelsAreSentWithTheirStatusAndPlace()
         {
+            Do("wait 61");
+            var messages = Do("menu messages");
+            Assert.Contains("Forssan terminaalin lastauslaituri 3 on suljettu.", messages);
+            Assert.DoesNotContain("Reitin 0611230294", messages);
+            Do("tap \"Sulje\"");
             StartReceiving(2);
             Do("scan 64145000001");
             Do("scan 64145000002");
@@ -118,6 +124,9 @@ namespace CalvaTo.Tests
             Assert.Equal(20838, ul.DeliveryPlaceId);
             Assert.Equal("20", ul.PackageType);
             AssertPrinted("Kuljetusyksikkö " + ul.Ident);
+            DoUntil(() => Do("screen").Contains("txtTitle TextView \"Lue kollilappu\""));
+            Do("scan 64145000002");
+            Assert.Contains("64145000002 luettu", Do("screen"));
         }
 
         [Fact]
@@ -129,7 +138,11 @@ namespace CalvaTo.Tests
             Do("tap TrmCreateunitloadEdittextPackagetype");
             Do("tap \"LAVA\"");
             Do("tap create_platform_from_scan_barcode_button");
+            DoUntil(() => Do("screen").Contains("Lähetystä ei löydy"), "scan 99999999996");
+            Do("tap \"OK\"");
             // The question is awaited, so the host waits its longest for the app to settle here.
+            Assert.Contains("Muodostetaanko  kuljetusyksikkö?", Do("scan 64144393701"));
+            Do("tap \"Ei\"");
             Assert.Contains("Muodostetaanko  kuljetusyksikkö?", Do("scan 64144393701"));
             DoUntil(() => Parcel("64144393701").UnitLoadIdent != null, "tap \"Kyllä\"");
             var ul = host.State.UnitLoad(Parcel("64144393701").UnitLoadIdent);
@@ -162,6 +175,10 @@ namespace CalvaTo.Tests
                 host.State.UnitLoads.RemoveAll(u => u.Ident == "LPKY09999999");
                 host.State.UnitLoads.Add(new Backend.UnitLoad { Ident = "LPKY09999999", IsMagazine = true });
             }
+            Do("tap trm_btn_activate_akl");
+            DoUntil(() => Do("screen").Contains("Tuntematon kuljetusyksikkö"), "scan LPKY07777777", "wait 1");
+            Assert.Single(Do("screen").Split('\n'), l => l.StartsWith("== dialog:"));
+            Do("tap \"OK\"");
             Do("tap trm_btn_activate_akl");
             DoUntil(() => Do("screen").Contains("Aktivoi AKL-yksikkö LPKY09999999"), "scan LPKY09999999");
             Do("tap trm_createunitload_edittext_packagetype");
@@ -204,12 +221,15 @@ namespace CalvaTo.Tests
             lock (host.State)
             {
                 Parcel("64145000001").UnitLoadIdent = null;
+                Parcel("64145000002").UnitLoadIdent = null;
             }
             Do("tap trm_btn_attach");
             DoUntil(() => Do("screen").Contains("Kolli 64145000001: lue kuljetusyksikkö"), "scan 64145000001");
             DoUntil(() => Parcel("64145000001").UnitLoadIdent == "LPKY00000001", "scan LPKY00000001");
             Do("tap btnBrarolixKorvaa");
             Do("tap trm_btn_detach");
+            DoUntil(() => Do("screen").Contains("btnTryAgain"), "scan 64145000002");
+            Do("tap btnTryAgain");
             DoUntil(() => Parcel("64145000001").UnitLoadIdent == null, "scan 64145000001");
             Assert.Contains("irrotettu kuljetusyksiköstä LPKY00000001", Do("screen"));
         }
@@ -243,6 +263,70 @@ namespace CalvaTo.Tests
             Assert.DoesNotContain("99999999998", screen);
             Do("tap \"Muodosta ylivuoto\"");
             DoUntil(() => host.State.Statuses.Count(s => (s.Ident == "64147000001" || s.Ident == "64144700001") && s.Status == 761 && s.PlaceId == 7338) == 2, "tap \"Kyllä\"");
+        }
+
+        /// <summary>
+        /// Opens a free exception of the type in the row, and scans the code for it.
+        /// </summary>
+        private string StartFreeException(int type, string code)
+        {
+            Do("tap trm_btn_free_exception");
+            Do("wait 1");
+            Do("select spinnerExceptions " + type);
+            Do("tap buttonStartScanning");
+            Do("scan " + code);
+            return Do("tap \"Kyllä\"");
+        }
+
+        /// <summary>
+        /// Saves the free exception and takes it, as the backend stored it, off the sent ones.
+        /// </summary>
+        private JsonObject SentException(string code)
+        {
+            Do("tap buttonDoneLoading");
+            JsonObject sent = null;
+            DoUntil(() =>
+            {
+                lock (host.State)
+                {
+                    sent ??= host.State.SentExceptions.LastOrDefault(x => (string)x["user"] == "terminaali1" && (string)x["code"] == code);
+                    host.State.SentExceptions.Remove(sent);
+                    return sent != null;
+                }
+            }, "wait 2");
+            return sent;
+        }
+
+        [Fact]
+        public void FreeExceptionsAreSentWithScannedCodesPhotosSignatureAndTerminal()
+        {
+            Assert.Contains("dialog: Ota valokuva kollista.", StartFreeException(1, "64145000001"));
+            Do("tap \"OK\"");
+            Assert.Contains("toast: Kuva lisätty", Do("photo " + ExceptionJobTests.Photo()));
+            Do("scan 64145000002");
+            Do("tap \"Kyllä\"");
+            Do("tap \"OK\"");
+            Do("photo " + ExceptionJobTests.Photo());
+            Do("tap btnBrarolixKorvaa");
+            Do("type editTextAdditionalInfo Pahvi revennyt");
+            var sent = SentException("E02");
+            Assert.Equal(new[] { "64145000001", "64145000002" }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(2, sent["images"].AsArray().Count);
+
+            StartFreeException(2, "64145000001");
+            Assert.Contains("activity: SignatureActivity", Do("tap \"OK\""));
+            Do("draw signature 10,10 60,40 120,15 200,60");
+            Do("type sgt_ClarificationRow Veli Vastaanottaja");
+            Do("tap btnOk");
+            Do("tap btnBrarolixKorvaa");
+            var sig = SentException("E04")["signatures"].AsArray().Single();
+            Assert.Equal("64145000001", (string)sig["packageIdent"]);
+            Assert.StartsWith("iVBOR", (string)sig["signature"]["base64"]);
+
+            StartFreeException(3, "64145000002");
+            Do("tap btnBrarolixKorvaa");
+            Do("select spinnerTerminals 2");
+            Assert.Equal(7400, (int)SentException("E05")["terminalPlaceId"]);
         }
 
         /// <summary>
