@@ -300,6 +300,11 @@ namespace CalvaTo.Tests
         [Fact]
         public void FreeExceptionsAreSentWithScannedCodesPhotosSignatureAndTerminal()
         {
+            StartFreeException(3, "64145000002");
+            Do("tap btnBrarolixKorvaa");
+            Do("select spinnerTerminals 2");
+            Assert.Equal(7400, (int)SentException("E05")["terminalPlaceId"]);
+
             Assert.Contains("dialog: Ota valokuva kollista.", StartFreeException(1, "64145000001"));
             Do("tap \"OK\"");
             Assert.Contains("toast: Kuva lisätty", Do("photo " + ExceptionJobTests.Photo()));
@@ -322,11 +327,6 @@ namespace CalvaTo.Tests
             var sig = SentException("E04")["signatures"].AsArray().Single();
             Assert.Equal("64145000001", (string)sig["packageIdent"]);
             Assert.StartsWith("iVBOR", (string)sig["signature"]["base64"]);
-
-            StartFreeException(3, "64145000002");
-            Do("tap btnBrarolixKorvaa");
-            Do("select spinnerTerminals 2");
-            Assert.Equal(7400, (int)SentException("E05")["terminalPlaceId"]);
         }
 
         /// <summary>
