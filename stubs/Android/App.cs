@@ -16,12 +16,10 @@ namespace Android.App
         public string Label { get; set; }
         public bool MainLauncher { get; set; }
         public string Theme { get; set; }
-        public string Icon { get; set; }
         public bool NoHistory { get; set; }
         public Android.Content.PM.ScreenOrientation ScreenOrientation { get; set; }
         public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
         public Android.Content.PM.LaunchMode LaunchMode { get; set; }
-        public Android.Views.SoftInput WindowSoftInputMode { get; set; }
         public bool Exported { get; set; }
         public string Name { get; set; }
     }
@@ -293,9 +291,6 @@ namespace Android.App
         public void SetContentView(View view) => ContentView = view;
         public void SetContentView(int layout) => ContentView = LayoutInflater.From(Context).Inflate(layout, null);
         public void SetCancelable(bool flag) => Cancelable = flag;
-        public void SetCanceledOnTouchOutside(bool flag)
-        {
-        }
 
         public T FindViewById<T>(int id) where T : View => ContentView?.FindViewById<T>(id);
 
@@ -359,8 +354,6 @@ namespace Android.App
             Dismiss();
             ItemHandler?.Invoke(this, new DialogClickEventArgs(index));
         }
-
-        public Button GetButton(int which) => new Button(Context) { Text = buttons.TryGetValue((DialogButtonType)which, out var b) ? b.text : "" };
 
         protected override string Summary() =>
             string.Join(" / ", new[] { Title, Message }.Where(s => !string.IsNullOrEmpty(s)))
@@ -501,14 +494,6 @@ namespace Android.Views
         public void AddFlags(WindowManagerFlags flags)
         {
         }
-
-        public void ClearFlags(WindowManagerFlags flags)
-        {
-        }
-
-        public void SetSoftInputMode(SoftInput mode)
-        {
-        }
     }
 }
 
@@ -557,7 +542,6 @@ namespace Android.Net
         }
 
         public static Uri Parse(string s) => new Uri(s);
-        public static Uri FromFile(Java.IO.File f) => new Uri("file://" + f.AbsolutePath);
         public string Path => s.Contains("://") ? s.Substring(s.IndexOf('/', s.IndexOf("://") + 3) is int i && i >= 0 ? i : s.Length) : s;
         public override string ToString() => s;
     }
@@ -584,7 +568,6 @@ namespace Java.IO
         public string Path => AbsolutePath;
         public string Name => System.IO.Path.GetFileName(AbsolutePath);
         public bool Exists() => System.IO.File.Exists(AbsolutePath) || System.IO.Directory.Exists(AbsolutePath);
-        public bool Mkdirs() => System.IO.Directory.CreateDirectory(AbsolutePath).Exists;
         public bool Delete()
         {
             System.IO.File.Delete(AbsolutePath);

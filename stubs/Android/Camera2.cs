@@ -239,9 +239,6 @@ namespace Android.Hardware.Camera2
 
         public abstract partial class CaptureCallback : Java.Lang.Object
         {
-            public virtual void OnCaptureProgressed(CameraCaptureSession session, CaptureRequest request, CaptureResult partialResult)
-            {
-            }
 
             public virtual void OnCaptureCompleted(CameraCaptureSession session, CaptureRequest request, TotalCaptureResult result)
             {
@@ -265,12 +262,6 @@ namespace Android.Hardware.Camera2
             Check();
             repeating = (request, listener, handler);
             return ++sequence;
-        }
-
-        public void StopRepeating()
-        {
-            Check();
-            repeating = null;
         }
 
         /// <summary>One frame of what the sensor sees now.</summary>

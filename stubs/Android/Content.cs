@@ -37,8 +37,6 @@ namespace Android.Content
         public const string InputMethodService = "input_method";
         public const string LayoutInflaterService = "layout_inflater";
         public const string ActivityService = "activity";
-        public const string PowerService = "power";
-        public const string VibratorService = "vibrator";
 
         static readonly Dictionary<string, SharedPreferences> prefs = new Dictionary<string, SharedPreferences>();
 
@@ -82,10 +80,6 @@ namespace Android.Content
         public virtual void SendBroadcast(Intent intent) => Device.Emit($"broadcast: {intent.Action}");
 
         public virtual object GetSystemService(string name) => SystemServices.Get(name);
-
-        public virtual Java.IO.File FilesDir => new Java.IO.File(Directory.CreateDirectory(Path.Combine(Device.DataDir, "files")).FullName);
-
-        public virtual Java.IO.File CacheDir => new Java.IO.File(Directory.CreateDirectory(Path.Combine(Device.DataDir, "cache")).FullName);
 
         public virtual Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(Directory.CreateDirectory(Path.Combine(Device.DataDir, "external", type ?? "")).FullName);
 
@@ -292,12 +286,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent SetFlags(ActivityFlags flags)
-        {
-            Flags = flags;
-            return this;
-        }
-
         public Intent AddFlags(ActivityFlags flags)
         {
             Flags |= flags;
@@ -324,11 +312,6 @@ namespace Android.Content
         public Intent PutExtra(string name, string[] value) => Put(name, value);
         public Intent PutExtra(string name, Bundle value) => Put(name, value);
         public Intent PutExtra(string name, Android.OS.IParcelable value) => Put(name, value);
-        public Intent PutExtras(Bundle extras)
-        {
-            Extras.PutAll(extras);
-            return this;
-        }
 
         public Intent PutParcelableArrayListExtra(string name, IList<Android.OS.IParcelable> value) => Put(name, value);
 
@@ -340,11 +323,6 @@ namespace Android.Content
 
         public string GetStringExtra(string name) => Extras.GetString(name);
         public bool GetBooleanExtra(string name, bool defaultValue) => Extras.GetBoolean(name, defaultValue);
-        public int GetIntExtra(string name, int defaultValue) => Extras.GetInt(name, defaultValue);
-        public long GetLongExtra(string name, long defaultValue) => Extras.GetLong(name, defaultValue);
-        public string[] GetStringArrayExtra(string name) => Extras.Get(name) as string[];
-        public Bundle GetBundleExtra(string name) => Extras.Get(name) as Bundle;
-        public bool HasExtra(string name) => Extras.ContainsKey(name);
 
         public static Intent CreateChooser(Intent target, string title)
         {
@@ -374,8 +352,6 @@ namespace Android.Content
         }
 
         public List<string> Actions { get; } = new List<string>();
-
-        public void AddAction(string action) => Actions.Add(action);
     }
 
     public abstract partial class BroadcastReceiver : Java.Lang.Object

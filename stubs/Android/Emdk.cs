@@ -131,7 +131,6 @@ namespace Symbol.XamarinEMDK.Barcode
         }
 
         public ScannerStates State { get; }
-        public string FriendlyName => "2D Barcode Imager";
     }
 
     public partial class ScanDataCollection : Java.Lang.Object
@@ -306,16 +305,6 @@ namespace Symbol.XamarinEMDK.Barcode
             }
             IsReadPending = true;
             RaiseStatus(StatusData.ScannerStates.Waiting);
-        }
-
-        public void CancelRead()
-        {
-            Check();
-            if (IsReadPending)
-            {
-                IsReadPending = false;
-                RaiseStatus(StatusData.ScannerStates.Idle);
-            }
         }
 
         public ScannerConfig GetConfig()

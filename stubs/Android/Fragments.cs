@@ -53,7 +53,6 @@ namespace AndroidX.Fragment.App
 
     public partial class Fragment : Java.Lang.Object
     {
-        FragmentManager child;
 
         public Fragment()
         {
@@ -78,22 +77,16 @@ namespace AndroidX.Fragment.App
         // Only a detach (which no transaction here does) detaches; a replaced or removed fragment is not.
         public bool IsDetached { get; internal set; }
         public bool IsRemoving { get; internal set; }
-        public bool RetainInstance { get; set; }
         public bool HasOptionsMenu { get; set; }
         // Taken away by a back stack transaction: not destroyed, only given its view again when popped.
         internal bool Kept { get; set; }
         public Fragment ParentFragment { get; internal set; }
         public FragmentManager FragmentManager { get; internal set; }
-        public FragmentManager ParentFragmentManager => FragmentManager;
-        public FragmentManager ChildFragmentManager => child ??= new FragmentManager(Activity, this);
         public Android.Content.Res.Resources Resources => Android.Content.Res.Resources.System;
         public LayoutInflater LayoutInflater => LayoutInflater.From(Activity);
 
-        public FragmentActivity RequireActivity() => Activity ?? throw new InvalidOperationException("Fragment not attached");
-        public Context RequireContext() => RequireActivity();
         public string GetString(int resId) => Res.GetString(resId);
         public string GetString(int resId, params object[] args) => Activity.GetString(resId, args);
-        public void SetHasOptionsMenu(bool has) => HasOptionsMenu = has;
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);
         public void StartActivityForResult(Intent intent, int requestCode) => Activity.StartActivityForResult(intent, requestCode);
 
@@ -219,8 +212,6 @@ namespace AndroidX.Fragment.App
             }
         }
 
-        public void DismissAllowingStateLoss() => Dismiss();
-
         public virtual void OnDismiss(IDialogInterface dialog)
         {
         }
@@ -249,10 +240,6 @@ namespace AndroidX.Fragment.App
             ?? backStack.SelectMany(t => t.Ops).Where(o => o.Kind == "remove").Select(o => o.Fragment).LastOrDefault(f => f.Tag == tag);
 
         public Fragment FindFragmentById(int id) => added.LastOrDefault(f => f.Id == id);
-
-        public void ExecutePendingTransactions()
-        {
-        }
 
         public void PopBackStack() => Device.Post(() => PopBackStackImmediate());
 
@@ -525,8 +512,6 @@ namespace AndroidX.Fragment.App
         public FragmentTransaction Hide(Fragment fragment) => With("hide", fragment);
         public FragmentTransaction SetCustomAnimations(int enter, int exit) => this;
         public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit) => this;
-        public FragmentTransaction SetTransition(int transit) => this;
-        public FragmentTransaction SetReorderingAllowed(bool allowed) => this;
 
         public FragmentTransaction AddToBackStack(string name)
         {
@@ -541,11 +526,7 @@ namespace AndroidX.Fragment.App
             return 0;
         }
 
-        public int CommitAllowingStateLoss() => Commit();
-
         public void CommitNow() => manager.Execute(this);
-
-        public void CommitNowAllowingStateLoss() => CommitNow();
     }
 }
 
@@ -561,14 +542,6 @@ namespace AndroidX.AppCompat.App
         }
 
         public void SetHomeButtonEnabled(bool enabled)
-        {
-        }
-
-        public void SetDisplayShowTitleEnabled(bool show)
-        {
-        }
-
-        public void SetHomeAsUpIndicator(int resId)
         {
         }
 

@@ -27,11 +27,8 @@ namespace Android.Graphics
         public static Color Red => new Color(255, 0, 0);
         public static Color Green => new Color(0, 255, 0);
         public static Color Blue => new Color(0, 0, 255);
-        public static Color Yellow => new Color(255, 255, 0);
         public static Color Orange => new Color(255, 165, 0);
-        public static Color Gray => new Color(128, 128, 128);
         public static Color LightGray => new Color(211, 211, 211);
-        public static Color DarkGray => new Color(169, 169, 169);
         public static Color Transparent => new Color(0);
 
         public static implicit operator int(Color c) => c.ToArgb;

@@ -72,7 +72,6 @@ namespace Android.Runtime
     public sealed partial class PreserveAttribute : Attribute
     {
         public bool AllMembers;
-        public bool Conditional;
     }
 
     [AttributeUsage(AttributeTargets.All)]

@@ -45,8 +45,6 @@ namespace AndroidX.RecyclerView.Widget
             RequestRows();
         }
 
-        public Adapter GetAdapter() => adapter;
-
         public void SetLayoutManager(LayoutManager layout)
         {
             this.layout = layout;
@@ -155,8 +153,6 @@ namespace AndroidX.RecyclerView.Widget
             // Each change binds all items again in the next layout pass.
             public void NotifyDataSetChanged() => Changed();
             public void NotifyItemChanged(int position) => Changed();
-            public void NotifyItemInserted(int position) => Changed();
-            public void NotifyItemRemoved(int position) => Changed();
 
             void Changed()
             {
@@ -183,7 +179,6 @@ namespace AndroidX.RecyclerView.Widget
             internal int Position { get; set; } = NoPosition;
             public int AdapterPosition => Position;
             public int AbsoluteAdapterPosition => Position;
-            public int LayoutPosition => Position;
         }
 
         public abstract partial class LayoutManager : Java.Lang.Object

@@ -78,8 +78,6 @@ namespace Android.Locations
             }
         }
 
-        public Location GetLastKnownLocation(string provider) => last;
-
         /// <summary>A fix from the GPS: every registered listener hears of it on the main thread.</summary>
         public int Fix(double latitude, double longitude)
         {

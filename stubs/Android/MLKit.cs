@@ -50,7 +50,6 @@ namespace Android.Gms.Tasks
             Exception = exception;
         }
 
-        public bool IsComplete => true;
         public bool IsSuccessful => Exception == null;
         public Java.Lang.Object Result { get; }
         public Java.Lang.Exception Exception { get; }
@@ -120,7 +119,6 @@ namespace Xamarin.Google.MLKit.Vision.Barcode.Common
 {
     public partial class Barcode : Java.Lang.Object
     {
-        public const int FormatUnknown = -1;
         public const int FormatAllFormats = 0;
         public const int FormatCode128 = 1;
         public const int FormatCode39 = 2;
@@ -170,12 +168,6 @@ namespace Xamarin.Google.MLKit.Vision.Barcode
         public partial class Builder : Java.Lang.Object
         {
             int[] formats = { Common.Barcode.FormatAllFormats };
-
-            public Builder SetBarcodeFormats(int format, params int[] moreFormats)
-            {
-                formats = new[] { format }.Concat(moreFormats).ToArray();
-                return this;
-            }
 
             public BarcodeScannerOptions Build() => new BarcodeScannerOptions(formats);
         }

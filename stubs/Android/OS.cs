@@ -22,20 +22,11 @@ namespace Android.OS
         public object Get(string key) => map.TryGetValue(key, out var v) ? v : null;
         public bool ContainsKey(string key) => map.ContainsKey(key);
         public ICollection<string> KeySet() => map.Keys.ToList();
-        public void PutAll(Bundle b)
-        {
-            foreach (var kv in b.map)
-            {
-                map[kv.Key] = kv.Value;
-            }
-        }
 
         public void PutString(string key, string value) => Put(key, value);
         public void PutBoolean(string key, bool value) => Put(key, value);
         public void PutInt(string key, int value) => Put(key, value);
         public void PutLong(string key, long value) => Put(key, value);
-        public void PutStringArray(string key, string[] value) => Put(key, value);
-        public void PutStringArrayList(string key, IList<string> value) => Put(key, value);
         public string GetString(string key) => Get(key) as string;
         public string GetString(string key, string defaultValue) => Get(key) as string ?? defaultValue;
         public bool GetBoolean(string key) => GetBoolean(key, false);
@@ -43,14 +34,11 @@ namespace Android.OS
         public int GetInt(string key) => GetInt(key, 0);
         public int GetInt(string key, int defaultValue) => Get(key) is int i ? i : defaultValue;
         public long GetLong(string key, long defaultValue = 0) => Get(key) is long l ? l : defaultValue;
-        public string[] GetStringArray(string key) => Get(key) as string[];
-        public IList<string> GetStringArrayList(string key) => Get(key) as IList<string>;
     }
 
     public partial class Looper : Java.Lang.Object
     {
         public static Looper MainLooper { get; } = new Looper();
-        public static Looper MyLooper() => Device.IsMainThread ? MainLooper : null;
         public static void Prepare()
         {
         }
@@ -110,19 +98,10 @@ namespace Android.OS
             return true;
         }
 
-        public void RemoveCallbacksAndMessages(Java.Lang.Object token)
-        {
-            Device.RemoveWhere(a => a.Target is Posted p && p.Owner == this);
-        }
-
         public void RemoveCallbacks(Java.Lang.IRunnable r)
         {
             Device.RemoveWhere(a => a.Target is Posted p && p.Owner == this && p.Action.Target == r);
         }
-
-        public bool SendMessage(Message msg) => Post(() => HandleMessage(msg));
-        public bool SendEmptyMessage(int what) => SendMessage(new Message { What = what });
-        public Message ObtainMessage(int what, Java.Lang.Object obj) => new Message { What = what, Obj = obj };
 
         public virtual void HandleMessage(Message msg)
         {
@@ -163,7 +142,6 @@ namespace Android.OS
 
         public string Name { get; }
         public Looper Looper => looper;
-        public bool IsAlive => thread != null;
 
         public void Start()
         {
@@ -219,7 +197,6 @@ namespace Android.OS
     public static partial class Build
     {
         public static string Manufacturer => "StandIn";
-        public static string Model => "Host";
         public static string Device => "host";
 
         public static partial class VERSION

@@ -152,7 +152,6 @@ namespace Android.Print
             internal Action<string> Failed;
 
             public virtual void OnLayoutFinished(PrintDocumentInfo info, bool changed) => Finished(info);
-            public virtual void OnLayoutFailed(string error) => Failed(error);
             public virtual void OnLayoutCancelled() => Failed("cancelled");
         }
 
@@ -163,7 +162,6 @@ namespace Android.Print
             internal Action<string> Failed;
 
             public virtual void OnWriteFinished(PageRange[] pages) => Finished();
-            public virtual void OnWriteFailed(string error) => Failed(error);
             public virtual void OnWriteCancelled() => Failed("cancelled");
         }
     }

@@ -380,8 +380,6 @@ namespace Android.Content
             Service.Start(service);
             return new ComponentName(PackageName, service.Component.FullName);
         }
-
-        public virtual bool StopService(Intent name) => Service.Stop(name.Component);
     }
 
     public partial class ComponentName : Java.Lang.Object

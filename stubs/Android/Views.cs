@@ -38,7 +38,6 @@ namespace Android.Views
         public bool Clickable { get; set; } = true;
         public bool Focusable { get; set; } = true;
         public bool Selected { get; set; }
-        public float Alpha { get; set; } = 1;
         public Java.Lang.Object Tag { get; set; }
         public IViewParent Parent { get; internal set; }
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
@@ -95,7 +94,6 @@ namespace Android.Views
             clickListener = l;
             Click = null;
         }
-        public void SetOnLongClickListener(IOnLongClickListener l) => longClickListener = l;
 
         public virtual bool PerformClick()
         {
@@ -124,11 +122,6 @@ namespace Android.Views
             IsFocused = true;
             FocusChange?.Invoke(this, new FocusChangeEventArgs(true));
             return true;
-        }
-
-        public void ClearFocus()
-        {
-            IsFocused = false;
         }
 
         public T FindViewById<T>(int id) where T : View => Find(id) as T;
@@ -165,10 +158,6 @@ namespace Android.Views
         }
 
         public void Invalidate()
-        {
-        }
-
-        public void RequestLayout()
         {
         }
 

@@ -111,10 +111,6 @@ namespace Android.Widget
         {
         }
 
-        public void SelectAll()
-        {
-        }
-
         public override string Describe() => Text.Length > 0 ? Text : (Hint != null ? "(" + Hint + ")" : "");
     }
 
@@ -242,10 +238,6 @@ namespace Android.Widget
 
         public void SetImageBitmap(Android.Graphics.Bitmap bm) => Bitmap = bm;
 
-        public void SetImageResource(int resId)
-        {
-        }
-
         public override string Describe() => Bitmap != null ? $"image {Bitmap.Width}x{Bitmap.Height}" : "";
     }
 
@@ -272,7 +264,6 @@ namespace Android.Widget
 
         public int Progress { get; set; }
         public int Max { get; set; } = 100;
-        public bool Indeterminate { get; set; }
     }
 
     public partial class LinearLayout : ViewGroup
@@ -328,18 +319,6 @@ namespace Android.Widget
             CheckedChange?.Invoke(this, new CheckedChangeEventArgs(b.Id));
         }
 
-        public void ClearCheck()
-        {
-            foreach (var c in Children)
-            {
-                if (c is RadioButton r)
-                {
-                    r.Checked = false;
-                }
-            }
-            CheckedRadioButtonId = -1;
-        }
-
         public partial class CheckedChangeEventArgs : EventArgs
         {
             public CheckedChangeEventArgs(int checkedId)
@@ -382,14 +361,6 @@ namespace Android.Widget
         public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public void FullScroll(FocusSearchDirection direction)
-        {
-        }
-
-        public void ScrollTo(int x, int y)
-        {
-        }
     }
 
     public enum ToastLength
@@ -407,10 +378,6 @@ namespace Android.Widget
         public static Toast MakeText(Context context, int resId, ToastLength duration) => context == null ? throw new Java.Lang.NullPointerException() : new Toast { text = Res.GetString(resId) };
 
         public void Show() => Device.Emit("toast: " + text);
-
-        public void SetGravity(GravityFlags gravity, int x, int y)
-        {
-        }
     }
 }
 
