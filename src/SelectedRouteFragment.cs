@@ -381,6 +381,7 @@ namespace CalvaTo
                 {
                     Log(CalvaTo.NLog.Level.TRACE, "SelectedRouteFragment - OnDetach(): End route, missing Finished date time and no visits");
                     SelectedRoute.Finished = new JsonTimedEvent { DT = Utils.GetDateNow() };
+                    SaveRouteState(SelectedRoute);
                     ((RoutesActivity)Activity).EndRoute(SelectedRoute);
                 }
                 else

@@ -21,7 +21,7 @@ namespace Backend
         /// </summary>
         private static readonly string[] VisitFields =
         {
-            "arrived", "departed", "planPkgs", "packages", "exceptions", "deliveryMethodIdent", "deliveryPlacementIdent", "customerAcknowledgements"
+            "arrived", "departed", "planPkgs", "packages", "exceptions", "deliveryMethodIdent", "deliveryPlacementIdent", "customerAcknowledgements", "magazineUnits"
         };
 
         public static void Map(WebApplication app, State s)
@@ -52,11 +52,22 @@ namespace Backend
         }
 
         /// <summary>
-        /// The route's reply as text, to tell whether it changed.
+        /// The route's reply as text without what the driver reports (start, end and the visit
+        /// fields), to tell whether the backend changed it.
         /// </summary>
         public static string Snapshot(State s, Route r)
         {
-            return JsonSerializer.Serialize(Api.RouteReply(s, r), State.Options);
+            var reply = JsonSerializer.SerializeToNode(Api.RouteReply(s, r), State.Options).AsObject();
+            reply.Remove("started");
+            reply.Remove("finished");
+            foreach (var visit in reply["visits"]?.AsArray() ?? new JsonArray())
+            {
+                foreach (var field in VisitFields)
+                {
+                    visit.AsObject().Remove(field);
+                }
+            }
+            return reply.ToJsonString();
         }
 
         private static List<Route> DriversRoutes(State s, IEnumerable<Api.RouteRef> refs, string user)
@@ -66,12 +77,13 @@ namespace Backend
         }
 
         /// <summary>
-        /// For the driver app: the routes of the driver that are new, changed or cancelled since
-        /// the last poll ack. For any app: the headers of the messages the user sees now.
+        /// For the driver app: the routes of the driver that the backend made, changed or cancelled
+        /// since the last poll ack or get-routes ack (not what the driver sent). For any app: the
+        /// headers of the messages the user sees now.
         /// </summary>
         private static IResult Poll(State s, string app, string user)
         {
-            var routes = app != "DRIVER_APP" ? new List<Route>() : s.Routes.Where(r => r.Driver == user && Snapshot(s, r) != r.PollAcked).ToList();
+            var routes = app != "DRIVER_APP" ? new List<Route>() : s.Routes.Where(r => r.Driver == user && Snapshot(s, r) != r.Acked).ToList();
             var headers = Messages(s, app, user).Select(m => new { ident = (string)m["messageIdent"], version = (string)m["version"] }).ToList();
             var tag = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join(";", headers.Select(h => h.ident + ":" + h.version))))).Substring(0, 16);
             return Reply(new
@@ -109,13 +121,13 @@ namespace Backend
         }
 
         /// <summary>
-        /// Records the routes' replies as told to the driver and the message header tag seen.
+        /// Records the routes as told to the driver and the message header tag seen.
         /// </summary>
         private static IResult PollAck(State s, PollAckRequest r, string user)
         {
             foreach (var route in DriversRoutes(s, r.Routes, user))
             {
-                route.PollAcked = Snapshot(s, route);
+                route.Acked = Snapshot(s, route);
             }
             var u = s.Users.FirstOrDefault(x => x.Ident == user);
             if (u != null && r.MsgHeadersTag != null)
@@ -126,7 +138,7 @@ namespace Backend
         }
 
         /// <summary>
-        /// Records the routes' replies as stored on the device.
+        /// Records the routes as stored on the device.
         /// </summary>
         private static IResult RoutesAck(State s, Api.RoutesRequest r, string user)
         {
@@ -145,7 +157,6 @@ namespace Backend
             foreach (var route in DriversRoutes(s, r.Routes, user))
             {
                 route.Driver = null;
-                route.PollAcked = null;
                 route.Acked = null;
             }
             return Results.NoContent();
@@ -158,7 +169,7 @@ namespace Backend
         {
             foreach (var route in s.Routes.Where(r => r.Driver == user))
             {
-                route.PollAcked = null;
+                route.Acked = null;
             }
             return Results.NoContent();
         }

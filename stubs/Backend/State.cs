@@ -177,11 +177,9 @@ namespace Backend
         public List<JsonObject> Visits { get; set; } = new List<JsonObject>();
         public List<VisitPair> VisitPairs { get; set; } = new List<VisitPair>();
         /// <summary>
-        /// The route's reply as it was at the last poll ack and at the last get-routes ack; a
-        /// poll reports the route while its reply differs from the one poll-acked.
+        /// The route as it was at the last poll ack or get-routes ack (RoutesApi.Snapshot); a
+        /// poll reports the route while the backend's copy differs from it.
         /// </summary>
-        [JsonIgnore]
-        public string PollAcked { get; set; }
         [JsonIgnore]
         public string Acked { get; set; }
     }

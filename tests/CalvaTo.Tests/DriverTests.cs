@@ -150,19 +150,23 @@ namespace CalvaTo.Tests
         public void EndedRouteIsSentAndForgotten()
         {
             var route = AddRoute("Lopetettava reitti", done: true);
+            lock (host.State)
+            {
+                route.Visits[2].Remove("departed");
+                route.VisitPairs.Add(new VisitPair { PickVisitId = 1, DropVisitId = 3 });
+            }
             Login();
             TapRow("routes_recyclerview", "Lopetettava reitti");
-            host.Shell.Do("tap buttonSelectedRouteEnd");
-            Assert.Contains("datetime EditText", Screen());
-            host.Shell.Do("tap datetime");
-            host.Shell.Do("pick 2023-11-06");
-            host.Shell.Do("pick 16:45");
-            host.Shell.Do("tap \"Valmis\"");
+            // The last visit is sent, and leaving the route screen then ends the route.
+            host.Shell.Do($"tap selected_route_recyclerview#{RowIndex("selected_route_recyclerview", "TYHJÄ PAIKKA")}/ListItemActionButton");
+            host.Shell.Do("tap \"OK\"");
+            host.Shell.Do("back");
             Assert.Contains("== RoutesActivity — Reitit", Screen());
             host.Shell.Do("wait 121");
             lock (host.State)
             {
-                Assert.Equal("2023-11-06T16:45:00", (string)route.Finished["dt"]);
+                Assert.NotNull(route.Visits[2]["departed"]);
+                Assert.NotNull(route.Finished);
             }
             host.Shell.Do("wait 121");
             lock (host.State)
@@ -226,6 +230,9 @@ namespace CalvaTo.Tests
             Assert.Contains("\"Katkoreitti\"", Screen());
             TapRow("routes_recyclerview", "Katkoreitti");
             host.Shell.Do("tap buttonSelectedRouteEnd");
+            host.Shell.Do("tap datetime");
+            host.Shell.Do("pick 2023-11-06");
+            host.Shell.Do("pick 16:45");
             host.Shell.Do("tap \"Valmis\"");
             host.Shell.Do("wait 61");
             lock (host.State)
@@ -237,7 +244,7 @@ namespace CalvaTo.Tests
             host.Shell.Do("wait 61");
             lock (host.State)
             {
-                Assert.NotNull(route.Finished);
+                Assert.Equal("2023-11-06T16:45:00", (string)route.Finished["dt"]);
             }
         }
 
