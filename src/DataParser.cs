@@ -92,6 +92,7 @@ namespace CalvaTo
             jv.MagazineUnits = rv.MagazineUnits.Select(mu => new JsonMagazineUnit()
             {
                 TypeCode = mu.TypeCode,
+                Task = mu.Task,
                 Count = mu.Count,
                 PickVisitId = mu.PickVisitId,
                 DropVisitId = mu.DropVisitId

@@ -47,9 +47,9 @@ namespace CalvaTo
 
                 try
                 {
-                    // Schema version 22 must be raised whenever a persisted model changes. Migrate
+                    // Schema version 23 must be raised whenever a persisted model changes. Migrate
                     // only logs, so any data reshaping for a new version has to be added there.
-                    realmConfiguration = new RealmConfiguration() { ShouldDeleteIfMigrationNeeded = false, SchemaVersion = 22, MigrationCallback = (m, v) => Migrate(m, v) };
+                    realmConfiguration = new RealmConfiguration() { ShouldDeleteIfMigrationNeeded = false, SchemaVersion = 23, MigrationCallback = (m, v) => Migrate(m, v) };
                     // The file sits under the active activity's data directory. This means an
                     // activity must already be available when the manager is first built.
                     realmConfiguration = realmConfiguration.ConfigWithPath($"{Utils.GetActiveActivity().DataDir}/files/default.realm");
@@ -70,7 +70,7 @@ namespace CalvaTo
                     // The fallback configuration sets no path, so it opens the library's default
                     // file rather than the custom one. It also deletes that file's contents when
                     // the schema differs.
-                    RealmConfiguration fallbackConfiguration = new RealmConfiguration() { ShouldDeleteIfMigrationNeeded = true, SchemaVersion = 22 };
+                    RealmConfiguration fallbackConfiguration = new RealmConfiguration() { ShouldDeleteIfMigrationNeeded = true, SchemaVersion = 23 };
                     _realm = Realm.GetInstance(fallbackConfiguration);
                 }
             }
@@ -2091,6 +2091,7 @@ namespace CalvaTo
                         jsonVisit.MagazineUnits.Add(new JsonMagazineUnit()
                         {
                             TypeCode = rvMu.TypeCode,
+                            Task = rvMu.Task,
                             Count = rvMu.Count,
                             PickVisitId = rvMu.PickVisitId,
                             DropVisitId = rvMu.DropVisitId,
@@ -2153,7 +2154,7 @@ namespace CalvaTo
                         }
                         else
                         {
-                            rv.MagazineUnits.Add(new RealmMagazineUnit() { TypeCode = jmu.TypeCode, Count = jmu.Count, PickVisitId = jmu.PickVisitId, DropVisitId = jmu.DropVisitId });
+                            rv.MagazineUnits.Add(new RealmMagazineUnit() { TypeCode = jmu.TypeCode, Task = jmu.Task, Count = jmu.Count, PickVisitId = jmu.PickVisitId, DropVisitId = jmu.DropVisitId });
                         }
                     });
                 }

@@ -16,6 +16,8 @@ namespace CalvaTo.DataModels
         [Preserve]
         public string? TypeCode { get; set; }
         [Preserve]
+        public string? Task { get; set; }
+        [Preserve]
         public int PickVisitId { get; set; } = 0;
         [Preserve]
         public int DropVisitId { get; set; } = 0;

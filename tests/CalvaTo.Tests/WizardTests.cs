@@ -349,6 +349,8 @@ namespace CalvaTo.Tests
             var pkgs = visit["planPkgs"].AsArray();
             Assert.Equal(new[] { r.Codes["T1"], r.Codes["P1"], r.Codes["P2"] }.OrderBy(c => c), DriverRoute.Idents(pkgs).OrderBy(c => c));
             Assert.All(pkgs, p => Assert.Equal("drop", (string)p["task"]));
+            var unit = visit["magazineUnits"].AsArray().Single();
+            Assert.Equal(("11", 2, "pick"), ((string)unit["typeCode"], (int)unit["count"], (string)unit["task"]));
         }
 
         [Fact]
