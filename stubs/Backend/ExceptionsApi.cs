@@ -87,6 +87,7 @@ namespace Backend
             stored["user"] = user;
             stored["receivedDt"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
             s.SentExceptions.Add(stored);
+            Console.WriteLine($"  exception {code} stored for {string.Join(", ", barcodes)}" + (terminalId != null ? $", terminal {terminalId}" : "") + $", {e["images"]?.AsArray().Count ?? 0} photos, {e["signatures"]?.AsArray().Count ?? 0} signatures");
 
             object enough = null;
             var enoughAfter = (int?)type["enoughAfter"];
