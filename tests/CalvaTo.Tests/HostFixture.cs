@@ -55,6 +55,13 @@ namespace CalvaTo.Tests
         /// </summary>
         public int RowIndex(string list, string text)
         {
+            int row = FindRow(list, text);
+            return row >= 0 ? row : throw new InvalidOperationException($"no row \"{text}\" in {list}");
+        }
+
+        /// <summary>The row of the list that shows the text, or -1.</summary>
+        public int FindRow(string list, string text)
+        {
             int row = -1;
             bool inList = false;
             foreach (var line in Shell.Do("screen").Split('\n'))
@@ -73,7 +80,7 @@ namespace CalvaTo.Tests
                     return row;
                 }
             }
-            throw new InvalidOperationException($"no row \"{text}\" in {list}");
+            return -1;
         }
 
         public void Dispose()

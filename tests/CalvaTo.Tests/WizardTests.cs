@@ -101,28 +101,7 @@ namespace CalvaTo.Tests
             throw new InvalidOperationException($"no row \"{text}\" in {list}");
         }
 
-        private int FindRow(string list, string text)
-        {
-            int row = -1;
-            bool inList = false;
-            foreach (var line in Screen().Split('\n'))
-            {
-                var t = line.Trim();
-                if (t.StartsWith(list + " RecyclerView"))
-                {
-                    inList = true;
-                }
-                else if (inList && t.StartsWith("#") && t.EndsWith(":"))
-                {
-                    row = int.Parse(t.Substring(1, t.Length - 2));
-                }
-                else if (inList && row >= 0 && t.Contains(text))
-                {
-                    return row;
-                }
-            }
-            return -1;
-        }
+        private int FindRow(string list, string text) => host.FindRow(list, text);
 
         /// <summary>
         /// Logs in, opens the route and starts it.
