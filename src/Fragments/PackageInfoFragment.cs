@@ -19,6 +19,8 @@ namespace CalvaTo.Fragments
         {
             PreviousCaller = previousCaller;
             Visit = visit;
+            // Set at once, so the screen's own guard sees it before the posted transaction runs.
+            Current = this;
         }
 
         public PackageInfoFragment() : base()

@@ -382,7 +382,8 @@ namespace CalvaTo.Fragments
 
 				// The first callback drops a package the reporting flow removes. The second swaps
 				// in the package the flow returns, flagged as needing a signature, in place of the
-				// matching original. Both callbacks refresh the shared adapter.
+				// matching original, whose fetched info it keeps. Both callbacks refresh the shared
+				// adapter.
 				new RoutesActivity.BarcodeReporting(RoutesActivity.CurrentRoutesAct, remBarcode =>
 					{
 						//Remove item from list
@@ -399,6 +400,7 @@ namespace CalvaTo.Fragments
 						var originalPkg = FreeDeliveryScanningPhase.MPackages.FirstOrDefault(p => p.PackageIdentity == barcodePkg.PackageIdentity);
 
 						FreeDeliveryScanningPhase.MPackages.Remove(originalPkg);
+						barcodePkg.FetchedInfo = originalPkg?.FetchedInfo;
 
 						FreeDeliveryScanningPhase.MPackages.Add(barcodePkg);
 

@@ -84,6 +84,7 @@ namespace CalvaTo.Fragments
 							barcodePkg.AutographNecessary = true;
 							var rItem = FreeDelivScanPhase.MPackages.FirstOrDefault(p => p.PackageIdentity == barcodePkg.PackageIdentity);
 							this.FreeDelivScanPhase.MPackages.Remove(rItem);
+							barcodePkg.FetchedInfo = rItem?.FetchedInfo;
 							await HandleSendNewImg(barcodePkg);
 							this.FreeDelivScanPhase.MPackages.Add(barcodePkg);
 							FreeScanningPhase.FreeAdapter.NotifyDataSetChanged();
@@ -428,6 +429,14 @@ namespace CalvaTo.Fragments
 			}
 
 			public override bool? UnloadSuccesfull { get => true; set { } }
+
+			/// <summary>
+			/// The parcels scanned in the free wizard; it has no planned unload parcels.
+			/// </summary>
+			internal override int GetScannedCount()
+			{
+				return this.PFreeScanningPackages?.Count ?? 0;
+			}
 
 			public List<ExceptionRequest> FreeExceptions { get; internal set; }
 

@@ -389,7 +389,7 @@ namespace CalvaTo.Fragments
 
             }
 
-            internal int GetScannedCount()
+            internal virtual int GetScannedCount()
             {
                 return this.PUnloadVisitPackages.Count(pp => pp.CargoName != null && pp.PackageIdentity != null && !pp.Unplanned && pp.UnloadScanned);
             }

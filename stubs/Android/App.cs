@@ -220,7 +220,10 @@ namespace Android.App
                     IsResumed = false;
                     OnPause();
                 }
-                OnStop();
+                if (!IsStopped)
+                {
+                    OnStop();
+                }
                 OnDestroy();
                 IsDestroyed = true;
                 // The activity's dialogs go with its window.
@@ -458,16 +461,22 @@ namespace Android.App
             Device.Emit("intent: " + intent);
             if (caller != null && requestCode >= 0)
             {
+                // The other app comes to the front: the caller pauses and stops until it answers.
                 Pending = (caller, requestCode, intent);
+                Device.Post(() => caller.Cover(stop: true));
             }
         }
 
-        /// <summary>Answers the open intent as the other app would.</summary>
+        /// <summary>Answers the open intent as the other app would; the caller then starts and resumes again.</summary>
         public static void Answer(Result result, Intent data)
         {
             var p = Pending ?? throw new InvalidOperationException("no open intent");
             Pending = null;
-            Device.Post(() => p.caller.DeliverResult(p.requestCode, result, data));
+            Device.Post(() =>
+            {
+                p.caller.DeliverResult(p.requestCode, result, data);
+                p.caller.Uncover();
+            });
         }
     }
 }

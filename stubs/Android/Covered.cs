@@ -1,5 +1,6 @@
 // Stand-in for another screen over the app's activity, such as the system print dialog: the
 // activity and its fragments pause while it is open and resume when it closes, as on a device.
+// Another app that answers (the camera, the gallery) stops them too, and starts them again.
 // A destroyed activity destroys its fragments too, those kept for its back stack as well.
 using System.Linq;
 
@@ -7,17 +8,31 @@ namespace Android.App
 {
     public partial class Activity
     {
-        internal void Cover()
+        internal bool IsStopped { get; private set; }
+
+        internal void Cover(bool stop = false)
         {
             if (IsResumed)
             {
                 IsResumed = false;
                 OnPause();
             }
+            if (stop && !IsStopped && !IsFinishing)
+            {
+                IsStopped = true;
+                (this as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.DispatchStop();
+                OnStop();
+            }
         }
 
         internal void Uncover()
         {
+            if (IsStopped && !IsFinishing)
+            {
+                IsStopped = false;
+                OnStart();
+                (this as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.DispatchStart();
+            }
             if (!IsResumed && !IsFinishing)
             {
                 Resume();
@@ -66,6 +81,22 @@ namespace AndroidX.Fragment.App
                 f.Kept = false;
                 f.OnDestroy();
                 f.OnDetach();
+            }
+        }
+
+        internal void DispatchStop()
+        {
+            foreach (var f in added.ToList())
+            {
+                f.OnStop();
+            }
+        }
+
+        internal void DispatchStart()
+        {
+            foreach (var f in added.ToList())
+            {
+                f.OnStart();
             }
         }
 

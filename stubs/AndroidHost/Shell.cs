@@ -35,6 +35,12 @@ namespace AndroidHost
             commands["check"] = a => OnMain(() => Target(a[1]).PerformClick());
             commands["back"] = a => OnMain(() =>
             {
+                // Another app in front (camera, gallery) takes the back key and answers Canceled.
+                if (ExternalApps.Pending != null)
+                {
+                    ExternalApps.Answer(Result.Canceled, null);
+                    return;
+                }
                 // An open dialog of the activity on top takes the back key first, as on the device.
                 var act = Device.CurrentActivity;
                 var dialog = Device.Dialogs.OfType<Dialog>().LastOrDefault(d => d.Context == act || !(d.Context is Activity));
@@ -99,6 +105,7 @@ namespace AndroidHost
                 {
                     a.Finish();
                 }
+                ExternalApps.Pending = null;
             });
             Launch();
             TakeOutput();

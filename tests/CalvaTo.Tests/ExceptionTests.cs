@@ -55,7 +55,7 @@ namespace CalvaTo.Tests
             Assert.Contains("spinnerTerminals Spinner \"Valitse terminaali\"", r.Screen());
             Assert.Contains("dialog: Valitse terminaali.", r.Do("tap buttonDoneLoading"));
             r.Do("tap \"OK\"");
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             r.Do("select spinnerTerminals 1");
             var output = r.Do("tap buttonDoneLoading") + r.Do("wait 2");
             Assert.Contains("toast: Tiedot lähetettiin", output);
@@ -80,7 +80,7 @@ namespace CalvaTo.Tests
             r.Do("type sgt_ClarificationRow Veli Vastaanottaja");
             r.Do("tap btnOk");
             r.Do("wait 2");
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             Assert.Contains("toast: Tiedot lähetettiin", r.Do("tap buttonDoneLoading") + r.Do("wait 2"));
             var sent = SentException("E04");
             var sig = sent["signatures"].AsArray().Single();
@@ -109,7 +109,7 @@ namespace CalvaTo.Tests
             r.Do("type sgt_ClarificationRow Veli Vastaanottaja");
             r.Do("tap btnOk");
             r.Do("wait 2");
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             r.Do("tap buttonDoneLoading");
             r.Do("wait 2");
             var sent = SentException("E04");
@@ -125,11 +125,11 @@ namespace CalvaTo.Tests
             r.Do("wait 1");
             Assert.Contains("dialog: Syötä kollikoodi.", r.Do("tap buttonDoneLoading"));
             r.Do("tap \"OK\"");
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             r.Do("type editTextBarcode " + r.Codes["A1"]);
             Assert.Contains("dialog: Valitse poikkeama.", r.Do("tap buttonDoneLoading"));
             r.Do("tap \"OK\"");
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             r.Do("type editTextBarcode 123");
             r.Do("select spinnerExceptions 1");
             Assert.Contains("dialog: Kollikoodi \"123\" on virheellinen.", r.Do("tap buttonDoneLoading"));
@@ -157,7 +157,7 @@ namespace CalvaTo.Tests
             r.Do("type etExceptAdditionalInfo Ei ketään kotona");
             r.Do("swipe viewpager left");
             Assert.Contains("Seuraava toimitusyritys: " + next.ToString("dd.MM.yyyy"), r.Screen());
-            Thread.Sleep(1600);
+            r.WaitEnabled("btnReady");
             Assert.Contains("Aloitetaanko purku kohteessa ASIAKAS YKSI", r.Do("tap btnReady"));
             r.Do("tap \"Kyllä\"");
             var visit = r.SentVisit(2);
@@ -191,7 +191,7 @@ namespace CalvaTo.Tests
             Assert.Contains("dialog: Ota valokuva kollista.", r.Do("tap buttonDoneLoading"));
             Assert.Contains("intent: android.media.action.IMAGE_CAPTURE", r.Do("tap \"OK\""));
             Assert.Contains("toast: Kuva lisätty", r.Do("photo " + Photo()));
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             Assert.Contains("toast: Poikkeama tallennettu", r.Do("tap buttonDoneLoading") + r.Do("wait 1"));
             r.Do("tap buttonExcepReady");
             r.Do("tap \"Jätetty sovittuun paikkaan\"");
@@ -238,7 +238,7 @@ namespace CalvaTo.Tests
             Assert.Contains("dialog: Ota valokuva kollista.", r.Do("tap buttonDoneLoading"));
             r.Do("tap \"OK\"");
             r.Do("photo " + Photo());
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             r.Do("tap buttonDoneLoading");
             r.Do("wait 1");
             Assert.Contains("textViewStartDate TextView \"Lähetys vaurioitunut\"", r.Screen());
@@ -264,6 +264,9 @@ namespace CalvaTo.Tests
             r.Do("tap btnReport");
             r.Do("wait 2");
             Assert.Contains("(ilm: 1)", r.Screen());
+            // The reported parcel's code shows what the backend told of it.
+            Assert.Contains("Kollin tiedot", r.Do("tap mRecyclerView#2/itemTxt") + r.Screen());
+            r.Do("back");
             r.Do("swipe viewpager left");
             AddDamageException(1);
             r.Do("tap \"Seuraava\"");
@@ -283,6 +286,57 @@ namespace CalvaTo.Tests
                 Assert.Equal("YARD", status.DeliveryPlacementIdent);
             }
             Assert.Equal((1, "Ei tilausta"), (Statuses("U1")[0].ImageCount, Statuses("U1")[0].ImageText));
+        }
+
+        [Fact]
+        public void FreeDeliveryHandedOverIsSignedForItsScannedParcels()
+        {
+            r.Start();
+            r.Do("tap buttonFreeDelivery");
+            r.Do("wait 1");
+            r.Do("tap toScanParticularFragment");
+            r.Scan("A1", "A2");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
+            r.Do("wait 2");
+            r.Do("swipe viewpager left");
+            r.Do("tap \"Seuraava\"");
+            Assert.Contains("activity: SignatureActivity", r.Do("tap \"Luovutettu vastaanottajalle\""));
+            Assert.Contains("Kuitatut: 2", r.Screen());
+            r.Do("draw signature 10,10 60,40 120,15 200,60");
+            r.Do("type sgt_ClarificationRow Maija Vastaanottaja");
+            r.Do("tap btnOk");
+            r.Do("wait 2");
+            r.Do("swipe viewpager left");
+            Assert.Contains("dialog: Tiedot lähetettiin.", r.Do("tap buttonReady") + r.Do("wait 2"));
+            foreach (var name in new[] { "A1", "A2" })
+            {
+                var status = Statuses(name).Single();
+                Assert.Equal(("HAND", "Maija Vastaanottaja", true), (status.DeliveryMethodIdent, status.SignerName, status.HasSignature));
+            }
+        }
+
+        [Fact]
+        public void FreeExceptionTakesTheScannedCodesWithTheirPhotos()
+        {
+            r.Start();
+            r.Do("tap buttonFreeException");
+            r.Do("wait 1");
+            r.Do("select spinnerExceptions 1");
+            r.Do("tap buttonStartScanning");
+            foreach (var name in new[] { "A1", "A2" })
+            {
+                r.Scan(name);
+                r.Do("tap \"Kyllä\"");
+                r.Do("tap \"OK\"");
+                r.Do("photo " + Photo());
+            }
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("type editTextAdditionalInfo Pahvi revennyt");
+            Assert.Contains("toast: Tiedot lähetettiin", r.Do("tap buttonDoneLoading") + r.Do("wait 2"));
+            var sent = SentException("E02");
+            Assert.Equal(new[] { r.Codes["A1"], r.Codes["A2"] }, sent["barcodes"].AsArray().Select(b => (string)b));
+            Assert.Equal(2, sent["images"].AsArray().Count);
         }
 
         [Fact]

@@ -104,6 +104,18 @@ namespace CalvaTo.Tests
         private int FindRow(string list, string text) => host.FindRow(list, text);
 
         /// <summary>
+        /// Waits until the button is enabled again; the exception and summary screens enable
+        /// theirs 1.5 s after a tap.
+        /// </summary>
+        public void WaitEnabled(string button)
+        {
+            for (int i = 0; i < 100 && Screen().Split('\n').Any(l => l.Trim().StartsWith(button + " ") && l.EndsWith("(disabled)")); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
         /// Logs in, opens the route and starts it.
         /// </summary>
         public void Start()
@@ -288,7 +300,7 @@ namespace CalvaTo.Tests
             r.Do("tap buttonDoneLoading");
             r.Do("tap \"OK\"");
             r.Do("photo " + ExceptionJobTests.Photo());
-            Thread.Sleep(1600);
+            r.WaitEnabled("buttonDoneLoading");
             r.Do("tap buttonDoneLoading");
             Assert.Contains("Suorita purku kohteessa: LÄHTÖTERMINAALI", r.Screen());
             r.Do("tap \"Merkitse lastaus valmiiksi\"");
@@ -403,6 +415,37 @@ namespace CalvaTo.Tests
             Assert.All(pkgs, p => Assert.Equal("drop", (string)p["task"]));
             var unit = visit["magazineUnits"].AsArray().Single();
             Assert.Equal(("11", 2, "pick"), ((string)unit["typeCode"], (int)unit["count"], (string)unit["task"]));
+        }
+
+        [Fact]
+        public void AUnitLoadRowOpensItsParcelInfoOnce()
+        {
+            var r = new DriverRoute(host);
+            r.Codes["U1"] = "LPKY" + r.Id0;
+            lock (host.State)
+            {
+                r.Route.Visits[1]["departed"] = new JsonObject { ["dt"] = "2023-11-06T11:00:00" };
+                host.State.UnitLoads.Add(new global::Backend.UnitLoad { Ident = r.Codes["U1"], PackageType = "20", IsActive = true });
+                host.State.Parcels.Single(p => p.Ident == r.Codes["T1"]).UnitLoadIdent = r.Codes["U1"];
+            }
+            r.Start();
+            r.OpenVisit("LÄHTÖTERMINAALI");
+            r.Do("tap buttonReScanning");
+            r.Scan("A1", "A2", "U1");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap buttonLoadDone");
+            r.Do("tap \"Merkitse lastaus valmiiksi\"");
+            r.Do("wait 3");
+            r.PickUp("NOUTOPAIKKA", "P1", "P2");
+            r.Do("wait 3");
+            r.OpenVisit("PÄÄTETERMINAALI");
+            r.Do("tap buttonScan");
+            r.Scan("T1");
+            // Marking the unit load's parcels binds its row again; one tap still opens one screen.
+            r.Do("tap \"Kyllä\"");
+            Assert.Contains("packageInfoTitle TextView \"" + r.Codes["U1"], r.Do("tap unloadList#0/productIdentity_tv") + r.Screen());
+            r.Do("back");
+            Assert.Contains("unload_scanned_text_view", r.Screen());
         }
 
         [Fact]
@@ -597,10 +640,16 @@ namespace CalvaTo.Tests
         public void AParcelExceptionForPickAndDropHasNoTask()
         {
             var pkg = new JsonPlannedPackage { PackageIdentity = "A1", Task = "pick" };
-            var frag = new PackageInfoFragment(null, new JsonVisit());
-            frag.SetSelectedPackage(pkg, ScanMode.Load);
-            typeof(ExceptionFragmentBase).GetMethod("PackageExceptionSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(frag, new object[] { null, null, new SubException { Code = "E02", ForPick = true, ForDrop = true } });
+            // On the main looper, whose thread the app's database is opened on.
+            Android.StandIn.Device.RunAndSettle(() =>
+            {
+                var frag = new PackageInfoFragment(null, new JsonVisit());
+                frag.SetSelectedPackage(pkg, ScanMode.Load);
+                typeof(ExceptionFragmentBase).GetMethod("PackageExceptionSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(frag, new object[] { null, null, new SubException { Code = "E02", ForPick = true, ForDrop = true } });
+            });
+            // Never shown, so it is not left as the app's open parcel info screen.
+            typeof(PackageInfoFragment).GetProperty(nameof(PackageInfoFragment.Current)).SetValue(null, null);
             Assert.Null(pkg.Task);
             Assert.Null(pkg.Exceptions.Single().Task);
         }
