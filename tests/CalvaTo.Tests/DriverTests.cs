@@ -66,6 +66,30 @@ namespace CalvaTo.Tests
 
         private string Login() => host.Login(driver);
 
+        /// <summary>
+        /// Logs in, then has the backend hand the started route over on the next poll and waits
+        /// until it is listed. Handed over at the log-in, the route would be stored while the
+        /// log-in's resend of unsent requests reads the routes, which can see it before its visits
+        /// and end it as a route without visits.
+        /// </summary>
+        private void LoginThenReceive(Route route)
+        {
+            var routeDriver = route.Driver;
+            lock (host.State)
+            {
+                route.Driver = null;
+            }
+            Login();
+            lock (host.State)
+            {
+                route.Driver = routeDriver;
+            }
+            for (int i = 0; i < 3 && !Screen().Contains("\"" + route.Name + "\""); i++)
+            {
+                host.Shell.Do("wait 61");
+            }
+        }
+
         private string Screen() => host.Shell.Do("screen");
 
         private int RowIndex(string list, string text) => host.RowIndex(list, text);
@@ -155,7 +179,7 @@ namespace CalvaTo.Tests
                 route.Visits[2].Remove("departed");
                 route.VisitPairs.Add(new VisitPair { PickVisitId = 1, DropVisitId = 3 });
             }
-            Login();
+            LoginThenReceive(route);
             TapRow("routes_recyclerview", "Lopetettava reitti");
             // The last visit is sent, and leaving the route screen then ends the route.
             host.Shell.Do($"tap selected_route_recyclerview#{RowIndex("selected_route_recyclerview", "TYHJÄ PAIKKA")}/ListItemActionButton");
@@ -224,7 +248,7 @@ namespace CalvaTo.Tests
         public void OfflineShowsStoredRoutesAndEndIsSentWhenBackOnline()
         {
             var route = AddRoute("Katkoreitti", done: true);
-            Login();
+            LoginThenReceive(route);
             Assert.Contains("dialog: Virhe / Ei verkkoyhteyttä", host.Shell.Do("net off") + host.Shell.Do("wait 121"));
             host.Shell.Do("tap \"OK\"");
             Assert.Contains("\"Katkoreitti\"", Screen());
@@ -257,7 +281,7 @@ namespace CalvaTo.Tests
                 route.Started = new JsonObject { ["dt"] = "2023-11-06T10:00:00" };
                 route.VisitPairs.Add(new VisitPair { PickVisitId = 1, DropVisitId = 3 });
             }
-            Login();
+            LoginThenReceive(route);
             TapRow("routes_recyclerview", "Käyntireitti");
             int row = RowIndex("selected_route_recyclerview", "TYHJÄ PAIKKA");
             host.Shell.Do("net off");

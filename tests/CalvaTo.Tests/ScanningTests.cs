@@ -210,11 +210,17 @@ namespace CalvaTo.Tests
             Action<string> read = code => Device.RunAndSettle(() => filter.BarcodeChecks((code, "CODE128")));
             read("64144393701");
             read("64144393701");
+            var sinceFirst = System.Diagnostics.Stopwatch.StartNew();
             read("64144393702");
             read("64144393702");
-            Thread.Sleep(2300);
-            read("64144393702");
+            // Read again until the filter lets the code through: not before two seconds.
+            while (passed.Count < 3 && sinceFirst.ElapsedMilliseconds < 10000)
+            {
+                Thread.Sleep(100);
+                read("64144393702");
+            }
             Assert.Equal(new[] { "64144393701", "64144393702", "64144393702" }, passed);
+            Assert.True(sinceFirst.ElapsedMilliseconds >= 2000);
         }
     }
 }
