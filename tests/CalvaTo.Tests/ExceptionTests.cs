@@ -223,6 +223,17 @@ namespace CalvaTo.Tests
         }
 
         /// <summary>
+        /// Scans the parcels in a free wizard, ends the scanning and fetches their info.
+        /// </summary>
+        private void ScanAndFetch(params string[] names)
+        {
+            r.Scan(names);
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
+            r.Do("wait 2");
+        }
+
+        /// <summary>
         /// Adds an exception of the first type offered (a damaged parcel) with a text and a photo
         /// for the scanned code picked from the list.
         /// </summary>
@@ -253,10 +264,7 @@ namespace CalvaTo.Tests
             r.Do("wait 1");
             Assert.Contains("title TextView \"Vapaa toimitus (1/5)\"", r.Screen());
             r.Do("tap toScanParticularFragment");
-            r.Scan("A1", "A2", "U1");
-            r.Do("tap btnBrarolixKorvaa");
-            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
-            r.Do("wait 2");
+            ScanAndFetch("A1", "A2", "U1");
             r.Do("tap mRecyclerView#2/reportUnknownPkgBtn");
             r.Do("tap \"Kuvan ottoon\"");
             r.Do("photo " + Photo());
@@ -295,10 +303,7 @@ namespace CalvaTo.Tests
             r.Do("tap buttonFreeDelivery");
             r.Do("wait 1");
             r.Do("tap toScanParticularFragment");
-            r.Scan("A1", "A2");
-            r.Do("tap btnBrarolixKorvaa");
-            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
-            r.Do("wait 2");
+            ScanAndFetch("A1", "A2");
             r.Do("swipe viewpager left");
             r.Do("tap \"Seuraava\"");
             Assert.Contains("activity: SignatureActivity", r.Do("tap \"Luovutettu vastaanottajalle\""));
@@ -344,10 +349,7 @@ namespace CalvaTo.Tests
         {
             r.Start();
             Assert.Contains("Lue kollilappu", r.Do("tap buttonFreePickup") + r.Do("wait 1") + r.Screen());
-            r.Scan("P1", "P2");
-            r.Do("tap btnBrarolixKorvaa");
-            r.Do("tap mRecyclerView#0/reportUnknownPkgBtn");
-            r.Do("wait 2");
+            ScanAndFetch("P1", "P2");
             r.Do("swipe viewpager left");
             AddDamageException(0);
             r.Do("tap \"Seuraava\"");
