@@ -1705,7 +1705,7 @@ namespace CalvaTo
 
         /// <summary>
         /// A package stores one exception, so the JSON list is replaced with a single entry built
-        /// from it.
+        /// from it, or emptied when the package stores no exception code.
         /// </summary>
         public void UpdateJsonPkgExceptions(JsonPlannedPackage jpp)
         {
@@ -1714,7 +1714,7 @@ namespace CalvaTo
             if (rpp != null)
             {
                 jpp.Exceptions = new List<JsonException>();
-                jpp.Exceptions.Add(new JsonException() { 
+                if (rpp.ExceptionCode != null) jpp.Exceptions.Add(new JsonException() { 
                     Code = rpp.ExceptionCode, 
                     Info = rpp.ExceptionInfo, 
                     NextAttemptDate = rpp.NextDelivDate, 

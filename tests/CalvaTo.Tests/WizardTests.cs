@@ -449,6 +449,23 @@ namespace CalvaTo.Tests
         }
 
         [Fact]
+        public void OpeningAScannedParcelsInfoAddsNoException()
+        {
+            r.Start();
+            r.LoadAtTerminal();
+            r.PickUp("NOUTOPAIKKA", "P1", "P2");
+            r.Do("wait 3");
+            r.OpenVisit("PÄÄTETERMINAALI");
+            r.Do("tap buttonScan");
+            r.Scan("T1");
+            r.Do("tap btnBrarolixKorvaa");
+            r.Do($"tap unloadList#{host.FindRow("unloadList", r.Codes["T1"])}/productIdentity_tv");
+            r.Do("back");
+            r.Do("menu Kuittaus");
+            Assert.Contains("menu: Kuitatut: 1, Poikkeamat: 0", r.Screen());
+        }
+
+        [Fact]
         public void UnscannedDeliveryIsRefused()
         {
             r.Start();
