@@ -196,13 +196,13 @@ namespace CalvaTo.Tests
         }
 
         /// <summary>
-        /// Loads the first terminal's parcels and marks the load done.
+        /// Loads the first terminal's parcels (or the ones named) and marks the load done.
         /// </summary>
-        public void LoadAtTerminal()
+        public void LoadAtTerminal(params string[] names)
         {
             OpenVisit("LÄHTÖTERMINAALI");
             Do("tap buttonReScanning");
-            Scan("A1", "A2", "T1");
+            Scan(names.Length > 0 ? names : new[] { "A1", "A2", "T1" });
             Do("tap btnBrarolixKorvaa");
             Do("tap buttonLoadDone");
             Do("tap \"Merkitse lastaus valmiiksi\"");
@@ -429,13 +429,7 @@ namespace CalvaTo.Tests
                 host.State.Parcels.Single(p => p.Ident == r.Codes["T1"]).UnitLoadIdent = r.Codes["U1"];
             }
             r.Start();
-            r.OpenVisit("LÄHTÖTERMINAALI");
-            r.Do("tap buttonReScanning");
-            r.Scan("A1", "A2", "U1");
-            r.Do("tap btnBrarolixKorvaa");
-            r.Do("tap buttonLoadDone");
-            r.Do("tap \"Merkitse lastaus valmiiksi\"");
-            r.Do("wait 3");
+            r.LoadAtTerminal("A1", "A2", "U1");
             r.PickUp("NOUTOPAIKKA", "P1", "P2");
             r.Do("wait 3");
             r.OpenVisit("PÄÄTETERMINAALI");
@@ -459,7 +453,7 @@ namespace CalvaTo.Tests
             r.Do("tap buttonScan");
             r.Scan("T1");
             r.Do("tap btnBrarolixKorvaa");
-            r.Do($"tap unloadList#{host.FindRow("unloadList", r.Codes["T1"])}/productIdentity_tv");
+            r.Do($"tap unloadList#{r.RowIndex("unloadList", r.Codes["T1"])}/productIdentity_tv");
             r.Do("back");
             r.Do("menu Kuittaus");
             Assert.Contains("menu: Kuitatut: 1, Poikkeamat: 0", r.Screen());
