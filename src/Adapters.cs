@@ -67,6 +67,7 @@ public class ExceptionsAdapter : BaseAdapter<List<SubException>>
             view = SelectedRouteFragment.BrowsingMode ? inflater.Inflate(Resource.Layout.plans_exceptions_list_item_bm, null) : inflater.Inflate(Resource.Layout.plans_exceptions_list_item, null);
 
             viewHolder.Title = view.FindViewById<TextView>(Resource.Id.exceptions_list_item_title);
+            viewHolder.DefaultColors = viewHolder.Title.TextColors;
 
             view.Tag = viewHolder;
         }
@@ -75,11 +76,14 @@ public class ExceptionsAdapter : BaseAdapter<List<SubException>>
 
         viewHolder.Title.Text = sub.Title;
 
-        // The orange text is never reset. A recycled view that was orange stays orange for a row
-        // without a matching code.
+        // Rows with a matching code are orange; others get the layout's original text colours back.
         if (hasExceptionCodeFunc(sub.Code))
         {
             viewHolder.Title.SetTextColor(Color.Orange);
+        }
+        else
+        {
+            viewHolder.Title.SetTextColor(viewHolder.DefaultColors);
         }
         return view;
     }
@@ -106,6 +110,7 @@ public class ExceptionsAdapter : BaseAdapter<List<SubException>>
 internal class ExceptionsAdapterViewHolder : Java.Lang.Object
 {
     public TextView Title { get; set; }
+    public Android.Content.Res.ColorStateList DefaultColors { get; set; }
 }
 
 
@@ -222,6 +227,7 @@ class LoadRecyclerAdapter : RecyclerView.Adapter
              {
                  // args.Position comes from AdapterPosition at click time and can be -1 while the
                  // list is being updated.
+                 if (args.Position < 0) return;
                  var visit = stops[args.Position];
 
                  // InfoFragment reads the visits from static fields, so they have to be set before

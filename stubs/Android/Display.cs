@@ -45,6 +45,13 @@ namespace Android.Content.Res
         Landscape = 2
     }
 
+    public partial class ColorStateList : Java.Lang.Object
+    {
+        public int DefaultColor { get; private set; }
+
+        public static ColorStateList ValueOf(Android.Graphics.Color color) => new ColorStateList { DefaultColor = color };
+    }
+
     public partial class Configuration : Java.Lang.Object
     {
         public Orientation Orientation => Orientation.Portrait;

@@ -49,9 +49,10 @@ namespace Android.Widget
 
         public void SetText(string t, BufferType type) => Text = t;
         public void SetText(int resId) => Text = Res.GetString(resId);
-        public void SetTextColor(Android.Graphics.Color color)
-        {
-        }
+        public Android.Content.Res.ColorStateList TextColors { get; private set; } = Android.Content.Res.ColorStateList.ValueOf(Android.Graphics.Color.Black);
+
+        public void SetTextColor(Android.Graphics.Color color) => TextColors = Android.Content.Res.ColorStateList.ValueOf(color);
+        public void SetTextColor(Android.Content.Res.ColorStateList colors) => TextColors = colors;
 
         public void SetTypeface(Android.Graphics.Typeface tf, Android.Graphics.TypefaceStyle style)
         {
