@@ -66,8 +66,7 @@ namespace CalvaTo
 
         /// <summary>
         /// The request layer returns a (status, body, message) triple; only the status and body are
-        /// used here. The null check is on the tuple, not on the body, so a null body makes the
-        /// HttpError assignment throw.
+        /// used here. A null body gives a null result.
         /// </summary>
         private static async Task<T> GetJsonGetResp<T>(string addr)
             where T : JsonBase
@@ -75,7 +74,7 @@ namespace CalvaTo
             var jsonResp = (await GenericJsonRequest<T>
                 .GetUnWrappedRequest().MakeGetRequest(addr))
                 .ToTuple();
-            if (jsonResp != null)
+            if (jsonResp != null && jsonResp.Item2 != null)
             {
                 var (t1, t2, t3) = jsonResp;
                 var t = t2;
@@ -281,8 +280,17 @@ namespace CalvaTo
             // The explicit null for wgs84 makes SetLocation fall back to the device location
             // whenever setCoords is true.
             var resp = await PostParcelStatusForDriverAsync(packages, status, nameClarification, contentType, autographDataAsBase64String, requestSenderIsFreeScan, setCoords, deliveryMethodIdent, deliveryPlacementIdent, deliveryDescription, onRoute, null, placeId);
-            // resp is dereferenced without a check, and PostParcelStatusForDriverAsync returns
-            // null when no body is deserialized.
+            // PostParcelStatusForDriverAsync returns null when no body is deserialized; that is
+            // reported as an error.
+            if (resp == null)
+            {
+                Utils.Log(NLog.Level.INFO, "BackendManager - DriverPostParcelStatusAsync - no response body");
+                return new DriverBackendResult
+                {
+                    ResultType = DriverBackendResult.ResultTypeEnum.Error,
+                    BackendResponseDataModel = resp
+                };
+            }
             var logStr = $"BackendManager - DriverPostParcelStatusAsync - return code {(int)resp.HttpError}";
             Utils.Log(NLog.Level.INFO, logStr);
             return new DriverBackendResult
