@@ -413,7 +413,7 @@ namespace CalvaTo
             {
                 foreach (var jsonVisit in jsonRoute.Visits)
                 {
-                    RealmVisit? realmVisit = null;
+                    RealmVisit? realmVisit = jsonVisit.Visited ? null : GetRealmVisit(jsonVisit);
 
                     if (jsonVisit.Visited)
                     {
@@ -736,7 +736,7 @@ namespace CalvaTo
                                         }
                                     }
 
-                                    realmVisitPair.additionalInfos.Add(tmp);
+                                    if (!tmp.IsManaged) realmVisitPair.additionalInfos.Add(tmp);
                                     _realm.Add(tmp, update: true);
 
                                 }
@@ -1316,9 +1316,9 @@ namespace CalvaTo
             RealmException? re = null;
             if (excep.DBGuidId != null) re = _realm.Find<RealmException>(excep.DBGuidId);
             
-            // The exception is matched on the visit by package and code, with a fallback to a
-            // visit-level exception that has the same code.
-            re = TryFindVisitExcep(rv, excep);
+            // Without an ID match, the exception is matched on the visit by package and code, with
+            // a fallback to a visit-level exception that has the same code.
+            if (re == null) re = TryFindVisitExcep(rv, excep);
             if (re == null )
             {
                 re = new RealmException();
@@ -1443,6 +1443,7 @@ namespace CalvaTo
             // The first non-exception acknowledgement is picked. A null ExceptionAck counts as
             // non-exception.
             var jca = jv.CustomerAcknowledgements.Where(c => (c.ExceptionAck != null) ? !(bool)c.ExceptionAck : true).FirstOrDefault();
+            if (jca == null) return;
             RealmVisit realmVisit = GetRealmVisit(jv);
             if (realmVisit == null) return;
             var exCustAccId = realmVisit.CustomerAcknowledgements.FirstOrDefault();
@@ -1632,7 +1633,8 @@ namespace CalvaTo
                 visitPairs = selectedRoute.VisitPairs.Where(vp => vp.pickVisitId == jv.VisitId).ToList();
             }
 
-            RealmPlannedPackage? tmpPkg = visitPairs.SelectMany(pair => pair.planPkgs).FirstOrDefault(pkg => pkg.PackageIdentity == identityString);
+            RealmPlannedPackage? tmpPkg = visitPairs?.SelectMany(pair => pair.planPkgs).FirstOrDefault(pkg => pkg.PackageIdentity == identityString);
+            if (tmpPkg == null) return;
 
             _realm.Write(() =>
             {
@@ -2732,11 +2734,11 @@ namespace CalvaTo
                     VisibilityEndDt = rmsg.VisibilityEndDt,
                     Target = new JsonTarget()
                     {
-                        AllMobile = rmsg.Target.AllMobile == true,
-                        DriverApp = rmsg.Target.DriverApp == true,
-                        TerminalApp = rmsg.Target.TerminalApp == true,
-                        RouteOther = rmsg.Target.RouteOther == true,
-                        UserOther = rmsg.Target.UserOther == true,
+                        AllMobile = rmsg.Target?.AllMobile == true,
+                        DriverApp = rmsg.Target?.DriverApp == true,
+                        TerminalApp = rmsg.Target?.TerminalApp == true,
+                        RouteOther = rmsg.Target?.RouteOther == true,
+                        UserOther = rmsg.Target?.UserOther == true,
                         RouteIds = rmsg.Target?.RouteIds != null ? rmsg.Target.RouteIds.ToList() : null,
                         UserIdents = rmsg.Target?.UserIdents != null ? rmsg.Target.UserIdents.ToList() : null,
                     }
@@ -2927,6 +2929,7 @@ namespace CalvaTo
                 if (msg.JsonMessage?.messageIdent != null)
                 {
                     var rmsg = _realm.Find<DataModels.RealmMessage>(msg.JsonMessage?.messageIdent);
+                    if (rmsg != null)
                     _realm.Write(() =>
                     {
                         _realm.Remove(rmsg);
