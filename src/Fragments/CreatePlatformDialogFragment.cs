@@ -191,19 +191,22 @@ namespace CalvaTo.Fragments
         {
             Task.Run(async () =>
             {
+                (bool, HttpStatusCode, HttpResponseMessage, string) result;
                 try
                 {
                     var (code, unitload, places, resp) = await BackendManager.NewUnitLoad(barCodeInfo);
                     // Only 200 counts as success here, unlike activation, which also accepts 204.
                     var success = (code == HttpStatusCode.OK);
                     
-                    handleResult((success, code, resp, unitload?.FirstOrDefault()?.unitLoadIdent));
+                    result = (success, code, resp, unitload?.FirstOrDefault()?.unitLoadIdent);
                     
                 }
                 catch (Exception e)
                 {
                     Utils.HandleWebReqExp(e);
+                    result = (false, default(HttpStatusCode), null, null);
                 }
+                handleResult(result);
             });
         }
 
