@@ -66,6 +66,13 @@ namespace CalvaTo.Fragments
             base.OnCreate(savedInstanceState);
         }
 
+        public override void OnDestroy()
+        {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
+            base.OnDestroy();
+        }
+
         private void TaskScheduler_UnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
         {
             Android.Util.Log.Debug("TaskScheduler_UnobservedTaskException", "unhandled");
@@ -188,6 +195,7 @@ namespace CalvaTo.Fragments
                     {
                         ErrorDialogClass.ShowErrorDialog(terminalActivity, "Lähetystä ei löydy. Kuljetusyksikköä ei voida muodostaa", null, (s, e) => 
                         {
+                            terminalActivity.SingleShotAction = HandleSingleShotBarcode;
                             terminalActivity.MngrScannBarcode(GetString(Resource.String.text_scan_barcode), scanMode: TerminalActivity.EScanMode.None, scanSeq: TerminalActivity.ScanSequence.SingleShot);
                         });
                         return;
@@ -229,6 +237,7 @@ namespace CalvaTo.Fragments
                     {
                         // Declining starts a fresh single-shot scan instead of leaving the screen
                         // idle.
+                        terminalActivity.SingleShotAction = HandleSingleShotBarcode;
                         terminalActivity.MngrScannBarcode(terminalActivity.GetString(Resource.String.text_scan_barcode), scanMode: TerminalActivity.EScanMode.None, scanSeq: TerminalActivity.ScanSequence.SingleShot);
                     }
                 });
@@ -271,9 +280,9 @@ namespace CalvaTo.Fragments
         {
             ThreadTask.Run(async () =>
             {
-                var (status, resp, errorMsg) = await BackendManager.GetParcel(barCode);
                 try
                 {
+                    var (status, resp, errorMsg) = await BackendManager.GetParcel(barCode);
                     var barCodeInfo = new BarCodeInfo() { OrderFound = true };
                     if (status == HttpStatusCode.OK)
                     {
@@ -303,10 +312,9 @@ namespace CalvaTo.Fragments
 
                     handleResult(barCodeInfo);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
-                    throw;
+                    Utils.HandleWebReqExp(e, true);
                 }
             }); 
         }
