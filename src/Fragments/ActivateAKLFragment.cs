@@ -141,6 +141,7 @@ namespace CalvaTo.Fragments
         }
         private void EditTextSelectedPackageType_OnTouch(object sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             // Returns without opening the list while package types are null, i.e. not yet loaded.
             var packageTypes = TrmUnitLoadMngr.GetPkgTypes();
 

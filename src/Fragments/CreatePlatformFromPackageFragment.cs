@@ -144,6 +144,7 @@ namespace CalvaTo.Fragments
 
         private void EditTextSelectedPackageType_OnTouch(object? sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             // When no package type list is available, a touch does nothing.
             var listToSelect = TrmUnitLoadMngr.GetPkgTypes();
             if (listToSelect == null) return;

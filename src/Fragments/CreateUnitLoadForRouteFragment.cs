@@ -92,6 +92,7 @@ namespace CalvaTo.Fragments
         private void TrmRouteEt_Touch(object? sender, View.TouchEventArgs e)
         {
             // When no route list is available, a touch does nothing.
+            if (e.Event?.Action != MotionEventActions.Up) return;
             var listToSelect = TrmUnitLoadMngr.GetConstantRoutes();
             if (listToSelect == null) return;
             var selFragment = new ListViewSelectFragment<JsonConstantRoute>(terminalActivity.GetString(Resource.String.textTrmWorkUnitLoadPlatformType));
@@ -153,6 +154,7 @@ namespace CalvaTo.Fragments
         
         private void EditTextSelectedPackageType_OnTouch(object? sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             var listToSelect = TrmUnitLoadMngr.GetPkgTypes();
             if (listToSelect == null) return;
             var selFragment = new ListViewSelectFragment<JsonPackageType>(terminalActivity.GetString(Resource.String.textTrmWorkUnitLoadPlatformType));
@@ -303,6 +305,8 @@ namespace CalvaTo.Fragments
 
         public override void OnDestroy()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
             base.OnDestroy();
         }
 

@@ -49,6 +49,7 @@ namespace CalvaTo.Fragments
 
         private void TrmTerminalEt_Touch(object sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             var listToSelect = TrmUnitLoadMngr.Instance.SortedPlaces;
             if (listToSelect == null) return;
             var selFragment = new ListViewSelectFragment<JsonPlace>("Valitse terminaali");
@@ -61,6 +62,7 @@ namespace CalvaTo.Fragments
 
         private void TrmPlatformEt_Touch(object sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             var listToSelect = TrmUnitLoadMngr.GetPkgTypes();
             if (listToSelect == null) return;
             var selFragment = new ListViewSelectFragment<JsonPackageType>(terminalActivity.GetString(Resource.String.textTrmWorkUnitLoadPlatformType));

@@ -48,6 +48,7 @@ namespace CalvaTo.Fragments
 
         private void TrmSittingEt_Touch(object sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             var listToSelect = TrmUnitLoadMngr.Instance.Sittings;
             if (listToSelect == null) return;
             var selFragment = new ListViewSelectFragment<JsonSitting>("Valitse kattaus");
@@ -60,6 +61,7 @@ namespace CalvaTo.Fragments
 
         private void TrmPlatformEt_Touch(object sender, View.TouchEventArgs e)
         {
+            if (e.Event?.Action != MotionEventActions.Up) return;
             var listToSelect = TrmUnitLoadMngr.GetPkgTypes();
             if (listToSelect == null) return;
             var selFragment = new ListViewSelectFragment<JsonPackageType>(terminalActivity.GetString(Resource.String.textTrmWorkUnitLoadPlatformType));

@@ -96,6 +96,14 @@ namespace Android.Views
     /// <summary>A touch on the screen; the host's taps go to views directly.</summary>
     public partial class MotionEvent : Java.Lang.Object
     {
+        public MotionEventActions Action { get; set; }
+    }
+
+    public enum MotionEventActions
+    {
+        Down = 0,
+        Up = 1,
+        Move = 2
     }
 }
 

@@ -1,5 +1,5 @@
-// Stand-in for Android.Views touch events: a tap touches the view before it clicks it; a Touch
-// handler takes the touch (Handled, as in Xamarin), and then no click follows.
+// Stand-in for Android.Views touch events: a tap touches the view (down, then up) before it clicks
+// it; a Touch handler takes the touch (Handled, as in Xamarin), and then no click follows.
 using System;
 
 namespace Android.Views
@@ -15,13 +15,20 @@ namespace Android.Views
             {
                 return false;
             }
-            var e = new TouchEventArgs();
+            var e = new TouchEventArgs { Event = new MotionEvent { Action = MotionEventActions.Down } };
             Touch(this, e);
-            return e.Handled;
+            if (!e.Handled)
+            {
+                return false;
+            }
+            e = new TouchEventArgs { Event = new MotionEvent { Action = MotionEventActions.Up } };
+            Touch?.Invoke(this, e);
+            return true;
         }
 
         public partial class TouchEventArgs : EventArgs
         {
+            public MotionEvent Event { get; set; }
             public bool Handled { get; set; } = true;
         }
     }

@@ -159,6 +159,8 @@ namespace CalvaTo.Tests
             Do("tap \"Reitille\"");
             Do("tap TrmRouteEt");
             Do("tap \"FORSSA-VANTAA RUNKO\"");
+            // A tap opens the list once, so the choice brings the form back.
+            Assert.DoesNotContain("list_select_row", Do("screen"));
             Do("tap TrmPlatformEt");
             Do("tap \"HÄKKI\"");
             DoUntil(() => host.State.UnitLoads.Count(u => u.ConstantRouteId == 2) > before, "tap PrintUnitload");
