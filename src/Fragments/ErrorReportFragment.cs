@@ -150,8 +150,9 @@ namespace CalvaTo.Fragments
                 Utils.ShowAlert("Virhe lähetyksessä " + logInfo.Item2?.Message);
             }
 
-            // The fields are cleared three seconds later, whether or not sending worked; a failed
-            // send loses the typed text.
+            // The fields are cleared three seconds later, only when sending worked; a failed
+            // send keeps the typed text.
+            if (logInfo.Item1)
             _ = Task.Run(async () => 
             {                
                 await Task.Delay(3000);
@@ -228,9 +229,9 @@ namespace CalvaTo.Fragments
         {
             if (ImgCap == null)
             {
-                // Created only once and kept static, so it keeps the AddImage of the first
-                // fragment instance, while the button is hooked again on every view creation.
-                ImgCap = new ImageCapture(AddImage, 6);
+                // Created only once and kept static; photos go to the Current fragment instance,
+                // while the button is hooked again on every view creation.
+                ImgCap = new ImageCapture(f => Current.AddImage(f), 6);
             }
             BtnTakePhoto.Click += ImgCap.TakePhoto;
             BtnAddPhoto.Click += AddImage;
@@ -254,9 +255,10 @@ namespace CalvaTo.Fragments
                 {
                     var nameIndex = returnCursor.GetColumnIndex(OpenableColumns.DisplayName);
                     var dataIndex = returnCursor.GetColumnIndex("_data");
-                    // Some providers give no _data column; then the URI path is used as the file
-                    // path, and the size check later reads that path.
+                    // Some providers give no _data column or no real file there; then the content
+                    // is copied to a cache file, and the size check later reads that file.
                     var path = dataIndex != -1 ? returnCursor.GetString(dataIndex) : data.Data.Path;
+                    if (path == null || !System.IO.File.Exists(path)) path = CopyToCache(data.Data);
                     var name = returnCursor.GetString(nameIndex);
                     att.Name = name ?? "NonameFile";
                     att.Path = path;
@@ -274,6 +276,8 @@ namespace CalvaTo.Fragments
                 else
                 {
                     att.Name = data.Data.LastPathSegment;
+                    att.FileInfo = new System.IO.FileInfo(CopyToCache(data.Data));
+                    att.AndNetUri = data.Data;
                 }
 
                 // Returning here skips the Close below, so the cursor is left open.
@@ -285,6 +289,17 @@ namespace CalvaTo.Fragments
                 // The cursor is only closed after the item has been added.
                 returnCursor?.Close();
             }
+        }
+
+        private string CopyToCache(Android.Net.Uri uri)
+        {
+            var target = System.IO.Path.Combine(Activity.CacheDir.AbsolutePath, Guid.NewGuid().ToString());
+            using (var input = Activity.ContentResolver.OpenInputStream(uri))
+            using (var output = System.IO.File.Create(target))
+            {
+                input.CopyTo(output);
+            }
+            return target;
         }
 
         private bool CheckSizeLimitExceeded(AttachmentItem attachmentItem)

@@ -81,6 +81,8 @@ namespace Android.Content
 
         public virtual object GetSystemService(string name) => SystemServices.Get(name);
 
+        public virtual Java.IO.File CacheDir => new Java.IO.File(Directory.CreateDirectory(Path.Combine(Device.DataDir, "cache")).FullName);
+
         public virtual Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(Directory.CreateDirectory(Path.Combine(Device.DataDir, "external", type ?? "")).FullName);
 
         public virtual string PackageName => "fi.calvato";
