@@ -32,9 +32,9 @@ namespace CalvaTo.Fragments
 
         public ExceptionFragmentBase(ConstructParams cp) : base()
         {
-            // Stash the incoming parameters before filling the lists, so the recreated fragment
-            // and the stash refer to the same ConstructParams.
-            reStartStash = cp;
+            // Clear the stash while filling the lists, then stash the incoming parameters, so the
+            // recreated fragment and the stash refer to the same ConstructParams.
+            reStartStash = null;
             // Each list mirrors its add, range-add, remove and clear calls into reStartStash
             // through these callbacks, keeping the stash in step with what the user captured.
             Barcodes = new EFBList<string>(CapturedBarcodeAddExtend, CapturedBarcodeAddRangeExtend,
@@ -45,8 +45,8 @@ namespace CalvaTo.Fragments
             {
                 if(cp.CapturedImages != null)
                 {
-                    // Filling from cp also runs the mirror callbacks, which append into cp's own
-                    // lists while they are read; the distinct add keeps repeated entries out of
+                    // The stash is empty while filling from cp, so the mirror callbacks do not
+                    // write into cp's own lists; the distinct add keeps repeated entries out of
                     // the fragment list.
                     CapturedImages.AddRangeDistinct(cp.CapturedImages);
                 }
@@ -54,6 +54,7 @@ namespace CalvaTo.Fragments
                 {
                     Barcodes.AddRangeDistinct(cp.Barcodes);
                 }
+                reStartStash = cp;
             }
             else
                 reStartStash = new ConstructParams() {CapturedImages = new List<Java.IO.File>(),
@@ -378,7 +379,7 @@ namespace CalvaTo.Fragments
             if (mSelectedPackage != null && mSelectedPackage.Exceptions != null && mSelectedPackage.Exceptions.Count > 0)
             {
                 var pkgEx = mSelectedPackage.Exceptions.FirstOrDefault();
-                var jsonException = Visit.Exceptions.FirstOrDefault((ex) => ex.Code == pkgEx.Code && ex.PackageIdent == mSelectedPackage.PackageIdentity);
+                var jsonException = Visit.Exceptions?.FirstOrDefault((ex) => ex.Code == pkgEx.Code && ex.PackageIdent == mSelectedPackage.PackageIdentity);
                 if (jsonException != null)
                 {
                     Visit.Exceptions.Remove(jsonException);
@@ -472,7 +473,7 @@ namespace CalvaTo.Fragments
         {
             // Only groups (with child packages) take visit-level task updates, and only for
             // route-visit exceptions.
-            if (!EditingSinglePkgExceptions())
+            if (!EditingSinglePkgExceptions() && mSelectedPackage != null)
             {
                 var task = GetTaskBasedOnFragment();
                 if (mSelectedPackage.Packages != null)
@@ -700,7 +701,7 @@ namespace CalvaTo.Fragments
                     SelectedRouteFrag.RemoveExceptionFromVisit(mSelectedPackage, mCurrentException, task);
                     RouteScanNeed.Instance.RemoveException(Visit, mCurrentException);
                 }
-                else
+                else if (mSelectedPackage != null)
                 {
                     foreach (var pkg in mSelectedPackage.Packages)
                     {
