@@ -121,7 +121,6 @@ namespace CalvaTo.Fragments
             // Empty list means loading is complete; LoadEndAction must be set or this throws.
             if (JsonPackages.Count == 0) 
             { 
-                base.Dispose();
                 LoadEndAction();
             }
         }
