@@ -55,6 +55,7 @@ where TViewHolder : RecyclerView.ViewHolder
         {
             BottomControls.AddView(btn);
         }
+        BottomButtons.Clear();
 
         return view;
     }
