@@ -3905,8 +3905,8 @@ namespace CalvaTo {
             }
             var postTask = BackendManager.DriverPostParcelStatusAsync(packages, (int?)status, nameClarification, contentType, autographDataAsBase64String, true, setCoords);
                 
-            // The continuation body is async and ContinueWith returns the outer task, so this
-            // await finishes before the inner work; the returned values may still be the defaults.
+            // The continuation body is async, so the outer task is unwrapped and this await
+            // finishes after the inner work, with the returned values set.
             await postTask.ContinueWith(async (task) =>
             {
                 if (postTask.IsCanceled)
@@ -4045,7 +4045,7 @@ namespace CalvaTo {
 
                 }
                     
-            }).ConfigureAwait(true);
+            }).Unwrap().ConfigureAwait(true);
             
             return (success, notFoundPkgs, pkgsNeedSignature, ppaPkgs, unitLoadInfo, bypassReturn);
         }

@@ -259,6 +259,7 @@ namespace CalvaTo.Fragments
 										},
 										TaskScheduler.FromCurrentSynchronizationContext()
 										)
+									.Unwrap()
 									.ConfigureAwait(true);
 
 				return (success, notFoundPkgs, pkgsNeedSignature, ppaPkgs, unitLoadInfo, bypassReturn);
@@ -431,6 +432,8 @@ namespace CalvaTo.Fragments
 				{
 					FreeDeliveryScanningPhase.MPackages.Remove(p);
 				}
+
+				FreeScanningPhase.FreeAdapter.NotifyDataSetChanged();
 
 				InfoTv.Text = "Tuntemattomat kollit hylätty";
 
