@@ -216,9 +216,9 @@ namespace CalvaTo.Fragments
 								p.WasEdited = p.OrderExists;
 							});
 
-							// FetchedInfo is read without a null check, so this relies on every
-							// package in pkgLst having a matching entry in the response.
-							var ppaPkgs = pkgLst.Where(p => p.FetchedInfo.CargoName == "PPA").Select(p => p.FetchedInfo.PackageIdentity).ToList();
+							// A package with no matching entry in the response has a null
+							// FetchedInfo and is not treated as PPA.
+							var ppaPkgs = pkgLst.Where(p => p.FetchedInfo?.CargoName == "PPA").Select(p => p.FetchedInfo.PackageIdentity).ToList();
 
 							HandlePpaPkgs(ppaPkgs, pkgLst);
 
@@ -342,6 +342,7 @@ namespace CalvaTo.Fragments
 							var rItem = MPackages.FirstOrDefault(p => p.PackageIdentity == bc);
 							if (rItem != null)
 							{
+								rItem.InfoFetched = true;
 								rItem.Invalid = true;
 							}
 							await DoFetchInfo();
