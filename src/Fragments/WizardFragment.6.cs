@@ -722,7 +722,7 @@ namespace CalvaTo.Fragments
                     return;
                 }
                 var s = (ScanningManager.IScannFragmentUIControl)frag;
-                if (!s.Running) {
+                if (s.Running) {
                     s.PauseScanning();
                 }
 
