@@ -642,9 +642,9 @@ namespace CalvaTo.Fragments
                             FirstOrDefault((pair) =>
                              pair.Key.VisitId == PVisit.VisitId);
 
-                // With no matching mapping entry the default pair has a null Value and the loop
-                // below throws.
-                List<JsonVisit> dropVisits = loadVis2DropVisPair.Value;
+                // With no matching mapping entry the default pair has a null Value, so an empty
+                // list is used instead.
+                List<JsonVisit> dropVisits = loadVis2DropVisPair.Value ?? new List<JsonVisit>();
 
                 IDatabaseManager dbMngr = DatabaseManager.GetDatabaseManager();
 
