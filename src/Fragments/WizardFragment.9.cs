@@ -145,7 +145,7 @@ namespace CalvaTo.Fragments
                     foreach (var e in visitExceps)
                     {
                         // Removal works only when the copy holds the same instances as PVisit.
-                        currentLoadVisit.Exceptions.Remove(e);
+                        currentLoadVisit.Exceptions?.Remove(e);
                     }
                 }
             }
@@ -312,10 +312,10 @@ namespace CalvaTo.Fragments
                     }
 
                     // With a photo required, Images must be non-null and non-empty. With no photo
-                    // required, an Images list that is present but empty still fails.
+                    // required, Images is not checked.
                     if (!corresponding_Exception.RequiresPhoto || CurrentJsonException.Images != null)
                     {
-                        if (CurrentJsonException.Images?.Count == 0)
+                        if (corresponding_Exception.RequiresPhoto && CurrentJsonException.Images?.Count == 0)
                         {
                             result = "Poikkeama vaatii kuvanoton";
                             exception_is_correct = false;
@@ -534,10 +534,11 @@ namespace CalvaTo.Fragments
 
             protected virtual void SaveCustomerAcks()
             {
-                // The write is posted to the database handler, so it runs later and reads PVisit
-                // as it is at that time.
+                // The write is posted to the database handler, so it runs later and saves the
+                // visit object held when it was posted.
                 var dBase = DatabaseManager.GetDatabaseManager();
-                dBase.Handler.Post(() => { dBase.SetPlaceCustomerAcknowledgement(this.PVisit); });
+                var visit = this.PVisit;
+                dBase.Handler.Post(() => { dBase.SetPlaceCustomerAcknowledgement(visit); });
             }
 
             protected virtual void SaveCustomerAcks2()
