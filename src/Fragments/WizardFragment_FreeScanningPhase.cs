@@ -219,25 +219,28 @@ namespace CalvaTo.Fragments
                 {
                     // A label already in the list is ignored without a beep, so scanning the same
                     // package twice adds it once.
-                    var exists = FreeAdapter.Items.Any(pkg => pkg.PackageIdentity == pair.Item1);
-                    if (exists == false)
+                    RoutesActivity.Current.RunOnUiThread(() =>
                     {
-                        Utils.PlayBeep(Utils.BeepType.Freq500);
-
-                        var pkg = new Package()
+                        var exists = FreeAdapter.Items.Any(pkg => pkg.PackageIdentity == pair.Item1);
+                        if (exists == false)
                         {
-                            PackageIdentity = pair.Item1,
-                            DateTimeScanned = Utils.GetDateNow()
-                        };
+                            Utils.PlayBeep(Utils.BeepType.Freq500);
 
-                        FreeAdapter.Items.Add(pkg);
+                            var pkg = new Package()
+                            {
+                                PackageIdentity = pair.Item1,
+                                DateTimeScanned = Utils.GetDateNow()
+                            };
+
+                            FreeAdapter.Items.Add(pkg);
                         
-                        RoutesActivity.Current.RunOnUiThread(() => {
-                            FreeAdapter.NotifyDataSetChanged();
-                        });
+                            RoutesActivity.Current.RunOnUiThread(() => {
+                                FreeAdapter.NotifyDataSetChanged();
+                            });
                         
-                        UpdateUIComponents();
-                    }
+                            UpdateUIComponents();
+                        }
+                    });
                 };
                 bool shortScan = false;
                 // A null sender means a call from code rather than a tap, which starts scanning at
