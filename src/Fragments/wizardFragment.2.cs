@@ -357,7 +357,7 @@ public partial class WizardFragment : FragmentLogger, ViewPager.IOnPageChangeLis
 
                     // A preselected option shows its own drawable at build time, matching what a
                     // tap would show.
-                    if (na.Name == SelectedStr)
+                    if (na.Name == SelectedStr && na.changeDrawable)
                     {
                         btn.Background = RoutesActivity.Current.GetDrawable(na.drawableId);
                     }
