@@ -88,6 +88,11 @@ namespace CalvaTo
             return this.SerializePlanneds;
         }
 
+        public bool ShouldSerializePackages()
+        {
+            return ShouldSerializePlannedPackages();
+        }
+
         /// <summary>
         /// Starts a visit with empty package and exception lists, so callers can add to them
         /// without a null check. The other lists are left to their lazy getters.
@@ -402,7 +407,7 @@ namespace CalvaTo
         public bool? RequiresSignature
         {
             get => requiresSignature;
-            set => Specified.SetValue(ref specifiedMask, MaskIsHazMat, ref requiresSignature, value);
+            set => Specified.SetValue(ref specifiedMask, MaskRequiresSignature, ref requiresSignature, value);
         }
 
 
@@ -411,14 +416,14 @@ namespace CalvaTo
         public string OrderEarliestDT
         {
             get => orderEarliestDT;
-            set => Specified.SetValue(ref specifiedMask, MaskIsHazMat, ref orderEarliestDT, value);
+            set => Specified.SetValue(ref specifiedMask, MaskRequiresOrderEarliestDT, ref orderEarliestDT, value);
         }
 
         [JsonProperty("orderLatestDT")]
         public string OrderLatestDT
         {
             get => orderLatestDT;
-            set => Specified.SetValue(ref specifiedMask, MaskIsHazMat, ref orderLatestDT, value);
+            set => Specified.SetValue(ref specifiedMask, MaskRequiresOrderLatestDT, ref orderLatestDT, value);
         }
 
         /// <summary>
