@@ -170,9 +170,9 @@ namespace CalvaTo
         public bool VisitPairsSpecified
         {
             get { return this.specifiedMask[JsonRoute.MaskVisitPairs]; }
-            // This setter passes the visits field, not visitpairs, while its getter reads the
-            // visit pairs bit.
-            set { Specified.SetSpecified(ref this.specifiedMask, JsonRoute.MaskVisitPairs, ref this.visits, value); }
+            // This setter passes the visitpairs field, matching the visit pairs bit its getter
+            // reads.
+            set { Specified.SetSpecified(ref this.specifiedMask, JsonRoute.MaskVisitPairs, ref this.visitpairs, value); }
         }
         private bool? cancel;
 
@@ -328,8 +328,9 @@ namespace CalvaTo
                                                                                                       .Distinct()
                                                                                                       .ToDictionary(cn => cn, cn => vp.planPkgs.Where(p => p.CargoName == cn).ToList());
 
-                    // rVisitPair can be null here when no stored pair matched, and the catch below
-                    // then ends the whole update.
+                    // A pair with no matching stored pair has no stored packages to match, so it
+                    // is skipped.
+                    if (rVisitPair == null) continue;
                     Dictionary<string, List<RealmPlannedPackage>> rCargoNamesAndPackages = rVisitPair.planPkgs.Where(p => p.CargoName != null)
                                                                                                     .Select(p => p.CargoName)
                                                                                                     .Distinct()
