@@ -527,8 +527,8 @@ namespace CalvaTo
 							.Distinct()
 							.Count();
             //tehty suunnittelematon kuljetusyksikkopikaluenta
-            int unplannedPackages = LoadVisit.Packages.Where(p => p.Scanned && p.Unplanned && 
-                                    p.PackageIdentity.StartsWith("LPKY")).Count();
+            int unplannedPackages = LoadVisit.Packages?.Where(p => p.Scanned && p.Unplanned && 
+                                    p.PackageIdentity.StartsWith("LPKY")).Count() ?? 0;
             // Unplanned transport unit scans are shown separately with a planned total of 0, so
             // they never inflate the planned count.
             if (unplannedPackages == 0)
