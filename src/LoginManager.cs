@@ -63,7 +63,7 @@ namespace CalvaTo
             var previousUser = preferences.GetString("userIdent", null);
             var previousPass = preferences.GetString("userPassword", null);
 
-            if (previousUser != null && previousPass != null)
+            if (!string.IsNullOrEmpty(previousUser) && !string.IsNullOrEmpty(previousPass))
             {
                 previousUserInfo.Add("previousUser", previousUser);
                 previousUserInfo.Add("previousPass", previousPass);
