@@ -134,10 +134,10 @@ namespace CalvaTo.MLKit
         /// <summary>
         /// The parameterless constructor is the one the system uses when recreating the fragment,
         /// for example after rotation. It relies on the static stash from an earlier construction
-        /// and throws if none was made.
+        /// and uses empty handlers if none was made.
         /// </summary>
         public MLKitScannFragment()
-           : this(ReStartStash.ScanHandler, ReStartStash.PRemoveCode128IdentifierFromResult, ReStartStash.Ch)
+           : this(ReStartStash?.ScanHandler, ReStartStash?.PRemoveCode128IdentifierFromResult ?? false, ReStartStash?.Ch)
         { }
 
         public MLKitScannFragment(Action<ScanResultEventArgs> scanHandler, bool pRemoveCode128IdentifierFromResult, ScanningManager.CancelHandler? ch = null)
@@ -494,7 +494,7 @@ namespace CalvaTo.MLKit
 
                     // This takes the first back camera that has a stream map, in descending order
                     // of first focal length. If none has one, mCameraId stays unset and the
-                    // logging below throws a NullPointerException, which is caught as such.
+                    // logging below throws a NullReferenceException, which is caught below.
                     for (int i = 0; i < ids.Count; i++)
                     {
                         var id = ids[i];
@@ -519,7 +519,7 @@ namespace CalvaTo.MLKit
             {
                 e.PrintStackTrace();
             }
-            catch (NullPointerException)
+            catch (System.Exception ex) when (ex is NullPointerException || ex is System.NullReferenceException)
             {
                 // Currently an NPE is thrown when the Camera2API is used but not supported on the
                 // device this code runs.
@@ -634,6 +634,10 @@ namespace CalvaTo.MLKit
             // The outputs must be set up before the transform, because ConfigureTransform returns
             // early while mPreviewSize is null.
             this.SetUpCameraOutputs(width, height);
+            if (mCameraId == null)
+            {
+                return;
+            }
             this.ConfigureTransform(width, height);
             var manager = (CameraManager)Activity.GetSystemService(Context.CameraService);
 
@@ -649,6 +653,7 @@ namespace CalvaTo.MLKit
             }
             catch (CameraAccessException e)
             {
+                mCameraOpenCloseLock.Release();
                 e.PrintStackTrace();
             }
             catch (InterruptedException e)
