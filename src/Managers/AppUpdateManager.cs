@@ -149,7 +149,12 @@ namespace CalvaTo.Managers
 			WebClient downloadClient = new WebClient();
 			downloadClient.DownloadDataCompleted += (s, e) =>
 			{
-
+				if (e.Cancelled || e.Error != null)
+				{
+					Utils.Log(Level.ERROR, "Error downloading update package:" + (e.Error != null ? e.Error.Message : "cancelled"));
+					DownloadOn = false;
+					return;
+				}
 				WriteFile(filePath, e.Result, () =>
 				{
 					DownloadDataCompleted?.Invoke(s, e);
