@@ -361,7 +361,7 @@ namespace CalvaTo.Managers
                 {
                     try
                     {
-                        var dictExp = t.Exception.InnerException as DictionaryExp;
+                        var dictExp = t.Exception?.InnerException as DictionaryExp;
 					    if (dictExp != null)
 					    {
                             var type = dictExp.GetProblemByKey("type");
@@ -439,11 +439,11 @@ namespace CalvaTo.Managers
             DictionaryExp? dictExp = null;
             if (result.e is DictionaryExp)
                 dictExp = result.e as DictionaryExp;
-            else if (result.e.InnerException is DictionaryExp)
+            else if (result.e?.InnerException is DictionaryExp)
                 dictExp = result.e.InnerException as DictionaryExp;
             else
             {
-                ErrorDialogClass.ShowErrorDialog(Utils.GetActiveActivity(), result.e.ToString());
+                ErrorDialogClass.ShowErrorDialog(Utils.GetActiveActivity(), result.e?.ToString() ?? "Toiminto epäonnistui");
                 return true;
             }
 
