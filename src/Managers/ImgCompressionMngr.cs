@@ -17,7 +17,9 @@ namespace CalvaTo.Managers
       // content resolver.
       var bitmap = MediaStore.Images.Media.GetBitmap(Android.App.Application.Context.ContentResolver, imgUri);
 
-      return Resize(bitmap);
+      var resized = Resize(bitmap);
+      bitmap.Recycle();
+      return resized;
     }
 
     public static ImgCompressionMngr Current { get { return instance.Value; } }
