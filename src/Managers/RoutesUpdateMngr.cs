@@ -69,7 +69,7 @@ namespace CalvaTo.Managers
                     JsonRoute apiRoute = frVPResp?.JsonRoutes?.FirstOrDefault();
                     Utils.Log(Level.DEBUG, "RoutesUpdateManager - UpdateRoutes(): SUCCESS!");
 
-                    if (apiRoute.RouteIdentity == route.RouteIdentity)
+                    if (apiRoute?.RouteIdentity == route.RouteIdentity)
                     {
                         // The local DB id is carried over so the write below updates the stored
                         // route instead of creating a new one.
@@ -110,7 +110,7 @@ namespace CalvaTo.Managers
 
                     // A route without visits still has its presentation refreshed on the selected
                     // route screen.
-                    if(apiRoute.Visits == null)
+                    if(apiRoute?.Visits == null)
                     {
                         SelectedRouteFragment.Current?.UpdateRoutePresentation();
                     }
@@ -203,7 +203,7 @@ namespace CalvaTo.Managers
                 LoadCargoFragment lcf = LoadCargoFragment.Current;
                 // The open load screen gets its visit and drop mappings rebuilt from the new
                 // route, because new pick visits may have changed which drops follow it.
-                if (lcf?.EntitySelected == true)
+                if (lcf?.EntitySelected == true && apiRoute.Visits.Any(v => v.VisitId == lcf.LoadVisit.VisitId))
                 {
                     // otetaan reitin visiittimappaus käyttäen aikaisemmin destructed instanssin
                     // VisitId:ä. Eli tämä visiitti on jotain SelectedActivityn sisältämää visiittiä
