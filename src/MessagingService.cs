@@ -21,7 +21,12 @@ namespace CalvaTo
             mCallEventHandler = ceh;
         }
 
-        public static T Wrap<T>(T target, IErrorNotify? pErrNotify = null, bool trackTime = false) where T : MarshalByRefObject
+        public ObjectLoggerWrapper()
+        {
+            target = null!;
+        }
+
+        public static T Wrap<T>(T target, IErrorNotify? pErrNotify = null, bool trackTime = false) where T : class
         {
             // The proxy is built through DispatchProxy.Create, which needs a parameterless
             // constructor. The two-argument constructor is not used on this path, so target and
