@@ -37,6 +37,8 @@ namespace CalvaTo
         Action<AdapterClickEventArgs> mClickListener;
         View mItemView;
         FragmentActivity mAct;
+        EventHandler mIdentityClickHandler;
+        EventHandler mXClickHandler;
 
         #endregion
 
@@ -107,8 +109,8 @@ namespace CalvaTo
         }
         private void InfoIV_Click(object sender, EventArgs e)
         {
-            // Jpkg is set by SetContent, so a click before the first bind would dereference null.
-            if (Jpkg.PackageIdentity != null)
+            // Jpkg is set by SetContent and may be null, so nothing is fetched without an identity.
+            if (Jpkg?.PackageIdentity != null)
             {
                 //hae info GTIN:stä
                 BarcodeInfoMngr.Instance.FetchAndShowInfo(Jpkg.PackageIdentity, (AppCompatActivity)Utils.GetActiveActivity());                
@@ -117,8 +119,8 @@ namespace CalvaTo
         #endregion
 
         /// <summary>
-        /// Called on every bind of a reused holder. Click handlers are added with +=, so lambdas
-        /// from earlier binds stay attached and fire together with the new one.
+        /// Called on every bind of a reused holder. Click handlers from the previous bind are
+        /// detached before the new ones are added.
         /// </summary>
         internal void SetContent(KeyValuePair<string, List<JsonPlannedPackage>> content, FragmentActivity act, JsonPlannedPackage jpkg)
         {
@@ -127,6 +129,12 @@ namespace CalvaTo
             mAct = act;
             
             TextViewX.Visibility = ViewStates.Gone;
+
+            if (mIdentityClickHandler != null)
+                IdentityString.Click -= mIdentityClickHandler;
+            if (mXClickHandler != null)
+                TextViewX.Click -= mXClickHandler;
+            TextViewX.Click -= TextViewX_Click;
 
             Content = content;
 
@@ -156,13 +164,17 @@ namespace CalvaTo
 
                 IdentityString.Clickable = true;
 
-                IdentityString.Click += (s, e) =>
+                mIdentityClickHandler = (s, e) =>
                 {
                     mClickListener(new ProductGroupItemEA() { View = mItemView, Position = this.AdapterPosition, Ident = contentKeyAsIdentity });
                 };
+                IdentityString.Click += mIdentityClickHandler;
 
                 if(TextViewX.Visibility == ViewStates.Visible)
-                    TextViewX.Click += (s, e) => { TextViewX_Click(content.Key, IdentityString, TextViewX); };
+                {
+                    mXClickHandler = (s, e) => { TextViewX_Click(content.Key, IdentityString, TextViewX); };
+                    TextViewX.Click += mXClickHandler;
+                }
 
                 ProductIdentsLL.Visibility = ViewStates.Visible;
 
@@ -237,7 +249,8 @@ namespace CalvaTo
 
                 SetXVisibility(content.Key, TextViewX);
 
-                IdentityString.Click += (s, e) => { mClickListener(new ProductGroupItemEA() { View = mItemView, Position = this.AdapterPosition, Ident = contentKeyAsIdentity }); };
+                mIdentityClickHandler = (s, e) => { mClickListener(new ProductGroupItemEA() { View = mItemView, Position = this.AdapterPosition, Ident = contentKeyAsIdentity }); };
+                IdentityString.Click += mIdentityClickHandler;
 
                 SetDataChangedColor(IdentityString, jpkg);
 
@@ -291,7 +304,7 @@ namespace CalvaTo
 
         private void TextViewX_Click(object sender, EventArgs e)
         {
-            TextViewX_Click(Jpkg.PackageIdentity, IdentityString, TextViewX);
+            TextViewX_Click(Jpkg?.PackageIdentity ?? Content.Key, IdentityString, TextViewX);
         }
 
         private void TextViewX_Click(string identityString, TextView tv, TextView x)
