@@ -289,9 +289,9 @@ namespace CalvaTo
                 for (int j = 0; j < height; j++)
                 {
                     var s = img.GetPixel(i, j);
-                    // The whole packed pixel value is passed as each channel, so all four checks
+                    // The packed pixel value is split into its channels, so all four checks
                     // are true only when the pixel value is 0.
-                    var color = Color.Argb(s, s, s, s);
+                    var color = new Color(s);
                     if (color.A == 0 && color.R == 0 && color.G == 0 && color.B == 0)
                         img.SetPixel(i, j, Color.White);
                 }

@@ -10,7 +10,7 @@ namespace Android.Graphics
             ToArgb = argb;
         }
 
-        public Color(int r, int g, int b, int a = 255) : this((a << 24) | (r << 16) | (g << 8) | b)
+        public Color(int r, int g, int b, int a = 255) : this(((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF))
         {
         }
 

@@ -342,6 +342,8 @@ namespace CalvaTo.Tests
             var ack = visit["customerAcknowledgements"].AsArray().Single();
             Assert.Equal("Maija Vastaanottaja", (string)ack["signerName"]);
             Assert.StartsWith("iVBOR", (string)ack["signature"]["base64"]);
+            // The strokes stay in the image sent.
+            Assert.Contains(SkiaSharp.SKBitmap.Decode(Convert.FromBase64String((string)ack["signature"]["base64"])).Pixels, p => p.Red < 128);
         }
 
         [Fact]
