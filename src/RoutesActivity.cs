@@ -1665,8 +1665,8 @@ namespace CalvaTo {
 
 
         /// <summary>
-        /// Resends stored failed visits in order; the callback gets the whole list, not the visit
-        /// that finished, so a success removes every failed visit.
+        /// Resends stored failed visits in order; the callback gets a list holding only the visit
+        /// that finished, so a success removes only that visit.
         /// </summary>
         private async Task SendFailedVisitRequests(List<RealmFailedVisit> failedVisits, Action<bool, List<RealmFailedVisit>> handleResult ) 
         {
@@ -1682,7 +1682,7 @@ namespace CalvaTo {
                     
                     await routesMG.SendRouteVisited(visit, route, (actionResult) =>
                     {
-                        handleResult( CheckVisitRequestSuccess(actionResult), failedVisits );
+                        handleResult( CheckVisitRequestSuccess(actionResult), new List<RealmFailedVisit> { fv } );
                     }, false);
                 }
             }
