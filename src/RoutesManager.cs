@@ -371,7 +371,7 @@ namespace CalvaTo
                         SetAction(pickVisit.VisitId.Value, ActionEvent.LASTAUS);
                         result.Add(pickVisit, dropVisits);
                     }
-                    if (pickPairId != null)
+                    if (pickVisit == null && pickPairId != null)
                     {
                         result.Add(new JsonVisit { ActionEvent = ActionEvent.LASTAUS, IsVirtualVisit = true }, dropVisits);
                     }
