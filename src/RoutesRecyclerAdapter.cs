@@ -76,13 +76,16 @@ namespace CalvaTo
             holder.Route = route;
 
             holder.RouteName.Text = route.RouteName;
-            // When PlannedStartDT is null StartTime is left alone, so a recycled holder can show
-            // the previous route's date.
+            // When PlannedStartDT is null StartTime is cleared.
             if(route.PlannedStartDT != null)
             {
                 char[] splitBy = { 'T' };
                 string[] splitted = routes[position].PlannedStartDT.Split(splitBy);
                 holder.StartTime.Text = splitted[0];
+            }
+            else
+            {
+                holder.StartTime.Text = string.Empty;
             }
 
             holder.SetEnablation();
