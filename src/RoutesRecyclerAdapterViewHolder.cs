@@ -152,8 +152,9 @@ namespace CalvaTo
             }
             else
             {
-                // Clickable is not reset here, so a recycled holder that was once disabled can
-                // stay unclickable.
+                // Clickable is reset here too, so a recycled holder that was once disabled
+                // responds to clicks again.
+                ItemView.Clickable = true;
                 ItemView.Enabled = true;
             }
 
