@@ -276,7 +276,7 @@ namespace CalvaTo {
             var act = RoutesActivity.CurrentRoutesAct;
             if (HwScannerManager != null) {
                 if (title == null)
-                    title = HwScannerFragment.Current.TitleText;
+                    title = HwScannerFragment.Current?.TitleText;
 
                 HwScannerFragment scanFragm;
                 if (HwScannerFragment.Current != null) {
@@ -362,10 +362,13 @@ namespace CalvaTo {
                 finally {
                     if (LastActivity != null) {
                         LastActivity.RunOnUiThread(() => {
-                            Monitor.PulseAll(MLKitScannFragment.CreateDestroyLock);
+                            lock (MLKitScannFragment.CreateDestroyLock)
+                                Monitor.PulseAll(MLKitScannFragment.CreateDestroyLock);
                         });
-                    } else
-                        Monitor.PulseAll(MLKitScannFragment.CreateDestroyLock);
+                    } else {
+                        lock (MLKitScannFragment.CreateDestroyLock)
+                            Monitor.PulseAll(MLKitScannFragment.CreateDestroyLock);
+                    }
                 }
             });
 
@@ -608,9 +611,9 @@ namespace CalvaTo {
         public static void ShowInfoMessage(string msg, InfoMessageType msgType, bool hideTitle = true, bool terminalUse = false) {
             var scannHwFragment = terminalUse ? ScanningManager.HwScannerInUseTerminal : ScanningManager.HWScannerInUseDriver;
             if (ScanningManager.HwScannerAvailable && scannHwFragment) {
-                HwScannerFragment.Current.ShowInfoMessage(msg, InfoMessageType.Success);
+                HwScannerFragment.Current.ShowInfoMessage(msg, msgType, hideTitle);
             } else {
-                MLKitScannFragment.Current.ShowInfoMessage(msg, InfoMessageType.Success);
+                MLKitScannFragment.Current.ShowInfoMessage(msg, msgType, hideTitle);
             }
         }
 
