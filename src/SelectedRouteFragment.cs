@@ -189,7 +189,7 @@ namespace CalvaTo
             // The end button shows only when every visit has a Departed time, the route has
             // started and it has not finished yet. A route with no visits has nothing undeparted,
             // so it qualifies once started.
-            bool notAllVisited = SelectedRoute.Visits.Any(v => v.Departed == null);
+            bool notAllVisited = SelectedRoute.Visits?.Any(v => v.Departed == null) == true;
             bool finishedIsNull = SelectedRoute.Finished == null;
             bool startedIsNull = SelectedRoute.Started == null;
 
@@ -347,10 +347,9 @@ namespace CalvaTo
             }
 
             // The trailing "== true" turns a null sequence, from no route, no pairs or an
-            // unmatched action, into false. A pair whose planPkgs is null makes SelectMany throw
-            // here.
-            bool visitInCopyV2 = pickRelatedVp?.SelectMany(l => l.planPkgs).Any(p => p.DeliveryDataChanged == true) == true;
-            bool visitInCopyV3 = dropRelatedVp?.SelectMany(l => l.planPkgs).Any(p => p.DeliveryDataChanged == true) == true;
+            // unmatched action, into false. A pair whose planPkgs is null is skipped.
+            bool visitInCopyV2 = pickRelatedVp?.Where(l => l.planPkgs != null).SelectMany(l => l.planPkgs).Any(p => p.DeliveryDataChanged == true) == true;
+            bool visitInCopyV3 = dropRelatedVp?.Where(l => l.planPkgs != null).SelectMany(l => l.planPkgs).Any(p => p.DeliveryDataChanged == true) == true;
 
             return visitInCopyV2 || visitInCopyV3;
         }
@@ -704,7 +703,7 @@ namespace CalvaTo
                 // Load already done means the unload is being skipped, so the drop packages get a
                 // missing delivery code with task "drop"; otherwise the pick packages get a
                 // missing load code with task "pick".
-                string code = (loadUnloadVisit.IsLoadDone == true) ? $"{ExType.NoSuchLoad}" : $"{ExType.NoSuchDelivery}";
+                string code = (loadUnloadVisit.IsLoadDone == true) ? $"{ExType.NoSuchDelivery}" : $"{ExType.NoSuchLoad}";
                 string task = (loadUnloadVisit.IsLoadDone == true) ? "drop" : "pick";
 
                 foreach (var pkg in pkgs)
@@ -987,6 +986,7 @@ namespace CalvaTo
             {
                 Toast.MakeText(Activity, "Reitti poistettiin", ToastLength.Short).Show();
                 Activity.OnBackPressed();
+                return;
             }
 
             // Browsing mode lets the driver open a visit without starting the route.
