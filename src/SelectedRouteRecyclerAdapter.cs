@@ -62,6 +62,12 @@ namespace CalvaTo
         /// </summary>
         private Dictionary<JsonVisit, RouteScanNeed.EntityScanStatus> mScanNeedMap;
 
+        // Info icon click delegates, kept per icon so each icon detaches its own handler.
+        private readonly Dictionary<ImageView, EventHandler> mInfoClickDelegs = new Dictionary<ImageView, EventHandler>();
+
+        // Row backgrounds as first seen, restored when a row is not highlighted.
+        private readonly Dictionary<View, Drawable> mRowBackgrounds = new Dictionary<View, Drawable>();
+
         // Image dimensions
         private int mDestHeight, 
             mDestWidth, 
@@ -363,16 +369,21 @@ namespace CalvaTo
             // Action events and infos for small info icon-images:
             SetupInfoImgs(holder, visit);
 
-            // For a cancelled route both action buttons are disabled. Nothing in this method
-            // enables them again.
+            // For a cancelled route both action buttons are disabled. Otherwise they are enabled
+            // again.
             if (jRoute.Cancel != null && (bool)jRoute.Cancel)
             {
                 holder.ActionButton.Enabled = false;
                 holder.ActionButton2.Enabled = false;
             }
+            else
+            {
+                holder.ActionButton.Enabled = true;
+                holder.ActionButton2.Enabled = true;
+            }
 
-            // True only for stops that both load and unload. The value is captured by the click
-            // handlers below.
+            // True only for stops that both load and unload. The click handlers below work it out
+            // again from the clicked visit.
             bool loadUnloadMode = visit.ActionEvent == ActionEvent.LASTAUSPURKU;
 
             if (visit.ActionEvent == ActionEvent.LASTAUSPURKU)
@@ -433,11 +444,11 @@ namespace CalvaTo
                         ButtonClick(position,
                                     holder.ItemView,
                                     ActionEvent.LASTAUS,
-                                    loadUnloadMode);
+                                    visit.ActionEvent == ActionEvent.LASTAUSPURKU);
                     }
                     else
                     {
-                        ButtonClick(position, holder.ItemView, ActionEvent.PURKU, loadUnloadMode);
+                        ButtonClick(position, holder.ItemView, ActionEvent.PURKU, visit.ActionEvent == ActionEvent.LASTAUSPURKU);
                     }
 
                     ItemPressed(sender, holder.ActionButton);
@@ -453,7 +464,7 @@ namespace CalvaTo
                     // Some Android devices (e.g. HTC One M8) cause position -1 at place
                     int position = (int)((Button)sender).Tag;
                     // The second button always means unloading.
-                    ButtonClick(position, holder.ItemView, ActionEvent.PURKU, loadUnloadMode);
+                    ButtonClick(position, holder.ItemView, ActionEvent.PURKU, visits[position].ActionEvent == ActionEvent.LASTAUSPURKU);
                     ItemPressed(sender, holder.ActionButton);
                 };
             }
@@ -491,10 +502,20 @@ namespace CalvaTo
             bool hasAnyPlannedPkgInPairs = pairs != null && pairs.SelectMany(l => l.planPkgs).Any(p => p.DeliveryDataChanged == true);
             bool hasAnyPlannedPkgInPairs2 = pairs2 != null && pairs2.SelectMany(l => l.planPkgs).Any(p => p.DeliveryDataChanged == true);
 
+            View rowLayout = holder.ListViewParentLayout;
+            if (!mRowBackgrounds.ContainsKey(rowLayout))
+            {
+                mRowBackgrounds[rowLayout] = rowLayout.Background;
+            }
+
             if (hasAnyPlannedPkgInPairs || hasAnyPlannedPkgInPairs2)
             {
-                // The highlight is only ever set in this method, never cleared here.
-                holder.ListViewParentLayout.SetBackgroundColor(Android.Graphics.Color.ParseColor("#FFE0BA"));
+                // The highlight is set on a new drawable so the row's own background stays intact.
+                holder.ListViewParentLayout.Background = new ColorDrawable(Android.Graphics.Color.ParseColor("#FFE0BA"));
+            }
+            else
+            {
+                holder.ListViewParentLayout.Background = mRowBackgrounds[rowLayout];
             }
         }
 
@@ -537,11 +558,12 @@ namespace CalvaTo
                     }
                 case ActionEvent.PURKU:
                     {
-                        // For an unload stop the icon's visibility is not changed when info
-                        // exists, so it keeps whatever state the layout or an earlier bind left it
-                        // in.
+                        // For an unload stop the icon is shown when info exists.
                         if (hasUnloadInfo)
+                        {
+                            holder.InfoImg.Visibility = ViewStates.Visible;
                             SetupInfoIcon(holder, visit, holder.InfoImg, unloadInfo);
+                        }
 
                         else
                             holder.InfoImg.Visibility = ViewStates.Invisible;
@@ -570,9 +592,9 @@ namespace CalvaTo
 
         private void ClearInfoIconClickAction(SelectedRouteRecyclerAdapterViewHolder holder, ImageView actionInfoImg)
         {
-            if (holder.ClickDeleg != null)
+            if (mInfoClickDelegs.TryGetValue(actionInfoImg, out EventHandler deleg) && deleg != null)
             {
-                actionInfoImg.Click -= holder.ClickDeleg;
+                actionInfoImg.Click -= deleg;
             }
         }
 
@@ -619,6 +641,7 @@ namespace CalvaTo
                 infoFragment.Show(ft, "infoFragment");
             };
             actionInfoImg.Click += holder.ClickDeleg;
+            mInfoClickDelegs[actionInfoImg] = holder.ClickDeleg;
         }
 
         private (bool,string) GetUnloadInfos(JsonVisit visit)
@@ -630,7 +653,7 @@ namespace CalvaTo
                                                           .SelectedRoute
                                                           .VisitPairs
                                                           .Where(vp => vp.dropVisitId == visit.VisitId)
-                                                          .SelectMany(pair => pair.additionalInfos)
+                                                          .SelectMany(pair => pair.additionalInfos ?? Enumerable.Empty<JsonAdditionalInfo>())
                                                           .Where(ai => ai.showDrop.HasValue && ai.showDrop.Value);
 
             // Infos are joined one per line. When nothing matches, the result is (false, "").
@@ -644,7 +667,7 @@ namespace CalvaTo
                                                           .SelectedRoute
                                                           .VisitPairs
                                                           .Where(vp => vp.pickVisitId == visit.VisitId)
-                                                          .SelectMany(pair => pair.additionalInfos)
+                                                          .SelectMany(pair => pair.additionalInfos ?? Enumerable.Empty<JsonAdditionalInfo>())
                                                           .Where(ai => ai.showPick.HasValue && ai.showPick.Value);
 
             // Same shape as GetUnloadInfos, but filtered by the pick id and showPick.
