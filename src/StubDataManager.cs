@@ -67,7 +67,7 @@ namespace CalvaTo
 				// reverse of the order they were queued. For example, a queue of A, B, C yields C,
 				// then B, then A, then "End".
 				var lastScannedValue = ScannSimBarcodes.TakeLast(1).FirstOrDefault();
-				if (lastScannedValue != null)
+				if (ScannSimBarcodes.Count > 0)
 				{
 					ScannSimBarcodes.Remove(lastScannedValue);
 					takenScannedValue = lastScannedValue;
