@@ -25,7 +25,7 @@ namespace CalvaTo
         {
             if (LoginFragment.LoggedInToTerminalSide && !StubDataManager.OffLineDevMode)
             {
-                var reRun = true;
+                var reRun = false;
                 try
                 {
                     System.Console.WriteLine($"RunnableClassForPolling - Run()");
