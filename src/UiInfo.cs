@@ -22,7 +22,7 @@ namespace CalvaTo
 				}
 				else
 				{
-					var subtype = obj.GetType();
+					var subtype = prop.PropertyType;
 					if (typeof(InfoSection).IsAssignableFrom(subtype))
 					{
 						object value = prop.GetValue(obj);
