@@ -194,10 +194,10 @@ namespace CalvaTo
 
 
             string titleTxt = barCode + "\n\n" +
-                              $"{barcodeInfo.PlannedDelivRoute.Name}:\n" +
-                              $"  {barcodeInfo.PlannedDelivRoute.Value}" + "\n\n" +
-                              $"{barcodeInfo.DeliveryTerminalName.Name}:\n" +
-                              $"  {barcodeInfo.DeliveryTerminalName.Value}";
+                              $"{barcodeInfo?.PlannedDelivRoute?.Name}:\n" +
+                              $"  {barcodeInfo?.PlannedDelivRoute?.Value}" + "\n\n" +
+                              $"{barcodeInfo?.DeliveryTerminalName?.Name}:\n" +
+                              $"  {barcodeInfo?.DeliveryTerminalName?.Value}";
 
             SetInputTexts("Kollin tiedot", titleTxt);
 
@@ -308,7 +308,11 @@ namespace CalvaTo
         internal async Task Attach(string unitloadBarCode, SemaphoreSlim semaphoreSlim)
         {
             if (BarcodeToAttach == unitloadBarCode)
+            {
+                if (semaphoreSlim.CurrentCount < 1)
+                    semaphoreSlim.Release();
                 return; // no change
+            }
 
             if (!unitloadBarCode.StartsWith("LPKY"))
             {
