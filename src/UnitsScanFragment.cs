@@ -713,10 +713,10 @@ namespace CalvaTo
         /// <param name="pPackages">Packages.</param>
         public void SetPackages(List<JsonPlannedPackage> pPackages, JsonVisit pVisit, JsonVisit? pLoadVisit = null, ScanMode pMode = ScanMode.Load, int pPosition = 0, JsonRoute? pRoute = null)
         {
-            // The lookup reads pLoadVisit.VisitId and the found pair, so it needs a route, a load
-            // visit and a matching visit pair. The result is static and so shared by every
-            // instance.
-            AllowMagazineUnitInput = pRoute!.VisitPairs.Where(vp => vp.pickVisitId == pLoadVisit.VisitId && vp.dropVisitId == pVisit.VisitId).FirstOrDefault()!.AllowMagazineUnitInput;
+            // The lookup reads pLoadVisit.VisitId and the found pair. Without a route, a load
+            // visit or a matching visit pair the value is null. The result is static and so
+            // shared by every instance.
+            AllowMagazineUnitInput = pLoadVisit == null ? null : pRoute?.VisitPairs?.Where(vp => vp.pickVisitId == pLoadVisit.VisitId && vp.dropVisitId == pVisit.VisitId).FirstOrDefault()?.AllowMagazineUnitInput;
             mPackages = pPackages;
             mVisit = pVisit;
             mLoadVisit = pLoadVisit!;
