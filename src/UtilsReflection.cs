@@ -327,10 +327,10 @@ namespace CalvaTo
             }
 
             // Recursion goes through non-string collections and class properties and skips Ignored
-            // ones. A reference cycle never ends and overflows the stack.
+            // and Backlink ones. A reference cycle never ends and overflows the stack.
             foreach (var prop in propertyInfos)
             {
-                var ignored = prop.IsDefined(typeof(IgnoredAttribute));
+                var ignored = prop.IsDefined(typeof(IgnoredAttribute)) || prop.IsDefined(typeof(BacklinkAttribute));
                 if (ignored)
                 {
                     continue;
