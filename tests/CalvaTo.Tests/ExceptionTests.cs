@@ -10,8 +10,8 @@ using static CalvaTo.Managers.IExceptionDataUser;
 namespace CalvaTo.Tests
 {
     /// <summary>
-    /// Jobs 10, the free wizards of 12, and 25: visit and parcel exceptions, free delivery and
-    /// pick-up with exceptions, free exceptions, from the login screen.
+    /// Visit and parcel exceptions, free delivery and pick-up with exceptions, free exceptions,
+    /// from the login screen.
     /// </summary>
     [Collection("host")]
     public class ExceptionJobTests

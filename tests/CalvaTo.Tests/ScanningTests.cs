@@ -10,8 +10,8 @@ using Xunit;
 namespace CalvaTo.Tests
 {
     /// <summary>
-    /// Free scanning (job 12) and scanning with the hardware scanner and the camera (job 13), from
-    /// the login; then the rules of the filter every read code goes through.
+    /// Free scanning and scanning with the hardware scanner and the camera, from the login; then
+    /// the rules of the filter every read code goes through.
     /// </summary>
     [Collection("host")]
     public class ScanningTests

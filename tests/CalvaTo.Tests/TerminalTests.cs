@@ -10,7 +10,7 @@ using Xunit;
 namespace CalvaTo.Tests
 {
     /// <summary>
-    /// The terminal side (jobs 21 to 26) driven from the log-in, and the unit-load suggestion
+    /// The terminal side driven from the log-in, and the unit-load suggestion
     /// rules. Each test uses its own parcels of the backend replacement's data.
     /// </summary>
     [Collection("host")]

@@ -211,7 +211,7 @@ namespace CalvaTo.Tests
     }
 
     /// <summary>
-    /// Jobs 6 to 9 and 11: loading at a pick-up with the wizard, at a terminal, delivering with a
+    /// Loading at a pick-up with the wizard, at a terminal, delivering with a
     /// delivery method and a signature (at a stop that loads too, in either order), unloading at a
     /// terminal, from the login screen.
     /// </summary>
