@@ -102,9 +102,9 @@ public class ExceptionsAdapter : BaseAdapter<List<SubException>>
     /// </summary>
     internal int GetItemPositionByCode(string code)
     {
-        var wSub = exceptions.FirstOrDefault(kvp => kvp.Code == code);
+        var match = exceptions.FirstOrDefault(ex => ex.Code == code);
 
-        return exceptions.IndexOf(wSub);
+        return exceptions.IndexOf(match);
     }
 }
 internal class ExceptionsAdapterViewHolder : Java.Lang.Object

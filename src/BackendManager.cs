@@ -27,7 +27,7 @@ namespace CalvaTo
         /// When any of these flags is true, the matching call returns canned data without
         /// contacting the backend; with them false every request goes over the network.
         /// </summary>
-        private static bool parcelPropertiesStupResp = false;
+        private static bool parcelPropertiesStubDataOn = false;
         private static bool removeUnitStubDataOn = false;
         private static bool newUnitStubDataOn = false;
         private static bool sittingsStubDataOn = false;
@@ -834,7 +834,7 @@ namespace CalvaTo
             {
                 // When stubbed, returns Accepted with an empty message and skips the request
                 // entirely.
-                if (parcelPropertiesStupResp)
+                if (parcelPropertiesStubDataOn)
                 {
                     return (HttpStatusCode.Accepted, new HttpResponseMessage());
                 }

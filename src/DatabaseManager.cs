@@ -2100,8 +2100,8 @@ namespace CalvaTo
                         });
                     }
                 }
-                var dupl = jsonVisit.MagazineUnits.Where(u => rv.MagazineUnits.FirstOrDefault(ru => ru.TypeCode == u.TypeCode) == null).ToList();
-                foreach (var d in dupl)
+                var missingUnits = jsonVisit.MagazineUnits.Where(u => rv.MagazineUnits.FirstOrDefault(ru => ru.TypeCode == u.TypeCode) == null).ToList();
+                foreach (var d in missingUnits)
                 {
                     jsonVisit.MagazineUnits.Remove(d);
                 }
@@ -2827,8 +2827,8 @@ namespace CalvaTo
 
         public void SaveMessage(Message msg)
         {
-            var rmsg0 = _realm.All<DataModels.RealmMessage>().FirstOrDefault(d => d.ID == msg.JsonMessage.messageIdent);
-            bool upd = rmsg0 != null;
+            var storedMsg = _realm.All<DataModels.RealmMessage>().FirstOrDefault(d => d.ID == msg.JsonMessage.messageIdent);
+            bool upd = storedMsg != null;
             RealmMessage rmsg = Convert(msg);
 
             _realm.Write(() =>
@@ -2864,19 +2864,19 @@ namespace CalvaTo
             {
             foreach (var msg in msgs)
             {
-                var rmsg0 = _realm.All<DataModels.RealmMessage>().FirstOrDefault(d => d.ID == msg.JsonMessage.messageIdent);
-                    bool upd = rmsg0 != null;
+                var storedMsg = _realm.All<DataModels.RealmMessage>().FirstOrDefault(d => d.ID == msg.JsonMessage.messageIdent);
+                    bool upd = storedMsg != null;
 
                 // if update, with same text same version dont touch read status
                 bool versionChanged = false;
                 bool readStatus = false;
                 bool textChanged = false;
                 
-                    if (rmsg0 != null)
+                    if (storedMsg != null)
                     {
-                    readStatus = Utils.NullBool(rmsg0.Read);
-                    versionChanged = rmsg0.Version != msg.JsonMessage.Version;
-                    textChanged = rmsg0.Text != msg.JsonMessage.Text;
+                    readStatus = Utils.NullBool(storedMsg.Read);
+                    versionChanged = storedMsg.Version != msg.JsonMessage.Version;
+                    textChanged = storedMsg.Text != msg.JsonMessage.Text;
                     }
 
                 var rmsg = Convert(msg);

@@ -3306,9 +3306,9 @@ namespace CalvaTo {
         private async Task<bool> UnitloadCheckSign(UnitLoadInfo unitLdInfo)
         {
             var pkgObjs = unitLdInfo.UnitLoadJson.expectedParcels.Select( ep => Package.GetPackage(ep.parcelIdent, Utils.GetDateNow()) ).ToArray();
-            var rtr = (await BackendManager.DriverPostParcelStatusAsync(pkgObjs)).BackendResponseDataModel as ResponseModelPackageStatus;
-            var pc = rtr.Packages.Where((p) => p.RequiresSignature).ToList();
-            return pc.Count() > 0;
+            var statusResp = (await BackendManager.DriverPostParcelStatusAsync(pkgObjs)).BackendResponseDataModel as ResponseModelPackageStatus;
+            var signaturePkgs = statusResp.Packages.Where((p) => p.RequiresSignature).ToList();
+            return signaturePkgs.Count() > 0;
         }
         /// <summary>
         /// For unknown codes, offers to rescan or report them with photos; then marks signature

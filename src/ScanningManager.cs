@@ -483,8 +483,8 @@ namespace CalvaTo {
                     }
                 }
 			    else if (ScannerMsgUtil.Terminal.ShowMessageUseMLKitVisionMsg(TerminalActivity.Current.ScanMode)) {
-                    var msnner = MLKitScannFragment.Current;
-                    msnner.ShowInfoMessage(txt, msgType, hideTitle);
+                    var mlKitFragment = MLKitScannFragment.Current;
+                    mlKitFragment.ShowInfoMessage(txt, msgType, hideTitle);
                 } else {
                     var ttv = TerminalActivity.Current.OverLayInfoBar;
 				    ttv.Text = txt;

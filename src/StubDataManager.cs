@@ -348,7 +348,7 @@ namespace CalvaTo
 			mDb = pDb;
 		}
 
-		private object testExp = new Object();
+		private object testLock = new Object();
 		public void SelectStubDataAction(Activity act)
 		{
 		}
@@ -761,7 +761,7 @@ namespace CalvaTo
 			Task.Run(async () =>
 			{
 				await Task.Delay(10);
-				lock (testExp)
+				lock (testLock)
 				{
 					throw new Exception("Testing async Excep");
 				}

@@ -87,7 +87,7 @@ namespace CalvaTo.Fragments
             ProgressBarCreatePlatformRoutes = view.FindViewById<ProgressBar>(Resource.Id.progressBarCreatePlatformRoutes);
             TrmPlatformEt.Touch += EditTextSelectedPackageType_OnTouch;
             BtnActivate.Click += BtnActivateClick;
-            BtnCancel.Click += BtnCancel_Click1;
+            BtnCancel.Click += BtnCancel_Click;
             
             // Must come after the FindViewById lookups, because SetTitle writes to
             // TrmActivateTitle.
@@ -96,7 +96,7 @@ namespace CalvaTo.Fragments
             base.OnViewCreated(view, savedInstanceState);
         }
 
-        private void BtnCancel_Click1(object sender, EventArgs e)
+        private void BtnCancel_Click(object sender, EventArgs e)
         {
             TerminalActivity.Current.ReturnToMainFragment();
         }
@@ -124,10 +124,10 @@ namespace CalvaTo.Fragments
                 Utils.ShowAlert("Syötä/valitse alustatyyppi", this.Activity);
                 return;
             }
-            var kNULType = SelectedPackageType.TypeCode;
+            var packageTypeCode = SelectedPackageType.TypeCode;
             // The callback runs on a thread-pool thread, so navigation is posted to the UI thread.
             // A non-success status shows nothing from here.
-            MakeActivateUnitloadRequest(AklUnitLoad, kNULType, (res) =>
+            MakeActivateUnitloadRequest(AklUnitLoad, packageTypeCode, (res) =>
             {
                 if (res.Item1)// success
                 {

@@ -611,9 +611,9 @@ namespace CalvaTo.Fragments
 						}
 					});
 				};
-				var demo = false;
+				var terminalUsage = false;
 				var resumeScanner = justResume.HasValue ? justResume.Value : false;
-				ScanningManager.StartScan(msg, scanningResult, demo, null, null, resumeScanner);
+				ScanningManager.StartScan(msg, scanningResult, terminalUsage, null, null, resumeScanner);
 			}
 		}
 	}

@@ -335,8 +335,8 @@ namespace CalvaTo.Fragments
                     VisitMngr.PSelectedPlace = selItem;
                     this.PlaceEditTxt.Text = selItem.Name;
                 };
-                var frmgr = (RoutesFragment)WizardFragment.Current.FragmentManager.FindFragmentByTag("routesFragment");
-                frmgr.ShowFragment(dialog, "ListViewSelectFragment");
+                var routesFragment = (RoutesFragment)WizardFragment.Current.FragmentManager.FindFragmentByTag("routesFragment");
+                routesFragment.ShowFragment(dialog, "ListViewSelectFragment");
                 PlaceEditTxt.Enabled = true;
             }
         }

@@ -604,20 +604,20 @@ namespace CalvaTo.Fragments
                 }
                 // Buttons are found by caption, so both captions must match button texts in the
                 // phase.
-                var seek = sphase.Buttons.FirstOrDefault(btn => btn.Text == successfull.Caption);
-                var unseek = sphase.Buttons.FirstOrDefault(btn => btn.Text == unsuccessfull.Caption);
+                var successButton = sphase.Buttons.FirstOrDefault(btn => btn.Text == successfull.Caption);
+                var failureButton = sphase.Buttons.FirstOrDefault(btn => btn.Text == unsuccessfull.Caption);
 
                 if (this.PVisit.SuccessfullVisit.Value)
                 {
                     // The chosen button gets its highlight, and the other gets the neutral
                     // background.
-                    seek.Background = WizardFragment.Current.Activity.GetDrawable(successfull.BackgroundRessourceId);
-                    unseek.Background = WizardFragment.Current.Activity.GetDrawable(Resource.Drawable.alert2_layout_padding);
+                    successButton.Background = WizardFragment.Current.Activity.GetDrawable(successfull.BackgroundRessourceId);
+                    failureButton.Background = WizardFragment.Current.Activity.GetDrawable(Resource.Drawable.alert2_layout_padding);
                 }
                 else if (!this.PVisit.SuccessfullVisit.Value)
                 {
-                    unseek.Background = WizardFragment.Current.Activity.GetDrawable(unsuccessfull.BackgroundRessourceId);
-                    seek.Background = WizardFragment.Current.Activity.GetDrawable(Resource.Drawable.alert2_layout_padding);
+                    failureButton.Background = WizardFragment.Current.Activity.GetDrawable(unsuccessfull.BackgroundRessourceId);
+                    successButton.Background = WizardFragment.Current.Activity.GetDrawable(Resource.Drawable.alert2_layout_padding);
 
                 }
 

@@ -1743,7 +1743,7 @@ namespace CalvaTo.MLKit
                 (int width, int height) viewDims
                     = (Current.mTextureView.Width, Current.mTextureView.Height);
 
-                var q1 = Current.DSR;
+                var dimStudy = Current.DSR;
                 XShift = -0;
 
                 // WFactor and HFactor convert image pixels into view pixels. With ScalingType Y
@@ -1756,16 +1756,16 @@ namespace CalvaTo.MLKit
                     WFactor = ((ScaleDims ?? (1f, 1f)).Item1 * viewDims.width) / ImgDims.Value.Item2;
                     HFactor = ((ScaleDims ?? (1f, 1f)).Item2 * viewDims.height) / ImgDims.Value.Item1;
 
-                    if (q1.CorrectionType == DimStudyResult.ScaleCorrection.X)
+                    if (dimStudy.CorrectionType == DimStudyResult.ScaleCorrection.X)
                     {
-                        WFactor *= q1.CorrectionScale;
+                        WFactor *= dimStudy.CorrectionScale;
                         // ScaleDims.Value is read without a null check here. This branch only runs
                         // after ConfigureTransform has set ScaleDims.
                         XShift = viewDims.width * (1 - ScaleDims.Value.Item2);
                     }
                     else
                     {
-                        HFactor *= q1.CorrectionScale;
+                        HFactor *= dimStudy.CorrectionScale;
                     }
                 }
                 else
@@ -1773,17 +1773,17 @@ namespace CalvaTo.MLKit
                     WFactor = ((ScaleDims ?? (1f, 1f)).Item2 * viewDims.width) / ImgDims.Value.Item1;
                     HFactor = ((ScaleDims ?? (1f, 1f)).Item1 * viewDims.height) / ImgDims.Value.Item2;
 
-                    if (q1.CorrectionType == DimStudyResult.ScaleCorrection.Y)
+                    if (dimStudy.CorrectionType == DimStudyResult.ScaleCorrection.Y)
                     {
                         // The order matters: HFactor is multiplied by the old WFactor before
                         // WFactor is replaced by the correction scale.
                         HFactor *= WFactor;
-                        WFactor = q1.CorrectionScale;
+                        WFactor = dimStudy.CorrectionScale;
                         XShift = 0f;
                         // For C3 the two factors are swapped, and the width factor is spread as a
                         // square root across both axes. For example, a WFactor of 4 becomes 2
                         // while HFactor is multiplied by 2.
-                        if (q1.SDType == DimStudyResult.SDClass.C3)
+                        if (dimStudy.SDType == DimStudyResult.SDClass.C3)
                         {
                             (var a, WFactor) = (WFactor, HFactor);
                             var w = Java.Lang.Math.Sqrt(WFactor);

@@ -260,9 +260,9 @@ namespace CalvaTo.Managers
 		private int NeedUpdate(JsonAppUpdateVersion json)
 		{
 			var remoteVtxt = json.preferredVersion.version.Split(new string[] { "/" }, StringSplitOptions.None).ElementAt(1);
-			var remV = new Version(remoteVtxt);
-			var nt = Assembly.GetExecutingAssembly().GetName().Version;
-			return nt.CompareTo(remV);
+			var remoteVersion = new Version(remoteVtxt);
+			var localVersion = Assembly.GetExecutingAssembly().GetName().Version;
+			return localVersion.CompareTo(remoteVersion);
 		}
 
 	}

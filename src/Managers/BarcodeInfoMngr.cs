@@ -244,8 +244,8 @@ namespace CalvaTo.Managers
                 // the dialog opened.
                 var pkgTypesInRunOnUi = TrmUnitLoadMngr.GetPkgTypes();
                 if(pkgTypesInRunOnUi == null) return;
-                var lvsdf = new ListViewSelectDialogFragment<JsonPackageType>(Utils.GetValidActivity().GetString(Resource.String.package_type));
-                acAct.GetListSelectionFromDialogFragment<JsonPackageType>(lvsdf, pkgTypesInRunOnUi, (pt) =>
+                var packageTypeDialog = new ListViewSelectDialogFragment<JsonPackageType>(Utils.GetValidActivity().GetString(Resource.String.package_type));
+                acAct.GetListSelectionFromDialogFragment<JsonPackageType>(packageTypeDialog, pkgTypesInRunOnUi, (pt) =>
                 {
                     et.Text = pt.Name;
                     editData.BarcodePackageType.Selected = pt;
