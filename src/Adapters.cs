@@ -88,7 +88,7 @@ public class ExceptionsAdapter : BaseAdapter<List<SubException>>
         return view;
     }
 
-    public override int Count => (int)Android.OS.Build.VERSION.SdkInt >= 24 ? exceptions.Count : exceptions.Count;
+    public override int Count => exceptions.Count;
 
 
     /// <summary>

@@ -97,8 +97,7 @@ namespace CalvaTo
 
         public Boolean IsSameRealm(Realm r)
         {
-            Boolean isSame = _realm.IsSameInstance(r);
-            return isSame;
+            return _realm.IsSameInstance(r);
         }
 
         #region Public methods

@@ -2589,7 +2589,6 @@ namespace CalvaTo {
         public void OnLocationChanged(Location location)
         {
             currentLocation = location;
-            string msg = string.Format("{0:f6},{1:f6}", currentLocation.Latitude, currentLocation.Longitude);
         }
 
         public void OnProviderDisabled(string provider)
@@ -2640,7 +2639,6 @@ namespace CalvaTo {
             get
             {
                 var activeNetwork = mConnectivityManager.ActiveNetworkInfo;
-                var isOnline = activeNetwork.IsConnected;
                 var isWifi = activeNetwork.Type == ConnectivityType.Wifi;
 
                 return isWifi;
@@ -3101,7 +3099,6 @@ namespace CalvaTo {
                             {
                                 var up = _sessionBarcodes[code];
                                 up.AutographNecessary = await UnitloadCheckSign(unitLdInfo);
-                                up = null;
                             }
                             else // some include child needs signature -> ulcode signs!!
                             {

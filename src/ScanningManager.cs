@@ -652,7 +652,7 @@ namespace CalvaTo {
         /// cancel handling follows the most recent scan rather than the activity given to the
         /// constructor.
         /// </summary>
-        public static AppCompatActivity LastActivity => (LastScannTerminalUsage) ? TerminalActivity.Current : (AppCompatActivity)(AppCompatActivity)RoutesActivity.Current;
+        public static AppCompatActivity LastActivity => (LastScannTerminalUsage) ? TerminalActivity.Current : (AppCompatActivity)RoutesActivity.Current;
 
         public class CancelHandler {
             public Android.App.Activity Activity => LastActivity;

@@ -470,7 +470,7 @@ namespace CalvaTo
         {
             Utils.CloseAnyOpenedVisitUIs();
 
-            ((RoutesActivity)RoutesActivity.CurrentRoutesAct).OnBackPressed();
+            RoutesActivity.CurrentRoutesAct.OnBackPressed();
 
             Utils.ShowAlert(msg);
         }

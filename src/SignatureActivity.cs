@@ -49,7 +49,7 @@ namespace CalvaTo
                 Console.WriteLine("RunnableClassForPolling - Run()");
                 // NanoTime divided by 1,000,000 gives milliseconds; it is monotonic, so wall-clock
                 // changes do not affect the elapsed time.
-                long now = (long)(Java.Lang.JavaSystem.NanoTime() / 1000000L);
+                long now = Java.Lang.JavaSystem.NanoTime() / 1000000L;
 
                 // Adds whole seconds since the previous run, each side truncated separately, e.g.
                 // previous 125,900 ms and now 185,100 ms give 185 - 125 = 60 seconds.

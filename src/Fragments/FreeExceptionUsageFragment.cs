@@ -132,7 +132,7 @@ namespace CalvaTo.Fragments
                 }
             };
 
-            var transaction = ((FragmentActivity)RoutesActivity.CurrentRoutesAct).SupportFragmentManager.BeginTransaction();
+            var transaction = RoutesActivity.CurrentRoutesAct.SupportFragmentManager.BeginTransaction();
 
             SelItemFrg.Show(transaction, "selectItemFragment");
         }

@@ -527,7 +527,6 @@ namespace CalvaTo.Fragments
 			private ScannResultManager mScanResHndlr;
 
 			private UnitsScanFragment.ScanMode _scanMode;
-			private int myProperty;
 
 
 

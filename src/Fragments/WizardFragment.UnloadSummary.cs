@@ -533,7 +533,7 @@ namespace CalvaTo.Fragments
 
                 if (SelectedRouteFragment.BrowsingMode)
                 {
-                    ((Android.App.Activity)WizardFragment.Current.Activity).OnBackPressed();
+                    WizardFragment.Current.Activity.OnBackPressed();
                     return;
                 }
 
@@ -766,7 +766,7 @@ namespace CalvaTo.Fragments
                     var msg = String.Format(msgTemplate, string.Join(',', statusUpdateRejectMessage));
                     
 
-                    ((Android.App.Activity)WizardFragment.Current.Activity).RunOnUiThread(() =>
+                    WizardFragment.Current.Activity.RunOnUiThread(() =>
                     {
                         AsyncOkDialog.ShowAsync(WizardFragment.Current.Activity, msg).ConfigureAwait(false);
                     });

@@ -38,7 +38,7 @@ namespace CalvaTo.Fragments
                 {
                     await System.Threading.Tasks.Task.Delay(1500);
 
-                    ((Activity)WizardFragment.Current.Activity).RunOnUiThread(new Action(() =>
+                    WizardFragment.Current.Activity.RunOnUiThread(new Action(() =>
                     {
                         try
                         {

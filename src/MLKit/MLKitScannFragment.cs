@@ -512,8 +512,7 @@ namespace CalvaTo.MLKit
                 MLKitUtils.PrintOut($"mCameraId: " + mCameraId.ToString(), "Selected camera id");
                 Utils.Log(NLog.Level.INFO, $"Selected camera id: " + mCameraId.ToString());
 
-                var vari = $"Selected preview size {mPreviewSize.Width}x{mPreviewSize.Height}";
-                Utils.Log(NLog.Level.INFO, vari);
+                Utils.Log(NLog.Level.INFO, $"Selected preview size {mPreviewSize.Width}x{mPreviewSize.Height}");
             }
             catch (CameraAccessException e)
             {
@@ -1016,8 +1015,6 @@ namespace CalvaTo.MLKit
         }
         private Matrix GetConstantXVariableYScalingM(float translation, int streamY)
         {
-            var someVar2 = (0.66605f * streamY) / 144;
-
             Matrix matrix = new Matrix();
             matrix.SetValues(new float[] { 0.66605f, 0f,    0.0f,
                                            0f,         1,    translation,
@@ -1727,7 +1724,6 @@ namespace CalvaTo.MLKit
             private static float HFactor { get; set; }
 
             private static float XShift { get; set; } = (-0f);
-            private static float DebugVar = (-0f);
 
 
             /// <summary>

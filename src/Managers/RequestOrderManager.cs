@@ -140,8 +140,7 @@ namespace CalvaTo.Managers
             /// </summary>
             public bool ApproveNextStepRequest(System.Func<T, bool> comparer)
             {
-                bool b = mPendingRequests.Where(kvp => comparer.Invoke(kvp.Key)).Count() == 0;
-                return b;
+                return mPendingRequests.Where(kvp => comparer.Invoke(kvp.Key)).Count() == 0;
             }
 
             private void RemoveOlds()
