@@ -1204,10 +1204,10 @@ namespace CalvaTo {
                         }
                     }
                     break;
-                // Request code 3 belongs to the update manager's write permission, but
-                // UnloadScanImageCaptureRequestCode is also 3; the two spaces are separate because
-                // this one is only for permission results.
-                case 3:
+                // The update manager's write permission shares its value with
+                // UnloadScanImageCaptureRequestCode; the two spaces are separate because this one is
+                // only for permission results.
+                case AppUpdateManager.RC_HANDLE_FILE_WRITE_PERM:
                     {
                         if(grantResults[0] == Android.Content.PM.Permission.Granted)
                         {
@@ -3353,7 +3353,7 @@ namespace CalvaTo {
                                     _sessionBarcodes.TryAdd(barcodePkg.PackageIdentity, barcodePkg);
                                 }); 
                                 // Photo request code 2 is FreeScanImageCaptureRequestCode.
-                                rb.ReportUnknownPkgs(notFounds1, 2, () =>
+                                rb.ReportUnknownPkgs(notFounds1, FreeScanImageCaptureRequestCode, () =>
                                 {
                                     doingReportHandling = false;
                                     var frmt = SupportFragmentManager.FindFragmentByTag("questionFragment");

@@ -231,7 +231,7 @@ namespace CalvaTo.Fragments
             {
                 // Created only once and kept static; photos go to the Current fragment instance,
                 // while the button is hooked again on every view creation.
-                ImgCap = new ImageCapture(f => Current.AddImage(f), 6);
+                ImgCap = new ImageCapture(f => Current.AddImage(f), RoutesActivity.ErrorReportImageCaptureRequestCode);
             }
             BtnTakePhoto.Click += ImgCap.TakePhoto;
             BtnAddPhoto.Click += AddImage;
@@ -340,7 +340,7 @@ namespace CalvaTo.Fragments
                 {
                     // Request code 7 has to match the code the activity uses to send the result to
                     // HandleImageAddResult.
-                    activity.StartActivityForResult(intentPhoto, 7);                    
+                    activity.StartActivityForResult(intentPhoto, RoutesActivity.ErrorReportAddImageRequestCode);                    
                 }
             }
             catch (Exception ex)

@@ -1022,7 +1022,7 @@ namespace CalvaTo.Fragments
 			});
 			// Passes 3 to ReportUnknownPkgs. On rejection a toast names the codes and scanning
 			// resumes.
-			barcodeReporting.ReportUnknownPkgs(barcodes, 3, () =>
+			barcodeReporting.ReportUnknownPkgs(barcodes, RoutesActivity.UnloadScanImageCaptureRequestCode, () =>
 			{
 				ResumeScanningIfNotRunning();
 			}, (string codesStr) =>

@@ -406,7 +406,7 @@ namespace CalvaTo.Fragments
 						FreeDeliveryScanningPhase.MPackages.Add(barcodePkg);
 
 						FreeScanningPhase.FreeAdapter.NotifyDataSetChanged();
-					}).ReportUnknownPkgs(barcodes, 2, () =>
+					}).ReportUnknownPkgs(barcodes, RoutesActivity.FreeScanImageCaptureRequestCode, () =>
 				{
 					//Success
 					RoutesActivity.CurrentRoutesAct.doingReportHandling = false;

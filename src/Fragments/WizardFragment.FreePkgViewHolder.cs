@@ -91,7 +91,7 @@ namespace CalvaTo.Fragments
 							this.FreeDelivScanPhase.UpdateUIComponents();
 						});
 						List<string> barcodes = [Pkg.PackageIdentity];
-						barcodeReporting.ReportUnknownPkgs(barcodes: [Pkg.PackageIdentity], requestCode: 2, afterAction: () =>
+						barcodeReporting.ReportUnknownPkgs(barcodes: [Pkg.PackageIdentity], requestCode: RoutesActivity.FreeScanImageCaptureRequestCode, afterAction: () =>
 						{
 							RoutesActivity.CurrentRoutesAct.doingReportHandling = false;
 							AndroidX.Fragment.App.Fragment prevFragment = RoutesActivity.CurrentRoutesAct.SupportFragmentManager.FindFragmentByTag(tag: "questionFragment");

@@ -88,7 +88,7 @@ namespace CalvaTo.Fragments
                 // callback and the rejection callback restart scanning, so a report in either
                 // outcome never leaves the camera stopped. The rejection callback returns false
                 // after showing the rejected codes in a toast.
-                reporter.ReportUnknownPkgs(barcodesArray, 3, () => {
+                reporter.ReportUnknownPkgs(barcodesArray, RoutesActivity.UnloadScanImageCaptureRequestCode, () => {
                     this.ResumeScanningIfNotRunning();
                 }, (codesStr) => {
                     Toast.MakeText(WizardFragment.Current.Activity, $"Luenta hylättiin ({codesStr})", ToastLength.Long).Show();
