@@ -74,8 +74,8 @@ namespace CalvaTo
 			if (IsChanged())
 			{
 				YesNoDialog dlg = new YesNoDialog(
-				t1: "",
-				t2: "Tallennetaanko muutokset",
+				title: "",
+				message: "Tallennetaanko muutokset",
 				yesSelected: delegate (object senderAlert, DialogClickEventArgs args)
 				{
 					Save();
@@ -97,8 +97,8 @@ namespace CalvaTo
 			if (IsChanged())
 			{
 				YesNoDialog dlg = new YesNoDialog(
-						t1: "",
-						t2: "Haluatko hylätä tekemäsi muutokset?",
+						title: "",
+						message: "Haluatko hylätä tekemäsi muutokset?",
 						yesSelected: delegate (object senderAlert, DialogClickEventArgs args)
 						{
 							Fragment.Dismiss();

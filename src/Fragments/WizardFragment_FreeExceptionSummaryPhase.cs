@@ -136,27 +136,27 @@ namespace CalvaTo.Fragments
                 UnloadDelivTypeSet = FreeVisitMngr.UnloadDeliveryType != null;
                 UnloadDelivPlaceSet = FreeVisitMngr.UnloadDeliveryPlaceType != null;
 
-                var s1 = UnloadDelivTypeSet ? "Toimitustapa:\n" + FreeVisitMngr.UnloadDeliveryType : "Toimitustapa puuttuu";
+                var deliveryTypeText = UnloadDelivTypeSet ? "Toimitustapa:\n" + FreeVisitMngr.UnloadDeliveryType : "Toimitustapa puuttuu";
                 // The place line is empty when no type is chosen or the type does not need a
                 // place; otherwise it shows the place or that it is missing.
-                var s2 = FreeVisitMngr.UnloadDeliveryTypeObj == null || !FreeVisitMngr.UnloadDeliveryTypeObj.needPlacement ? "" :
+                var placeText = FreeVisitMngr.UnloadDeliveryTypeObj == null || !FreeVisitMngr.UnloadDeliveryTypeObj.needPlacement ? "" :
                     UnloadDelivPlaceSet ? "Jättöpaikka:\n" + FreeVisitMngr.UnloadDeliveryPlaceType + "\n\n" :
                     $"Jättöpaikka puuttuu\n\n";
 
-                var s3 = FreeVisitMngr.GetSignature();
+                var signature = FreeVisitMngr.GetSignature();
                 // A signature whose signer name is "Key" does not count as given.
-                SignatureGiven = s3 != null && !s3.SignerName.Equals("Key");
+                SignatureGiven = signature != null && !signature.SignerName.Equals("Key");
 
-                string s4 = "";
+                string signatureText = "";
                 if (SignatureGiven)
                 {
-                    s4 = "Allekirjoitus annettu\n\n";
+                    signatureText = "Allekirjoitus annettu\n\n";
                 }
                 else
                 {
-                    s4 = "";
+                    signatureText = "";
                 }
-                txt += s1 + "\n\n" + s2 + s4;
+                txt += deliveryTypeText + "\n\n" + placeText + signatureText;
                 TextViewSummary.Text = txt;
             }
             #endregion

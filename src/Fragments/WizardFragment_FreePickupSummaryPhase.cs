@@ -62,8 +62,8 @@ namespace CalvaTo.Fragments
                                   $"{ULUnreportedTxt}";
                 }
 
-                var s4 = FreeVisitMngr.GetSignature();
-                SignatureGiven = s4 != null && !s4.SignerName.Equals("Key");
+                var signature = FreeVisitMngr.GetSignature();
+                SignatureGiven = signature != null && !signature.SignerName.Equals("Key");
 
                 string s5 = "";
                 if (SignatureGiven)
@@ -151,10 +151,10 @@ namespace CalvaTo.Fragments
                 }
 
                 // Finish also if there are no exceptions
-                var s4 = FreeVisitMngr.GetSignature();
+                var signature = FreeVisitMngr.GetSignature();
                 // The two empty callbacks ignore per-package results; the wizard closes only when
                 // the post reports ok.
-                if ((await PostCodesActions(ScannedPackageStatus, s4?.SignerName, s4?.Signature?.ContentType?.ContentType, s4?.Signature?.Base64, closeScanningView: false, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, setCoords: true, bypassUnitLoad: true)).success)
+                if ((await PostCodesActions(ScannedPackageStatus, signature?.SignerName, signature?.Signature?.ContentType?.ContentType, signature?.Signature?.Base64, closeScanningView: false, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, delegate (bool b1, List<string> lst1, List<string> lst2, List<string> lst3, UnitLoadInfo ulInfo) { }, setCoords: true, bypassUnitLoad: true)).success)
                 {
                     WizardFragment.Current.Closing = true;
                     RoutesActivity.CurrentRoutesAct.OnBackPressed();

@@ -13,26 +13,26 @@ namespace CalvaTo.utils
         protected readonly Activity mActivity;
         protected readonly AndroidX.AppCompat.App.AlertDialog.Builder mBuilder;
 
-        public YesNoDialog(string t1, string t2, EventHandler<DialogClickEventArgs> yesSelected, EventHandler<DialogClickEventArgs> noselected, Activity act)
+        public YesNoDialog(string title, string message, EventHandler<DialogClickEventArgs> yesSelected, EventHandler<DialogClickEventArgs> noselected, Activity act)
         {
             mActivity = act;
-            mBuilder = Builder(t1, t2);
+            mBuilder = Builder(title, message);
             mBuilder.SetPositiveButton(act.GetString(Resource.String.yes), yesSelected);
             mBuilder.SetNegativeButton(act.GetString(Resource.String.no), noselected);
         }
 
-        public YesNoDialog(string t1, string t2, EventHandler<DialogClickEventArgs> okSelected, Activity act)
+        public YesNoDialog(string title, string message, EventHandler<DialogClickEventArgs> okSelected, Activity act)
         {
             mActivity = act;
-            mBuilder = Builder(t1, t2);
+            mBuilder = Builder(title, message);
             mBuilder.SetPositiveButton(act.GetString(Resource.String.ok), okSelected);
         }
 
-        public YesNoDialog(string t1, string t2, string yesText, string noText, string neutralText,
+        public YesNoDialog(string title, string message, string yesText, string noText, string neutralText,
                            EventHandler<DialogClickEventArgs> yesSelected, EventHandler<DialogClickEventArgs> noSelected, EventHandler<DialogClickEventArgs> neutralSelected, Activity act)
         {
             mActivity = act;
-            mBuilder = Builder(t1, t2);
+            mBuilder = Builder(title, message);
             mBuilder.SetPositiveButton(yesText, yesSelected);
             mBuilder.SetNegativeButton(noText, noSelected);
             mBuilder.SetNeutralButton(neutralText, neutralSelected);
