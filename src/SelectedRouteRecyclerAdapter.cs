@@ -382,10 +382,6 @@ namespace CalvaTo
                 holder.ActionButton2.Enabled = true;
             }
 
-            // True only for stops that both load and unload. The click handlers below work it out
-            // again from the clicked visit.
-            bool loadUnloadMode = visit.ActionEvent == ActionEvent.LASTAUSPURKU;
-
             if (visit.ActionEvent == ActionEvent.LASTAUSPURKU)
             {
                 // 2 buttons - check both
@@ -592,7 +588,7 @@ namespace CalvaTo
 
         private void ClearInfoIconClickAction(SelectedRouteRecyclerAdapterViewHolder holder, ImageView actionInfoImg)
         {
-            if (mInfoClickDelegs.TryGetValue(actionInfoImg, out EventHandler deleg) && deleg != null)
+            if (mInfoClickDelegs.TryGetValue(actionInfoImg, out EventHandler deleg))
             {
                 actionInfoImg.Click -= deleg;
             }
