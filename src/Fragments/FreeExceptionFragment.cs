@@ -395,21 +395,18 @@ public class FreeExceptionFragment : ExceptionFragmentBase, IScannResultUser, IE
             return;
         }
 
-        // terminals[selectedTerminalPosition] is read even when the exception needs no terminal.
-        // It throws if the terminal list has not loaded yet.
+        // An exception that needs no terminal is sent without one if the terminal list has not
+        // loaded.
         await SendFreeException(
             Barcodes,
             mSelectedSubException,
             editTextAdditionalInfo.Text,
             CapturedImages,
-            terminals[selectedTerminalPosition],
+            terminals?[selectedTerminalPosition],
             nameClarification,
             contentType,
             autographDataAsBase64String,
             SelectedRouteIdent);
-        // ClearDatas runs after every send attempt, including a failed one, so a failed send
-        // leaves the form empty.
-        ClearDatas();
     }
 
     public bool CheckInputs()
@@ -657,6 +654,8 @@ public class FreeExceptionFragment : ExceptionFragmentBase, IScannResultUser, IE
                 SignList = null;
                 FragmentManager.PopBackStack();
             }
+            // The form is emptied only after a successful send; a failed one keeps it to retry.
+            ClearDatas();
         }
         else
         {

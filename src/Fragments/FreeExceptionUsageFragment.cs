@@ -167,7 +167,7 @@ namespace CalvaTo.Fragments
             ExceptionRequest = new ExceptionRequest(Barcodes, mSelectedSubException,
                                                     editTextAdditionalInfo.Text,
                                                     CapturedImages, 
-                                                    terminals[selectedTerminalPosition], 
+                                                    terminals?[selectedTerminalPosition], 
                                                     nameClarification, contentType, autographDataAsBase64String);
         }
 

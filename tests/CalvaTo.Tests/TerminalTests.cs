@@ -305,7 +305,19 @@ namespace CalvaTo.Tests
             StartFreeException(3, "64145000002");
             Do("tap btnBrarolixKorvaa");
             Do("select spinnerTerminals 2");
+            // A send that fails keeps the form for the retry.
+            Do("net off");
+            DoUntil(() => Do("screen").Contains("dialog: Ei onnistunut. Yritä uudelleen."), "tap buttonDoneLoading");
+            Do("tap \"OK\"");
+            Do("net on");
+            DoUntil(() => !Do("screen").Contains("\"Tallenna poikkeama\" (disabled)"));
             Assert.Equal(7400, (int)SentException("E05")["terminalPlaceId"]);
+
+            // Before the terminal list has come, an exception needing no terminal is sent without one.
+            StartFreeException(4, "64145000002");
+            Do("tap btnBrarolixKorvaa");
+            typeof(Fragments.FreeExceptionFragment).GetField("terminals", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Assert.Null(SentException("E06")["terminalPlaceId"]);
 
             Assert.Contains("dialog: Ota valokuva kollista.", StartFreeException(1, "64145000001"));
             Do("tap \"OK\"");
