@@ -354,11 +354,11 @@ namespace CalvaTo.Managers
                 // local communicatingWithBackendService stays false, and the exception handlers
                 // always receive false.
                 var result = await fetchAction(communicatingWithBackendService);
-                // A non-success result returns without hiding the progress indicator or reporting
-                // anything. Because the result is dereferenced here first, the null check below
-                // never protects this line.
+                // A non-success result is thrown to the handlers below, which report it and hide
+                // the progress indicator. Because the result is dereferenced here first, the null
+                // check below never protects this line.
                 if (result.ResultType != TerminalManagerResult.ResultTypeEnum.Success)
-                    return;
+                    throw new Exception(result.Message);
                 if (result != null)
                     setResult(result);
                 act.RunOnUiThread(() => showProgress?.Invoke(false));
@@ -413,7 +413,7 @@ namespace CalvaTo.Managers
             Activity act = Utils.GetActiveActivity();
             act.RunOnUiThread(() =>
             {
-                ShowProgress(false);
+                ShowProgress?.Invoke(false);
                 if (!string.IsNullOrWhiteSpace(messageTitle))
                 {
                     // The title is followed by the detail when one exists. If there is no detail,

@@ -238,9 +238,13 @@ namespace CalvaTo.Tests
             r.Do("tap buttonScanning");
             r.Scan("P1", "P2");
             r.Do("tap btnBrarolixKorvaa");
+            // Offline, the summary tells that the package types could not be fetched, and counts.
+            r.Do("net off");
             r.Do("swipe viewpager left");
-            r.Do("swipe viewpager left");
+            Assert.Contains("dialog: Virhe / Toiminto epäonnistui yhteysongelman vuoksi.", r.Do("swipe viewpager left"));
             Assert.Contains("Skannauksia: 2/2", r.Screen());
+            r.Do("tap \"OK\"");
+            r.Do("net on");
             r.Do("tap buttonSummaryReady");
             Assert.Contains("Merkitäänkö lastaus valmiiksi kohteessa", r.Screen());
             r.Do("tap \"Merkitse lastaus valmiiksi\"");
