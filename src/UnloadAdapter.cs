@@ -104,9 +104,10 @@ namespace CalvaTo
 
 		internal void SetPackages(List<JsonPlannedPackage> pkgs)
 		{
-			// Only packages with a cargo name are kept. mRecyclerItems is not rebuilt, so the rows
-			// themselves stay unchanged.
-			mPackages = pkgs.Where(p => p.CargoName != null).ToList();
+			// All packages are kept, as the constructor keeps them, so single rows of unit-load
+			// packages without a cargo name still find theirs. mRecyclerItems is not rebuilt, so
+			// the rows themselves stay unchanged.
+			mPackages = pkgs;
 		}
 
 		internal void UpdateProductGroups()

@@ -428,14 +428,18 @@ namespace CalvaTo.Tests
         {
             var r = new DriverRoute(host);
             r.Codes["U1"] = "LPKY" + r.Id0;
+            // A package of its own row that has no cargo name.
+            r.Codes["U2"] = "LPKY" + (r.Id0 + 1);
             lock (host.State)
             {
                 r.Route.Visits[1]["departed"] = new JsonObject { ["dt"] = "2023-11-06T11:00:00" };
                 host.State.UnitLoads.Add(new global::Backend.UnitLoad { Ident = r.Codes["U1"], PackageType = "20", IsActive = true });
                 host.State.Parcels.Single(p => p.Ident == r.Codes["T1"]).UnitLoadIdent = r.Codes["U1"];
+                host.State.Parcels.Add(new global::Backend.Parcel { Ident = r.Codes["U2"], PackageType = "20" });
+                r.Route.VisitPairs[1].Parcels.Add(r.Codes["U2"]);
             }
             r.Start();
-            r.LoadAtTerminal("A1", "A2", "U1");
+            r.LoadAtTerminal("A1", "A2", "U1", "U2");
             r.PickUp("NOUTOPAIKKA", "P1", "P2");
             r.Do("wait 3");
             r.OpenVisit("PÄÄTETERMINAALI");
@@ -446,6 +450,8 @@ namespace CalvaTo.Tests
             Assert.Contains("packageInfoTitle TextView \"" + r.Codes["U1"], r.Do("tap unloadList#0/productIdentity_tv") + r.Screen());
             r.Do("back");
             Assert.Contains("unload_scanned_text_view", r.Screen());
+            // The list refreshed after the scans still finds that row's package.
+            Assert.Contains($"productIdentity_tv TextView \"{r.Codes["U2"]} RULLAKKO\"", r.Screen());
         }
 
         [Fact]
