@@ -42,6 +42,15 @@ namespace CalvaTo
             return view;
         }
 
+        /// <summary>
+        /// With the view, the list's adapter goes, and its rows leave the singletons' events.
+        /// </summary>
+        public override void OnDestroyView()
+        {
+            recyclerView.SetAdapter(null);
+            base.OnDestroyView();
+        }
+
         public override void OnResume()
         {
             base.OnResume();

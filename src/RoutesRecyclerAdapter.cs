@@ -27,6 +27,8 @@ namespace CalvaTo
 
         RoutesFragment routesFrag;
 
+        readonly List<RoutesRecyclerAdapterViewHolder> holders = new List<RoutesRecyclerAdapterViewHolder>();
+
         public RoutesRecyclerAdapter(List<JsonRoute> pRoutes, RoutesFragment pRf)
         {
             SortAndSetRoutes(pRoutes);
@@ -59,11 +61,25 @@ namespace CalvaTo
 
             var vh = new RoutesRecyclerAdapterViewHolder(itemView, OnClick, OnLongClick);
            
-            // Each created holder subscribes to the singleton event and is never unsubscribed, so
-            // the manager keeps it referenced.
+            // Each created holder subscribes to the singleton event until the adapter leaves its
+            // list.
             DriverInfoMngr.Instance.EnablationChanged += vh.EnablationChanged;
+            holders.Add(vh);
             
             return vh;
+        }
+
+        /// <summary>
+        /// A replaced or dropped adapter unsubscribes its holders from the singletons' events.
+        /// </summary>
+        public override void OnDetachedFromRecyclerView(RecyclerView recyclerView)
+        {
+            base.OnDetachedFromRecyclerView(recyclerView);
+            foreach (var vh in holders)
+            {
+                DriverInfoMngr.Instance.EnablationChanged -= vh.EnablationChanged;
+                Managers.MessagingMngr.Instance.RouteSpcMsgsChanged -= vh.Instance_NewRouteMsgs;
+            }
         }
 
 

@@ -70,12 +70,12 @@ namespace CalvaTo
                 };
             }
 
-            // Subscribed once for the holder's lifetime; every holder receives every route message
-            // change and filters it by its own route.
+            // Subscribed until the adapter leaves its list; every holder receives every route
+            // message change and filters it by its own route.
             MsgMngr.RouteSpcMsgsChanged += Instance_NewRouteMsgs; ; ;
         }
 
-        private void Instance_NewRouteMsgs(string routeId)
+        internal void Instance_NewRouteMsgs(string routeId)
         {
             // Skips updates for other routes and for layouts without the message views.
             if (Route?.RouteIdentity == routeId && NewMsgsImg != null && MsgsImg != null && MsgsCount != null)

@@ -34,6 +34,7 @@ namespace AndroidX.RecyclerView.Widget
         public void SetAdapter(Adapter adapter)
         {
             this.adapter?.Views.Remove(this);
+            this.adapter?.OnDetachedFromRecyclerView(this);
             this.adapter = adapter;
             adapter?.Views.Add(this);
             foreach (var h in holders)
@@ -142,6 +143,10 @@ namespace AndroidX.RecyclerView.Widget
             public abstract void OnBindViewHolder(ViewHolder holder, int position);
 
             public virtual int GetItemViewType(int position) => 0;
+
+            public virtual void OnDetachedFromRecyclerView(RecyclerView recyclerView)
+            {
+            }
 
             public ViewHolder CreateViewHolder(ViewGroup parent, int viewType)
             {

@@ -124,8 +124,13 @@ namespace CalvaTo.Tests
             {
                 old.Cancel = true;
             }
+            // The rows of a route list that a poll replaces leave the messages' event.
+            int RowHandlers() => (typeof(MessagingMngr).GetField("RouteSpcMsgsChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(MessagingMngr.Instance) as Delegate)?.GetInvocationList().Length ?? 0;
+            int handlers = RowHandlers();
             var output = host.Shell.Do("wait 121");
             Assert.Contains("notification: Reitit päivittyivät", output);
+            Assert.Equal(handlers, RowHandlers());
             var screen = Screen();
             Assert.Contains("\"Uusi reitti\"", screen);
             Assert.DoesNotContain("\"Peruttava reitti\"", screen);
