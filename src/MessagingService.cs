@@ -48,7 +48,7 @@ namespace CalvaTo
         /// <summary>
         /// Exceptions from the wrapped method reach this catch wrapped in
         /// TargetInvocationException, since the call goes through MethodInfo.Invoke. They are
-        /// reported and not rethrown, so the caller gets null instead.
+        /// reported and thrown on to the caller as the method threw them.
         /// </summary>
         protected override object Invoke(MethodInfo? targetMethod, object?[]? args)
         {
@@ -83,6 +83,7 @@ namespace CalvaTo
                 catch (Exception ex)
                 {
                     mCallEventHandler?.ExceptionInCall(methodCall, ex, so);
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException ?? ex).Throw();
                 }
                 finally
                 {
